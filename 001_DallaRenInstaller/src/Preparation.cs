@@ -1,0 +1,80 @@
+namespace DallaRen.Installer;
+
+/// <summary>What preparation is about to do for the installation it found.</summary>
+public enum PreparationIntent
+{
+    /// <summary>
+    /// Install is the default value, so an unset intent reads as a fresh install.
+    /// </summary>
+    Install = 0,
+    Update = 1,
+    Repair = 2,
+    Open = 3,
+    NewerDamaged = 4,
+    Unavailable = 5,
+}
+
+/// <summary>
+/// The preparation stages in operator order: check resources, then the installer
+/// tool, then installation and launch.
+/// </summary>
+public enum PreparationStage
+{
+    /// <summary>
+    /// Values follow operator order, so comparing stage numbers tracks progress through
+    /// preparation.
+    /// </summary>
+    CheckResources = 0,
+    PrepareTool = 1,
+    InstallAndOpen = 2,
+}
+
+/// <summary>What the preparation worker decided when its outcome was recorded.</summary>
+public enum PreparationNext
+{
+    /// <summary>
+    /// Ready is the default value, so an unset decision reads as ready rather than Fail.
+    /// </summary>
+    Ready = 0,
+    Plan = 1,
+    Open = 2,
+    Fail = 3,
+    NeedsDesktop = 4,
+}
+
+/// <summary>Whether maintenance needs a tool update or a setup first.</summary>
+public enum MaintenanceUpdateStep
+{
+    NotNeeded = 0,
+    UpdateTool = 1,
+    SetupRequired = 2,
+}
+
+/// <summary>How an interrupted setup resumes.</summary>
+public enum SetupResumeDecision
+{
+    /// <summary>
+    /// Skip is the default value, so an unset decision skips resuming.
+    /// </summary>
+    Skip = 0,
+    RestartRequired = 1,
+    Inspect = 2,
+}
+
+/// <summary>Account binding session of the installer.</summary>
+public interface IInstallerBindingSession
+{
+    bool Authorized { get; }
+
+    Task<InstallerBindingStatus> InspectAsync();
+
+    Task BeginAsync(string username, string password);
+
+    Task<InstallerBindingStatus> StartAsync();
+
+    Task<InstallerBindingStatus> PollAsync();
+
+    Task CancelAsync();
+
+    Task ReleaseAsync();
+}

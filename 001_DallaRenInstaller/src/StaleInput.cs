@@ -1,0 +1,27 @@
+namespace DallaRen.Installer;
+
+public static class StaleInput
+{
+    public static CoordinatorException Changed(
+        StaleInputSite site,
+        IEnumerable<StaleInputChange> changed,
+        string? method = null,
+        long? elapsedMs = null)
+    {
+        // Duplicates are dropped before journaling; the returned exception carries only the fixed
+        // code, not the changes.
+        DiagnosticJournal.Write(new UiStaleInputEvent(
+            site,
+            changed.Distinct().ToArray(),
+            elapsedMs,
+            (DiagnosticWord)method));
+        return new("PLAN_INPUT_CHANGED");
+    }
+
+    /// <summary>
+    /// Keeps only the flagged changes, in argument order.
+    /// </summary>
+    public static StaleInputChange[] Of(
+        params (bool Changed, StaleInputChange Change)[] checks) =>
+        [.. checks.Where(check => check.Changed).Select(check => check.Change)];
+}

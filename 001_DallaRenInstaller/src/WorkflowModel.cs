@@ -1,0 +1,131 @@
+using System.Text.Json;
+
+namespace DallaRen.Installer;
+
+/// <summary>The operator-facing operation selected on the first wizard step.</summary>
+public enum InstallOperation
+{
+    /// <summary>
+    /// Install is the default value, so an unset selection reads as Install.
+    /// </summary>
+    Install = 0,
+    Upgrade = 1,
+    Repair = 2,
+    Uninstall = 3,
+    RemoveModules = 4,
+    Modify = 5,
+}
+
+/// <summary>
+/// Coarse, display-independent installer progress.
+/// </summary>
+public enum InstallPhase
+{
+    /// <summary>
+    /// Values are not in lifecycle order: Verifying, ConfiguringMode, Unconfirmed and Cancelling
+    /// follow the terminal phases, so numeric comparison does not track progress.
+    /// </summary>
+    Detecting = 0,
+    Ready = 1,
+    WaitingForExit = 2,
+    Planning = 3,
+    Executing = 4,
+    RollingBack = 5,
+    Completed = 6,
+    Cancelled = 7,
+    Failed = 8,
+    RestartRequired = 9,
+    Verifying = 10,
+    ConfiguringMode = 11,
+    Unconfirmed = 12,
+    Cancelling = 13,
+}
+
+/// <summary>User action requested by the overflow menu or a terminal action.</summary>
+public enum NativeViewCommand
+{
+    /// <summary>
+    /// Submit is the default value, so an unset command reads as Submit.
+    /// </summary>
+    Submit = 0,
+    DiscardReview = 1,
+    ExitAndContinue = 2,
+    RetryAfterExit = 3,
+    Cancel = 4,
+    RetryReview = 5,
+    Home = 6,
+    Close = 7,
+    Launch = 8,
+    ConfigureMode = 9,
+    RecoverMode = 10,
+    StartService = 11,
+}
+
+/// <summary>How a view command was answered.</summary>
+public enum NativeCommandResult
+{
+    /// <summary>
+    /// Accepted is the default, so an unset answer reads as accepted rather than InvalidState.
+    /// </summary>
+    Accepted = 0,
+    Busy = 1,
+    StaleReview = 2,
+    InvalidState = 3,
+    NoChanges = 4,
+    Unsupported = 5,
+}
+
+/// <summary>The kind of native work a launch starts.</summary>
+public enum NativeLaunchKind
+{
+    ExecuteNative = 0,
+    ReleaseDelivery = 1,
+    HandoffUninstall = 2,
+    CompositeNative = 3,
+    SetupMaintenance = 4,
+    DeviceModeHelper = 5,
+    ToolUpdate = 6,
+}
+
+/// <summary>What a plan asks of one native package.</summary>
+public enum NativePackageRequest
+{
+    /// <summary>
+    /// Keep is the default, so an unset request leaves the package as it is.
+    /// </summary>
+    Keep = 0,
+    Present = 1,
+    Absent = 2,
+    Repair = 3,
+}
+
+/// <summary>How an offered native version compares with the installed one.</summary>
+public enum NativeUpdateVerdict
+{
+    Newer = 0,
+    Current = 1,
+    Downgrade = 2,
+    NotInstalled = 3,
+    Mismatch = 4,
+}
+
+/// <summary>Progress of a composite change.</summary>
+public enum CompositeChangeState
+{
+    /// <summary>
+    /// Reviewing is the default, and Unknown is last. Terminal states sit between in-progress ones,
+    /// so numeric order is not progress order.
+    /// </summary>
+    Reviewing = 0,
+    Preparing = 1,
+    NativeExecuting = 2,
+    NativeVerified = 3,
+    BackendSubmitted = 4,
+    BackendExecuting = 5,
+    BackendWaiting = 6,
+    Completed = 7,
+    Failed = 8,
+    Cancelled = 9,
+    RestartRequired = 10,
+    Unknown = 11,
+}
