@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace DallaRen.Installer;
 
 public static class ConnectionCheckPresentation

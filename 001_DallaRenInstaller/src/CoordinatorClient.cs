@@ -106,7 +106,7 @@ public sealed class CoordinatorClient : ICoordinatorClient, IAsyncDisposable
             // failed while a preparation step still ran must not permit the
             // administrator to start another one merely by relaunching.
             if (!IsPreparationSettled(executable))
-                throw new CoordinatorException("PREPARATION_STATE_UNCONFIRMED", null, retryable: false);
+                throw new CoordinatorException("PREPARATION_STATE_UNCONFIRMED", null, remote: false);
             child = EnsureStarted();
             // Still under the lock: the reader cannot install an error between
             // these two statements.
@@ -132,7 +132,7 @@ public sealed class CoordinatorClient : ICoordinatorClient, IAsyncDisposable
             // Ids are fresh GUIDs, so an existing key is reported as a protocol error.
             if (!pending.TryAdd(id, new(child, completion, null, preparation, cancellationToken, method,
                 DateTimeOffset.Now, Stopwatch.StartNew())))
-                throw new CoordinatorException("COORDINATOR_PROTOCOL", null, retryable: false);
+                throw new CoordinatorException("COORDINATOR_PROTOCOL", null, remote: false);
             // Cancellation completes the caller at once and sends the cancel message off the
             // thread that triggered the token.
             var registration = cancellationToken.Register(() => _ = Task.Run(() =>
@@ -250,7 +250,7 @@ public sealed class CoordinatorClient : ICoordinatorClient, IAsyncDisposable
         {
             ObjectDisposedException.ThrowIf(disposed, this);
             if (!IsPreparationSettled(executable))
-                throw new CoordinatorException("PREPARATION_STATE_UNCONFIRMED", null, retryable: false);
+                throw new CoordinatorException("PREPARATION_STATE_UNCONFIRMED", null, remote: false);
             // A running child is reused only while its connection is intact. Otherwise the old
             // child is reaped in the background, not awaited, and a new one is started.
             if (process is { HasExited: false } && !connectionFailed) return process;
@@ -267,7 +267,7 @@ public sealed class CoordinatorClient : ICoordinatorClient, IAsyncDisposable
             connectionFailed = false;
             // Recorded before either descendant observer is installed: therefore
             // it precedes any request that could use this process.
-            DiagnosticJournal.Write(new CoordinatorProcessEvent("start", process.Id));
+            DiagnosticJournal.Write(new CoordinatorProcessEvent("start", process.Id, null, null, null));
             errorTail = new();
             errors = DrainErrors(process, errorTail);
             reader = ReadResponses(process);
@@ -390,7 +390,7 @@ public sealed class CoordinatorClient : ICoordinatorClient, IAsyncDisposable
                     completion.TrySetException(new CoordinatorException(
                         error.GetProperty("code").GetString() ?? "unknown",
                         error.TryGetProperty("message", out var message) ? message.GetString() : null,
-                        retryable: true));
+                        remote: true));
                 else if (document.RootElement.TryGetProperty("result", out var result))
                 {
                     completion.TrySetResult(result.Clone());
@@ -448,7 +448,7 @@ public sealed class CoordinatorClient : ICoordinatorClient, IAsyncDisposable
             var owners = unconfirmedPreparations.GetOrAdd(executable, _ => new());
             if (owners.TryAdd(request.Owner!.Id, request.Owner!)) ObservePreparationExit(owners, request.Owner!);
         }
-        request.Completion.TrySetException(new CoordinatorException("PREPARATION_STATE_UNCONFIRMED", null, retryable: false));
+        request.Completion.TrySetException(new CoordinatorException("PREPARATION_STATE_UNCONFIRMED", null, remote: false));
     }
     private static async Task ObservePreparationExit(ConcurrentDictionary<int, Process> owners, Process child)
     {

@@ -1,6 +1,6 @@
 namespace DallaRen.Installer;
 
-using DiagnosticSources;
+using static DallaRen.Installer.DiagnosticSources;
 
 /// <summary>Derives crash summaries from one bounded Application log window.</summary>
 public static class DiagnosticCrashes

@@ -47,11 +47,6 @@ public interface IDiagnosticSystemProbe
         CancellationToken cancellation);
 }
 
-public interface IDiagnosticToken
-{
-    string Value { get; }
-}
-
 public interface IDiagnosticsExporter
 {
     Task<DiagnosticExportResult> ExportAsync(

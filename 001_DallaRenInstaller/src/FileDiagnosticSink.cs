@@ -109,7 +109,7 @@ public sealed class FileDiagnosticSink : IDiagnosticSink, IAsyncDisposable
             {
                 truncated = true;
                 Write(Encoding.UTF8.GetBytes(
-                    DiagnosticJournal.Envelope(new JournalTruncatedEvent(DiagnosticJournal.Dropped)) + "\n"));
+                    DiagnosticJournal.Envelope(new JournalTruncatedEvent(DiagnosticJournal.Dropped), null) + "\n"));
                 return true;
             }
             tailBytes += bytes.Length;

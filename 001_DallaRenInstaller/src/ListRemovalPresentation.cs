@@ -1,6 +1,3 @@
-using DallaRen.Shared.Domain;
-using DallaRen.Shared.Desktop.Presentation;
-
 namespace DallaRen.Installer;
 
 public static class ListRemovalPresentation

@@ -5,8 +5,9 @@ public static class NativeDeliverySelection
     // The recorded delivery is authoritative once installed. Before a legacy
     // maintenance-only package is proven current, only its earlier native
     // revision may be corrected in place to the current client delivery.
+    // Callers that pass no maintenance revision never take that correction.
     public static bool Matches(
-        string recordedDelivery, string candidate, string maintenanceRevision) =>
+        string recordedDelivery, string candidate, string maintenanceRevision = "") =>
         Version.TryParse(candidate, out var selected) &&
         (!string.IsNullOrWhiteSpace(recordedDelivery)
             ? Version.TryParse(recordedDelivery, out var recorded) &&

@@ -65,7 +65,7 @@ public static class NativeFailureProbe
         // A stopped service's leftover PID is never passed as the owner.
         int? owner = service is { State: "running" } ? service.ProcessId : null;
         // Each port is named once, from its first conflict, however many conflicting rows it has.
-        foreach (var conflict in AnalyzePorts(listeners, ownActivationProcess: owner).Where(static c => c.Conflict).GroupBy(static c => c.Port).Select(static g => g.First()))
+        foreach (var conflict in AnalyzePorts(listeners, owner, []).Where(static c => c.Conflict).GroupBy(static c => c.Port).Select(static g => g.First()))
             parts.Add($"port {conflict.Port} held by {(conflict.Process.Length > 0 ? conflict.Process : "unknown")} (PID {conflict.ProcessId})");
         // With no exit, no event and no conflict there is nothing to say, so no line is written.
         if (parts.Count == 0) return null;
@@ -137,7 +137,7 @@ public static class NativeFailureProbe
         var owner = service is { State: "running" } ? service.ProcessId : null;
         // The journal keeps every conflicting row. Only the log line is reduced to one row per
         // port.
-        var journalEvent = new NativeFailureProbeEvent(attemptId, named?.Code, journalService, events_, AnalyzePorts(listeners, ownActivationProcess: owner).Where(static c => c.Conflict).Select(static c => new DiagnosticListener(c.Port, c.Address, c.ProcessId, c.Process)).ToArray(), complete);
+        var journalEvent = new NativeFailureProbeEvent(attemptId, named?.Code, journalService, events_, AnalyzePorts(listeners, owner, []).Where(static c => c.Conflict).Select(static c => new DiagnosticListener(c.Port, c.Address, c.ProcessId, c.Process)).ToArray(), complete);
         // The journal is written even when nothing was named, so an empty or incomplete read is
         // still on record.
         DiagnosticJournal.Write(journalEvent, attemptId);

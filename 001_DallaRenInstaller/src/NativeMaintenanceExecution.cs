@@ -19,15 +19,15 @@ public static class NativeMaintenanceExecution
         cancellation.ThrowIfCancellationRequested();
         var removing = NativeRemovalSource.IsRemoval(operation, options);
         // No periodic phase milestone exists; progress stays unset.
-        publish(new InstallSnapshot(InstallPhase.Installing, removing ? "installerNativeUninstalling" : "installerInstalling",
+        publish(new InstallSnapshot(InstallPhase.Executing, removing ? "installerNativeUninstalling" : "installerInstalling",
             null, operation));
 
         var result = await execute();
         // 1641 and 3010 are Windows Installer's "restart initiated/required" successes. They
-        // publish ReadyAfterRestart and skip completion.
+        // publish RestartRequired and skip completion.
         if (result is 1641 or 3010)
         {
-            publish(new InstallSnapshot(InstallPhase.ReadyAfterRestart, "installerRestartRequired",
+            publish(new InstallSnapshot(InstallPhase.RestartRequired, "installerRestartRequired",
                 null, operation, null, result));
         }
         else switch (result)
@@ -69,5 +69,5 @@ public static class NativeMaintenanceExecution
     /// to the generic failure.</summary>
     public static string KeyOf(string code) =>
         DeviceServicePreflight.IsCode(code) ? DeviceServicePreflight.TitleKey(code)
-        : CoordinatorFailurePresentation.Keys(code)?.TitleKey ?? "installerFailed";
+        : CoordinatorFailurePresentation.Keys(code)?.Title ?? "installerFailed";
 }

@@ -29,19 +29,6 @@ public enum PreparationStage
     InstallAndOpen = 2,
 }
 
-/// <summary>What the preparation worker decided when its outcome was recorded.</summary>
-public enum PreparationNext
-{
-    /// <summary>
-    /// Ready is the default value, so an unset decision reads as ready rather than Fail.
-    /// </summary>
-    Ready = 0,
-    Plan = 1,
-    Open = 2,
-    Fail = 3,
-    NeedsDesktop = 4,
-}
-
 /// <summary>Whether maintenance needs a tool update or a setup first.</summary>
 public enum MaintenanceUpdateStep
 {

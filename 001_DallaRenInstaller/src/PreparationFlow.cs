@@ -12,7 +12,12 @@ public enum PreparationNext
     /// <summary>Keep an informational pre-install view.</summary>
     Informational,
     /// <summary>Show the needs-desktop state without Apply or fabricated success.</summary>
-    NeedsDesktop
+    NeedsDesktop,
+    /// <summary>The preparation worker recorded a failure.</summary>
+    Fail,
+    /// <summary>The controller's names for NeedsDesktop and Open.</summary>
+    Blocked = NeedsDesktop,
+    OpenExisting = Open
 }
 
 /// <summary>Routing rules for a preparation run.</summary>

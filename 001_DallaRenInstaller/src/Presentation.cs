@@ -1,19 +1,6 @@
 namespace DallaRen.Installer;
 
 /// <summary>
-/// The release tier an environment follows.
-/// </summary>
-public enum ReleaseTier
-{
-    /// <summary>
-    /// Official is the default, matching the "official" tier string that the restore and abandon
-    /// offers require.
-    /// </summary>
-    Official = 0,
-    Development = 1,
-}
-
-/// <summary>
 /// Which area a status belongs to.
 /// </summary>
 public enum StatusDomain
@@ -40,14 +27,8 @@ public enum StatusKind
     Success = 4,
     Caution = 5,
     Failure = 6,
-}
-
-/// <summary>How a displayed size is rounded.</summary>
-public enum SizeRounding
-{
-    Nearest = 0,
-    Down = 1,
-    Up = 2,
+    PartialSuccess = 7,
+    Unconfirmed = 8,
 }
 
 /// <summary>The group an entry is listed under on the home screen.</summary>

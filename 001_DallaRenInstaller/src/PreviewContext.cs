@@ -116,6 +116,8 @@ public sealed class PreviewContext
 
 	public void ShowNativeSnapshot(NativeInstallationSnapshot snapshot) => NativeSnapshot = snapshot;
 	public EnvironmentCatalog EnvironmentCatalog { get; }
+	/// <summary>The name the first-install scenarios give the local row their install left behind.</summary>
+	public const string OldInstallName = "test1";
 	public ProcessSighting? ClientSighting { get; set; }
 	public bool ObservesClient => Scenario == "home-client-launch";
 	public TimeSpan? RowDeadline { get; set; }
@@ -215,11 +217,11 @@ public sealed class PreviewContext
 			{
 				resource = cached, environment = (object?)null, development = false,
 				failures = Array.Empty<string>(), ownership = false, tasks = Array.Empty<object>(),
-			}), "test1", "http://localhost:8280");
+			}), OldInstallName, "http://localhost:8280");
 			EnvironmentCatalog.SaveTarget(Coordinator.RemoteTarget, "192.168.10.42", "http://192.168.10.42:8280");
 		}
 		else if (scenario == "paused-first-install")
-			EnvironmentCatalog.RememberInspection(Coordinator.PausedFirstInstall(), "test1", "http://localhost:8280");
+			EnvironmentCatalog.RememberInspection(Coordinator.PausedFirstInstall(), OldInstallName, "http://localhost:8280");
 		else if (scenario is not ("empty" or "installed" or "client-only" or "maintenance-only" or "app-control-blocked" or "device-data-blocked"))
 		{
 			// Unreachable borrows the local-remote coordinator so it gets the same inspections,

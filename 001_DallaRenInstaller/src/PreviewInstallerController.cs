@@ -1,7 +1,4 @@
 using System.Threading.Channels;
-using DallaRen.Installer.Commands;
-using DallaRen.Installer.Models;
-using DallaRen.Installer.Preferences;
 
 namespace DallaRen.Installer;
 
@@ -20,11 +17,12 @@ public sealed class PreviewInstallerController : IInstallerController
         this.scenario = scenario;
         this.startupOperation = startupOperation;
         Options = NativeSelectionPolicy.Normalize(new(
-            InstallsClient: scenario != "empty" && scenario != "maintenance-only" && scenario != "native-tool-removing" && scenario != "native-tool-removed",
-            InstallsDeviceGuardService: scenario is "installed" or "local-remote",
-            InstallationPath: "C:\\Program Files\\DallaRen",
-            ImportsMachineKey: false,
-            Language: language));
+            "C:\\Program Files\\DallaRen",
+            false,
+            language,
+            scenario != "empty" && scenario != "maintenance-only" && scenario != "native-tool-removing" && scenario != "native-tool-removed",
+            scenario is "installed" or "local-remote",
+            "session"));
         workflow.Changed += value => Changed?.Invoke(value);
     }
     public InstallOptions Options { get; private set; }
@@ -116,7 +114,7 @@ public sealed class PreviewInstallerController : IInstallerController
             return result;
         // StartCount counts only attempts the session accepted.
         StartCount++;
-        Publish(new InstallSnapshot(InstallPhase.WaitingForExit, "installerWaitingForExit", null, attempt.Request.Operation, Installed: Snapshot.Installed, ExitOwnerActive: true));
+        Publish(new InstallSnapshot(InstallPhase.WaitingForExit, "installerWaitingForExit", null, attempt.Request.Operation, Installed: Snapshot.Installed, CanRequestExit: true));
         return result;
     }
     public NativeCommandResult RetryReview()

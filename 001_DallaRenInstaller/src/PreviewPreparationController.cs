@@ -11,8 +11,7 @@ public sealed class PreviewPreparationController(PreviewContext preview) : IPrep
     /// <summary>
     /// Built fresh on every read, and SetOptions ignores its input, so these options never change.
     /// </summary>
-    public InstallOptions Options => new(@"C:\Program Files\DallaRen", false, preview.Language, desktopShortcutDeclined: true,
-        runOnWindowsStartup: true);
+    public InstallOptions Options => new(@"C:\Program Files\DallaRen", false, preview.Language, true, true, "session");
 
     public string Version => ReleaseVersion.Installer;
     /// <summary>
@@ -87,30 +86,30 @@ public sealed class PreviewPreparationController(PreviewContext preview) : IPrep
             "setup-elevating" => new InstallSnapshot(
                 InstallPhase.Executing, "installerSetupElevating",
                 PreparationStage: PreparationStage.InstallAndOpen,
-                ToolMessage: new SetupProgressMessage("elevate", null, 1)),
+                NativeProgress: new SetupProgressMessage("elevate", null, 1)),
             "setup-installing" => new InstallSnapshot(InstallPhase.Executing, "installerSetupInstalling", 62,
                 PreparationStage: PreparationStage.InstallAndOpen,
-                ToolMessage: new SetupProgressMessage("install", 62, 1)),
+                NativeProgress: new SetupProgressMessage("install", 62, 1)),
             "setup-cache-busy" => new InstallSnapshot(InstallPhase.Failed, "installerSetupCacheBusy",
-                Code: "DOWNLOAD_CACHE_BUSY", PreparationStage: PreparationStage.PrepareTool),
+                ErrorCode: "DOWNLOAD_CACHE_BUSY", PreparationStage: PreparationStage.PrepareTool),
             "setup-proxy-auth" => new InstallSnapshot(InstallPhase.Failed, "installerSetupProxyAuth",
-                Code: "DISTRIBUTION_PROXY_AUTH_REQUIRED", ExitCode: 1603, PreparationStage: PreparationStage.CheckResources),
+                ErrorCode: "DISTRIBUTION_PROXY_AUTH_REQUIRED", ExitCode: 1603, PreparationStage: PreparationStage.CheckResources),
             "uncancellable-busy" => new InstallSnapshot(
                 InstallPhase.Executing, "installerSetupVerifying",
                 PreparationStage: PreparationStage.InstallAndOpen,
-                ToolMessage: new SetupProgressMessage("verify", null, 1)),
+                NativeProgress: new SetupProgressMessage("verify", null, 1)),
             "setup-tool-running" => new InstallSnapshot(InstallPhase.Failed, "installerSetupToolRunning",
-                PreparationStage: PreparationStage.InstallAndOpen, Code: "MAINTENANCE_EXIT_1603"),
+                PreparationStage: PreparationStage.InstallAndOpen, ErrorCode: "MAINTENANCE_EXIT_1603"),
             "setup-source-error" => new InstallSnapshot(InstallPhase.Failed,
-                SetupSourcePolicy.MessageKey("OFFLINE_SOURCE_AMBIGUOUS"), Code: "OFFLINE_SOURCE_AMBIGUOUS", ExitCode: 87),
+                SetupSourcePolicy.MessageKey("OFFLINE_SOURCE_AMBIGUOUS"), ErrorCode: "OFFLINE_SOURCE_AMBIGUOUS", ExitCode: 87),
             "setup-proxy-unreachable" => new InstallSnapshot(InstallPhase.Failed, "installerSetupProxyUnreachable",
-                Code: "DISTRIBUTION_PROXY_UNREACHABLE", ExitCode: 1603, PreparationStage: PreparationStage.CheckResources),
+                ErrorCode: "DISTRIBUTION_PROXY_UNREACHABLE", ExitCode: 1603, PreparationStage: PreparationStage.CheckResources),
             "setup-installed-welcome" => new InstallSnapshot(InstallPhase.Ready, "installerSetupWelcome", Installed: true),
             "setup-cancelled-welcome" => SetupCancelPolicy.After(Snapshot, true, false),
             "setup-offline-not-local" => new InstallSnapshot(InstallPhase.Failed,
-                SetupSourcePolicy.MessageKey("OFFLINE_SOURCE_NETWORK"), Code: "OFFLINE_SOURCE_NETWORK", ExitCode: 87),
+                SetupSourcePolicy.MessageKey("OFFLINE_SOURCE_NETWORK"), ErrorCode: "OFFLINE_SOURCE_NETWORK", ExitCode: 87),
             "setup-error-network" => new InstallSnapshot(InstallPhase.Failed, "installerSetupNetworkFailed",
-                Code: "DISTRIBUTION_UNREACHABLE", ExitCode: 1603, PreparationStage: PreparationStage.CheckResources),
+                ErrorCode: "DISTRIBUTION_UNREACHABLE", ExitCode: 1603, PreparationStage: PreparationStage.CheckResources),
             "setup-error-restart" => new InstallSnapshot(InstallPhase.RestartRequired, "installerSetupRestartRequired",
                 ExitCode: 3010, PreparationStage: PreparationStage.InstallAndOpen),
             "setup-checking" => new InstallSnapshot(InstallPhase.Planning, "installerSetupCheckingResources",
@@ -122,20 +121,20 @@ public sealed class PreviewPreparationController(PreviewContext preview) : IPrep
                 PreparationStage: PreparationStage.InstallAndOpen),
             "executing" => new InstallSnapshot(InstallPhase.Executing, "installerSetupInstalling", 58),
             "setup-launch-blocked" => new InstallSnapshot(InstallPhase.Failed, "installerSetupLaunchBlocked",
-                Code: "MAINTENANCE_START_REFUSED: 225", ExitCode: 1603, PreparationStage: PreparationStage.InstallAndOpen),
+                ErrorCode: "MAINTENANCE_START_REFUSED: 225", ExitCode: 1603, PreparationStage: PreparationStage.InstallAndOpen),
             "setup-clock-check" => new InstallSnapshot(InstallPhase.Failed, "installerSetupClockCheck",
-                Code: "METADATA_ISSUED_IN_FUTURE", ExitCode: 1603, PreparationStage: PreparationStage.CheckResources),
+                ErrorCode: "METADATA_ISSUED_IN_FUTURE", ExitCode: 1603, PreparationStage: PreparationStage.CheckResources),
             "setup-error-elevation-declined" => new InstallSnapshot(
                 InstallPhase.Failed, "installerSetupElevationDeclined",
-                Code: "MAINTENANCE_EXIT_1223", ExitCode: 1603, PreparationStage: PreparationStage.InstallAndOpen),
+                ErrorCode: "MAINTENANCE_EXIT_1223", ExitCode: 1603, PreparationStage: PreparationStage.InstallAndOpen),
             "setup-error-open-unconfirmed" => new InstallSnapshot(
                 InstallPhase.Failed, "installerSetupOpenUnconfirmed",
-                Code: "MAINTENANCE_EXIT_" + 1460, ExitCode: 1603,
+                ErrorCode: "MAINTENANCE_EXIT_" + 1460, ExitCode: 1603,
                 PreparationStage: PreparationStage.InstallAndOpen),
             "setup-error-details-open" => new InstallSnapshot(InstallPhase.Failed, "installerSetupFailed",
-                Code: "MAINTENANCE_EXIT_1603\nC:\\Users\\lab\\AppData\\Local\\Temp\\DallaRen-Setup-Maintenance-0123456789abcdef0123456789abcdef.log",
+                ErrorCode: "MAINTENANCE_EXIT_1603\nC:\\Users\\lab\\AppData\\Local\\Temp\\DallaRen-Setup-Maintenance-0123456789abcdef0123456789abcdef.log",
                 ExitCode: 1603, PreparationStage: PreparationStage.InstallAndOpen),
-            "error" => new InstallSnapshot(InstallPhase.Failed, "installerSetupFailed", Code: "0x80070643",
+            "error" => new InstallSnapshot(InstallPhase.Failed, "installerSetupFailed", ErrorCode: "0x80070643",
                 PreparationStage: PreparationStage.InstallAndOpen),
             "cancelling" => new InstallSnapshot(InstallPhase.RollingBack, "installerRollingBack",
                 PreparationStage: PreparationStage.InstallAndOpen),

@@ -52,4 +52,8 @@ public enum FailureSeverity
     Informational = 0,
     Warning = 1,
     Error = 2,
+    // The names CoordinatorFailurePresentation.Severity and the workspace's banner mapping use.
+    Neutral = Informational,
+    Intervention = Warning,
+    Blocking = Error,
 }

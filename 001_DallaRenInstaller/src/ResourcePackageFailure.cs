@@ -23,7 +23,7 @@ public static class ResourcePackageFailure
         // Verification codes never take the shared coordinator keys, even when mapped there, and
         // always carry the raw code.
         if (!IsVerification(code) && CoordinatorFailurePresentation.Keys(code) is { } shared)
-            return (shared.Key, false);
+            return (shared.Title, false);
         if (IsVerification(code)) return ("installerReleaseUnavailable", true);
         return ("installerResourceActionFailed", true);
     }
@@ -35,7 +35,7 @@ public static class ResourcePackageFailure
         // key.
         var shared = !IsVerification(code) && !IsOutputRequired(code)
             ? CoordinatorFailurePresentation.Keys(code) : null;
-        var nextStep = shared is null ? "" : "\n" + text(shared.Value.NextStep);
+        var nextStep = shared is null ? "" : "\n" + text(shared.Value.Help);
         return text(key) + nextStep + (copy ? "\n" + code : "");
     }
 }

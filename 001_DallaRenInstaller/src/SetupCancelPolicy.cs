@@ -13,7 +13,7 @@ public static class SetupCancelPolicy
     /// Cancelled. Both record exit 1602.
     /// </summary>
     public static InstallSnapshot After(InstallSnapshot current, bool interactive, bool installed) => interactive
-        ? new InstallSnapshot(InstallPhase.Ready, WelcomeKey, operation: InstallOperation.Install, exitCode: ExitCode, installed: installed)
+        ? new InstallSnapshot(InstallPhase.Ready, WelcomeKey, Operation: InstallOperation.Install, ExitCode: ExitCode, Installed: installed)
         : current with { Phase = InstallPhase.Cancelled, MessageKey = CancelledKey, ExitCode = ExitCode };
 }
 

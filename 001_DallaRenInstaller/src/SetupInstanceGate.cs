@@ -1,4 +1,5 @@
 using System.Runtime.Versioning;
+using System.Security.AccessControl;
 using System.Security.Principal;
 
 namespace DallaRen.Installer;
@@ -31,6 +32,26 @@ public sealed partial class SetupInstanceGate : IDisposable
         if (!OperatingSystem.IsWindows())
             return new SetupInstanceGate(true, null, null, activateName);
         return EnterWindows(mutexName, activateName, user);
+    }
+
+    /// The objects grant the user (the current one unless given) full access, so an elevated
+    /// and a plain launch of the same user meet the same mutex and event.
+    [SupportedOSPlatform("windows")]
+    static SetupInstanceGate EnterWindows(string mutexName, string activateName, SecurityIdentifier? user)
+    {
+        user ??= WindowsIdentity.GetCurrent().User!;
+        var mutexSecurity = new MutexSecurity();
+        mutexSecurity.AddAccessRule(new MutexAccessRule(user, MutexRights.FullControl, AccessControlType.Allow));
+        var mutex = MutexAcl.Create(true, mutexName, out var created, mutexSecurity);
+        if (!created)
+        {
+            mutex.Dispose();
+            return new SetupInstanceGate(false, null, null, activateName);
+        }
+        var eventSecurity = new EventWaitHandleSecurity();
+        eventSecurity.AddAccessRule(new EventWaitHandleAccessRule(user, EventWaitHandleRights.FullControl, AccessControlType.Allow));
+        var activate = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, activateName, out _, eventSecurity);
+        return new SetupInstanceGate(true, mutex, activate, activateName);
     }
 
     /// Runs each time a later launch asks this window to surface. Does nothing on the

@@ -39,7 +39,7 @@ public sealed record SetupLaunchOptions(
         var ready = values.GetValueOrDefault(ReadyPrefix[..^1]);
         var resume = values.GetValueOrDefault(ResumePrefix[..^1]);
         var updated = values.GetValueOrDefault(UpdatedPrefix[..^1]);
-        var channel = values.GetValueOrDefault(ChannelPrefix[..^1], ReleaseTierPolicy.Stable);
+        var channel = values.GetValueOrDefault(ChannelPrefix[..^1], UpdateChannelPolicy.Stable);
         var offline = values.GetValueOrDefault(OfflineDirectoryPrefix[..^1], "");
         // Ids must be exactly 32 hex digits with no hyphens ("N" form). An update revision cannot
         // come together with a resume id.

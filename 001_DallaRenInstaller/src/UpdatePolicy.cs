@@ -260,6 +260,22 @@ public static partial class ToolUpdateResumeStore
         return record;
     }
 
+    /// Reaps records past their lifetime: they can no longer be taken. Best-effort like
+    /// Discard; a record that cannot be read is left for Take to refuse.
+    public static void Sweep(string directory, DateTimeOffset now)
+    {
+        if (!Directory.Exists(directory)) return;
+        foreach (var path in Directory.EnumerateFiles(directory, "*.json"))
+        {
+            try
+            {
+                var record = JsonSerializer.Deserialize<ToolUpdateResume>(File.ReadAllText(path), json);
+                if (record is not null && now - record.CreatedAt > ToolUpdateResume.Lifetime) File.Delete(path);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { }
+        }
+    }
+
     public static void Discard(string directory, string id)
     {
         // Delete failures and malformed ids are swallowed, so discarding is best-effort.

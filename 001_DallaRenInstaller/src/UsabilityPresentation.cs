@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace DallaRen.Installer;
 
 /// <summary>
@@ -69,7 +71,7 @@ public static class UsabilityPresentation
         IdentityConflict(code) ? "installerUxIdentityHint" :
         AuthorizationFailure(code) ? "installerUxAuthorizationHint" :
         ConnectionFailure(code) ? "installerUxConnectionHint" :
-        ClaimRefused(code) ? CoordinatorFailurePresentation.ClaimRefusal(code).Hint :
+        ClaimRefused(code) ? CoordinatorFailurePresentation.ClaimRefusal(code).Help :
         RuntimeUnavailable(code) ? "installerRuntimeUnavailableMaintenanceHelp" :
         "installerUxInspectionHint";
 

@@ -14,6 +14,7 @@ public enum InstallOperation
     Uninstall = 3,
     RemoveModules = 4,
     Modify = 5,
+    Overwrite = 6,
 }
 
 /// <summary>
@@ -39,6 +40,24 @@ public enum InstallPhase
     ConfiguringMode = 11,
     Unconfirmed = 12,
     Cancelling = 13,
+    // Stopping to SafeContinueWaiting is the range IInstallerController.CanCancel refuses.
+    Stopping = 14,
+    Running = 15,
+    Finalizing = 16,
+    NativeExitPending = 17,
+    Restarting = 18,
+    Closing = 19,
+    SafeContinueWaiting = 20,
+    Discovery = 21,
+    Waiting = 22,
+    ApplyingRepair = 23,
+    CancelingRepair = 24,
+    RemovingTool = 25,
+    ToolRemoved = 26,
+    ApplyingConfiguration = 27,
+    // Other names for the phases above, used by callers that publish them.
+    Preparing = Planning,
+    Success = Completed,
 }
 
 /// <summary>User action requested by the overflow menu or a terminal action.</summary>
@@ -73,6 +92,7 @@ public enum NativeCommandResult
     InvalidState = 3,
     NoChanges = 4,
     Unsupported = 5,
+    StaleGeneration = 6,
 }
 
 /// <summary>The kind of native work a launch starts.</summary>
@@ -97,6 +117,10 @@ public enum NativePackageRequest
     Present = 1,
     Absent = 2,
     Repair = 3,
+    // The names the selection policy and the Burn request mapping use.
+    Install = Present,
+    Remove = Absent,
+    Unchanged = Keep,
 }
 
 /// <summary>How an offered native version compares with the installed one.</summary>
@@ -118,14 +142,18 @@ public enum CompositeChangeState
     /// </summary>
     Reviewing = 0,
     Preparing = 1,
-    NativeExecuting = 2,
-    NativeVerified = 3,
-    BackendSubmitted = 4,
-    BackendExecuting = 5,
-    BackendWaiting = 6,
-    Completed = 7,
-    Failed = 8,
-    Cancelled = 9,
-    RestartRequired = 10,
-    Unknown = 11,
+    // CompositeChangeSession.NativeUnstarted reads every native state up to Authorized as not started.
+    Authorized = 2,
+    NativeExecuting = 3,
+    NativeVerified = 4,
+    BackendSubmitted = 5,
+    BackendExecuting = 6,
+    BackendWaiting = 7,
+    Completed = 8,
+    Failed = 9,
+    Cancelled = 10,
+    RestartRequired = 11,
+    NativeIncomplete = 12,
+    CleanupIncomplete = 13,
+    Unknown = 14,
 }
