@@ -53,6 +53,8 @@ public sealed class CompositeChangeSession
     }
     public bool PublishNative(string sessionDigest,string state,string? code=null)
         => Publish(sessionDigest,"",CompositeChangeVocabulary.FromNativeSessionState(state),null,code);
+    /// <summary>Publishes a native session state for this session's own digest.</summary>
+    public bool TryApply(string nativeState)=>PublishNative(Stamp.SessionDigest,nativeState);
     public bool PublishNativePhase(string sessionDigest,InstallPhase phase,string? code=null)
         => Publish(sessionDigest,"",CompositeChangeVocabulary.FromNativePhase(phase),null,code);
     public bool ObserveBackend(string sessionDigest,string operationId,string state,string? code=null)

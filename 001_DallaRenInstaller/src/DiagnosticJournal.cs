@@ -71,6 +71,15 @@ public static class DiagnosticJournal {
 
     public static Task<bool> FlushAsync(TimeSpan timeout) => Volatile.Read(ref sink)?.FlushAsync(timeout) ?? Task.FromResult(true);
 
+    /// <summary>
+    /// A window about to close may be the first writer of its process, so the journal is started
+    /// here if nothing started it; the display scale is not journaled.
+    /// </summary>
+    public static void Open(string process, double scale) => Start(process);
+
+    /// <summary>Like the session end: waits at most one second so a closing window is not held.</summary>
+    public static void Flush() => FlushAsync(TimeSpan.FromSeconds(1)).Wait(TimeSpan.FromSeconds(1));
+
     internal static string Envelope(DiagnosticEvent value, DiagnosticId? operation) {
         using var memory = new MemoryStream();
         using (var writer = new Utf8JsonWriter(memory, new JsonWriterOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping })) {

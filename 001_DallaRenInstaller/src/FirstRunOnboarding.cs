@@ -102,6 +102,9 @@ public sealed class FirstRunOnboarding(ICoordinatorClient coordinator, Onboardin
     public event Action? Changed;
     public event Action? BindingCompleted;
 
+    /// <summary>Completes once the operation now running, such as the binding, has settled.</summary>
+    public Task AwaitBindingPresentationAsync() => active;
+
     public Task CheckAsync() => Run(async () =>
     {
         // Reset first so a failed inspection leaves no stale "present" behind.

@@ -17,7 +17,9 @@ public sealed record InstallSnapshot(
         NativeWorkflowStamp Workflow = default,
         long Sequence = 0,
         string? ErrorCode = null,
-        ReleaseTier Tier = ReleaseTier.Official);
+        ReleaseTier Tier = ReleaseTier.Official,
+        // Setup's welcome says whether the maintenance tool is already installed.
+        bool ManagedInstallPresent = false);
 
 /// <summary>
 /// Contract between the native setup pages and the controller. Members with default bodies report a
@@ -73,6 +75,10 @@ public interface IInstallerController
     /// <summary>Start the configuration-owned free device service without creating devices.</summary>
     Task<NativeCommandResult> StartDeviceService() =>
         Task.FromResult(NativeCommandResult.Unsupported);
+    /// <summary>Closing windows await this; a controller that can wait for the stop overrides it.</summary>
+    Task CancelAsync() { Cancel(); return Task.CompletedTask; }
+    /// <summary>Answers the snapshot to render in the new language; unchanged where nothing is localized.</summary>
+    Task<InstallSnapshot> SetDisplayLanguageAsync(string language) => Task.FromResult(Snapshot);
 }
 
 public static class InstallerPolicy

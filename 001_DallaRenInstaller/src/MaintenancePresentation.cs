@@ -45,6 +45,7 @@ public sealed class MaintenanceDraft
     public int Revision => Volatile.Read(ref revision);
     public JsonElement? Plan { get; private set; }
     public bool IsCurrent(int expectedRevision) => expectedRevision == Volatile.Read(ref revision);
+    public MaintenanceReview Review() => new(this, Revision);
     /// <summary>
     /// The plan is cleared and the revision bumped, so a caller still holding the old revision is
     /// refused by Accept.

@@ -12,6 +12,9 @@ public enum PreparationIntent
     Open = 3,
     NewerDamaged = 4,
     Unavailable = 5,
+    // What setup's window does for these: report the newer installation, and detect again.
+    Newer = NewerDamaged,
+    Detect = Unavailable,
 }
 
 /// <summary>
@@ -27,6 +30,7 @@ public enum PreparationStage
     CheckResources = 0,
     PrepareTool = 1,
     InstallAndOpen = 2,
+    Verify = InstallAndOpen,
 }
 
 /// <summary>Whether maintenance needs a tool update or a setup first.</summary>
@@ -46,6 +50,9 @@ public enum SetupResumeDecision
     Skip = 0,
     RestartRequired = 1,
     Inspect = 2,
+    // The names the resume loop acts on: move to the next record, or finish a pending restart.
+    Advance = Skip,
+    FinishPendingRestart = RestartRequired,
 }
 
 /// <summary>Account binding session of the installer.</summary>

@@ -29,6 +29,36 @@ public enum StatusKind
     Failure = 6,
     PartialSuccess = 7,
     Unconfirmed = 8,
+    // The names the UI parts draw by: no badge, spinner, hollow ring, and the coloured marks.
+    Idle = None,
+    Busy = Running,
+    Unknown = Pending,
+    Done = Success,
+    Attention = Caution,
+    Problem = Failure,
+    // The connection states the parts gallery shows, as the connection map classifies them.
+    NotChecked = Pending,
+    Checking = Running,
+    Connected = Info,
+    Authenticated = Success,
+    Unreachable = Failure,
+    // Setup's title without a badge, and its release notice line.
+    Neutral = None,
+    Notice = Info,
+    // The workspace pages' words for the same marks: task, claim, backup and removal states.
+    Warning = Caution,
+    Ready = Success,
+    Succeeded = Success,
+    Completed = Success,
+    Waiting = Running,
+    Active = Running,
+    Failed = Failure,
+    Error = Failure,
+    Rejected = Failure,
+    Action = Caution,
+    NeedsAction = Caution,
+    Review = Caution,
+    NonBlocking = Info,
 }
 
 /// <summary>The group an entry is listed under on the home screen.</summary>

@@ -87,12 +87,34 @@ public sealed class PreviewContext
 		page is "setup" or "setup-diagnostics-test" or "setup-lifecycle-test" or "setup-dialog-test";
 	public IReadOnlyList<object> AuditIssues { get { lock (auditIssues) return auditIssues.ToArray(); } }
 	public void RecordAuditIssue(object issue) { lock (auditIssues) auditIssues.Add(issue); }
+	/// <summary>A task page finding, in the shape the task page audit writes its issues.</summary>
+	public void Fail(string code, string name, string detail) => RecordAuditIssue(new { code, page = "TaskPage", name, detail });
 	public IReadOnlyList<object> LayoutFindings
 	{ get { lock (layoutFindings) return layoutFindings.ToArray(); } }
 	public void RecordLayoutFinding(object finding)
 	{
 		lock (layoutFindings) layoutFindings.Add(finding);
 	}
+	/// <summary>The last colour each theme probe showed, so a theme step that leaves it unchanged is caught.</summary>
+	private readonly Dictionary<string, object> themeColors = [];
+	/// <summary>Takes a probe's mounted colour (a WinRT value the core cannot name) and counts it as judged.</summary>
+	public int ApplyAuditTheme(string when, string probe, string key, object color)
+	{
+		lock (themeColors) themeColors[probe] = color;
+		return 1;
+	}
+	/// <summary>A probe told of a theme change must show another colour than before it.</summary>
+	public void RecordAuditTheme(string when, string probe, string key, object color, int count)
+	{
+		lock (themeColors)
+		{
+			if (themeColors.TryGetValue(probe, out var before) && Equals(before, color))
+				RecordAuditIssue(new { code = "THEME_NOT_FOLLOWED", owner = probe, where = when, detail = $"{key} kept {color} ({count})" });
+			themeColors[probe] = color;
+		}
+	}
+	/// <summary>Under GC stress the caption is read several times, so an edge that moves between collections is caught.</summary>
+	public int StressSampleCount => GcStress ? 8 : 1;
 	public string Scenario { get; }
 	public string Language { get; }
 	public string Theme { get; }

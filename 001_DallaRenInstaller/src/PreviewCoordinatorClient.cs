@@ -59,7 +59,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             return Json(new
             {
                 state = FirstAdministratorState,
-                adminKeyState = FirstAdministratorState == "initialized" ? "present" : "absent",
+                administrator = FirstAdministratorState == "initialized" ? "present" : "absent",
                 adminKeyFingerprint =
                     FirstAdministratorState == "initialized" ? "preview-admin" : ""
             });
@@ -365,7 +365,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                     environmentId = "preview-env-" + Text(target, "id"),
                     planDigest = "preview-claim",
                     identityDigest = new string('a', 64),
-                    state = "present",
+                    administrator = "present",
                     expiresAt = DateTimeOffset.UtcNow.AddMinutes(5)
                 })
                 : throw new CoordinatorException(RejectClaim),

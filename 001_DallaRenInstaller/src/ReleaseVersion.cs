@@ -76,6 +76,25 @@ public static class ReleaseVersion
         return id == "maintenance" ? Installer : "";
     }
 
+    /// <summary>
+    /// Like a schema 1 receipt, a catalog without deliveryType, or none at all, counts as
+    /// full-native.
+    /// </summary>
+    public static string DeliveryType(string? directory = null)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(ReadCatalog(directory));
+            if (document.RootElement.TryGetProperty("deliveryType", out var type))
+                return type.GetString() ?? "full-native";
+        }
+        catch (Exception exception) when (exception is IOException
+            or JsonException or InvalidOperationException or UnauthorizedAccessException)
+        {
+        }
+        return "full-native";
+    }
+
     public static string Revision(string id, string? directory = null)
     {
         try

@@ -40,6 +40,17 @@ public static class SetupSourcePreferences
         return current with { Channel = channel };
     }
 
+    /// <summary>
+    /// The saved channel, or "" when none should steer setup: a preference left after everything
+    /// was removed no longer speaks for this machine, and a damaged one must not stop setup.
+    /// </summary>
+    public static string RememberedChannel(string path, bool installed)
+    {
+        if (!installed || !File.Exists(path)) return "";
+        try { return Read(path).Channel; }
+        catch (Exception error) when (IsStartupError(error)) { return ""; }
+    }
+
     private static SetupLaunchOptions Read(string path)
     {
         try

@@ -14,4 +14,5 @@ public enum SetupStepStatus
     Finished = 2,
     Failed = 3,
     Stopped = 4,
+    Completed = Finished,
 }

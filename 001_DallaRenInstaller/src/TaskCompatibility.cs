@@ -13,6 +13,8 @@ public enum StaleInputChange
     Closed = 4,
     Inspection = 5,
     Operation = 6,
+    WindowClosing = Closed,
+    ConnectionBoundary = Target,
 }
 
 /// <summary>Where a stale input was detected.</summary>
@@ -42,6 +44,8 @@ public enum StaleInputSite
     ResolveInstallation = 17,
     PrepareComposite = 18,
     PreparedRelease = 19,
+    // The service reads (diagnose, start) share Diagnose's site.
+    Observation = Diagnose,
 }
 
 /// <summary>Why a reviewed plan was invalidated.</summary>
@@ -77,4 +81,7 @@ public enum InvalidationReason
     Selection = 23,
     Reset = 24,
     Other = 25,
+    ModuleSelection = 26,
+    NativeProfile = 27,
+    ManagedProduct = 28,
 }

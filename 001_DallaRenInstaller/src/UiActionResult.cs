@@ -16,4 +16,18 @@ public enum UiActionResult
     Completed = 5,
     Failed = 6,
     Cancelled = 7,
+    /// <summary>The command ended with no outcome left to show: the workspace closed, or a host-key retry replaced it.</summary>
+    Abandoned = 8,
+    // The names setup's window journals a click, a close while already busy, and a close
+    // turned away because the step cannot be cancelled.
+    Clicked = Accepted,
+    AlreadyInProgress = Busy,
+    Redirected = Rejected,
+    // The maintenance window's names: a home action that finished, one deferred while busy, a
+    // confirmed dialog, and a removal the catalog refused.
+    Succeeded = Completed,
+    Success = Completed,
+    Deferred = Busy,
+    Confirmed = Accepted,
+    Blocked = Rejected,
 }

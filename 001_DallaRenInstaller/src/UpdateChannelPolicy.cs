@@ -189,6 +189,9 @@ public sealed record SetupChannelChoice(string Selected, bool StableAvailable)
     /// <summary>Beta can always be chosen; Stable only when it is available.</summary>
     public bool CanChoose(string channel) => channel == UpdateChannelPolicy.Beta ||
         (channel == UpdateChannelPolicy.Stable && StableAvailable);
+
+    /// <summary>Beta stands in for a Stable that was not available, so a failure may be the network's.</summary>
+    public bool WasFallback => !StableAvailable && Selected == UpdateChannelPolicy.Beta;
 }
 
 /// <summary>One completed read-only update check: the outcome, the resolved channel, the version to

@@ -20,6 +20,8 @@ public sealed record UpdateFacts(
 {
 	public const string Read = "read";
 	public const string Failed = "failed";
+	/// <summary>No answer read yet. It is no facts at all, so home offers nothing until a read succeeds.</summary>
+	public static readonly UpdateFacts Unknown = null;
 	/// <summary>
 	/// The later of CheckedAt and AttemptedAt. A failed retry after a good read moves the next
 	/// check a day out but keeps the read data. For example, read at 08:00 and failed at 20:00

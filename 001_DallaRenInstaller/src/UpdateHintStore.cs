@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
@@ -50,6 +52,35 @@ public static class UpdateHintStore
 		}
 		catch (Exception E) when (E is IOException || E is UnauthorizedAccessException)
 		{
+		}
+	}
+	/// <summary>
+	/// The answer Write kept, so the launch check can wait out its day. A missing, unreadable or
+	/// foreign file reads as no answer, which makes the check due.
+	/// </summary>
+	public static UpdateFacts Read(string path = null)
+	{
+		try
+		{
+			using var Document = JsonDocument.Parse(File.ReadAllBytes(path ?? DefaultPath));
+			var Root = Document.RootElement;
+			if (Root.GetProperty("schema").GetInt32() != 1) return null;
+			var Modules = Root.GetProperty("modules").Deserialize<Dictionary<string, Dictionary<string, string>>>()
+				.ToDictionary(Pair => Pair.Key, Pair => (IReadOnlyDictionary<string, string>)Pair.Value, StringComparer.Ordinal);
+			string Attempted = Root.GetProperty("attemptedAt").GetString();
+			return new UpdateFacts(
+				DateTimeOffset.Parse(Root.GetProperty("checkedAt").GetString(), CultureInfo.InvariantCulture),
+				Root.GetProperty("channel").GetString(),
+				Root.GetProperty("outcome").GetString(),
+				Root.GetProperty("installer").GetString(),
+				Modules,
+				Attempted.Length == 0 ? null : DateTimeOffset.Parse(Attempted, CultureInfo.InvariantCulture),
+				Root.GetProperty("products").Deserialize<Dictionary<string, string>>());
+		}
+		catch (Exception E) when (E is IOException || E is UnauthorizedAccessException || E is JsonException
+			|| E is KeyNotFoundException || E is InvalidOperationException || E is FormatException || E is ArgumentException)
+		{
+			return null;
 		}
 	}
 }

@@ -15,6 +15,12 @@ public enum InstallOperation
     RemoveModules = 4,
     Modify = 5,
     Overwrite = 6,
+    /// <summary>No operation selected yet, as on setup's welcome.</summary>
+    None = 7,
+    /// <summary>Only the device runtime mode changes; no package needs to run for it.</summary>
+    DeviceMode = 8,
+    Remove = Uninstall,
+    Update = Upgrade,
 }
 
 /// <summary>
@@ -58,6 +64,18 @@ public enum InstallPhase
     // Other names for the phases above, used by callers that publish them.
     Preparing = Planning,
     Success = Completed,
+    Welcome = Ready,
+    Error = Failed,
+    Applying = Executing,
+    Preparation = Executing,
+    NeedsRestart = RestartRequired,
+    Broken = Failed,
+    Blocked = WaitingForExit,
+    // Setup's own states: handed on to another process, an installed tool to reopen, and a
+    // failure caused by the network.
+    Deferred = 28,
+    Repairable = 29,
+    NetworkUnavailable = 30,
 }
 
 /// <summary>User action requested by the overflow menu or a terminal action.</summary>

@@ -1,4 +1,3 @@
-using DallaRen.Installer.Core;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.Globalization;
@@ -152,7 +151,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             if (workflow.Review is not null) workflow.BindReviewEvidence(detectionStamp, NativeWorkflowSession.InstallationIdentity(installation), "");
             // The downgrade check applies only to install-type operations with the client
             // selected. Removals are never blocked as downgrades.
-            var downgrade = detected is not (InstallOperation.Uninstall or InstallOperation.Remove) &&
+            var downgrade = detected is not (InstallOperation.Uninstall or InstallOperation.RemoveModules) &&
                 Options.Client &&
                 (NativeServicingPolicy.IsDowngrade(installation.Client, ReleaseVersion.Revision("client")) ||
                  NativeServicingPolicy.IsDowngrade(installation.DeviceService, ReleaseVersion.Revision("device-service")));
@@ -347,7 +346,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             if (IsPreparation && e.ShouldExecute)
             {
                 preparationExecutionStarted = true;
-                Publish(Snapshot with { MessageKey = "installerSetupInstalling", Progress = null, PreparationStage = PreparationStage.Applying });
+                Publish(Snapshot with { MessageKey = "installerSetupInstalling", Progress = null, PreparationStage = PreparationStage.InstallAndOpen });
             }
             if (!e.ShouldExecute)
             {
@@ -370,8 +369,8 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             e.Result = Result.Cancel;
             const string errorCode = "NATIVE_FILES_IN_USE";
             DiagnosticJournal.Write(new UiActionEvent(
-                action: "files-in-use", target: "installerModules",
-                result: UiActionResult.Blocked, errorCode: errorCode));
+                "files-in-use", "installerModules",
+                UiActionResult.Blocked, errorCode));
             Publish(Snapshot with
             {
                 MessageKey = failureMessage,
@@ -409,7 +408,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             // The engine never restarts the machine itself; a requested restart only becomes
             // RestartRequired in Finish.
             e.Action = BOOTSTRAPPER_APPLYCOMPLETE_ACTION.None;
-            Finish(e.Status, e.Restart != BOOTSTRAPPER_APPLY_RESTART.None);
+            Finish(e.Status, e.Restart != ApplyRestart.None);
         };
     }
 
@@ -419,7 +418,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
     /// way.
     /// </summary>
     public bool CanCancel => Snapshot.Phase is not
-        (InstallPhase.RollingBack or InstallPhase.Prepared or InstallPhase.Opening or InstallPhase.Unconfirmed or InstallPhase.Cancelling);
+        (InstallPhase.RollingBack or InstallPhase.Deferred or InstallPhase.Unconfirmed or InstallPhase.Cancelling);
 
     public InstallSnapshot Snapshot { get { lock (sync) return snapshot; } }
     public InstallOptions Options { get; private set; } = new("", false, "en-US", true, true, "session");
@@ -702,8 +701,8 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
                         AllowSetForegroundWindow(-1);
                         var signalled = setupInstance.SignalFirst();
                         DiagnosticJournal.Write(new UiActionEvent(
-                            action: "setup-second-launch", target: "setup",
-                            result: UiActionResult.Deferred));
+                            "setup-second-launch", "setup",
+                            UiActionResult.Deferred));
                         engine.Log(LogLevel.Standard,
                             $"DallaRen Setup is already open: the first window was asked to come forward ({(signalled ? "signalled" : "not reachable")}).");
                         engine.CloseSplashScreen();
@@ -777,7 +776,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
         if (command.Action == LaunchAction.Help)
         {
             // Help needs no detection; silent help quits with 0.
-            Publish(new InstallSnapshot(InstallPhase.Installed, "installerHelp", Operation: InstallOperation.Uninstall));
+            Publish(new InstallSnapshot(InstallPhase.Completed, "installerHelp", Operation: InstallOperation.Uninstall));
             if (!interactive) engine.Quit(0);
             return;
         }
@@ -823,7 +822,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             ? options with { InstallFolder = Options.InstallFolder, DesktopShortcut = Options.DesktopShortcut }
             : options;
         var result = workflow.UpdateReview(options);
-        if (result is NativeCommandResult.Accepted or NativeCommandResult.WrongState) Options = options;
+        if (result is NativeCommandResult.Accepted or NativeCommandResult.InvalidState) Options = options;
         return result;
     }
 
@@ -843,7 +842,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
     public NativeCommandResult SubmitReview(NativeWorkflowStamp expected)
     {
         // A downgrade that is not a removal cannot be submitted. It reports Busy.
-        if (IsPreparation || started || Snapshot is { Downgrade: true, Operation: not (InstallOperation.Uninstall or InstallOperation.Remove) })
+        if (IsPreparation || started || Snapshot is { Downgrade: true, Operation: not (InstallOperation.Uninstall or InstallOperation.RemoveModules) })
             return NativeCommandResult.Busy;
         // The atomic workflow check and attempt reservation must be one step.
         // Otherwise Cancel or a second submit can slip between them.
@@ -900,7 +899,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             started = true;
             cancel = false;
             failureMessage = null;
-            removeModules = operation == InstallOperation.Remove;
+            removeModules = operation == InstallOperation.RemoveModules;
             modifyModules = operation == InstallOperation.Modify;
             executionStamp = attempt.Stamp;
             attemptStarted = DateTimeOffset.Now;
@@ -1172,7 +1171,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
         }
         // Native success is only reported after readback, so an installed result goes to
         // CompleteNativeWorkflow.
-        if (!IsPreparation && action == InstallPhase.Installed)
+        if (!IsPreparation && action == InstallPhase.Completed)
         {
             CompleteNativeWorkflow(executionStamp, Snapshot.Operation, Options);
             return;
@@ -1185,7 +1184,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             Progress = status < 0 ? Snapshot.Progress : 100,
             MessageKey = action switch
             {
-                InstallPhase.Installed => "installerCompleted",
+                InstallPhase.Completed => "installerCompleted",
                 InstallPhase.Cancelled => "installerCancelled",
                 InstallPhase.RestartRequired => IsPreparation ? "installerSetupRestartRequired" : "installerRestartRequired",
                 _ => failureMessage ?? "installerFailed"
@@ -1194,7 +1193,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
         Publish(final);
         if (!interactive)
         {
-            if (IsPreparation && action == InstallPhase.Installed)
+            if (IsPreparation && action == InstallPhase.Completed)
             {
                 OpenMaintenance();
                 return;
@@ -1229,7 +1228,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
                             MaintenanceHealthReader.Read().Healthy)
                         : installation;
                     DiagnosticJournal.Write(
-                        NativeReadbackEvent.Of(installation),
+                        NativeReadbackEvent.Of(installation, null),
                         stamp.ProgressId);
                     return installation;
                 },
@@ -1316,8 +1315,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
                     .ConfigureAwait(true);
                 // Re-queried so the exit button is offered again only while a running client can
                 // still be asked.
-                timedOut.CanRequestExit = running?.CanRequestExit ?? false;
-                Publish(timedOut);
+                Publish(timedOut with { CanRequestExit = running?.CanRequestExit ?? false });
             }
         }
         finally
@@ -1401,7 +1399,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
     public void LaunchApp()
     {
         // The client can only be launched from these phases and never after an uninstall.
-        if (Snapshot.Phase is not (InstallPhase.Ready or InstallPhase.Installed or InstallPhase.RestartRequired) ||
+        if (Snapshot.Phase is not (InstallPhase.Ready or InstallPhase.Completed or InstallPhase.RestartRequired) ||
             Snapshot.Operation == InstallOperation.Uninstall) return;
         try
         {
@@ -1489,7 +1487,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
         {
             // A relink rewrites the maintenance files regardless of their versions.
             if (IsPreparation && e.PackageId == "DallaRenMaintenanceMsi" &&
-                PreparationIntent == PreparationIntent.Re_link)
+                PreparationIntent == PreparationIntent.Repair)
                 e.FileVersioning = BOOTSTRAPPER_MSI_FILE_VERSIONING.All;
         };
         PlannedPackage += (_, e) =>
@@ -1515,11 +1513,11 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             health, installedPackages.Contains("DallaRenMaintenanceMsi"));
         var openKey = PreparationIntent switch
         {
-            PreparationIntent.Newer_installed => "installerSetupNewerDamaged",
-            PreparationIntent.Unreadable_installed => "installerDetectionFailed",
-            PreparationIntent.Functional => "installerSetupOpening",
+            PreparationIntent.NewerDamaged => "installerSetupNewerDamaged",
+            PreparationIntent.Unavailable => "installerDetectionFailed",
+            PreparationIntent.Open => "installerSetupOpening",
             PreparationIntent.Update => "installerSetupUpdateIntro",
-            PreparationIntent.Re_link => "installerSetupRepairIntro",
+            PreparationIntent.Repair => "installerSetupRepairIntro",
             _ => "installerSetupWelcome"
         };
         // An interactive session always counts as able to hand off.
@@ -1539,7 +1537,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
         {
             PlanPreparation();
         }
-        else if (next == PreparationNext.Fail)
+        else if (next == PreparationNext.Fail || next == PreparationNext.Informational && !interactive)
         {
             Fail(unchecked((int)0x80004005), openKey);
         }
@@ -1561,7 +1559,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
         Publish(Snapshot with
         {
             Phase = InstallPhase.Detecting, MessageKey = "installerSetupPreparing", Detail = null,
-            Progress = null, PreparationStage = PreparationStage.Checking
+            Progress = null, PreparationStage = PreparationStage.CheckResources
         });
         Detect();
     }
@@ -1576,7 +1574,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
         {
             // A working tool needs no preparation and is opened instead; any other non-applicable
             // intent fails.
-            if (PreparationIntent == PreparationIntent.Functional) _ = OpenMaintenance();
+            if (PreparationIntent == PreparationIntent.Open) _ = OpenMaintenance();
             else Fail(unchecked((int)0x80004005), "installerSetupFailed");
             return;
         }
@@ -1593,7 +1591,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             Publish(Snapshot with
             {
                 Phase = InstallPhase.Preparing, MessageKey = "installerSetupPreparing",
-                Progress = null, Detail = null, PreparationStage = PreparationStage.Staging
+                Progress = null, Detail = null, PreparationStage = PreparationStage.PrepareTool
             });
             engine.Plan(LaunchAction.Install, BundleScope.PerMachine);
         }
@@ -1620,12 +1618,12 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
                 Phase = InstallPhase.Applying,
                 MessageKey = "installerSetupVerifying",
                 Progress = null,
-                PreparationStage = PreparationStage.Applying
+                PreparationStage = PreparationStage.InstallAndOpen
             });
             var health = await Task.Run(MaintenanceHealthReader.Read);
             // Package presence is passed as false, so the readback judges only the tool's files
             // and registration.
-            if (PreparationPolicy.Choose(ReleaseVersion.MaintenanceRevision, health, false) != PreparationIntent.Functional)
+            if (PreparationPolicy.Choose(ReleaseVersion.MaintenanceRevision, health, false) != PreparationIntent.Open)
                 throw new InvalidOperationException("Installed maintenance files or registration did not pass readback.");
             Publish(Snapshot with { Phase = InstallPhase.Applying, MessageKey = "installerSetupOpening", Progress = null });
             // UpdatedTo is added only for an update with setup context that carries no resume or

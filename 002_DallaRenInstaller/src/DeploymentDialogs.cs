@@ -1,4 +1,3 @@
-using DallaRen.Installer.Core;
 
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;

@@ -153,7 +153,7 @@ internal sealed class DiagnosticsExportUi
             DiagnosticJournal.Write(new UiActionEvent(
                 chooseFile ? "diagnostics-export-to" : "diagnostics-export",
                 context().Page,
-                UiActionResult.Attempted));
+                UiActionResult.Started));
             try
             {
                 // Context, target and secrets are all read here on the UI thread, once per click,
@@ -219,7 +219,7 @@ internal sealed class DiagnosticsExportUi
                             coordinator,
                             coordinatorExecutable,
                             FileName: fileName,
-                            Target: capturedTarget)
+                            SelectedTarget: capturedTarget)
                         : new(resolved, captured, values, new DiagnosticRoots("", "", ""), FileName: fileName);
                     DiagnosticExportResult produced = await Exporter.ExportAsync(request, cancellation.Token);
                     // fileName is set only when the picker returned a file. A failed export
@@ -395,9 +395,8 @@ internal sealed class DiagnosticsExportUi
         text("installerDiagnosticsPreviewTitle"),
         DialogKind.Info,
         new[] { InstallerDialog.Paragraph(text("installerDiagnosticsPreviewBody")) },
-        primaryButtonText: null,
-        secondaryButtonText: text("installerClose"),
-        tertiaryButtonText: null);
+        primary: null,
+        close: text("installerClose"));
 
     /// <summary>
     /// Sizes under 1 MiB are shown in whole KB, never below 1. For example, 512 bytes shows as "1
@@ -411,7 +410,7 @@ internal sealed class DiagnosticsExportUi
     public async Task OpenLogFolderAsync()
     {
         // The attempt is journaled in preview too, before the preview notice appears.
-        DiagnosticJournal.Write(new UiActionEvent("diagnostics-open-folder", context().Page, UiActionResult.Attempted));
+        DiagnosticJournal.Write(new UiActionEvent("diagnostics-open-folder", context().Page, UiActionResult.Started));
         if (preview != null)
         {
             await ShowDialog(PreviewDialog());

@@ -16,6 +16,9 @@ internal sealed class InstallerComboBox : ComboBox
         DropDownOpened += (_, _) => StylePopup();
     }
 
+    /// <summary>The selected item's string tag, or the fallback when none is selected.</summary>
+    public string Selected(string fallback) => (SelectedItem as ComboBoxItem)?.Tag as string ?? fallback;
+
     protected override void OnApplyTemplate()
     {
         base.OnApplyTemplate();

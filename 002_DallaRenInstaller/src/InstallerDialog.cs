@@ -18,9 +18,9 @@ internal readonly record struct DialogPart(UIElement Element);
 /// </summary>
 internal static class InstallerDialog
 {
-    public static DialogPart Paragraph(string text) => new(InstallerTheme.Text(text, regular: false));
+    public static DialogPart Paragraph(string text) => new(InstallerTheme.Text(text, secondary: false));
 
-    public static DialogPart Secondary(string text) => new(InstallerTheme.Text(text, regular: true));
+    public static DialogPart Secondary(string text) => new(InstallerTheme.Text(text, secondary: true));
 
     public static DialogPart Fact(string label, string value) => new(InstallerParts.FactRow(label, value));
 
@@ -165,7 +165,7 @@ internal static class InstallerDialog
         }
         // Each retry schedules its own one-shot timer, and the chain ends when focus lands or
         // attempts reach zero.
-        DispatcherQueueTimer timer = dialog.DispatcherQueue.CreateTimer();
+        var timer = dialog.DispatcherQueue.CreateTimer();
         timer.Interval = TimeSpan.FromMilliseconds(50);
         timer.IsRepeating = false;
         timer.Tick += (_, _) => FocusClose(dialog, attempts - 1);

@@ -23,6 +23,9 @@ sealed class InstallerLayout
     public const double CaptionHeight = 32;
     public const double HeaderTopInset = 16;
     public const double BrandHeight = 76;
+    /// <summary>The diagnostic detail keeps to a few 20 DIP lines, so a long error never pushes the footer off a short window.</summary>
+    public const double DetailLines = 4;
+    public const double DetailHeight = DetailLines * 20;
     const double FooterGap = 24, ButtonGap = 8;
     static Thickness PagePadding => new(OuterInset, PaneInset, OuterInset, PaneInset);
     static Thickness MainPanePadding => new(OuterInset, PaneInset, PaneInset, PaneInset);
@@ -107,6 +110,29 @@ sealed class InstallerLayout
                     instance.ApplyTier();
         }
     }
+
+    /// <summary>
+    /// A resize can move the notices onto one line or apart, so the layouts shown in that window
+    /// settle their feedback placement and tier wording before the labels are refreshed.
+    /// </summary>
+    public static void Update(XamlRoot? root)
+    {
+        lock (instances)
+            foreach (var reference in instances)
+                if (reference.TryGetTarget(out var instance) && instance.View.XamlRoot == root)
+                {
+                    instance.ApplyFeedbackMode();
+                    instance.ApplyTier();
+                }
+    }
+
+    /// <summary>
+    /// An element's bottom edge in the window, in inches (DIPs over 96), so the window's DPI turns
+    /// it into physical pixels; an element outside the caption's XamlRoot has none.
+    /// </summary>
+    internal static double BottomBounds(FrameworkElement element, UIElement root, FrameworkElement utilities) =>
+        element.XamlRoot != utilities.XamlRoot ? 0
+            : element.TransformToVisual(root).TransformPoint(new(0, element.ActualHeight)).Y / 96;
 
     void ApplyTier()
     {

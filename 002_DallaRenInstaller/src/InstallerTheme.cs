@@ -215,6 +215,29 @@ internal static class InstallerTheme
         return (Brush)((ResourceDictionary)themes[theme])[key];
     }
 
+    /// <summary>The secondary text brush for an element built before it has a root to take a theme from.</summary>
+    public static Brush WeakTextBrush()
+    {
+        var theme = SystemHighContrast ? "HighContrast" : Application.Current.RequestedTheme == ApplicationTheme.Dark ? "Dark" : "Light";
+        return (Brush)((ResourceDictionary)Application.Current.Resources.ThemeDictionaries[theme])["LabSecondaryTextBrush"];
+    }
+
+    /// <summary>
+    /// Gives a theme change time to reach the root's queued refresh, polling until it has run or
+    /// the limit in milliseconds is spent.
+    /// </summary>
+    public static async Task SettleAtLimitAsync(Grid root, int limit)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        do
+        {
+            await Task.Delay(16);
+            root.UpdateLayout();
+        }
+        while (watch.ElapsedMilliseconds < limit && (root.XamlRoot?.Content ?? root) is FrameworkElement top
+            && rootThemeUpdates.TryGetValue(top, out var state) && state.Queued);
+    }
+
     public static void BindBrush(FrameworkElement element, DependencyProperty property, string key) =>
         ObserveTheme(element, () => element.SetValue(property, Brush(element, key)));
 

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using DallaRen.Installer.Core;
 using WindowNative = WinRT.Interop.WindowNative;
 
 namespace DallaRen.Installer;
@@ -190,12 +189,12 @@ internal sealed partial class InstallerWindow
                 else Fail("PART_TILE_STATES", $"the {state} tile has no border to measure", null);
             }
             // Locked is checked and not enabled; unavailable is neither.
-            Check(parts.Tiles.Any(tile => tile.Object == "locked" && tile.Element.IsChecked == true && !tile.Element.IsEnabled)
-                && parts.Tiles.Any(tile => tile.Object == "unavailable" && tile.Element.IsChecked != true && !tile.Element.IsEnabled),
+            Check(parts.Tiles.Any(tile => tile.State == "locked" && tile.Tile.IsChecked == true && !tile.Tile.IsEnabled)
+                && parts.Tiles.Any(tile => tile.State == "unavailable" && tile.Tile.IsChecked != true && !tile.Tile.IsEnabled),
                 "PART_TILE_STATES", "the locked and unavailable tiles are not what their names say");
             // First throws if the gallery has no "unavailable" tile, and that ends the audit
             // through the catch block.
-            var unavailable = parts.Tiles.First(tile => tile.Object == "unavailable").Element;
+            var unavailable = parts.Tiles.First(tile => tile.State == "unavailable").Tile;
             Check(ColourOf(((InstallerParts.TileVisual)unavailable.DataContext).Description.Foreground) == ColourOf(LabBrush("LabDisabledTextBrush")),
                 "DISABLED_LOOK", $"an unavailable tile's text is not the disabled colour: {ColourOf(((InstallerParts.TileVisual)unavailable.DataContext).Description.Foreground)} against {ColourOf(LabBrush("LabDisabledTextBrush"))} (enabled {unavailable.IsEnabled}, checked {unavailable.IsChecked}, secondary {ColourOf(LabBrush("LabSecondaryTextBrush"))})");
 
@@ -247,8 +246,8 @@ internal sealed partial class InstallerWindow
             Check(Mounted<TextBlock>(parts.NarrowStepper).Count(block => block.Foreground == LabBrush("LabPrimaryTextBrush")) == 2
                     && parts.NarrowStepper.Steps.Select((step, index) => (step, index)).All(step
                         => step.step.State == StepState.Current
-                            == (step.step.Title != null
-                                && ((TextBlock)Mounted<Grid>(parts.NarrowStepper)[step.index].Children[1]).Foreground == LabBrush("LabPrimaryTextBrush"))),
+                            == (step.step.Name != null
+                                && ((TextBlock)Mounted<Grid>(parts.NarrowStepper).ElementAt(step.index).Children[1]).Foreground == LabBrush("LabPrimaryTextBrush"))),
                 "PART_STEP", "below 960 DIP only the current and the failed step show their label");
 
             // Every text box, password box and selector is 32 DIP or taller.
@@ -271,7 +270,7 @@ internal sealed partial class InstallerWindow
             var disabledText = ColourOf(LabBrush("LabDisabledTextBrush"));
             var accentColour = ColourOf(LabBrush("LabAccentBrush"));
             var dangerColour = ColourOf(LabBrush("LabDangerBrush"));
-            foreach (var (look, button) in parts.Buttons.Where(item => item.Object.EndsWith("-disabled", StringComparison.Ordinal)))
+            foreach (var (look, button) in parts.Buttons.Where(item => item.State.EndsWith("-disabled", StringComparison.Ordinal)))
             {
                 // The template parts are looked up by name, and a missing part makes the check
                 // fail instead of throwing; the message then prints the absent colours as empty.
@@ -294,8 +293,8 @@ internal sealed partial class InstallerWindow
                 }
             }
             // First throws if either disabled button is missing from the gallery.
-            var primaryButton = parts.Buttons.First(item => item.Object == "primary-disabled").Element;
-            var dangerButton = parts.Buttons.First(item => item.Object == "danger-disabled").Element;
+            var primaryButton = parts.Buttons.First(item => item.State == "primary-disabled").Button;
+            var dangerButton = parts.Buttons.First(item => item.State == "danger-disabled").Button;
             primaryButton.IsEnabled = true;
             dangerButton.IsEnabled = true;
             await Task.Delay(150);
@@ -343,4 +342,10 @@ internal sealed partial class InstallerWindow
     /// moment.
     /// </summary>
     private Brush LabBrush(string key) => InstallerTheme.Brush(root, key);
+
+    /// <summary>
+    /// Parts sized from a measured label must grow with the text the scale audit enlarges, so
+    /// the measuring scale follows each pass.
+    /// </summary>
+    private void SetTextScale(double scale) => InstallerParts.MeasureScale = scale;
 }

@@ -1,3 +1,6 @@
+using System.Text.Json;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using WinUiApplication = Microsoft.UI.Xaml.Application;
 
 namespace DallaRen.Installer;
@@ -11,8 +14,8 @@ sealed partial class InstallerWindow : Window
     async Task<int> AuditHighContrast(StackPanel page, PartsGalleryPage.Fixtures parts, Action<string, string, object?> fail, Action<bool, string, string> require)
     {
         int checks = 0;
-        var display = new ProgressDisplay(Text, interactive: false);
-        display.Update("preview-contrast", "installerSetupInstalling", working: true, 58);
+        var display = new ProgressDisplay(Text, separatedMetrics: false);
+        display.Update("preview-contrast", "installerSetupInstalling", running: true, 58);
         page.Children.Add(display);
         try
         {
@@ -35,7 +38,7 @@ sealed partial class InstallerWindow : Window
             require(PartsPolicy.Contrast(Rgb(bar.Foreground), Rgb(track.Background)) >= 3, "HC_PROGRESS", $"the progress fill and track are {PartsPolicy.Contrast(Rgb(bar.Foreground), Rgb(track.Background)):0.0}:1 apart in a contrast theme");
             // Outlined in the surface: the fill melds into the window at the centre.
             require(PartsPolicy.Contrast(Rgb(track.BorderBrush), surface) >= 3 && track.BorderThickness.Left >= 1, "HC_PROGRESS", "the progress track is not outlined against the surface in a contrast theme");
-            foreach (var (name, tile) in parts.Tiles.Where(item => item.Name is "default" or "selected" or "location-selected"))
+            foreach (var (name, tile) in parts.Tiles.Where(item => item.State is "default" or "selected" or "location-selected"))
             {
                 ++checks;
                 // The module icon is the 24-point glyph. Its foreground must be fully opaque and
@@ -66,6 +69,7 @@ sealed partial class InstallerWindow : Window
         // one.
         int checks = 0, displays = 0, percentDrops = 0, bars = 1, maxPercentBeforeResult = 0;
         var failures = new List<string>();
+        void Bug(string code, string state, string detail) => RecordProgressFailure(code, state, detail, failures);
         try
         {
             root.UpdateLayout();
@@ -73,7 +77,7 @@ sealed partial class InstallerWindow : Window
             root.UpdateLayout();
             var textScale = new Windows.UI.ViewManagement.UISettings().TextScaleFactor;
             ++checks;
-            var tip = Unreachable(workspace.RequestProgress, false);
+            var tip = FirstHitTestBlocker(workspace.RequestProgress, false);
             if (tip is not null) Bug("PROGRESS_TOOLTIP_UNREACHABLE", "request", tip);
             foreach (var display in Mounted<ProgressDisplay>(page).ToList())
             {
@@ -99,15 +103,15 @@ sealed partial class InstallerWindow : Window
                     // start just after it.
                     var spinnerTrack = display.ActivityIndicator.Visibility == Visibility.Visible ? 28.0 : 0;
                     ++checks;
-                    if (Math.Abs(RowShift(timingText) - spinnerTrack) > .5) Bug("PROGRESS_PHASE_MISALIGNED", states, $"{RowShift(timingText)} for {spinnerTrack}");
+                    if (Math.Abs(OffsetX(timingText, display) - spinnerTrack) > .5) Bug("PROGRESS_PHASE_MISALIGNED", states, $"{OffsetX(timingText, display)} for {spinnerTrack}");
                     ++checks;
                     // The bar row and the detail text have no spinner column, so both must start
                     // at the left edge.
-                    if (Math.Abs(RowShift(rows[1])) > .5 || Math.Abs(RowShift(display.PreviewState().Item5[2])) > .5) Bug("PROGRESS_PHASE_MISALIGNED", states, $"bar {RowShift(rows[1])} detail {RowShift(display.PreviewState().Item5[2])}");
+                    if (Math.Abs(OffsetX(rows[1], display)) > .5 || Math.Abs(OffsetX(display.PreviewState().Item5[2], display)) > .5) Bug("PROGRESS_PHASE_MISALIGNED", states, $"bar {OffsetX(rows[1], display)} detail {OffsetX(display.PreviewState().Item5[2], display)}");
                     ++checks;
                     foreach (var failure in display.AuditBar()) Bug(failure[..failure.IndexOf(' ')], states, failure[(failure.IndexOf(' ') + 1)..]);
                     ++checks;
-                    var detailTip = Unreachable(display, true);
+                    var detailTip = FirstHitTestBlocker(display, true);
                     if (detailTip is not null) Bug("PROGRESS_TOOLTIP_UNREACHABLE", states, detailTip);
                     var (shown, indeterminate, position, halted, texts) = display.PreviewState();
                     foreach (var text in texts)
@@ -206,9 +210,9 @@ sealed partial class InstallerWindow : Window
                 }
             }
             // The restart: one display in one phase rendered at every position.
-            var replay = new ProgressDisplay(Text, interactive: false) { Tag = "replay" };
+            var replay = new ProgressDisplay(Text, separatedMetrics: false) { Tag = "replay" };
             page.Children.Add(replay);
-            replay.Update("preview-replay", "installerCoordinatorWorking", working: true);
+            replay.Update("preview-replay", "installerCoordinatorWorking", running: true);
             int? previousPercent = null;
             foreach (var reference in ProgressPreviewPage.MultiPhase("preview-replay"))
             {
@@ -227,16 +231,16 @@ sealed partial class InstallerWindow : Window
             }
             page.Children.Remove(replay);
             replay.Dispose();
-            var clock = new ProgressDisplay(Text, interactive: false) { Tag = "clock" };
+            var clock = new ProgressDisplay(Text, separatedMetrics: false) { Tag = "clock" };
             page.Children.Add(clock);
-            clock.Update("preview-clock", "installerCoordinatorWorking", working: true);
+            clock.Update("preview-clock", "installerCoordinatorWorking", running: true);
             // Pausing must freeze the elapsed text. The started time stays and the count stops.
-            clock.Update("preview-clock", "installerTaskPausedTitle", working: false);
+            clock.Update("preview-clock", "installerTaskPausedTitle", running: false);
             var stoppedAt = clock.TimingText; // the started time stays; the count does not
             // The delay is longer than a second, so a clock that kept counting would change its
             // mm:ss text before the second render.
             await Task.Delay(1200);
-            clock.Update("preview-clock", "installerTaskPausedTitle", working: false);
+            clock.Update("preview-clock", "installerTaskPausedTitle", running: false);
             ++checks;
             if (clock.TimingText != stoppedAt) Bug("PROGRESS_CLOCK_RUNS", "stopped-clock", stoppedAt + " then " + clock.TimingText);
             page.Children.Remove(clock);

@@ -32,8 +32,8 @@ internal sealed partial class InstallerWindow : Window
             Ensure(fixture.Calls.Contains("InspectOwnership") && catalog.IsUndeployedLocal(StrandedRow()),
                 "the coordinator's runtime-absent answer marks the stranded row");
             ShowHome();
-            overview.ShowBackend(runtime: true);
-            var stranded = overview.BackendRows.SingleOrDefault(r => r.Title == workspace.Text("oldInstallTitle"));
+            overview.ShowBackend(backend: true);
+            var stranded = overview.BackendRows.SingleOrDefault(r => r.Key == StrandedRow().Key);
             Ensure(
                 stranded is not null
                 && stranded.Group == "not-deployed"
@@ -120,7 +120,7 @@ internal sealed partial class InstallerWindow : Window
                 Ensure(workspace.IsBusy, "the preparation runs");
                 var claimsBefore = fixture.Calls.Count(c => c == "PlanClaim");
                 ShowHome();
-                overview.ShowBackend(runtime: true);
+                overview.ShowBackend(backend: true);
                 Ensure(overview.BackendRows.All(r => r.Group != "not-deployed"),
                     "no row reads as not deployed while a command of this window may be creating it");
                 await NavigateEnvironmentAsync("claim", StrandedRow());
@@ -158,7 +158,7 @@ internal sealed partial class InstallerWindow : Window
             Ensure(removed && fixture.Calls.Count(c => c == "InspectOwnership") == inspections + 1,
                 "removing the row asks the coordinator again before dropping it");
             ShowHome();
-            overview.ShowBackend(runtime: true);
+            overview.ShowBackend(backend: true);
             Ensure(catalog.Entries.All(e => e.Key != forgettable.Key)
                 && overview.BackendRows.All(r => r.Key != forgettable.Key)
                 && overview.BackendRows.Any(r => r.Key == bookmark.Key),
@@ -197,7 +197,7 @@ internal sealed partial class InstallerWindow : Window
                 var confirming = workspace.PreviewConfirmClaim("admin", "preview-only");
                 await claiming.Task.WaitAsync(TimeSpan.FromSeconds(5));
                 Ensure(workspace.PreviewClaimLeaveHeld
-                    && Mounted<TextBlock>(root).Any(t => t.Text == workspace.Text("installerClaimApplyingNote")),
+                    && Mounted<TextBlock>(root).Any(t => t.Text == Text("installerClaimApplyingNote")),
                     "while ApplyClaim runs, back and cancel are held and the page says so");
                 workspace.PreviewLeaveClaim();
                 Ensure(page == "installerClaimTitle", "a held back does not leave the claim page");
@@ -287,7 +287,7 @@ internal sealed partial class InstallerWindow : Window
             var nativeEntry = controller.StartupOperation.HasValue;
             Ensure(page == (nativeEntry ? "installerModules" : "home"),
                 "startup destination follows explicit action, never source hints");
-            AuditCurrentPage();
+            Audit();
             Ensure(!preview.Coordinator.Calls.Any(method => method is "FetchChannel" or "ResolveInstallation"
                     or "PrepareResolvedResources" or "PrepareComposite" or "InspectInstallSession" or "Plan" or "Apply"),
                 "opening maintenance does not choose, prepare or observe a backend deployment");
@@ -338,7 +338,7 @@ internal sealed partial class InstallerWindow : Window
             ShowHome();
             await workspace.OpenDeployment(null, "install");
             Ensure(page == "installerTargets", "the deployment wizard opens after an explicit user action");
-            AuditCurrentPage();
+            Audit();
             ShowHome();
             Ensure(preview.Controller.StartCount == 0 && preview.Coordinator.ApplyCount == 0,
                 "startup and navigation execute no operation");

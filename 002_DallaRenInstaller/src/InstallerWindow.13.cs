@@ -88,7 +88,7 @@ internal sealed partial class InstallerWindow : Window
 		["preflight-powershell"] = ["resources"],
 		["preflight-memory"] = ["resources"]
 	};
-	private static readonly (int State, int Section) ModulePageTabStops = (3, 20);
+	private static readonly (int Minimum, int Maximum) ModulePageTabStops = (3, 20);
 
 	private Button? NativeButton(string id) => nativeButtons.GetValueOrDefault(id);
 

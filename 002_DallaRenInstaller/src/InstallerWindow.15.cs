@@ -57,6 +57,30 @@ internal sealed partial class InstallerWindow : Window
             DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, async () => await PreviewCapture.Capture(this, preview, null));
     }
 
+    /// <summary>
+    /// The launch check is quiet: it asks the channel at most once a day (the hint store keeps the
+    /// last answer), keeps only facts that were read for home's upgrade offers, and says nothing
+    /// when the channel cannot be read.
+    /// </summary>
+    private async Task CheckForUpdateHintAsync()
+    {
+        var channel = ReleaseTierPolicy.Canonical((preview is null ? Program.SetupOptions : setupOptions).Channel);
+        var now = DateTimeOffset.UtcNow;
+        var cached = preview is null ? await Task.Run(() => UpdateHintStore.Read(null)) : null;
+        var facts = cached;
+        if (UpdateHintPolicy.Due(cached, channel, now))
+        {
+            var result = await ReadUpdateCheckAsync();
+            if (engineClosing) return;
+            facts = result.Facts ?? (result.Outcome == UpdateCheckOutcome.Unreadable
+                ? UpdateHintPolicy.AfterFailure(cached, channel, now) : null);
+            if (preview is null && facts is not null) await Task.Run(() => UpdateHintStore.Write(facts, null));
+        }
+        if (engineClosing || facts is not { Outcome: UpdateFacts.Read }) return;
+        updateFacts = facts;
+        if (page == "home") overview.Refresh();
+    }
+
         /// <summary>
         /// Index 0 is Chinese and 1 is English, matching LanguageChanged and UpdateTheme.
         /// </summary>
@@ -82,11 +106,11 @@ internal sealed partial class InstallerWindow : Window
         // Flipping from ActualTheme means a system-derived theme toggles relative to what is
         // shown.
         root.RequestedTheme = root.ActualTheme == ElementTheme.Dark ? ElementTheme.Light : ElementTheme.Dark;
-        DiagnosticJournal.Write(new UiActionEvent((DiagnosticWord)(root.RequestedTheme == ElementTheme.Dark ? "theme-dark" : "theme-light"), (DiagnosticWord)page, UiActionResult.Activated));
+        DiagnosticJournal.Write(new UiActionEvent((DiagnosticWord)(root.RequestedTheme == ElementTheme.Dark ? "theme-dark" : "theme-light"), (DiagnosticWord)page, UiActionResult.Accepted));
     }
 
     void LanguageChanged(object a, SelectionChangedEventArgs b) =>
-        DiagnosticJournal.Write(new UiActionEvent((DiagnosticWord)(language.SelectedIndex == 0 ? "language-zh-CN" : "language-en-US"), (DiagnosticWord)page, UiActionResult.Activated));
+        DiagnosticJournal.Write(new UiActionEvent((DiagnosticWord)(language.SelectedIndex == 0 ? "language-zh-CN" : "language-en-US"), (DiagnosticWord)page, UiActionResult.Accepted));
 
     void ThemeChangedRefresh(FrameworkElement sender, object e) => UpdateTheme();
 

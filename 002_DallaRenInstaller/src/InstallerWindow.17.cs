@@ -40,6 +40,17 @@ internal sealed partial class InstallerWindow : Window
             checks++;
             if (!condition) throw new InvalidOperationException(failure);
         }
+        // Shows one client state on home and checks that its status and command follow it.
+        async Task AssertHomeServiceStateAsync(string state, NativeInstallationSnapshot snapshot, string status, string commandKey)
+        {
+            preview.ShowNativeSnapshot(snapshot);
+            await RefreshNativeObservation(false);
+            ShowHome();
+            await WaitForRenderAsync();
+            Check(HasText(status) && overview.Cards[0].Commands.Any(command => command.Label == Text(commandKey)),
+                $"The {state} client does not read {status} with {Text(commandKey)}");
+            steps.Add($"client-{state}");
+        }
         // Baselines for the coordinator check after the scenarios.
         var initialCalls = preview.Coordinator.ApplyCount;
         var initialWorkCalls = preview.Coordinator.WorkCount;
@@ -213,7 +224,7 @@ internal sealed partial class InstallerWindow : Window
                 // the dispatcher callback. The Low priority item runs only after queued work of
                 // higher priority, so the rebuilt page has had its turn before focus is read.
                 var turn = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-                DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => turn.TrySetResult());
+                DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => turn.TrySetResult());
                 // If the queue never runs the item, this throws a TimeoutException, which the
                 // catch below records as a failed audit.
                 await turn.Task.WaitAsync(TimeSpan.FromSeconds(10));
@@ -247,4 +258,17 @@ internal sealed partial class InstallerWindow : Window
             throw;
         }
     }
+
+    /// <summary>Lays the page out around a short wait, so work queued by the first pass is measured before it is read.</summary>
+    private async Task WaitForRenderAsync()
+    {
+        root.UpdateLayout();
+        await Task.Delay(150);
+        root.UpdateLayout();
+    }
+
+    /// <summary>A text counts as shown only in a laid-out block.</summary>
+    private bool HasText(string text) => Mounted<TextBlock>(overview.View).Any(block => HasText(block, text));
+
+    private static bool HasText(TextBlock block, string text) => block.ActualWidth > 0 && block.Text.Contains(text, StringComparison.Ordinal);
 }

@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using DallaRen.Installer.Core;
 
 namespace DallaRen.Installer {
   sealed partial class InstallerWindow : Window {
@@ -24,6 +23,23 @@ namespace DallaRen.Installer {
         "The home actions audit requires an isolated preview");
       var checks = 0;
       var flow = new List<string>();
+      // The walk reads the UI through the home audit's probes, so both audits judge a screen alike.
+      var audit = new HomeAudit { window = this };
+      void Far(bool condition, string reason) { audit.Check(condition, reason); checks = audit.checks; }
+      int Calls(string method) => audit.CallCount(method);
+      Task DrainIdleAsync() => audit.Settle();
+      EnvironmentEntry Fact() => audit.WslEntry();
+      EnvironmentEntry Remote() => audit.SshEntry();
+      bool OnScreen(string text) => audit.Shows(text);
+      bool InFeedback(string text) => audit.FeedbackIs(text);
+      void Readable(string state, params string[] texts) { audit.AssertShown(state, texts); checks = audit.checks; }
+      void Reachable(string state, Button? button) { audit.AssertButtonOnScreen(state, button); checks = audit.checks; }
+      Button? ButtonLabelled(string label) => audit.FindButton(label);
+      Button MenuButton() => audit.ToolMenuButton()!;
+      MenuFlyoutItem? FindMenu() => audit.CheckUpdatesItem();
+      bool ChannelItem(MenuFlyoutItem item) => audit.IsAbout(item);
+      static string LogProduct(IReadOnlyDictionary<string, (bool Checked, string Status)> tiles) =>
+        string.Join(", ", tiles.Select(tile => $"{tile.Key}:{tile.Value.Checked}:{tile.Value.Status}"));
       try {
         ShowHome();
         overview!.ShowBackend(true);
@@ -244,8 +260,8 @@ namespace DallaRen.Installer {
                   $"A stopped entry remained busy or accepted an old inspection: {entry}");
                 if (entry == "backup") {
                   var backups = workspace.PreviewStoppedMaintenance;
-                  Far(backups.Item5 == BackupListState.Unavailable
-                      && backups.Item7 == StatusKind.Warning
+                  Far(backups.Item5 == BackupListState.Failed
+                      && backups.Item7 == StatusKind.Info
                       && !backups.Item8
                       && backups.Item6.Contains(Text(UsabilityPresentation.FailureTitle(refusal)))
                       && !backups.Item6.Contains(Text("installerBackupListEmpty")),
@@ -763,7 +779,7 @@ namespace DallaRen.Installer {
                 && InFeedback(Text("installerHomeClientUndetermined")),
               $"A guard that failed let the client start again or said nothing: {controller.Launches}");
             Readable("undetermined guard", Text("installerHomeClientUndetermined"));
-            Far(ClientLaunchPresentation.Line(ClientLaunchStep.Failed, false).Key
+            Far(ClientLaunchPresentation.Line(ClientLaunchStep.StartFailed, false).Key
                   == "installerHomeClientStartFailedPage"
                 && Text("installerHomeClientStartFailedPage").Contains(
                   Text("installerHomeThisComputer"), StringComparison.Ordinal),
@@ -1161,7 +1177,7 @@ namespace DallaRen.Installer {
               case "check-updates-tool": {
                 var line = $"DallaRen 0.6.0 · {channelName}";
                 Far(Calls("FetchChannel") == fetchedBefore + 1
-                    && finished!.Outcome == UpdateCheckOutcome.ToolAvailable
+                    && finished!.Outcome == UpdateCheckOutcome.ToolUpdate
                     && finished.Offer?.OfferedRevision == "0.1.231",
                   "The channel's newer tool was not found by one read");
                 Far(answerText == (zh
@@ -1251,7 +1267,7 @@ namespace DallaRen.Installer {
               case "check-updates-client":
                 // A client older than the channel's is said, and the answer
                 // offers to update it.
-                Far(finished!.Outcome == UpdateCheckOutcome.ClientAvailable
+                Far(finished!.Outcome == UpdateCheckOutcome.ClientUpdate
                     && answerText == (zh ? "客户端有新版本" : "A newer client is available")
                     && answerKind == InfoBarSeverity.Informational
                     && action == (zh ? "更新客户端" : "Update client")
@@ -1271,7 +1287,7 @@ namespace DallaRen.Installer {
                 // The workstation is brought up to date, never the environment:
                 // the answer points to the Server tab.
                 var serverRow = EnvironmentPresentation.RowTitle(Fact(), Text);
-                Far(finished!.Outcome == UpdateCheckOutcome.ServerAvailable
+                Far(finished!.Outcome == UpdateCheckOutcome.ServerUpdate
                     && answerText == (zh
                       ? "服务端有新版本"
                       : "A newer server version is available")

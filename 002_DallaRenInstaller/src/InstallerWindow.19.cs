@@ -1,5 +1,4 @@
 using System.Text.Json;
-using DallaRen.Installer.Core;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
@@ -49,7 +48,7 @@ internal sealed partial class InstallerWindow : Window
         // ActualWidth and the transforms read below have settled.
         await Task.Delay(150);
         root.UpdateLayout();
-        Check(controller.Snapshot.Phase == InstallPhase.Review && requested == InstallOperation.Remove && nativePlan.RemovesMaintenance, "The removal review did not open");
+        Check(controller.Snapshot.Phase == InstallPhase.Ready && requested == InstallOperation.Remove && nativePlan.RemovesMaintenance, "The removal review did not open");
         var footer = nativeLayout.FooterButtons.ToList();
         var danger = footer.SingleOrDefault(entry => entry.Role == FooterRole.Danger);
         var cancel = footer.SingleOrDefault(entry => entry.Role == FooterRole.Secondary);
@@ -83,7 +82,7 @@ internal sealed partial class InstallerWindow : Window
         ShowHome();
         await OpenNativeReview("uninstall-all");
         await RemovalCacheLoaded;
-        Check(controller.Snapshot.Phase == InstallPhase.Review && requested == InstallOperation.Remove, "The second removal review did not open");
+        Check(controller.Snapshot.Phase == InstallPhase.Ready && requested == InstallOperation.Remove, "The second removal review did not open");
         // Start count before the changed submission. After a cancelled dialog it must be
         // unchanged.
         var duringSubmit = preview.Controller.StartCount;
@@ -134,7 +133,7 @@ internal sealed partial class InstallerWindow : Window
         root.UpdateLayout();
         await Task.Delay(150);
         root.UpdateLayout();
-        Check(controller.Snapshot.Phase == InstallPhase.Review && requested == InstallOperation.Modify && nativePlan.Removed.Count > 0, "The modify review with the client unchecked has no removal");
+        Check(controller.Snapshot.Phase == InstallPhase.Ready && requested == InstallOperation.Modify && nativePlan.Removed.Count > 0, "The modify review with the client unchecked has no removal");
         var modifyFooter = nativeLayout.FooterButtons.ToList();
         var modifyDanger = modifyFooter.SingleOrDefault(entry => entry.Role == FooterRole.Danger);
         Check(modifyDanger.Button != null && modifyDanger.Role == FooterRole.Danger && modifyFooter.All(entry => entry.Role != FooterRole.Primary) && !modifyFooter.Any(entry => entry.Role == FooterRole.Secondary), "A modify that removes the client is a plain apply button, not the Danger removal");

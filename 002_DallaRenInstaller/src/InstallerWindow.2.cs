@@ -7,10 +7,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using DallaRen.Installer.CoordinatorV1;
-using DallaRen.Installer.Composite;
-using DallaRen.Installer.Diagnostics;
-using DallaRen.Installer.Services;
 using System.Text.Json;
 
 namespace DallaRen.Installer;
@@ -244,7 +240,7 @@ internal sealed partial class InstallerWindow : Window
     {
         // Not awaited. The caller gets a completed task while the launch reports through the
         // callback.
-        OpenClientAsync((line, exit, blocked) => ShowClientLaunchOnPage(line, exit, blocked), continueFlow: false);
+        OpenClientAsync((line, exit, blocked) => ShowClientLaunchOnPage(line, exit, blocked), onHome: false);
         return Task.CompletedTask;
     }
     private async Task PublishReleaseTier(ICoordinatorClient coordinator)
@@ -292,12 +288,12 @@ internal sealed partial class InstallerWindow : Window
         {
             journaledInputError = nativeInputError;
             if (nativeInputError is not null)
-                DiagnosticJournal.Write(new UiFeedbackEvent(DiagnosticWord.FromTrusted("error"),
+                DiagnosticJournal.Write(new UiFeedbackEvent(new DiagnosticWord("error"),
                     new DiagnosticKey(nativeInputError), new DiagnosticKey(""), new DiagnosticCode(snapshot.ErrorCode ?? ""),
                     new DiagnosticWord(page), page == "installerModules"));
         }
         clientModule.IsEnabled = !viewState.Busy && snapshot.Phase == InstallPhase.Ready &&
-            requested is not InstallOperation.Uninstall and not InstallOperation.CancelRollback && eligible;
+            requested is not InstallOperation.Uninstall and not InstallOperation.DeviceMode && eligible;
         deviceModule.IsEnabled = false;
         detail.Text = snapshot.Detail ?? "";
         progress.Update($"native-{snapshot.Operation}", snapshot.MessageKey,
@@ -340,7 +336,7 @@ internal sealed partial class InstallerWindow : Window
         // secondary CancelDraft, middle [X], primary Start. With a lone primary CancelDraft the
         // list is already empty, so there is no secondary.
         Button secondary = viewState.Actions.Count > 0 &&
-            viewState.Actions[0].Command is NativeViewCommand.CancelDraft or NativeViewCommand.CancelPreparation or NativeViewCommand.ShowHome && buttons.Count > 0
+            viewState.Actions[0].Command is NativeViewCommand.DiscardReview or NativeViewCommand.Cancel or NativeViewCommand.Home && buttons.Count > 0
                 ? buttons[0] : null;
         if (secondary is not null) buttons.RemoveAt(0);
         nativeLayout.SetActions(secondary, buttons, danger, primary);
@@ -356,15 +352,15 @@ internal sealed partial class InstallerWindow : Window
             (DiagnosticWord)page, UiActionResult.Succeeded));
         switch (command)
         {
-            case NativeViewCommand.Start: StartNative(controller.Snapshot.Operation); break;
-            case NativeViewCommand.CancelDraft: CancelNativeDraft(); break;
+            case NativeViewCommand.Submit: StartNative(controller.Snapshot.Operation); break;
+            case NativeViewCommand.DiscardReview: CancelNativeDraft(); break;
             case NativeViewCommand.ExitAndContinue: ExitAndContinue(); break;
-            case NativeViewCommand.ReturnToStart: controller.RetryAfterExit(); break;
-            case NativeViewCommand.CancelPreparation: controller.Cancel(); break;
+            case NativeViewCommand.RetryAfterExit: controller.RetryAfterExit(); break;
+            case NativeViewCommand.Cancel: controller.Cancel(); break;
             case NativeViewCommand.RetryReview: nativeInputError = null; controller.RetryReview(); break;
-            case NativeViewCommand.ShowHome: ShowHome(); break;
-            case NativeViewCommand.CloseInstaller: RequestClose(); break;
-            case NativeViewCommand.LaunchClient:
+            case NativeViewCommand.Home: ShowHome(); break;
+            case NativeViewCommand.Close: RequestClose(); break;
+            case NativeViewCommand.Launch:
                 // The old launch line is cleared. The callback stores the new one and re-renders,
                 // and Render shows it in place of the selection hint.
                 nativeLaunchLine = null;
@@ -372,12 +368,12 @@ internal sealed partial class InstallerWindow : Window
                 {
                     nativeLaunchLine = line.Format(Text, DateTimeOffset.Now, exit, blocked);
                     Render(controller.Snapshot);
-                }, continueFlow: false);
+                }, onHome: false);
                 break;
             // Not awaited. Errors surface through nativeInputError and Render.
-            case NativeViewCommand.UseLocalServices: _ = SwitchDeviceMode(false); break;
-            case NativeViewCommand.UseSeparateServices: _ = SwitchDeviceMode(true); break;
-            case NativeViewCommand.RetryDeviceService:
+            case NativeViewCommand.ConfigureMode: _ = SwitchDeviceMode(false); break;
+            case NativeViewCommand.RecoverMode: _ = SwitchDeviceMode(true); break;
+            case NativeViewCommand.StartService:
                 _ = StartDeviceService();
                 break;
         }
@@ -463,8 +459,8 @@ internal sealed partial class InstallerWindow : Window
             }, Text("installerSwitchMode"), Text("installerCancel"));
         // When confirm is false the dialog is built but never shown.
         if (confirm && await DialogGate.ShowAsync(dialog) != ContentDialogResult.Primary) return;
-        // Any result other than Started means the state moved underneath the request.
-        if (await controller.ConfigureDeviceMode(recover, deviceConfig.Text, deviceState.Text) != NativeCommandResult.Started)
+        // Any result other than Accepted means the state moved underneath the request.
+        if (await controller.ConfigureDeviceMode(recover, deviceConfig.Text, deviceState.Text) != NativeCommandResult.Accepted)
             nativeInputError = "installerNativeStateChanged";
         Render(controller.Snapshot);
     }
@@ -482,7 +478,7 @@ internal sealed partial class InstallerWindow : Window
     {
         // Stored before awaiting so PreviewCloseRequest can race this task against the dialog
         // opening.
-        Task close = RequestCloseCore();
+        Task close = DecideCloseAsync();
         LastClose = close;
         await close;
     }

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading;
-using DallaRen.Installer.Core;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -8,7 +7,7 @@ namespace DallaRen.Installer;
 
 internal sealed partial class InstallerWindow : Window
 {
-    private async Task CompleteNativeActionAsync(string action)
+    private async Task OpenNativeReview(string action)
     {
         if (action == "about-maintenance")
         {
@@ -99,12 +98,12 @@ internal sealed partial class InstallerWindow : Window
                 // Order matters: the base operation comes from the action prefix, then remove
                 // actions override it, and install-client or install-settings become Install only
                 // when the client is absent.
-                requested = action == "uninstall-all" ? InstallOperation.MaintenanceUninstall
+                requested = action == "uninstall-all" ? InstallOperation.Uninstall
                     : action.StartsWith("repair-") ? InstallOperation.Repair
                     : action.StartsWith("update-") ? InstallOperation.Update
                     : InstallOperation.Modify;
-                if (action is "remove-client" or "remove-device") requested = InstallOperation.RemoveTarget;
-                if (requested == InstallOperation.MaintenanceUninstall) clientModule.IsChecked = false;
+                if (action is "remove-client" or "remove-device") requested = InstallOperation.RemoveModules;
+                if (requested == InstallOperation.Uninstall) clientModule.IsChecked = false;
                 if (requested == InstallOperation.Repair) clientModule.IsChecked = current.Client.Installed || current.DeviceService.Installed;
                 // The device module mirrors the client box only after every override above, so
                 // moving this line earlier would desync the two for remove, uninstall and repair.
@@ -116,13 +115,13 @@ internal sealed partial class InstallerWindow : Window
             workspace.OpenNative();
             if (controller.BeginReview(new NativeReviewRequest(
                 requested, NativeOptions(), draftIdentity,
-                setupOptions.Channel + "|" + setupOptions.OfflineDirectory)) != NativeCommandResult.Ready)
+                setupOptions.Channel + "|" + setupOptions.OfflineDirectory)) != NativeCommandResult.Accepted)
             {
                 nativeInputError = "installerNativeStateChanged";
                 nativeDraftAction = null;
             }
             Render(controller.Snapshot);
-            if (requested == InstallOperation.MaintenanceUninstall && MaintenanceDelivery)
+            if (requested == InstallOperation.Uninstall && MaintenanceDelivery)
                 RemovalCacheLoaded = LoadRemovalCache(revision);
         }
     }
@@ -142,7 +141,7 @@ internal sealed partial class InstallerWindow : Window
             purgingCache ? "installerNativeClosePurging" : workspace.WindowCloseNoticeKey, diagnostics.Busy);
         // Logged as Completed only when the window quits without asking.
         DiagnosticJournal.Write(new UiActionEvent("close", page,
-            decision == null ? UiActionResult.Completed : UiActionResult.Refused), default);
+            decision == null ? UiActionResult.Completed : UiActionResult.Rejected), default);
         if (decision == null) { controller.Quit(); return; }
         closeDialog = true;
         try
@@ -165,7 +164,7 @@ internal sealed partial class InstallerWindow : Window
         finally { closeDialog = false; }
     }
 
-    private async Task SubmitNativeReviewAsync(InstallOperation operation)
+    private async Task SubmitNativeReview(InstallOperation operation)
     {
         if (submittingNative) return;
         // Captured before UpdateReview can rebuild the plan; it is what the user actually saw and
@@ -174,7 +173,7 @@ internal sealed partial class InstallerWindow : Window
         try
         {
             NativeCommandResult updated = controller.UpdateReview(NativeOptions());
-            if (updated is not (NativeCommandResult.Ready or NativeCommandResult.StaleOperation))
+            if (updated is not (NativeCommandResult.Accepted or NativeCommandResult.NoChanges))
             {
                 nativeInputError = "installerNativeStateChanged";
                 Render(controller.Snapshot);
@@ -254,7 +253,7 @@ internal sealed partial class InstallerWindow : Window
             }
             // Repeated here because the block state can change during the awaits since the action
             // was opened.
-            if (operation == InstallOperation.MaintenanceUninstall && controller is MaintenanceController)
+            if (operation == InstallOperation.Uninstall && controller is MaintenanceController)
             {
                 string? blocked = workspace.ToolRemovalBlockKey;
                 if (blocked != null)
@@ -281,9 +280,9 @@ internal sealed partial class InstallerWindow : Window
             try
             {
                 NativeCommandResult submitted = controller.SubmitReview(workflow);
-                // StaleOperation is neither an error nor a success; the draft is kept.
-                if (submitted == NativeCommandResult.Ready) nativeDraftAction = null;
-                else if (submitted != NativeCommandResult.StaleOperation) nativeInputError = "installerNativeStateChanged";
+                // NoChanges is neither an error nor a success; the draft is kept.
+                if (submitted == NativeCommandResult.Accepted) nativeDraftAction = null;
+                else if (submitted != NativeCommandResult.NoChanges) nativeInputError = "installerNativeStateChanged";
             }
             catch (ArgumentException ex) { nativeInputError = ex.Message; }
         }

@@ -13,8 +13,6 @@ using Microsoft.Windows.ApplicationModel.Resources;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Graphics;
-using DallaRen.Installer.Core;
-using DallaRen.Installer.Controller;
 
 namespace DallaRen.Installer;
 
@@ -40,7 +38,7 @@ internal sealed partial class InstallerWindow : Window
         }
         if (preview.Page == "build-identity-test")
         {
-            await AuditBuildIdentity();
+            await AuditBuildIdentityAsync();
             return;
         }
         if (preview.Page == "task-nav-test")
@@ -127,10 +125,10 @@ internal sealed partial class InstallerWindow : Window
                 await AuditNativePending();
                 break;
             case "native-removal-test":
-                await AuditNativeRemoval();
+                await RunRemovalPreview(preview.Scenario);
                 break;
             case "home-test":
-                await AuditHome();
+                await RunHomeAuditAsync();
                 break;
             case "diagnostics-export-test":
                 await auditCaption!(); await PreviewDiagnosticsAudit.Run(root, diagnostics, themeMoon, () => { refreshDragRegions!(); return passthrough; }, preview, "TitleBarDiagnostics", () => preview.Controller.StartCount, PreviewCloseRequest);
@@ -139,7 +137,7 @@ internal sealed partial class InstallerWindow : Window
                 content.Content = ProgressPreviewFrame(ProgressPreviewPage.Create(preview, Text));
                 break;
             case "parts":
-                content.Content = ProgressPreviewFrame(PartsGalleryPage.Create(preview, Text).page);
+                content.Content = ProgressPreviewFrame(PartsGalleryPage.Create(preview, Text).Root);
                 break;
             case "parts-test":
                 await AuditParts();
@@ -155,7 +153,7 @@ internal sealed partial class InstallerWindow : Window
                 NativeAction("update-client");
                 break;
             case "home-actions-test":
-                await AuditHomeActions();
+                await AuditHomeActionsAsync();
                 break;
             case "native":
                 // Removal scenarios open the native page in uninstall mode directly rather than
@@ -205,7 +203,7 @@ internal sealed partial class InstallerWindow : Window
                 if (preview.Scenario == "tasks-restart-required")
                 {
                     var texts = workspace.PreviewTaskTexts;
-                    if (texts.Title != Text("installerTaskRestartPausedTitle") || texts.Message != Text("installerTaskRestartPausedHelp")) { preview.RecordAuditIssue(("RESTART_PAUSE_NOT_SHOWN", "TextBlock", texts.Title, "the task page does not say to restart Windows and then continue: " + texts.Message)); }
+                    if (texts.Summary != Text("installerTaskRestartPausedTitle") || texts.Next != Text("installerTaskRestartPausedHelp")) { preview.RecordAuditIssue(("RESTART_PAUSE_NOT_SHOWN", "TextBlock", texts.Summary, "the task page does not say to restart Windows and then continue: " + texts.Next)); }
                 }
                 await workspace.AuditTaskPage(preview, Text);
                 break;
@@ -279,7 +277,7 @@ internal sealed partial class InstallerWindow : Window
                 await workspace.PreviewDiagnosticsRun();
                 break;
             case "review":
-                await workspace.PrepareReview("preview-resource-source", "alchemist", "install");
+                await workspace.PrepareReview("preview-resource-source", ["alchemist"], "install");
                 break;
             case "composite-review":
                 await workspace.OpenDeployment(preview.Coordinator.LocalTarget, "install");
@@ -531,5 +529,60 @@ internal sealed partial class InstallerWindow : Window
         DiagnosticJournal.Write(new UiActionEvent(enabled ? "autostart-on" : "autostart-off", "home", result, code, "wsl", default));
         await ReadLocalRuntime();
         if (!engineClosing) { overview.Refresh(); }
+    }
+
+    /// <summary>
+    /// Starts, stops or restarts a local runtime's services from its home row, reviewed by the
+    /// coordinator first. True only when the change was applied, so callers may continue.
+    /// </summary>
+    private Task<bool> ChangeRowServicesInPlace(EnvironmentEntry entry, string operation) =>
+        RowLifecycleInPlace(entry, operation, async () => await ServiceLifecycleCommand.Apply(homeCoordinator, entry.Target, new { },
+            await ServiceLifecycleCommand.Review(homeCoordinator, entry.Target, new { }, operation)));
+
+    private async Task ShutDownRowRuntimeInPlace(EnvironmentEntry entry)
+    {
+        // Shutting down needs the runtime's current record; without one the user is told it changed.
+        if (localRuntime is not { } runtime) { await LocalRecordChanged(); return; }
+        await RowLifecycleInPlace(entry, "shutdown",
+            () => ServiceLifecycleCommand.ShutDown(homeCoordinator, entry.Target, new { }, runtime));
+    }
+
+    /// <summary>
+    /// Anything that stops services asks first, as on the diagnostics page; the row shows the
+    /// change while it runs and the runtime record is read again afterwards, whatever the result.
+    /// </summary>
+    private async Task<bool> RowLifecycleInPlace(EnvironmentEntry entry, string action, Func<Task> apply)
+    {
+        if (refreshing) { ShowHomeBusy(); return false; }
+        if (action != "start" && !await (PreviewHomeServiceConfirmation?.Invoke()
+                ?? ServiceLifecycleCommand.Confirm(root.XamlRoot, Text, action)))
+            return false;
+        refreshing = true;
+        homeNote = null;
+        rowChecks.Clear();
+        rowChecks[entry.Key] = HomeStatusPresentation.Changing(action);
+        if (!engineClosing) { overview.Refresh(); }
+        var result = UiActionResult.Succeeded;
+        var code = "";
+        try
+        {
+            await workspace.WaitServicesIdle();
+            await apply();
+        }
+        catch (Exception error) when (error is CoordinatorException or IOException or JsonException or InvalidOperationException or OperationCanceledException)
+        {
+            result = UiActionResult.Failed;
+            code = error is CoordinatorException failure ? failure.Code : "SERVICE_LIFECYCLE_FAILED";
+            workspace.ShowHomeFailure(overview.Frame, code, "installerHomeServicesFailedTitle", "installerHomeServicesFailedHelp");
+        }
+        finally
+        {
+            rowChecks.Remove(entry.Key);
+            refreshing = false;
+        }
+        DiagnosticJournal.Write(new UiActionEvent(action == "shutdown" ? "runtime-shutdown" : "service-" + action, "home", result, code, "wsl", MaintenancePresentation.Text(entry.Target, "id")));
+        await ReadLocalRuntime();
+        if (!engineClosing) { overview.Refresh(); }
+        return result == UiActionResult.Succeeded;
     }
 }

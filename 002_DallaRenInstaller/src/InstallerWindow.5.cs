@@ -123,7 +123,7 @@ internal sealed partial class InstallerWindow : Window
     /// Returns the first mounted layout that has been given a width. Layouts that are not yet laid
     /// out are skipped.
     /// </summary>
-    private InstallerLayout? MountedFrame() => Mounted(root).Select(grid => grid.Tag as InstallerLayout).FirstOrDefault(frame => frame is not null && frame.View.ActualWidth > 0);
+    private InstallerLayout? MountedFrame() => Mounted<Grid>(root).Select(grid => grid.Tag as InstallerLayout).FirstOrDefault(frame => frame is not null && frame.View.ActualWidth > 0);
 
     private async Task<int> AuditDockedFeedback(List<object> visited)
     {

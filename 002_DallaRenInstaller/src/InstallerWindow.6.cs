@@ -363,4 +363,35 @@ internal sealed partial class InstallerWindow : Window
         // the controller's and coordinator's counters.
         File.WriteAllText(path + ".flow.json", System.Text.Json.JsonSerializer.Serialize(new { Signature = true, checks, preview.Controller.StartCount, preview.Coordinator.ApplyCount }));
     }
+
+    /// <summary>A layout finding; the audits count them per page instead of stopping at the first.</summary>
+    private void Fail(string code, string message, object? detail = null) =>
+        preview?.RecordLayoutFinding(new { code, message, detail = detail?.ToString() ?? "" });
+
+    /// <summary>Header parts must end inside the shell's content edge.</summary>
+    private void HeaderClear(string what, double right)
+    {
+        var shellRight = FramePolicy.ContentRight(MountedFrame()?.View.ActualWidth ?? 0);
+        if (right > shellRight + 1)
+            Fail("SHELL_RIGHT_EDGE", $"{what} ends at {right:0.#}, past the shell's right edge {shellRight:0.#}");
+    }
+
+    /// <summary>Each text must be on screen somewhere under the scope.</summary>
+    private void AuditTexts(string what, FrameworkElement scope, params string[] texts)
+    {
+        var shown = Mounted<TextBlock>(scope).Where(block => block.ActualHeight > 0).Select(block => block.Text).ToList();
+        foreach (var text in texts.Where(text => !shown.Any(line => line.Contains(text, StringComparison.Ordinal))))
+            Fail("TEXT_MISSING", $"{what}: '{text}' is not on screen");
+    }
+
+    /// <summary>Presents the dialog, checks it says the text, and closes it again.</summary>
+    private async Task AuditTextsAsync(string what, ContentDialog dialog, string text)
+    {
+        var shown = DialogGate.ShowAsync(dialog);
+        await PreviewTurn();
+        if (!InstallerDialog.Texts(dialog).Any(line => line.Contains(text, StringComparison.Ordinal)))
+            Fail("TEXT_MISSING", $"{what}: '{text}' is not in the dialog");
+        dialog.Hide();
+        await shown;
+    }
 }

@@ -1,6 +1,5 @@
 using System.Text.Json;
-using InstallerParts;
-using InstallerUi;
+using static DallaRen.Installer.InstallerParts;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -51,7 +50,7 @@ internal sealed partial class InstallerWindow : Window {
                 var right = FramePolicy.ContentRight(windowWidth);
                 var header = frame.HeaderActions;
                 var footer = frame.FooterButtons
-                    .Where(item => item.Slotted && item.Button.ActualWidth > 0)
+                    .Where(item => item.Visible && item.Button.ActualWidth > 0)
                     .Select(item => item.Button)
                     .ToList();
                 if (header.ActualWidth > 0 && Math.Abs(header.AbsolutePosition().X + header.ActualWidth - right) > 1) {
@@ -294,4 +293,8 @@ internal sealed partial class InstallerWindow : Window {
             element = parent;
         }
     }
+
+    /// <summary>InstallerMenu marks a destructive item with the delete symbol.</summary>
+    private static bool MenuDestructive(MenuFlyoutItemBase item) =>
+        item is MenuFlyoutItem { Icon: SymbolIcon { Symbol: Symbol.Delete } };
 }

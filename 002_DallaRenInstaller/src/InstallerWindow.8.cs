@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using DallaRen.Installer.Branding;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
@@ -13,7 +12,6 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Windows.UI;
-using UiRect = Microsoft.UI.Xaml.Rect;
 
 namespace DallaRen.Installer;
 internal sealed partial class InstallerWindow : Window
@@ -83,7 +81,7 @@ internal sealed partial class InstallerWindow : Window
 
         // A terminal result is left unseen: Home names it, and the next
         // action returns to that result instead of starting a fresh review.
-        session.Publish(running, new InstallSnapshot(InstallPhase.Failed, "installerFailed", null, InstallOperation.Uninstall, null, 0, false, false, false, null, null, null, default, errorCode: "NATIVE_INSTALL_FAILED"));
+        session.Publish(running, new InstallSnapshot(InstallPhase.Failed, "installerFailed", null, InstallOperation.Uninstall, null, 0, false, false, false, null, null, null, default, ErrorCode: "NATIVE_INSTALL_FAILED"));
         await ObserveNative(controller.Snapshot);
         Check(page == "home" && nativeResults.Unviewed(controller.Snapshot) && overview.OffersView
             && overview.FooterStatusText == Text("installerFailed"),
@@ -137,7 +135,7 @@ internal sealed partial class InstallerWindow : Window
             Check(controller.Options.Language == otherLanguage && session.Review!.Request.Options.Language == otherLanguage
                 && controller.Snapshot.Workflow == languageRun,
                 "A running operation took a language nobody reviewed");
-            session.Publish(languageRun, new InstallSnapshot(InstallPhase.Failed, "installerFailed", null, InstallOperation.Uninstall, null, 0, false, false, false, null, null, null, default, errorCode: "NATIVE_INSTALL_FAILED"));
+            session.Publish(languageRun, new InstallSnapshot(InstallPhase.Failed, "installerFailed", null, InstallOperation.Uninstall, null, 0, false, false, false, null, null, null, default, ErrorCode: "NATIVE_INSTALL_FAILED"));
             await ObserveNative(controller.Snapshot);
             // After the result settles, switching away and back must still leave the reviewed
             // language on both the controller and the review.
@@ -254,7 +252,7 @@ internal sealed partial class InstallerWindow : Window
         var checks = 0;
 
         // A new removal review never reuses a previous native result.
-        foreach (var phase in new[] { InstallPhase.Completed, InstallPhase.Failed, InstallPhase.Cancelled, InstallPhase.RebootRequired })
+        foreach (var phase in new[] { InstallPhase.Completed, InstallPhase.Failed, InstallPhase.Cancelled, InstallPhase.RestartRequired })
         {
             // Clearing the draft action makes OpenNativeReview build the review from the action
             // alone, not from a leftover draft.
@@ -265,7 +263,7 @@ internal sealed partial class InstallerWindow : Window
                 InstallOperation.None, null, 0, true, false, false));
             ShowHome();
             await OpenNativeReview("remove-client");
-            if (controller.Snapshot.Phase != InstallPhase.Ready || requested != InstallOperation.RemoveClient
+            if (controller.Snapshot.Phase != InstallPhase.Ready || requested != InstallOperation.RemoveModules
                 || progress.Visibility != Visibility.Collapsed || nativeState.Visibility != Visibility.Collapsed
                 || !nativeLayout.Actions.Children.OfType<Button>().Any(button => button.IsEnabled && object.Equals(button.Content, Text("installerNativeRemoveClient")))
                 || nativeLayout.Actions.Children.OfType<Button>().Any(button => object.Equals(button.Content, Text("installerLaunch"))))
@@ -287,8 +285,8 @@ internal sealed partial class InstallerWindow : Window
 
         // A genuine second click targets the button that is on screen.
         await SubmitNativeReview(InstallOperation.Install);
-        // The second submission must neither start another run nor move the phase past Starting.
-        if (preview.Controller.StartCount != 1 || controller.Snapshot.Phase != InstallPhase.Starting)
+        // The second submission must neither start another run nor move the phase past WaitingForExit.
+        if (preview.Controller.StartCount != 1 || controller.Snapshot.Phase != InstallPhase.WaitingForExit)
             throw new InvalidOperationException("Mounted native submit accepted duplicate execution");
         checks++;
 
@@ -311,9 +309,9 @@ internal sealed partial class InstallerWindow : Window
                 InstallOperation.None, null, 0, false, false, false));
         Render(controller.Snapshot);
         // While the phase is Cancelling, no action button may be enabled, and RetryReview answers
-        // PendingPhase instead of Accepted.
+        // Busy instead of Accepted.
         if (nativeLayout.Actions.Children.OfType<Button>().Any(button => button.IsEnabled)
-            || preview.Controller.RetryReview() != NativeCommandResult.PendingPhase)
+            || preview.Controller.RetryReview() != NativeCommandResult.Busy)
             throw new InvalidOperationException("Pending cancellation exposed another executable native command");
         checks++;
         preview.Controller.NativeWorkflow.Publish(
@@ -326,7 +324,7 @@ internal sealed partial class InstallerWindow : Window
         ShowHome();
         await OpenNativeReview("remove-client");
         Render(controller.Snapshot);
-        if (controller.Snapshot.Phase != InstallPhase.Ready || controller.Snapshot.Operation != InstallOperation.RemoveClient
+        if (controller.Snapshot.Phase != InstallPhase.Ready || controller.Snapshot.Operation != InstallOperation.RemoveModules
             || !nativeLayout.Actions.Children.OfType<Button>().Any(button => button.IsEnabled && object.Equals(button.Content, Text("installerNativeRemoveClient")))
             || nativeLayout.Actions.Children.OfType<Button>().Any(button => object.Equals(button.Content, Text("installerLaunch"))))
             throw new InvalidOperationException("Cancelled retry contaminated a subsequent removal review");
@@ -388,7 +386,7 @@ internal sealed partial class InstallerWindow : Window
         nativeSession.Publish(progressAttempt, new InstallSnapshot(
             InstallPhase.Failed, "installerNativeResultUnconfirmed",
             null, InstallOperation.None, null, 0, false, false, false,
-            errorCode: "NATIVE_READBACK_MISMATCH"));
+            ErrorCode: "NATIVE_READBACK_MISMATCH"));
         await ObserveNative(controller.Snapshot);
         ShowHome();
         await OpenNativeReview("remove-client");
@@ -407,7 +405,7 @@ internal sealed partial class InstallerWindow : Window
         nativeSession.Publish(nativeSession.Stamp, new InstallSnapshot(
             InstallPhase.Failed, "installerEditorModeRolledBack",
             null, InstallOperation.Modify, "DEVICE_SESSION_EXITED exit=0xC0000409", 0, false,
-            false, false, errorCode: "NATIVE_MODE_ROLLED_BACK"));
+            false, false, ErrorCode: "NATIVE_MODE_ROLLED_BACK"));
         Render(controller.Snapshot);
         root.UpdateLayout();
         if (status.Text != Text("installerEditorModeRolledBack")
@@ -458,5 +456,45 @@ internal sealed partial class InstallerWindow : Window
                     || InstallerTokens.Brushes.Any(token => token.Key == key)))
                 colours.Add(brush.Color);
         return colours;
+    }
+
+    /// <summary>Opens the action's review and submits it, answering the attempt it started.</summary>
+    private async Task<NativeWorkflowStamp> NativeAttemptAsync(string action)
+    {
+        await OpenNativeReview(action);
+        await SubmitNativeReview(controller.Snapshot.Operation);
+        return controller.Snapshot.Workflow;
+    }
+
+    /// <summary>Each text must be on screen inside a live region, so a screen reader hears it.</summary>
+    private void Live(string what, FrameworkElement scope, params string[] texts)
+    {
+        static bool Announced(DependencyObject? element)
+        {
+            for (; element is not null; element = VisualTreeHelper.GetParent(element))
+                if (AutomationProperties.GetLiveSetting(element) != AutomationLiveSetting.Off) return true;
+            return false;
+        }
+        var announced = Mounted<TextBlock>(scope).Where(block => Announced(block)).Select(block => block.Text).ToList();
+        foreach (var text in texts.Where(text => !announced.Any(line => line.Contains(text, StringComparison.Ordinal))))
+            throw new InvalidOperationException($"{what} does not announce '{text}'");
+    }
+
+    /// <summary>A dialog is announced as it opens, so its texts are what is heard.</summary>
+    private static void Live(string what, ContentDialog dialog, params string[] texts)
+    {
+        foreach (var text in texts.Where(text => !InstallerDialog.Texts(dialog).Any(line => line.Contains(text, StringComparison.Ordinal))))
+            throw new InvalidOperationException($"{what} does not announce '{text}'");
+    }
+
+    /// <summary>Presents the dialog and requires it to say the text.</summary>
+    private async Task Expect(string what, ContentDialog dialog, string text)
+    {
+        var shown = DialogGate.ShowAsync(dialog);
+        await PreviewTurn();
+        var said = InstallerDialog.Texts(dialog).Any(line => line.Contains(text, StringComparison.Ordinal));
+        dialog.Hide();
+        await shown;
+        if (!said) throw new InvalidOperationException($"{what} does not say '{text}'");
     }
 }

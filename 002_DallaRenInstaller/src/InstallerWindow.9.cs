@@ -8,10 +8,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Graphics.Gdi;
-using Windows.Win32.UI.WindowsAndMessaging;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Markup;
@@ -189,7 +185,7 @@ sealed partial class InstallerWindow : Window
         return examined;
     }
     private static (byte R, byte G, byte B) Rgb(Brush brush) =>
-        brush is SolidColorBrush { Color: var c } ? (c.R, c.G, c.B) : (0, 0, 0);
+        brush is SolidColorBrush { Color: var c } ? (c.R, c.G, c.B) : ((byte)0, (byte)0, (byte)0);
     /// <summary>
     /// A brush that is not solid yields the default colour, which is fully transparent.
     /// </summary>

@@ -31,7 +31,7 @@ internal sealed partial class InstallerWindow
             }
             // A failed reconcile is journalled and the sweep goes on with the entries as they
             // stand.
-            try { await catalog.ReconcileOwnershipAsync(refreshOnly: false); }
+            try { await catalog.ReconcileOwnershipAsync(checkContents: false); }
             catch (Exception reconciliation)
             {
                 var failureCode = reconciliation is CoordinatorException fail ? fail.Code : "RECONCILE_FAILED";
@@ -48,7 +48,7 @@ internal sealed partial class InstallerWindow
             {
                 var row = local[i];
                 homeNote = HomeStatusPresentation.Checking(Text, i + 1, local.Count);
-                rowChecks[row.Key] = HomeStatusPresentation.Checking();
+                rowChecks[row.Key] = HomeStatusPresentation.Checking(false);
                 overview.Refresh();
                 try
                 {
@@ -133,7 +133,7 @@ internal sealed partial class InstallerWindow
         // A result toast about a backgrounded task is the last word,
         // unless the task named itself meanwhile (US-013).
         if (taskbarSource is null && taskbar.Wanted.Mode is
-            TaskbarProgressMode.Failed or TaskbarProgressMode.Paused)
+            TaskbarProgressMode.Error or TaskbarProgressMode.Paused)
             taskbar.Set(TaskbarProgressMap.Map(false, false, null, false, false));
     }
 
@@ -160,7 +160,7 @@ internal sealed partial class InstallerWindow
         catch (Exception exc) when (exc is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
         {
             // A loader failure reads as Unknown with pid and session 0, not as an absent client.
-            return new ProcessSighting(ClientProcess.Unknown, 0, 0);
+            return new ProcessSighting((int)ClientProcess.Unknown, 0, 0);
         }
     }
 
@@ -196,7 +196,7 @@ internal sealed partial class InstallerWindow
         // cannot clear the flag the first launch still holds. It only repeats the SettingUp line.
         if (Interlocked.Exchange(ref clientLaunching, 1) != 0)
         {
-            say(ClientLaunchPresentation.Line(ClientLaunchStep.SettingUp, onHome), null, null);
+            say(ClientLaunchPresentation.Line(ClientLaunchStep.Opening, onHome), null, null);
             return;
         }
         var result = UiActionResult.Success;
@@ -216,7 +216,7 @@ internal sealed partial class InstallerWindow
             {
                 var step = ClientLaunchPresentation.NotStartedStep(seen);
                 // Of the not-started outcomes, only Unknown is journalled as a failure.
-                if (step == ClientLaunchStep.Unknown)
+                if (step == ClientLaunchStep.Undetermined)
                 {
                     result = UiActionResult.Failed;
                     code = "CLIENT_STATE_UNKNOWN";
@@ -225,7 +225,7 @@ internal sealed partial class InstallerWindow
                 return;
             }
 
-            say(ClientLaunchPresentation.Line(ClientLaunchStep.SettingUp, onHome), null, null);
+            say(ClientLaunchPresentation.Line(ClientLaunchStep.Opening, onHome), null, null);
             await Task.Run(controller.LaunchApp);
             // The outcome is read from the snapshot after LaunchApp. Only these two codes end the
             // attempt; any other value moves on to watching the folder.
@@ -236,7 +236,7 @@ internal sealed partial class InstallerWindow
                 code = startCode;
                 var failed = ClientLaunchPresentation.ForStartError(startCode);
                 say(ClientLaunchPresentation.Line(failed, onHome), null,
-                    failed == ClientLaunchStep.BlockedByControl
+                    failed == ClientLaunchStep.Blocked
                         ? ApplicationControl.HelpKey(controller.Snapshot.Detail) : null);
                 return;
             }
@@ -259,13 +259,13 @@ internal sealed partial class InstallerWindow
 
                 var step = ClientLaunchPresentation.Settle(seenNow, exit,
                     watch.Elapsed >= ClientLaunchPresentation.Deadline);
-                if (step != ClientLaunchStep.SettingUp)
+                if (step != ClientLaunchStep.Opening)
                 {
-                    if (step == ClientLaunchStep.BecameAvailable) clientProcess = ClientProcess.None;
-                    if (step != ClientLaunchStep.BecameAvailable)
+                    if (step == ClientLaunchStep.Opened) clientProcess = ClientProcess.Running;
+                    if (step != ClientLaunchStep.Opened)
                     {
                         result = UiActionResult.Failed;
-                        code = step == ClientLaunchStep.Exited ? "CLIENT_EXITED" : "CLIENT_NOT_DETECTED";
+                        code = step == ClientLaunchStep.ExitedEarly ? "CLIENT_EXITED" : "CLIENT_NOT_DETECTED";
                     }
                     say(ClientLaunchPresentation.Line(step, onHome), exit, null);
                     return;
@@ -421,7 +421,7 @@ internal sealed partial class InstallerWindow
             (DiagnosticCode)code, (DiagnosticWord)transport, (DiagnosticId)targetId));
         // Only the failure path clears refreshing here. On success the flag is still set when the
         // in-place row check starts, so RefreshHome returns at once if called in between.
-        if (result == UiActionResult.Success) await CheckRowInPlace(entry, activate: true);
+        if (result == UiActionResult.Success) await CheckRowInPlace(entry, held: true);
         else
         {
             refreshing = false;

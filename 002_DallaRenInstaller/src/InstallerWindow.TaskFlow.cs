@@ -30,6 +30,25 @@ sealed partial class InstallerWindow
         var fixture = preview!.Coordinator;
         // Declared outside the try so the failure record holds the same list.
         var checks = new List<string>();
+        // Each passed check is listed; the first failure throws into the failure record.
+        void Check(bool passed, string description)
+        {
+            if (!passed) throw new InvalidOperationException(description);
+            checks.Add(description);
+        }
+        // Commands run on the next settle of the workspace, so their result is read after it.
+        async Task Settle(Action press)
+        {
+            var settled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            void MarkSettled() => settled.TrySetResult();
+            workspace.CommandSettled += MarkSettled;
+            try
+            {
+                press();
+                await settled.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            }
+            finally { workspace.CommandSettled -= MarkSettled; }
+        }
         try
         {
             await OpenPreviewPage("tasks");
@@ -218,7 +237,7 @@ sealed partial class InstallerWindow
             workspace.PreviewTypeActivationCode("preview-code-2");
             // The code must have reached the form before the press, or the press would send an
             // empty entry.
-            await WaitUntil(() => workspace.PreviewActivationEntered == "preview-code-2",
+            await WaitUntil(() => workspace.PreviewActivationPage.Entered == "preview-code-2",
                 "Activate and continue to take the typed code");
             root.UpdateLayout();
             Press(FooterButton(Text("installerTaskActivate")));
@@ -504,4 +523,40 @@ sealed partial class InstallerWindow
             block.Text == shown.Failure && block.ActualHeight > 0),
             "the line is on the page");
     }
+
+    /// <summary>The mounted, visible footer button with this label; missing throws.</summary>
+    private Button FooterButton(string label) => Mounted<Button>(root).First(button => button.IsLoaded
+        && button.Visibility == Visibility.Visible && button.Content as string == label);
+
+    /// <summary>Clicks through the automation peer, as a user or screen reader would.</summary>
+    private static void Press(Button button) =>
+        (FrameworkElementAutomationPeer.CreatePeerForElement(button)
+            .GetPattern(PatternInterface.Invoke) as Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)?.Invoke();
+
+    /// <summary>Presses the button and answers the dialog it presents, within 30 seconds.</summary>
+    private async Task<ContentDialog> PressAndWaitForDialog(Button button)
+    {
+        var opened = new TaskCompletionSource<ContentDialog>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void Presented(ContentDialog dialog) => opened.TrySetResult(dialog);
+        DialogGate.Presenting += Presented;
+        try
+        {
+            Press(button);
+            return await opened.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally { DialogGate.Presenting -= Presented; }
+    }
+
+    /// <summary>Reads the native snapshot again and reopens the task page, so its footer follows.</summary>
+    private async Task RefreshFooter()
+    {
+        await RefreshNativeObservation(false);
+        Render(controller.Snapshot);
+        await OpenPreviewPage("tasks");
+        await PreviewTurn();
+        root.UpdateLayout();
+    }
+
+    private List<string> FooterTexts() =>
+        workspace.PreviewTaskFooter.Where(button => button.Visible).Select(button => button.Text).ToList();
 }

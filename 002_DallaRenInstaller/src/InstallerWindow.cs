@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Net.Http;
-using DallaRen.Installer.PipeContracts;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -174,7 +173,7 @@ internal sealed partial class InstallerWindow : Window
         InstallerTheme.BindBrush(root, Panel.BackgroundProperty, "LabSurfaceBrush");
         root.RowDefinitions.Add(new() { Height = new(32) });
         root.RowDefinitions.Add(new());
-        Grid header = new();
+        header = new();
 
         header.ColumnDefinitions.Add(new());
         header.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
@@ -183,7 +182,7 @@ internal sealed partial class InstallerWindow : Window
         // draggable caption area.
         Grid dragStrip = new() { Background = new SolidColorBrush(Colors.Transparent) };
         header.Children.Add(dragStrip);
-        StackPanel utilities = new()
+        utilities = new()
         {
             Orientation = Orientation.Horizontal,
             Spacing = 2
@@ -200,9 +199,11 @@ internal sealed partial class InstallerWindow : Window
         utilities.Children.Add(theme);
         utilities.Children.Add(help);
         themeMoon = theme;
+        themeButton = theme;
+        languageButton = help;
         if (preview is not null)
         {
-            MenuFlyout sceneMenu = InstallerMenu.Flyout(width: 144, root);
+            MenuFlyout sceneMenu = InstallerMenu.Flyout(minWidth: 144, root);
             Button scenes = InstallerMenu.Anchor(Text("installerPreviewScenes"), sceneMenu);
             // Inserted at index 0 so the scene menu sits left of the diagnostics, theme and
             // language buttons.
@@ -229,14 +230,13 @@ internal sealed partial class InstallerWindow : Window
                 string destination = route.Item3;
                 MenuFlyoutItem item = new() { Text = Text(key) };
                 sceneMenu.Items.Add(item);
-                // The setup route shows the first-action view directly. Other scenes first go home
-                // so NavigateTo starts from a known page.
-                item.Click += (_, _) => { preview.SetScenario(scenario); if (destination == "setup") { ShowFirstAction(true); } else { ShowHome(); NavigateTo(destination); } Render(controller.Snapshot); };
+                // Each scene opens in its own preview process, on its page.
+                item.Click += OpenPreviewDestination(scenario, destination);
             }
         }
-        MenuFlyout languageMenu = InstallerMenu.Flyout(width: 144, root);
-        ToggleMenuFlyoutItem chinese = new() { Text = "简体中文" };
-        ToggleMenuFlyoutItem english = new() { Text = "English" };
+        MenuFlyout languageMenu = InstallerMenu.Flyout(minWidth: 144, root);
+        chinese = new() { Text = "简体中文" };
+        english = new() { Text = "English" };
         languageMenu.Items.Add(chinese);
         languageMenu.Items.Add(english);
         help.Flyout = languageMenu;
@@ -245,7 +245,7 @@ internal sealed partial class InstallerWindow : Window
             .Cast<ComboBoxItem>().FirstOrDefault(item => (string?)item.Tag == "zh-CN") ?? language.SelectedItem; };
         english.Click += (_, _) => { language.SelectedItem = language.Items
             .Cast<ComboBoxItem>().FirstOrDefault(item => (string?)item.Tag == "en-US") ?? language.SelectedItem; };
-        theme.Click += (_, _) => { preview?.ToggleTheme(); ApplyTheme(); };
+        theme.Click += (sender, e) => { ToggleTheme(sender, e); ApplyTheme(); };
         language.SelectionChanged += (_, _) => ApplyTheme();
         root.ActualThemeChanged += (_, _) => ApplyTheme();
         ApplyTheme();
@@ -268,8 +268,8 @@ internal sealed partial class InstallerWindow : Window
                 double scale = Content.XamlRoot.RasterizationScale;
                 FrameworkElement[] elements = [content, progress, log, deviceModule, deviceConfig, deviceState, deviceMode, detail, diagnostic];
                 int[] ownEdges = await RuntimeAudit.Host.InvokeAsync(() => elements.Select(element =>
-                    GetDpiForWindow(WindowNative.GetWindowHandle(this))
-                    * InstallerLayout.BottomBounds(element, root, utilities)).ToArray());
+                    (int)Math.Ceiling(GetDpiForWindow(WindowNative.GetWindowHandle(this))
+                    * InstallerLayout.BottomBounds(element, root, utilities))).ToArray());
                 for (int index = 0; index < elements.Length; index++)
                 {
                     int captionBottom = await RuntimeAudit.Match("caption-overlap", () => RuntimeAudit.CaptionOverlap(
@@ -279,10 +279,10 @@ internal sealed partial class InstallerWindow : Window
                 }
             });
         };
-        RectInt32[] captionRegions = [];
+        captionRegions = [];
         // Passthrough regions depend on layout, size and window position, so they are recomputed
         // on every event below that can move the utility buttons.
-        refreshDragRegions = RefreshCaptionLayout;
+        refreshDragRegions = RefreshCaptionRegions;
         root.Loaded += (_, _) => refreshDragRegions();
         // On unload the captured regions are emptied and synced so no stale rectangles stay
         // registered.
@@ -296,7 +296,7 @@ internal sealed partial class InstallerWindow : Window
             // The close event is journaled and flushed before the cancel attempt, so it is
             // recorded even if cancellation fails.
             DiagnosticJournal.Open("maintenance", Content.XamlRoot.RasterizationScale);
-            DiagnosticJournal.Write(new LifecycleEvent(DiagnosticEventKind.WindowClosed, DiagnosticLifecyclePhase.MaintenanceWindow, Stage: DiagnosticWord.From(page), Exit: DiagnosticWord.From(controller.Snapshot.Phase.ToString())));
+            DiagnosticJournal.Write(new LifecycleEvent(DiagnosticEventKind.WindowClosed, DiagnosticLifecyclePhase.MaintenanceWindow, Stage: page, Exit: DiagnosticWord.FromIdentifier(controller.Snapshot.Phase.ToString())));
             DiagnosticJournal.Flush();
             // A background preview window never restores saved geometry.
             if (preview?.Background != true)
@@ -314,7 +314,7 @@ internal sealed partial class InstallerWindow : Window
                     or UnauthorizedAccessException or FileNotFoundException
                     or InvalidOperationException)
             {
-                args.Cancel = true;
+                args.Handled = true;
                 await ShowWindowFailureDialog(e);
             }
         };
@@ -326,10 +326,11 @@ internal sealed partial class InstallerWindow : Window
         language.SelectionChanged += async (_, _) =>
         {
             requested = InstallOperation.None;
-            displayLanguage = language.SelectedTag("zh-CN");
-            PrimaryButtonText = "";
+            displayLanguage = language.Selected("zh-CN");
+            actionLayout = "";
             // The chained assignment sets all three to false.
-            language.IsEnabled = root.IsEnabled = progress.IsIndeterminate = false;
+            language.IsEnabled = progress.IsIndeterminate = false;
+            root.IsHitTestVisible = false;
             catalog.SetDisplayLanguage(displayLanguage);
             if (preview is not null)
                 ApplyDisplayLanguage();
@@ -339,6 +340,8 @@ internal sealed partial class InstallerWindow : Window
                 ApplyTheme();
                 RefreshLabels();
             }
+            language.IsEnabled = true;
+            root.IsHitTestVisible = true;
         };
         language.MinWidth = 108;
         language.FontSize = 12;
@@ -415,7 +418,7 @@ internal sealed partial class InstallerWindow : Window
     private FrameworkElement? nativeFolderRow;
     private InstallerFocus? nativeFocus;
     private readonly Dictionary<string, Button> nativeButtons;
-    private readonly List<(Button, string)> nativeTabs;
+    private readonly List<(Button Tab, string Key)> nativeTabs;
     private string nativeTab;
     private readonly TreeView nativeTree;
     private readonly InstallerParts.FactRowPart nativeFolderFact;
@@ -431,9 +434,92 @@ internal sealed partial class InstallerWindow : Window
     private readonly TextBlock nativeRuntimeNote;
     private readonly TextBlock nativeCacheNote;
     private readonly CheckBox nativePurgeBox;
-    private (string, bool)? nativeCacheInfo;
+    private (string Display, bool Retained)? nativeCacheInfo;
     private int lastTabStops;
     private int lastOffToken;
+    private readonly ICoordinatorClient coordinator;
+
+    /// <summary>
+    /// A preview brings its own coordinator, catalog and native snapshot, so nothing here reaches
+    /// the machine; a live window talks to dallaren-deploy.exe beside the exe.
+    /// </summary>
+    public InstallerWindow(IInstallerController controller, PreviewContext? preview)
+    {
+        this.controller = controller;
+        this.preview = preview;
+        setupOptions = preview?.SetupOptions ?? Program.SetupOptions;
+        resources = new ResourceManager();
+        displayLanguage = preview?.Language ?? controller.Options.Language;
+        nativeObservation = new(preview?.NativeSnapshot ?? InstallationCatalog.Read(), InstallationCatalog.Read);
+        coordinator = (ICoordinatorClient?)preview?.Coordinator
+            ?? new CoordinatorClient(System.IO.Path.Combine(AppContext.BaseDirectory, "dallaren-deploy.exe"));
+        catalog = preview?.EnvironmentCatalog ?? new EnvironmentCatalog(coordinator);
+        catalog.SetDisplayLanguage(displayLanguage);
+        homeCoordinator = coordinator;
+        rowDeadline = preview?.RowDeadline ?? HomeStatusPresentation.RowDeadline;
+        folder = new();
+        progress = new(Text);
+        diagnostic = new() { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        deviceConfig = new();
+        deviceState = new();
+        modeNotice = InstallerTheme.Text("", true);
+        recoverMode = new();
+        nativeLabels = [];
+        nativeOperationNote = InstallerTheme.Text("", true);
+        nativeClientState = InstallerTheme.Text("", true);
+        nativeDeviceState = InstallerTheme.Text("", true);
+        nativeLayout = new();
+        nativeState = new();
+        sessionMode = new() { GroupName = "nativeMode" };
+        serviceMode = new() { GroupName = "nativeMode" };
+        nativeModuleGrid = new() { ColumnSpacing = 12, RowSpacing = 12 };
+        nativeWorkloads = new() { Spacing = 16 };
+        nativeSettings = new() { Spacing = 16 };
+        nativeModeSection = InstallerParts.Section("");
+        nativeButtons = [];
+        nativeTabs = [];
+        nativeTab = "installerEditorModules";
+        nativeTree = new();
+        nativeFolderFact = InstallerParts.FactRow("", "");
+        nativeInstalledFact = InstallerParts.FactRow("", "");
+        nativeInstalledNote = InstallerTheme.Text("", true);
+        nativeMachineFact = InstallerParts.FactRow("", "");
+        nativeRemoval = new() { Spacing = 12 };
+        nativeRemovedHeading = InstallerTheme.Text("");
+        nativeKeptHeading = InstallerTheme.Text("");
+        nativeRemovedList = new() { Spacing = 4 };
+        nativeKeptList = new() { Spacing = 4 };
+        nativeCloseNote = InstallerTheme.Text("", true);
+        nativeRuntimeNote = InstallerTheme.Text("", true);
+        nativeCacheNote = InstallerTheme.Text("", true);
+        nativePurgeBox = new();
+        // Preview records what the taskbar was asked to show instead of touching the shell.
+        previewTaskbar = new();
+        taskbar = new(WindowNative.GetWindowHandle(this), preview is null ? null : () => previewTaskbar);
+        systemTheme = global::Microsoft.UI.System.ThemeSettings.CreateForWindowId(AppWindow.Id);
+        InstallerTheme.SystemHighContrast = systemTheme.HighContrast;
+        systemTheme.Changed += SystemThemeChanged;
+        workspace = new(this, coordinator, Text, setupOptions);
+        overview = new(Text, controller, catalog, () => NativeObserved, NativeAction, NavigateEnvironment,
+            url => coordinator.CallAsync("InspectConnection", new { url }), RequestClose, () => workspace.IsBusy,
+            () => refreshing, HomeNativeStatus, () => workspace.LiveOperationId, ShowHomeFeedback, HomeSignals());
+        // Index 0 is Chinese and 1 is English; selected before BuildShell subscribes.
+        language.Items.Add(new ComboBoxItem { Content = "简体中文", Tag = "zh-CN" });
+        language.Items.Add(new ComboBoxItem { Content = "English", Tag = "en-US" });
+        language.SelectedIndex = displayLanguage == "en-US" ? 1 : 0;
+        if (preview is not null) root.RequestedTheme = preview.Theme == "dark" ? ElementTheme.Dark : ElementTheme.Light;
+        BuildShell();
+        BuildNativeEditor();
+        initialized = true;
+        controller.Changed += Changed;
+        controller.CloseRequested += CloseForEngine;
+        AppWindow.Closing += Closing;
+        ProgressDisplay.Changed += OnProgressChanged;
+        Activated += (_, e) => { if (e.WindowActivationState != WindowActivationState.Deactivated) TaskbarSeen(); };
+        // Loaded runs the startup reconciliation, then the update check and any tool-update resume.
+        root.Loaded += OnLoaded;
+        ShowHome();
+    }
     private void RefreshLabels()
     {
         AutomationProperties.SetName(language, Text("installerLanguage"));
@@ -477,7 +563,7 @@ internal sealed partial class InstallerWindow : Window
     {
         // Runs once, on the first non-Idle snapshot; later snapshots never reapply the startup
         // action.
-        if (startupHandled || value.Phase == InstallPhase.Idle) return;
+        if (startupHandled || value.Phase == InstallPhase.Detecting) return;
         startupHandled = true;
         // If the user has navigated since startup, the revisions differ and the startup action is
         // not forced on them.
@@ -498,7 +584,7 @@ internal sealed partial class InstallerWindow : Window
         // Terminal phases force a fresh native observation, so the install state on screen
         // reflects what the run actually left behind and not an earlier cached read.
         if (value.Phase is InstallPhase.Ready or InstallPhase.Completed or InstallPhase.Cancelled
-            or InstallPhase.Failed or InstallPhase.RollbackRequired)
+            or InstallPhase.Failed or InstallPhase.Unconfirmed)
             await RefreshNativeObservation(fresh: true);
         // Checked again after the await, because the engine may have started closing or switched
         // workflow while the observation refreshed.
@@ -569,7 +655,7 @@ internal sealed partial class InstallerWindow : Window
     }
     private async void NativeAction(string action)
     {
-        DiagnosticJournal.Write(new UiActionEvent((DiagnosticWord)action, (DiagnosticWord)page));
+        DiagnosticJournal.Write(new UiActionEvent((DiagnosticWord)action, (DiagnosticWord)page, UiActionResult.Started));
         await OpenNativeReview(action);
     }
     private void ShowNativeOperation()
@@ -609,4 +695,33 @@ internal sealed partial class InstallerWindow : Window
         try { await NavigateEnvironmentAsync(destination, entry); }
         catch (Exception e) { DiagnosticJournal.Write(UnhandledErrorEvent.From("home-navigation", e)); }
     }
+
+    /// <summary>The header's theme and language buttons and the caption buttons follow the theme.</summary>
+    private void ApplyTheme()
+    {
+        UpdateTheme();
+        UpdateCaptionButtons();
+    }
+
+    /// <summary>Preview has no controller round trip, so a Ready review takes the language here.</summary>
+    private void ApplyDisplayLanguage()
+    {
+        NativeDraftChanged();
+        ApplyTheme();
+        RefreshLabels();
+    }
+
+    private void ChooseLanguage(string tag) => language.SelectedIndex = tag == "en-US" ? 1 : 0;
+
+    /// <summary>Pushes the current caption regions, so emptied ones stop catching drags.</summary>
+    private void SyncCaption() =>
+        InputNonClientPointerSource.GetForWindowId(AppWindow.Id).SetRegionRects(NonClientRegionKind.Caption, captionRegions);
+
+    /// <summary>Leaves a minimised or maximised window in its normal placement as it closes.</summary>
+    private void RestoreWindowGeometry() => (AppWindow.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.Restore();
+
+    /// <summary>The close was kept because cancelling failed; the user is told why.</summary>
+    private Task ShowWindowFailureDialog(Exception exception) =>
+        InstallerDialog.Show(root.XamlRoot, Text("installerFailed"), DialogKind.Info,
+            [InstallerDialog.Paragraph(exception.Message)], null, Text("installerClose"));
 }

@@ -9,15 +9,11 @@ using System.ComponentModel;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using DallaRen.Installer.Diagnostics;
-using DallaRen.Installer.Localization;
-using DallaRen.Installer.Shell;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using InstallerShell;
 
 sealed partial class InstallerWindow
 {
@@ -69,10 +65,10 @@ sealed partial class InstallerWindow
         // Any outcome not listed, including Unreadable, maps to "unreadable".
         string outcome = result.Outcome switch
         {
-            UpdateCheckOutcome.Tool => "tool-update",
-            UpdateCheckOutcome.ToolRequired => "tool-update-required",
-            UpdateCheckOutcome.Client => "client-update",
-            UpdateCheckOutcome.Server => "server-update",
+            UpdateCheckOutcome.ToolUpdate => "tool-update",
+            UpdateCheckOutcome.ToolUpdateRequired => "tool-update-required",
+            UpdateCheckOutcome.ClientUpdate => "client-update",
+            UpdateCheckOutcome.ServerUpdate => "server-update",
             UpdateCheckOutcome.Current => "current",
             UpdateCheckOutcome.NoChannel => "no-channel",
             _ => "unreadable"
@@ -172,7 +168,7 @@ sealed partial class InstallerWindow
         var product = BuildIdentityPresentation.ProductLine(Text, result.Version, result.Channel);
         switch (result.Outcome)
         {
-            case UpdateCheckOutcome.Tool:
+            case UpdateCheckOutcome.ToolUpdate:
                 Notify(
                     "installerCheckUpdatesToolTitle",
                     string.Format(Text("installerCheckUpdatesToolHelp"), product),
@@ -180,35 +176,32 @@ sealed partial class InstallerWindow
                     "installerCheckUpdatesToolHelp",
                     ("installerCheckUpdatesToolAction", () => UpdateToolFromHome(result)));
                 break;
-            case UpdateCheckOutcome.ToolRequired:
+            case UpdateCheckOutcome.ToolUpdateRequired:
                 Notify(
                     "installerWorkflowInstallerUpdateTitle",
                     Text("installerWorkflowInstallerUpdateHelp"),
                     InfoBarSeverity.Warning,
                     "installerWorkflowInstallerUpdateHelp");
                 break;
-            case UpdateCheckOutcome.Client:
+            case UpdateCheckOutcome.ClientUpdate:
                 Notify(
                     "installerCheckUpdatesClientTitle",
                     string.Format(Text("installerCheckUpdatesClientHelp"), product),
                     InfoBarSeverity.Informational,
                     "installerCheckUpdatesClientHelp",
-                    ("installerCheckUpdatesClientAction", () => UpdateChangedProductsAsync(() => UpdateCheckPolicy.Client(result), "home")));
+                    ("installerCheckUpdatesClientAction", () => NativeAction("update-client")));
                 break;
-            case UpdateCheckOutcome.Server:
-                // The labels are joined with a middle dot. The mode "unattended" maps to the
-                // service label, and every other mode maps to the session label.
+            case UpdateCheckOutcome.ServerUpdate:
+                // The servers' row titles are joined with a middle dot.
                 var servers = string.Join(
                     " · ",
-                    result.Servers.Select(server => server.Mode == "unattended"
-                        ? Text("installerMachineModeService")
-                        : Text("installerMachineModeSession")));
+                    result.Servers.Select(server => EnvironmentPresentation.RowTitle(server, Text)));
                 Notify(
                     "installerCheckUpdatesServerTitle",
                     string.Format(Text("installerCheckUpdatesServerHelp"), servers),
                     InfoBarSeverity.Informational,
                     "installerCheckUpdatesServerHelp",
-                    ("installerCheckUpdatesServerAction", () => UpdateChangedProductsAsync(() => UpdateCheckPolicy.Server(result), "home")));
+                    ("installerCheckUpdatesServerAction", () => { if (page == "home") overview.ShowBackend(true); }));
                 break;
             case UpdateCheckOutcome.Current:
                 Notify(
@@ -327,10 +320,7 @@ sealed partial class InstallerWindow
         // coordinator samples to this one run.
         var operation = Guid.NewGuid().ToString("N");
         overview.Frame.ProgressHost.Content = display;
-        // The "from" label is chosen by an ordinal suffix match on the phase key. A key ending in
-        // Retiring gets the previous-installer label, one ending in Recovery gets the recovery
-        // label, and any other key gets the previous-revision label. A null percent shows
-        // indeterminate progress.
+        // A null percent shows indeterminate progress.
         void ShowToolProgress(string phase, int? percent = null)
         {
             // Same-revision repair also traverses the client phase. The stage
@@ -339,27 +329,12 @@ sealed partial class InstallerWindow
                 operation,
                 phase,
                 true,
-                percent,
-                new ProgressSample(
-                    phase,
-                    false,
-                    phase.EndsWith("Retiring", StringComparison.Ordinal)
-                        ? "previousInstallerLabel"
-                        : phase.EndsWith("Recovery", StringComparison.Ordinal)
-                            ? "phaseRecovery"
-                            : "previousRevisionLabel",
-                    "latestRevisionLabel",
-                    percent,
-                    null,
-                    null,
-                    percent.HasValue,
-                    null,
-                    false));
+                percent);
         }
         ShowToolProgress("installerToolUpdatePreparing");
         // The scope forwards coordinator samples to the same display until the method returns. It
         // is disposed only after the finally block and the journal write.
-        using var telemetry = CoordinatorProgressScope.Begin(sample => display.Report(operation, sample));
+        using var telemetry = CoordinatorProgressScope.Begin(sample => display.Report(sample));
         var outcome = UiActionResult.Completed;
         var code = "";
         try
@@ -664,4 +639,11 @@ sealed partial class InstallerWindow
         nativeModuleGrid.SizeChanged += (_, _) => LayoutNativeModules();
         LoadDeviceModePaths();
     }
+
+    /// <summary>Update-check results are home feedback, with the action's label looked up.</summary>
+    void Notify(string titleKey, string message, InfoBarSeverity severity, string hintKey) =>
+        workspace.ShowHomeFeedback(overview.Frame, titleKey, message, severity, hintKey);
+
+    void Notify(string titleKey, string message, InfoBarSeverity severity, string hintKey, (string LabelKey, Action Activate) action) =>
+        workspace.ShowHomeFeedback(overview.Frame, titleKey, message, severity, hintKey, (Text(action.LabelKey), action.Activate));
 }

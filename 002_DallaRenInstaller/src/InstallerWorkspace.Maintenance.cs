@@ -8,6 +8,41 @@ namespace DallaRen.Installer;
 
 internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 {
+    /// <summary>
+    /// The window's flow test: the deployment states, the locked preparation and the late answers,
+    /// with the passed checks (or the failure) proved into output.
+    /// </summary>
+    internal async Task AuditSelectionFlow(string output)
+    {
+        if (coordinator is not PreviewCoordinatorClient fixture)
+            throw new InvalidOperationException("PREVIEW_REQUIRED");
+        var checks = new List<string>();
+        void check(bool ok, string pass)
+        {
+            if (!ok) throw new InvalidOperationException(pass);
+            checks.Add(pass);
+        }
+        // A stale or refused input must end in a coordinator refusal, never in a result.
+        async Task reject(Func<Task> work, string name)
+        {
+            try { await work(); }
+            catch (CoordinatorException) { checks.Add(name); return; }
+            throw new InvalidOperationException(name);
+        }
+        try
+        {
+            await AuditDeploymentState(fixture, check, reject);
+            await AuditInputLock(fixture, check);
+            await AuditDelayedObservations(fixture, check, reject);
+            await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { ok = true, checks, applies = fixture.ApplyCount }));
+        }
+        catch (Exception exception)
+        {
+            await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { ok = false, message = exception.ToString(), checks }));
+            throw;
+        }
+    }
+
     /// <summary>Locks the plan while the preparation runs, through the paths that can end and forget it.</summary>
     async Task AuditInputLock(
         PreviewCoordinatorClient fixture,
@@ -16,7 +51,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         SelectPage("installerResources");
         SetAction("install");
         await LoadReleaseCatalog(false);
-        Invalidate(InvalidationReason.Full, selectDefaults: false);
+        Invalidate(InvalidationReason.Reset, false);
         var module = modules.Keys.FirstOrDefault(ModuleAllowed);
         check(module is not null, "a module can be selected before the locked preparation");
         modules[module!].IsChecked = true;
@@ -259,6 +294,11 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         Action<bool, string> check,
         Func<Func<Task>, string, Task> reject)
     {
+        // Each interleaving holds one coordinator answer while the page moves on, then releases it late.
+        var gate = new ResponseGateScope { fixture = fixture, reject = reject, workspace = this };
+        Task Interleave(string method, Func<Task> work, Func<Task> whileHeld, bool rejectStale, bool failResponse) =>
+            gate.HoldResponseAsync(method, work, whileHeld, rejectStale, failResponse);
+        Task InvokeTargeted(Func<object, Task> call) => call(Target());
         await Interleave("PrepareComposite", Plan, () => Task.CompletedTask, false, false);
         check(draft.Plan is not null
                 && apply.IsEnabled
@@ -337,7 +377,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         check(currentOperation is { } cancelled && Value(cancelled, "state") == "cancelled",
             "older poll cannot regress a newer authoritative observation");
         await Interleave("Cancel",
-            () => InvokeTargeted(_ => coordinator.CancelOperation(new { operationId = operationId.Text }, fixture.Calls.Count)),
+            () => InvokeTargeted(target => coordinator.CallAsync("Cancel", new { target, operationId = operationId.Text })),
             () => Task.CompletedTask, false, false);
         check(currentOperation is { } stillCancelled && Value(stillCancelled, "state") == "running",
             "late command acknowledgement cannot overwrite a newer task observation");

@@ -5,6 +5,34 @@ namespace DallaRen.Installer;
 internal sealed partial class MaintenanceController : IInstallerController
 {
     private static readonly TimeSpan HandOffWait = TimeSpan.FromSeconds(15);
+    private static string BundleUpgradeCode => NativeRemovalSource.BundleFamily;
+    private readonly NativeWorkflowSession workflow = new();
+    /// <summary>
+    /// Flows with the async context, so a Publish on a worker task is tagged with the flow that
+    /// started it rather than whatever stamp is current later.
+    /// </summary>
+    private readonly AsyncLocal<NativeWorkflowStamp?> publication = new();
+    private readonly Func<ICoordinatorClient> connect;
+    private NativeServicingSelection? selection;
+    private string? nativeLogPath;
+    private NativeInstallationSnapshot observed = new(default, new("client", false),
+        new("device-service", false), new("maintenance", false));
+    private CancellationTokenSource? cancellation;
+    private int active, nativeExecuting, launchedProcessId;
+    private bool installedClient, installedDevice;
+    private List<RegisteredDelivery> registered = [];
+    private string? cachedBundle, cachedBundleCode, cachedRevision;
+    public InstallOptions Options { get; private set; } = new(InstallerPolicy.DefaultInstallFolder(), false,
+        InstallerPolicy.NormalizeLanguage(System.Globalization.CultureInfo.CurrentUICulture.Name), false, false, "session");
+
+    /// <summary>
+    /// The coordinator is opened per request; tests pass a factory for the preview coordinator.
+    /// </summary>
+    public MaintenanceController(Func<ICoordinatorClient>? coordinator = null)
+    {
+        connect = coordinator ?? (() => new CoordinatorClient(Path.Combine(AppContext.BaseDirectory, "dallaren-deploy.exe")));
+        workflow.Changed += value => Changed?.Invoke(value);
+    }
     public event Action<InstallSnapshot>? Changed;
     public event Action? CloseRequested;
     public NativeWorkflowSession NativeWorkflow => workflow;
@@ -45,7 +73,7 @@ internal sealed partial class MaintenanceController : IInstallerController
             // A native child is running; cancelling is refused until nativeExecuting is cleared.
             if (Volatile.Read(in nativeExecuting) != 0) return false;
             var phase = Snapshot.Phase;
-            return phase is not (InstallPhase.Success or InstallPhase.RestartRequired or InstallPhase.Failure
+            return phase is not (InstallPhase.Success or InstallPhase.RestartRequired or InstallPhase.Unconfirmed
                 or InstallPhase.Cancelling);
         }
     }
@@ -90,7 +118,7 @@ internal sealed partial class MaintenanceController : IInstallerController
         if (Interlocked.CompareExchange(ref active, 1, 0) != 0) return NativeCommandResult.Busy;
         // A refreshing retry is used only after a PREPARATION_STATE_UNCONFIRMED failure, once the
         // coordinator reports preparation settled.
-        var refresh = Snapshot.Phase == InstallPhase.Failure
+        var refresh = Snapshot.Phase == InstallPhase.Unconfirmed
             && Snapshot.ErrorCode == "PREPARATION_STATE_UNCONFIRMED"
             && CoordinatorClient.IsPreparationSettled(
                 Path.Combine(AppContext.BaseDirectory, "dallaren-deploy.exe"));
@@ -144,7 +172,7 @@ internal sealed partial class MaintenanceController : IInstallerController
             if ((repair || !NativeRemovalSource.IsRemoval(request.Operation, Options))
                 && request.InstallationIdentity.Length != 0)
             {
-                await using var coordinator = new CoordinatorClient(Path.Combine(AppContext.BaseDirectory, "dallaren-deploy.exe"));
+                await using var coordinator = connect();
                 var resolved = await NativeServicingSelection.Resolve(
                     coordinator,
                     Program.SetupOptions,
@@ -184,7 +212,7 @@ internal sealed partial class MaintenanceController : IInstallerController
         var code = SourceError(error);
         var value = Snapshot with
         {
-            Phase = code == "PREPARATION_STATE_UNCONFIRMED" ? InstallPhase.Failure : InstallPhase.Broken,
+            Phase = code == "PREPARATION_STATE_UNCONFIRMED" ? InstallPhase.Unconfirmed : InstallPhase.Broken,
             MessageKey = code == "PREPARATION_STATE_UNCONFIRMED"
                 ? "installerNativePreparationUnconfirmed"
                 : Snapshot.Operation == InstallOperation.Update
@@ -289,6 +317,14 @@ internal sealed partial class MaintenanceController : IInstallerController
         }
     }
     public void SetOptions(InstallOptions options) => UpdateReview(options);
+    /// <summary>
+    /// The language travels in Options, so the next native child starts in it.
+    /// </summary>
+    public Task<InstallSnapshot> SetDisplayLanguageAsync(string language)
+    {
+        Options = Options with { Language = InstallerPolicy.NormalizeLanguage(language) };
+        return Task.FromResult(Snapshot);
+    }
     public NativeCommandResult UpdateReview(InstallOptions options)
     {
         if (Volatile.Read(in active) != 0) return NativeCommandResult.Busy;
@@ -300,7 +336,7 @@ internal sealed partial class MaintenanceController : IInstallerController
             DesktopShortcut = Options.DesktopShortcut,
         };
         var result = workflow.UpdateReview(options);
-        if (result is NativeCommandResult.Accepted or NativeCommandResult.ReviewStale) Options = options;
+        if (result is NativeCommandResult.Accepted or NativeCommandResult.StaleReview) Options = options;
         return result;
     }
     public void Start(InstallOperation operation)
@@ -642,7 +678,7 @@ internal sealed partial class MaintenanceController : IInstallerController
         {
             Publish(Snapshot with
             {
-                Phase = InstallPhase.Removing,
+                Phase = InstallPhase.Executing,
                 MessageKey = "installerNativeUninstalling",
                 Progress = null,
                 NativeProgress = null,
@@ -653,7 +689,7 @@ internal sealed partial class MaintenanceController : IInstallerController
                 string attempt = stamp.ProgressId + "-" + step.ToString();
                 DiagnosticJournal.Write(new NativeLaunchEvent(
                     attempt,
-                    NativeLaunchKind.NativeRemoval,
+                    NativeLaunchKind.ReleaseDelivery,
                     start.FileName,
                     null,
                     true,
@@ -670,7 +706,7 @@ internal sealed partial class MaintenanceController : IInstallerController
                 await child.WaitForExitAsync();
                 DiagnosticJournal.Write(NativeExitEvent.Of(
                     attempt,
-                    NativeLaunchKind.NativeRemoval,
+                    NativeLaunchKind.ReleaseDelivery,
                     child.ExitCode,
                     clock.ElapsedMilliseconds,
                     nativeLogPath), attempt);
@@ -720,7 +756,7 @@ internal sealed partial class MaintenanceController : IInstallerController
         {
             Publish(Snapshot with
             {
-                Phase = InstallPhase.Removing,
+                Phase = InstallPhase.Executing,
                 MessageKey = "installerNativeOpeningUninstaller",
                 Progress = null,
                 NativeProgress = null,
@@ -731,7 +767,7 @@ internal sealed partial class MaintenanceController : IInstallerController
                 string attempt = stamp.ProgressId + "-" + step.ToString();
                 DiagnosticJournal.Write(new NativeLaunchEvent(
                     attempt,
-                    NativeLaunchKind.NativeHandOff,
+                    NativeLaunchKind.HandoffUninstall,
                     start.FileName,
                     null,
                     true,
@@ -762,7 +798,7 @@ internal sealed partial class MaintenanceController : IInstallerController
                 // exit code.
                 DiagnosticJournal.Write(NativeExitEvent.Of(
                     attempt,
-                    NativeLaunchKind.NativeHandOff,
+                    NativeLaunchKind.HandoffUninstall,
                     child.ExitCode,
                     clock.ElapsedMilliseconds,
                     nativeLogPath), attempt);
@@ -772,7 +808,8 @@ internal sealed partial class MaintenanceController : IInstallerController
                     Options,
                     () => Task.FromResult(child.ExitCode),
                     InstallationCatalog.Read,
-                    Publish);
+                    Publish,
+                    token);
                 return false;
             }
         }
@@ -787,7 +824,7 @@ internal sealed partial class MaintenanceController : IInstallerController
             NativeClientSource source;
             using (CoordinatorProgressScope.Begin(ReportNativePreparation))
             {
-                await using var coordinator = new CoordinatorClient(Path.Combine(AppContext.BaseDirectory, "dallaren-deploy.exe"));
+                await using var coordinator = connect();
                 source = await NativeClientSource.Prepare(
                     coordinator,
                     Program.SetupOptions,
@@ -816,11 +853,11 @@ internal sealed partial class MaintenanceController : IInstallerController
                 ? reviewed.MatchesInstallation(state)
                 : source.MatchesInstallation(state);
             if (!stillMatches) throw new InvalidDataException("NATIVE_STATE_CHANGED");
-            // The update must still be Available at launch; if the catalog now reads as current
+            // The update must still be Newer at launch; if the catalog now reads as current
             // the run stops with NATIVE_ALREADY_CURRENT.
             if (reviewed.Purpose == "update-client"
                 && NativeUpdatePolicy.Judge(reviewed.Receipt, state)
-                    != NativeUpdateVerdict.Available)
+                    != NativeUpdateVerdict.Newer)
                 throw new InvalidDataException("NATIVE_ALREADY_CURRENT");
             var start = new System.Diagnostics.ProcessStartInfo(source.Executable) { UseShellExecute = true };
             foreach (var argument in NativeSelectionPolicy.BackgroundArguments(operation, Options)) start.ArgumentList.Add(argument);
@@ -855,7 +892,7 @@ internal sealed partial class MaintenanceController : IInstallerController
             NativeClientSource source;
             using (CoordinatorProgressScope.Begin(ReportNativePreparation))
             {
-                await using var coordinator = new CoordinatorClient(Path.Combine(AppContext.BaseDirectory, "dallaren-deploy.exe"));
+                await using var coordinator = connect();
                 source = await NativeClientSource.Prepare(
                     coordinator,
                     Program.SetupOptions,
@@ -957,7 +994,7 @@ internal sealed partial class MaintenanceController : IInstallerController
                     var launched = DateTimeOffset.Now;
                     DiagnosticJournal.Write(new NativeLaunchEvent(
                         stamp.ProgressId,
-                        NativeLaunchKind.Native,
+                        NativeLaunchKind.ExecuteNative,
                         start.FileName,
                         sha256,
                         true,
@@ -972,7 +1009,7 @@ internal sealed partial class MaintenanceController : IInstallerController
                     childExit = child.ExitCode;
                     DiagnosticJournal.Write(NativeExitEvent.Of(
                         stamp.ProgressId,
-                        NativeLaunchKind.Native,
+                        NativeLaunchKind.ExecuteNative,
                         child.ExitCode,
                         childElapsed,
                         nativeLogPath), stamp.ProgressId);
@@ -1214,7 +1251,7 @@ internal sealed partial class MaintenanceController : IInstallerController
         }
     }
 
-    private void ReportNativePreparation(Coordination.ProgressSample sample)
+    private void ReportNativePreparation(ProgressSample sample)
     {
         // Telemetry belongs only to Preparing; Publish strips it from every other phase.
         if (Snapshot.Phase == InstallPhase.Preparing)

@@ -36,7 +36,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             DiagnosticJournal.Write(new UiActionEvent(
                 actionWord,
                 CurrentPage,
-                UiActionResult.Refused,
+                UiActionResult.Busy,
                 default,
                 default,
                 default,
@@ -46,7 +46,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         if (exclusive) servicesObservation++;
         using var diagnosticScope = DiagnosticScope.Begin(actionWord, CurrentPage);
         var clock = Stopwatch.StartNew();
-        var result = UiActionResult.Succeeded;
+        var result = UiActionResult.Completed;
         string resultCode = "";
         string? statusKey = busyKey;
         if (exclusive)
@@ -65,28 +65,16 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // of whichever exclusive command set it last.
         string? progressRequest = requestProgressId;
         using var progressScope = CoordinatorProgressScope.Begin(
-            sample => DispatcherQueue.TryEnqueue(() =>
+            sample => window.DispatcherQueue.TryEnqueue(() =>
             {
                 // Samples arrive through the dispatcher queue, possibly after the command ended.
-                // The guard drops them once closed, after a newer command, or for another commit.
-                // ApplyProgress is evaluated before the exclusive test, so non-exclusive runs
-                // still apply samples but never update the request bar.
+                // The guard drops them once closed or after a newer command; only an exclusive
+                // command's request bar shows them.
                 if (!closed
                     && progressRequest == requestProgressId
-                    && sample.Commit == progressCommit
-                    && ApplyProgress(sample)
                     && exclusive)
                 {
-                    requestProgress.Update(
-                        progressRequest,
-                        statusKey,
-                        commandActive,
-                        requestReceivedTotalBytes,
-                        sample,
-                        RequestBarVisible,
-                        requestProgressTimeoutAt,
-                        requestProgressRejecting,
-                        requestProgressRejectionAt);
+                    requestProgress.Report(sample);
                 }
             }));
         if (CurrentPage == "installerOperations") { RenderOperationControls(); RenderTaskEditor(); }
@@ -138,7 +126,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             result = !ShowsModification && !reportAlways
                 ? UiActionResult.Abandoned
                 : error.Code == "NO_CHANGES"
-                ? UiActionResult.Unchanged
+                ? UiActionResult.NoChanges
                 : error.Code == "AUTHORIZATION_CANCELLED"
                 ? UiActionResult.Cancelled : UiActionResult.Failed;
             resultCode = error.Code;
@@ -185,11 +173,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             if (UsabilityPresentation.RuntimeUnavailable(error.Code))
             {
                 feedbackSeverity = InfoBarSeverity.Informational;
-                feedbackAction = ("installerHomeBack", () =>
-                {
-                    CleanupAction = null;
-                    ShowPage("installerHome");
-                });
+                // Back leaves the stopped runtime's page for home, as every page's Back does.
+                feedbackAction = ("installerHomeBack", () => BackRequested?.Invoke());
             }
             // The target page shows the failure only if the target was not edited during the call.
             // HOST_KEY_CONFIRMATION_REQUIRED is excluded because it reaches this point only after
@@ -226,7 +211,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 (string, Action)? noticeAction = null;
                 if (UpdateChannelPolicy.NoticeAction(error.Code, Selected(releaseChannel, ""))
                     is { } noticeChoice)
-                    noticeAction = (noticeChoice.Label,
+                    noticeAction = (noticeChoice.KeyOrLiteral,
                         () => SwitchReleaseChannel(noticeChoice.Channel));
                 ShowFeedbackKeys(noticeKey, noticeHint, InfoBarSeverity.Informational, noticeAction);
             }
@@ -285,7 +270,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                     var connectionFailure = ConnectionCheckPresentation.Failure(error.Code);
                     ShowPage(connectionFailure?.Title
                         ?? "installerWorkflowConnectionNotConfirmed");
-                    feedbackHint = connectionFailure?.Help;
+                    feedbackHint = connectionFailure?.Hint;
                 }
                 else if (CoordinatorFailurePresentation.Keys(
                     error.Code,
@@ -317,7 +302,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                         // The exit is started and not awaited. ExitClientAndContinue shows its own
                         // outcome in the feedback bar.
                         feedbackAction = ("installerExitAndContinue",
-                            () => _ = ExitClientAndContinue(running.InstallFolder));
+                            new Action(() => _ = ExitClientAndContinue(running.Folder)));
                     }
                 }
                 else
@@ -487,6 +472,28 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// A command's outcome is shown only while the workspace is open; once closed, nothing is
+    /// left to show it and the run counts as abandoned.
+    /// </summary>
+    private bool ShowsModification => !closed;
+
+    /// <summary>
+    /// Says a command's outcome in the status line by its text key. Run compares that line with
+    /// the busy and ready texts to tell whether a failure was shown.
+    /// </summary>
+    private void ShowPage(string key) => status.Text = text(key);
+
+    /// <summary>
+    /// A channel notice's remedy chooses the channel as the operator would, so the choice is
+    /// remembered and that channel's catalog loads.
+    /// </summary>
+    private void SwitchReleaseChannel(string channel)
+    {
+        if (releaseChannel.Items.OfType<ComboBoxItem>().FirstOrDefault(item => (string?)item.Tag == channel) is { } choice)
+            releaseChannel.SelectedItem = choice;
+    }
+
     private string CurrentOutcomeKey() =>
         ReleaseOutcome.KeyOf(ReleaseCatalogKey, Action, SelectedModules());
 
@@ -601,7 +608,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     {
         var picker = new FolderPicker();
         picker.FileTypeFilter.Add("*");
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(owner));
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(window));
         return (await picker.PickSingleFolderAsync())?.Path;
     }
 
@@ -609,7 +616,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     {
         var picker = new FileOpenPicker();
         picker.FileTypeFilter.Add("*");
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(owner));
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(window));
         return (await picker.PickSingleFileAsync())?.Path;
     }
 
@@ -672,13 +679,13 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         if (closed || target != targetRevision || revision != draft.Revision
             || selected != releaseDirectory.Text.Trim()
             || baseDirectory != baseReleaseDirectory.Text.Trim())
-            throw StaleInput.Changed(StaleInputSite.CandidateInspection,
+            throw StaleInput.Changed(StaleInputSite.InspectRelease,
                 StaleInput.Of((closed, StaleInputChange.Closed),
                     (target != targetRevision, StaleInputChange.Target),
                     (revision != draft.Revision, StaleInputChange.Draft),
                     (selected != releaseDirectory.Text.Trim()
                         || baseDirectory != baseReleaseDirectory.Text.Trim(),
-                        StaleInputChange.Relationship)));
+                        StaleInputChange.Directory)));
         string normalized = Value(result, "releaseDirectory");
         // Only a non-empty path that differs from the text replaces it.
         if (normalized.Length > 0 && normalized != releaseDirectory.Text)
@@ -709,7 +716,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         {
             JsonElement result = await coordinator.CallAsync("Inspect", new { target, credentials = Credentials() });
             if (closed || revision != targetRevision)
-                throw StaleInput.Changed(StaleInputSite.TargetInspection,
+                throw StaleInput.Changed(StaleInputSite.Inspect,
                     StaleInput.Of((closed, StaleInputChange.Closed),
                         (revision != targetRevision, StaleInputChange.Target)));
             SetInspection(result);
@@ -720,7 +727,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             // prompt does not leave it spinning.
             if (!closed && revision == targetRevision && backupList == BackupListState.Loading)
             {
-                backupList = BackupListState.Unloaded;
+                backupList = BackupListState.NotRead;
                 RenderBackup();
             }
             throw;
@@ -751,7 +758,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                     : exception is IOException
                     ? "CONNECTION_UNAVAILABLE" : "INSPECTION_FAILED";
                 TargetUnreachable?.Invoke(target, targetErrorCode);
-                refused = ShowBackupReadFailure(targetErrorCode);
+                refused = ShowBackupReadFailure(targetErrorCode, "");
             }
             if (refused) throw new ShownRefusal(targetErrorCode);
             throw;

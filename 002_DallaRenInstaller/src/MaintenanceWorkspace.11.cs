@@ -14,7 +14,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     /// </summary>
     bool ShowBackupReadFailure(string code, string safeMessage)
     {
-        backupList = BackupListState.Failure;
+        backupList = BackupListState.Failed;
         backupFailureCode = code;
         // The flag makes SelectBackup ignore the selection-changed events that clearing the lists
         // raises.
@@ -46,7 +46,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         JsonElement result = await coordinator.CallAsync("PrepareTools", new { target = Target(), credentials = Credentials() }, cancellation);
         cancellation.ThrowIfCancellationRequested();
         // A result for a changed or closed target is thrown away as stale and never applied.
-        if (closed || revision != targetRevision) throw StaleInput.Changed(StaleInputSite.TargetMutation, StaleInput.Of((closed, StaleInputChange.Closed), (revision != targetRevision, StaleInputChange.Target)));
+        if (closed || revision != targetRevision) throw StaleInput.Changed(StaleInputSite.PrepareTools, StaleInput.Of((closed, StaleInputChange.Closed), (revision != targetRevision, StaleInputChange.Target)));
         SetInspection(result);
     }
 
@@ -103,10 +103,10 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 selectedBackup = backup;
             }
         }
-        backupList = BackupListState.Ready; backupFailureCode = "";
+        backupList = BackupListState.Loaded; backupFailureCode = "";
         // When the earlier backup is gone, the first one may be picked, and then all of its
         // covered modules are preselected.
-        if (selectedBackup == null && BackupListPresentation.AutoSelects(backupList, backupData.Count)) { backups.SelectedItem = backups.Items[0]; selectedBackup = backupData[0]; selection = selectedBackup.CoveredModules; }
+        if (selectedBackup == null && BackupListPresentation.AutoSelects(backupList, backupData.Count)) { backups.SelectedItem = backups.Items[0]; selectedBackup = backupData[0]; selection = [.. selectedBackup.CoveredModules]; }
         updatingBackup = false;
         PopulateRestoreModules(selection);
         // The confirmation survives only if the same fingerprint is selected again and it was
@@ -130,7 +130,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         selectedBackup = backupData.FirstOrDefault(backup => backup.Id == Selected(backups));
         confirmRestore.IsChecked = false;
         PopulateRestoreModules(selectedBackup?.CoveredModules ?? []);
-        Invalidate(InvalidationReason.RestoreInput, UserInput);
+        Invalidate(InvalidationReason.Restore, UserInput);
         RenderBackup();
         RenderActions();
     }
@@ -171,14 +171,14 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         var listText = BackupListPresentation.Say(backupList, backupData.Count, backupFailureCode, restorable, text);
         backupListLine.Visibility = listText.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         if (listText.Length > 0) backupListLine.Set(BackupListPresentation.Kind(backupList, backupFailureCode), listText, null);
-        backups.IsEnabled = backupList == BackupListState.Ready && backupData.Count > 0 && !commandActive;
+        backups.IsEnabled = backupList == BackupListState.Loaded && backupData.Count > 0 && !commandActive;
         if (refreshBackups != null) refreshBackups.IsEnabled = BackupListPresentation.ControlsEnabled(backupList) && !commandActive;
         if (restorePlan != null) restorePlan.Visibility = restorable ? Visibility.Visible : Visibility.Collapsed;
         restoreSelectionPanel.Visibility = confirmRestore.Visibility = restorable && selectedBackup != null ? Visibility.Visible : Visibility.Collapsed;
         backupFacts.Children.Clear(); backupCoverage.Text = "";
         // In the failure state, the technical text holds the failure detail from
         // ShowBackupReadFailure, so it is kept.
-        if (backupList != BackupListState.Failure) backupTechnical.Text = "";
+        if (backupList != BackupListState.Failed) backupTechnical.Text = "";
         if (selectedBackup == null) { restoreImpact.Text = ""; if (backupDetailsExpander != null) backupDetailsExpander.Visibility = backupTechnical.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible; RenderUtilityContext(); return; }
         backupFacts.Children.Add(InstallerParts.FactRow(text("installerBackupTime"), RuntimeBackupPresentation.LocalTime(selectedBackup.CreatedAt)));
         // Module lines are joined with newlines, with no leading one on the first.

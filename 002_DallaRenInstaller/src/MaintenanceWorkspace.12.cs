@@ -1,9 +1,6 @@
 using Windows.ApplicationModel.DataTransfer;
-using DallaRen.Installer.Core;
 using Windows.Media.Core;
 using Windows.Storage.Pickers;
-using Windows.Win32;
-using Windows.Win32.Foundation;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -56,7 +53,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
         DiagnosticJournal.Write(new UiActionEvent(
             "cancel-task-dialog",
             CurrentPage,
-            confirmed ? UiActionResult.Submitted : UiActionResult.Cancelled));
+            confirmed ? UiActionResult.Accepted : UiActionResult.Cancelled));
         if (!confirmed) {
             return;
         }
@@ -93,7 +90,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
 
     public Task RequestCancelPreparation() =>
         CanCancelPreparation()
-            ? Run(ConfirmCancelPreparation, busy: true, "cancel-preparation", false, "installerBusyCancelPreparation")
+            ? Run(ConfirmCancelPreparation, exclusive: true, "cancel-preparation", false, "installerBusyCancelPreparation")
             : Task.CompletedTask;
 
     private async Task ConfirmCancelPreparation() {
@@ -239,7 +236,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
         line.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(line);
         var holder = new StackPanel();
-        var button = AddButton(holder, key, action, primary: true);
+        var button = AddButton(holder, key, action);
+        InstallerTheme.Emphasis(button, true);
         button.MinWidth = 144;
         // The button sits in the auto-width second column, and the hint takes the remaining width.
         Grid.SetColumn(holder, 1);
@@ -274,12 +272,12 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
             progressKey,
             TaskProgressPresentation.ProgressPhaseText(
                 record, operationConnected, completionReadbackVerified, completionChecking, text, unanswered),
-            progressRunning: active || confirming,
-            percent: state == "completed" && completionReadbackVerified ? 100 : null,
-            finish: !ActivationInFlight(state),
+            running: active || confirming,
+            percentage: state == "completed" && completionReadbackVerified ? 100 : null,
+            visible: !ActivationInFlight(state),
             createdAt: ProgressEstimator.CreatedAt(record),
-            stopped: TaskProgressPresentation.Stopped(state),
-            updatedAt: ProgressEstimator.UpdatedAt(record));
+            failed: TaskProgressPresentation.Stopped(state),
+            endedAt: ProgressEstimator.UpdatedAt(record));
         UpdateRequestBar();
     }
 

@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
-using DallaRen.Installer.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,9 +52,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
       operationSummary.Text = text(TaskStateWording.Title(state, false, false, false, false, false, false, unanswered, ""));
       // A pending answer leaves the next line empty. A settled cancellation takes precedence over
       // the reading and missing hints.
-      operationNext.Text = unanswered == TaskUnanswered.Pending ? ""
+      operationNext.Text = unanswered == TaskUnanswered.Reading ? ""
         : text(cancellationSettled ? "installerNewPlanRequired"
-            : unanswered == TaskUnanswered.Reading ? "installerWorkflowPollRetryingHint"
+            : unanswered == TaskUnanswered.Retrying ? "installerWorkflowPollRetryingHint"
             : unanswered == TaskUnanswered.Missing ? "installerTaskMissingHint"
             : "installerWorkflowReconnectHint");
     } else if (cancellationUncertain && currentOperation is { } uncertainOperation2) {
@@ -99,7 +98,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
         && installOperation.TryGetProperty("plan", out var installPlan)
         && Value(installPlan, "action") == "install";
       operationSummary.Text = text(TaskStateWording.Title("completed", true, completionReadbackVerified,
-        completionChecking, false, false, installUpdate, TaskUnanswered.None, ""));
+        completionChecking, false, false, installUpdate, TaskUnanswered.Lost, ""));
       operationNext.Text = text(completionVerified ? "installerEditorReadbackConfirmed"
         : (completionReadbackVerified ? "installerUxCompletedConnectionPending"
         : (completionChecking ? "installerWorkflowCompletedHint"
@@ -163,8 +162,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
     // The reconnect texts are cleared whenever the block is hidden, so a stale error cannot
     // reappear with it.
     if (!operationConnected && !awaitingAnswer && reconnectFailure is { } reconnectError) {
-      var presentation = TaskNavigationPolicy.ReconnectFailure(reconnectError.CauseData,
-        reconnectError.OccurredAt, text);
+      var presentation = TaskNavigationPolicy.ReconnectFailure(reconnectError.Code,
+        reconnectError.Observed, text);
       reconnectLine.Text = presentation.Line;
       reconnectCode.Text = presentation.Code;
       reconnectBlock.Visibility = Visibility.Visible;
@@ -175,7 +174,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
     }
     operationLayout.Notice.Text = "";
     taskNotice.Text = !operationConnected
-      ? (unanswered == TaskUnanswered.None || unanswered == TaskUnanswered.Reading
+      ? (unanswered == TaskUnanswered.Lost || unanswered == TaskUnanswered.Retrying
         ? text("installerEditorUnknownHint") : "")
       : (completed
         ? text(completionReadbackVerified ? "installerWorkflowConnectClientHint"

@@ -54,7 +54,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             // The operation id and target revision were captured before the await. If the operator
             // moved to another target meanwhile, this result belongs to the old one and is dropped
             // without touching the page.
-            if (!CurrentTarget(observedOperationId, observedRevision)) return;
+            if (!StillObserving(observedOperationId, observedRevision)) return;
             // Authoritative readback before any maintenance fact: the coordinator's
             // own digest when present, else the decisions the change actually
             // applied (their digests live only in its records), and either way the
@@ -72,7 +72,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             // "completed, connection pending" apart from a readback that failed outright.
             completionReadbackVerified = true;
             await EnsureOnboarding(record, observed);
-            if (!CurrentTarget(observedOperationId, observedRevision)) return;
+            if (!StillObserving(observedOperationId, observedRevision)) return;
             // The console product needs its URL verified through the coordinator.
             // Readbacks without a server module carry no such URL; the field
             // stays untouched then.
@@ -94,7 +94,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 // The call is also dropped if the URL field was edited while it ran, so a
                 // verification is never credited to an address other than the one that was
                 // checked.
-                if (!CurrentTarget(observedOperationId, observedRevision) || connectionUrl.Text.Trim() != address)
+                if (!StillObserving(observedOperationId, observedRevision) || connectionUrl.Text.Trim() != address)
                     return;
                 if (!MaintenancePresentation.ConnectionVerified(result, Value(env, "id"),
                     Value(env.GetProperty("modules").GetProperty("server"), "version")))
@@ -110,7 +110,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             {
                 try { await refreshClientLaunch(); }
                 catch (Exception) { /* derived status */ }
-                if (!CurrentTarget(observedOperationId, observedRevision)) return;
+                if (!StillObserving(observedOperationId, observedRevision)) return;
             }
             // Completion counts as verified only after the readback, any console check and the
             // refresh have passed for the same target.
@@ -135,14 +135,14 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                     CancellationToken.None);
                 // The inspection is bound to the session digest the change stamped, and it is
                 // applied only while that target is still current.
-                if (CurrentTarget(observedOperationId, observedRevision))
+                if (StillObserving(observedOperationId, observedRevision))
                     change.ObserveInspection(change.Stamp.SessionDigest, superseded);
             }
             catch (CoordinatorException) { /* visible carriers stay at their prior state */ }
         }
         catch (CoordinatorException ex)
         {
-            if (CurrentTarget(observedOperationId, observedRevision))
+            if (StillObserving(observedOperationId, observedRevision))
             {
                 // Completed on the coordinator, but the console stays
                 // unreachable: the change is persisted, the connection is
@@ -162,7 +162,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         }
         catch
         {
-            if (CurrentTarget(observedOperationId, observedRevision))
+            if (StillObserving(observedOperationId, observedRevision))
                 readbackFacts.Text = text(completionReadbackVerified
                     ? "installerUxCompletedConnectionPending" : "installerEditorReadbackFailed");
         }
@@ -173,9 +173,13 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             if (observation == completionObservationRevision)
                 completionChecking = false;
             // The editor is re-rendered only for the target this check observed.
-            if (CurrentTarget(observedOperationId, observedRevision)) RenderTaskEditor();
+            if (StillObserving(observedOperationId, observedRevision)) RenderTaskEditor();
         }
     }
+    /// <summary>A reply still belongs on screen only for the task and target it was asked about.</summary>
+    private bool StillObserving(string observedOperationId, int observedRevision) =>
+        !closed && operationId.Text == observedOperationId && targetRevision == observedRevision;
+
     private void InstallPreviewProcessGuard()
     {
         // The flag is reset so an exit requested by an earlier preview does not clear the new

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using DallaRen.Installer.Diagnostics;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
@@ -292,6 +291,76 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Preview only: the first-run card as a fresh completed deployment with or without AI shows it,
+    /// against a fixture whose first administrator is in the given state.
+    /// </summary>
+    private async Task ShowOnboarding(bool ai, string administratorState)
+    {
+        var fixture = Fixture;
+        await StopOnboardingAsync();
+        fixture.FirstAdministratorState = administratorState;
+        var target = fixture.LocalTarget;
+        var identity = new OnboardingTarget(target, "preview-env-" + Value(target, "id"), operationId.Text, ai);
+        var binding = new InstallerBindingSession(coordinator, identity, () => new
+        {
+            identity.EnvironmentId,
+            Target = target,
+            Credentials = Credentials(),
+            OperationId = identity.OperationId
+        }, null);
+        var flow = new FirstRunOnboarding(coordinator, identity, () => new { }, binding,
+            uri => previewBindingBrowser(uri));
+        onboarding = flow;
+        // The binding watch answers off the UI thread; the card is drawn on it.
+        flow.Changed += () =>
+        {
+            if (window.DispatcherQueue.HasThreadAccess) RenderOnboarding();
+            else window.DispatcherQueue.TryEnqueue(RenderOnboarding);
+        };
+        SelectPage("installerOperations");
+        operationConnected = completionReadbackVerified = true;
+        await flow.CheckAsync();
+        RenderOnboarding();
+    }
+
+    /// <summary>
+    /// Preview only: keeps the card that only a verified completion shows on screen, and types the
+    /// preview administrator back in as an operator would before the next submit.
+    /// </summary>
+    private void KeepCompletionOnlySurfaceVisible()
+    {
+        operationConnected = completionReadbackVerified = true;
+        setupUsername.Text = "preview-admin";
+        setupPassword.Password = setupConfirmation.Password = "Preview-only-42";
+        RenderOnboarding();
+    }
+
+    /// <summary>
+    /// Preview only: a binding an earlier installer session left pending on the server, reopened by
+    /// a fresh wizard whose own session has not been authorized yet.
+    /// </summary>
+    private async Task ReopenPendingOnboarding()
+    {
+        await StopOnboardingAsync();
+        var target = Fixture.LocalTarget;
+        var earlier = new { target, environmentId = "preview-env-" + Value(target, "id"), operationId = operationId.Text };
+        await coordinator.CallAsync("AuthorizeAIBinding", earlier);
+        await coordinator.CallAsync("StartAIBinding", earlier);
+        await ShowOnboarding(true, "initialized");
+    }
+
+    /// <summary>
+    /// Preview only: the exit question of PrepareOnboardingExitAsync answered by the audit. Leaving
+    /// is consent to go, never a receipt that the binding was cancelled.
+    /// </summary>
+    private async Task<bool> StopOnboardingWithExitChoice(bool exit)
+    {
+        if (await StopOnboardingAsync()) return true;
+        onboardingExitAcknowledged = exit;
+        return exit;
+    }
+
     public async Task AuditProductVersions(string output)
     {
         if (coordinator is not PreviewCoordinatorClient fixture)
@@ -311,7 +380,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         try
         {
             await AuditProductTargetTools(fixture, check);
-            await AuditBackgroundProductSelection(fixture, check);
+            await VerifyProductSelectionAsync(fixture, check);
             await File.WriteAllTextAsync(output, JsonSerializer.Serialize(new { ok = true, checks }, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception exception)
@@ -350,7 +419,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             check(productSelectionValid && productCurrentVersion == "0.6.0", "fresh tool readback restores installed version and enables upgrade selection");
 
             start = fixture.Calls.Count;
-            await LoadReleaseCatalog(manual: true);
+            await LoadReleaseCatalog(userEdit: true);
             // A refresh after a successful preparation must reuse the tools already in place.
             check(!fixture.Calls.Skip(start).Contains("PrepareTools"), "ready target tools are not uploaded again on refresh");
 
@@ -360,7 +429,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             start = fixture.Calls.Count;
             try
             {
-                await LoadReleaseCatalog(manual: true);
+                await LoadReleaseCatalog(userEdit: true);
                 // Reached only if the load succeeded. This exception is not caught by the filter
                 // below, so it fails the audit.
                 throw new InvalidOperationException("failed tool preparation was accepted");
@@ -370,7 +439,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             }
             check(!fixture.Calls.Skip(start).Contains("ListProductReleases") && !productSelectionValid && !draft.Plan.HasValue, "failed preparation stops product reads and clears actionable plans");
             fixture.TargetToolsFailure = null;
-            await LoadReleaseCatalog(manual: true);
+            await LoadReleaseCatalog(userEdit: true);
             check(productSelectionValid, "retry prepares the tools and recovers version selection");
         }
 
@@ -394,7 +463,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 entered.TrySetResult();
                 return reply.Task;
             };
-            Task load = LoadReleaseCatalog(manual: true);
+            Task load = LoadReleaseCatalog(userEdit: true);
             try
             {
                 await entered.Task.WaitAsync(TimeSpan.FromSeconds(10));

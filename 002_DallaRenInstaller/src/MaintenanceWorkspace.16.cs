@@ -1,5 +1,4 @@
 using System.Text.Json;
-using DallaRen.Installer.Core;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -256,7 +255,7 @@ internal sealed partial class MaintenanceWorkspace: IAsyncDisposable
             method == "Inspect" ? held.Task : Task.CompletedTask;
         SelectPage("installerBackups");
         _ = Run(InspectBackups, true,
-            operationKey: "installerProgressWorking");
+            busyKey: "installerProgressWorking");
     }
 
     internal async Task PreviewBackupsRead(int count, string? refusal = null)
@@ -267,7 +266,7 @@ internal sealed partial class MaintenanceWorkspace: IAsyncDisposable
         SelectPage("installerBackups");
         // The refusal is cleared even on failure so it cannot leak into later previews.
         // BackupCount stays as set.
-        try { await Run(InspectBackups, true, operationKey:
+        try { await Run(InspectBackups, true, busyKey:
             "installerProgressWorking"); }
         finally { fixture.InspectRefusal = null; }
     }
@@ -285,7 +284,7 @@ internal sealed partial class MaintenanceWorkspace: IAsyncDisposable
     internal Task PreviewDiagnosticsRun()
     {
         SelectPage("installerDiagnostics");
-        return Run(Diagnose, true, operationKey:
+        return Run(Diagnose, true, busyKey:
             "installerProgressWorking");
     }
 
@@ -321,7 +320,7 @@ internal sealed partial class MaintenanceWorkspace: IAsyncDisposable
         {
             if (!runtimeStartupUpdating)
                 await Run(SaveRuntimeStartup, true,
-                    operationKey: "installerProgressWorking");
+                    busyKey: "installerProgressWorking");
         };
         lockedInputs.Add(runtimeLoginEnabled);
         runtimeStartupPanel.Children.Add(runtimeLoginEnabled);

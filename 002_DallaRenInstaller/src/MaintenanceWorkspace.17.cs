@@ -267,7 +267,7 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
         {
             // Without a code there is no catalog lookup, and Title is used as a text key.
             var keys = problem.Code.Length == 0 ? (ValueTuple<string, string>?)null : CoordinatorFailurePresentation.Keys(problem.Code);
-            var line = InstallerParts.StatusLine(StatusKind.Warning, text(keys?.Item1 ?? problem.Title));
+            var line = InstallerParts.StatusLine(StatusKind.Caution, text(keys?.Item1 ?? problem.Title));
             if (problem.Code.Length > 0) ToolTipService.SetToolTip(line, problem.Code + (problem.Detail.Length == 0 ? "" : "\n" + problem.Detail));
             lines.Add(line);
             // Help comes from the catalog key first, then problem.Help as a text key, and last the
@@ -305,8 +305,8 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
             || selectedDistribution is not { } distribution)
             return;
         MaintenanceUpdateStep step = MaintenanceSelfUpdatePolicy.Decide(current.Maintenance, required, toolUpdateOffer);
-        if (step == MaintenanceUpdateStep.Ready) return;
-        if (step == MaintenanceUpdateStep.Blocked) throw new CoordinatorException("INSTALLER_UPDATE_REQUIRED");
+        if (step == MaintenanceUpdateStep.NotNeeded) return;
+        if (step == MaintenanceUpdateStep.SetupRequired) throw new CoordinatorException("INSTALLER_UPDATE_REQUIRED");
         MaintenanceUpdateOffer offer = toolUpdateOffer!;
         if (draft.Plan is not { } preview || !preview.TryGetProperty("target", out JsonElement target)) throw new CoordinatorException("TOOL_UPDATE_FAILED");
         string[] chosen = SelectedModules();
@@ -331,7 +331,7 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
         // The preview coordinator stops before the real hand-off.
         if (coordinator is PreviewCoordinatorClient) { show("installerToolUpdateHandoff", null); return; }
         // The hand-off runs off the UI thread.
-        await Task.Run(() => HandToolUpdate(update, record, record.Id, handoff, show));
+        await Task.Run(() => handOffToolUpdate(update, record.Id, handoff, record, show));
     }
 
     public async Task UpdateToolOnly(MaintenanceUpdateOffer offer, Action<string, int?> show)
@@ -346,7 +346,7 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
         var handoff = new SetupLaunchOptions(null, offer.Channel, "", null, true, null, offer.OfferedRevision);
         if (coordinator is PreviewCoordinatorClient) { show("installerToolUpdateHandoff", null); return; }
         // There is no resume record, so a fresh id is used.
-        await Task.Run(() => HandToolUpdate(update, null, Guid.NewGuid().ToString("N"), handoff, show));
+        await Task.Run(() => handOffToolUpdate(update, Guid.NewGuid().ToString("N"), handoff, null, show));
     }
 
     public async Task ContinueToolUpdate(ToolUpdateResume record)
@@ -414,7 +414,7 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
         });
     }
 
-    private void MoveUtilityAction(InstallerLayout layout, Button? button, bool primary)
+    private void MoveUtilityAction(InstallerLayout layout, Button? button, bool primary = false)
     {
         if (button is null) return;
         // A XAML element can have only one parent, so it is detached before being added.

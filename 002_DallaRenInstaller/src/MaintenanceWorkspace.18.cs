@@ -1,5 +1,4 @@
 using Microsoft.Windows.Storage.Pickers;
-using Microsoft.Windows.Storage.AccessCache;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -15,12 +14,6 @@ using System.Runtime.InteropServices;
 using Windows.Globalization.DateTimeFormatting;
 using System.Text.Encodings.Web;
 using Windows.Graphics;
-using DallaRen.Installer.Core;
-using DallaRen.Installer.Core.Diagnostics;
-using DallaRen.Installer.Core.Iso;
-using DallaRen.Installer.Core.LocalHistory;
-using DallaRen.Installer.Core.Product;
-using DallaRen.Installer.Core.Native;
 
 namespace DallaRen.Installer;
 
@@ -55,7 +48,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         SetAction("install"); editorTab = "installerEditorModules";
         // The invalidation runs after every field is reset, so nothing it triggers sees old
         // values.
-        Invalidate(InvalidationReason.NewDeployment, false);
+        Invalidate(InvalidationReason.Reset, false);
         // The availability and editor renders come last and read the reset state.
         RenderModuleAvailability(); RenderTargetEditor();
     }
@@ -337,6 +330,33 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             if (review is { } current && ownership.IsCurrent(current) && ownership.Checking)
                 ownership.ShowRefusal("");
         }
+    }
+
+    /// <summary>Plans the claim of the current target and opens it for the
+    /// administrator's confirmation (§2.6.6). A claim asked for from the target
+    /// page starts its own review; an answer for a review or target that has
+    /// moved on is stale, and a claim refusal is said on the claim page.</summary>
+    private async Task ReviewClaim(int? review)
+    {
+        if (review is null)
+        {
+            claimRequested = false;
+            review = ownership.BeginReview(TargetDisplay(CurrentTarget));
+            SelectPage("installerClaimTitle");
+        }
+        var revision = targetRevision;
+        var credentials = Credentials();
+        JsonElement plan;
+        try { plan = await coordinator.CallAsync("PlanClaim", new { target = Target(), credentials }); }
+        catch (CoordinatorException error) when (ClaimRefused(error.Code) && IsCurrentTarget(review, revision))
+        {
+            ownership.ShowRefusal(error.Code, PendingTaskOpener());
+            throw new ShownRefusal(error.Code);
+        }
+        if (!IsCurrentTarget(review, revision))
+            throw StaleInput.Changed(StaleInputSite.ClaimPlan, StaleInput.Of((closed, StaleInputChange.Closed),
+                (revision != targetRevision, StaleInputChange.Target)));
+        await ownership.Open(plan, credentials);
     }
 
     /// <summary>Whether a global refresh was refused because the remembered
@@ -708,7 +728,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             ? ("installerWorkflowRequestBusy", "installerHomeTargetBusyHelp")
             : CoordinatorFailurePresentation.Keys(code);
         var titleName = shared?.Title ?? titleKey;
-        var hintName = shared?.Hint ?? hintKey;
+        var hintName = shared?.Help ?? hintKey;
 
         // The code is kept for this notice, and any detail from an earlier failure is cleared.
         lastErrorCode = code;

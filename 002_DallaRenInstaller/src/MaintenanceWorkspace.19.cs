@@ -333,7 +333,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         {
             var undone = WorkflowOperationPresentation.UndoneKeys(record);
             operationSummary.Text = text(undone.Title);
-            operationNext.Text = text(undone.Hint) + "\n" + text("installerWorkflowUndoneNewPlan");
+            operationNext.Text = text(undone.HelpKey) + "\n" + text("installerWorkflowUndoneNewPlan");
         }
         else if (WorkflowOperationPresentation.RestartPaused(record))
         {

@@ -120,11 +120,11 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         /// them at once.
         /// </summary>
         internal StaleInputChange[] StaleChanges() => StaleInput.Of(
-				(System.Threading.Volatile.Read(in workspace.closed), StaleInputChange.Cancelled),
+				(System.Threading.Volatile.Read(in workspace.closed), StaleInputChange.Closed),
 				(!workspace.draft.IsCurrent(revision), StaleInputChange.Draft),
 				(targetRevisionAtReview != System.Threading.Volatile.Read(in workspace.targetRevision), StaleInputChange.Target),
 				(sessionDigest != System.Threading.Volatile.Read(in workspace.distributionPlanDigest),
-					StaleInputChange.Session));
+					StaleInputChange.Selection));
 
 		/// <summary>
 		/// The client and device checks run off the UI thread. The coordinator preflight below runs
@@ -201,7 +201,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 			if (System.Threading.Volatile.Read(in workspace.closed) || !workspace.draft.IsCurrent(revision)
 				|| targetRevisionAtReview != System.Threading.Volatile.Read(in workspace.targetRevision)
 				|| sessionDigest != System.Threading.Volatile.Read(in workspace.distributionPlanDigest))
-				throw StaleInput.Changed(StaleInputSite.NativeComposite, StaleChanges(), null, null);
+				throw StaleInput.Changed(StaleInputSite.ApplyNative, StaleChanges(), null, null);
 			// The composite gate is held for the whole launch and released in the outer finally.
 			workspace.burnGate.ClaimComposite(workspace.NativeWorkflowPending);
 			try
@@ -222,7 +222,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 					// The listener exists before the process starts, so early progress messages
 					// reach it. A fresh pipe name is used per launch.
 					await using var listener = SetupProgressListener.TryCreate(pipeName, launch.OnProgress);
-					DiagnosticJournal.Write(new NativeLaunchEvent((DiagnosticId)launch.attempt.attemptId, NativeLaunchKind.Composite, (DiagnosticPath)bundle, (DiagnosticId)bundleSha, true, DiagnosticArgument.Of(arguments), (DiagnosticPath)launch.attempt.logPath, DiagnosticHash.Of(pipeName)), (DiagnosticId)launch.attempt.attemptId);
+					DiagnosticJournal.Write(new NativeLaunchEvent((DiagnosticId)launch.attempt.attemptId, NativeLaunchKind.CompositeNative, (DiagnosticPath)bundle, (DiagnosticId)bundleSha, true, DiagnosticArgument.Of(arguments), (DiagnosticPath)launch.attempt.logPath, DiagnosticHash.Of(pipeName)), (DiagnosticId)launch.attempt.attemptId);
 					var startedAt = DateTimeOffset.Now;
 					var stopwatch = Stopwatch.StartNew();
 					using var process = Process.Start(start) ?? throw new CoordinatorException("NATIVE_START_FAILED", null);
@@ -230,7 +230,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 					ReportProgress("installerCompositeStateNativeRunning", null);
 					await process.WaitForExitAsync();
 					launch.progressJournal.Stop();
-					DiagnosticJournal.Write(NativeExitEvent.Of(launch.attempt.attemptId, NativeLaunchKind.Composite, process.ExitCode, stopwatch.ElapsedMilliseconds, launch.attempt.logPath), (DiagnosticId)launch.attempt.attemptId);
+					DiagnosticJournal.Write(NativeExitEvent.Of(launch.attempt.attemptId, NativeLaunchKind.CompositeNative, process.ExitCode, stopwatch.ElapsedMilliseconds, launch.attempt.logPath), (DiagnosticId)launch.attempt.attemptId);
 					ReportProgress("installerNativeCheckingResult", null);
 					// 3010 and 1641 are the Windows installer restart codes. No readback happens
 					// for them.
@@ -370,5 +370,18 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 		public string attemptId;
 
 		public NativeApply apply;
+
+		/// <summary>
+		/// Each state is written to the session record first, so an interrupted launch leaves
+		/// its last known state behind, and then published to the composite change.
+		/// </summary>
+		internal void Record(string state, int? exitCode, bool? unchanged, string? code)
+		{
+			NativeInstallSession.Record(apply.sessionDigest, Value(apply.selected.Plan, "stackId"),
+				apply.backendOperationId, state, receiptDigest, exitCode, apply.current, apply.setupSession,
+				logPath, attemptId);
+			apply.change?.PublishNative(apply.sessionDigest, state,
+				code ?? NativeInstallFailure.SessionCode(state, unchanged));
+		}
 	}
 }

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Text.Json;
-using DallaRen.Installer.Core.Model;
-using DallaRen.Installer.Core.Persistence;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -102,7 +100,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                                 : "installerWorkflowTask");
             header.Operation.Text = operation;
             header.Target.Text = DisplayEnvironment(false);
-            ToolTipService.SetToolTip(header.Target, DisplayEnvironment(tooltip: true));
+            ToolTipService.SetToolTip(header.Target, DisplayEnvironment(true));
             header.Target.Visibility = Visibility.Visible;
             // Step 1 shows the tabs, except in upgrade review; the other steps show the stepper
             // only during deployment.
@@ -140,7 +138,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // both were worked out for the previous selection.
         ClearDistributionSelection();
         resolvedDownload = null;
-        Invalidate(InvalidationReason.PlanInputChanged, UserInput);
+        Invalidate(InvalidationReason.Selection, UserInput);
         IReadOnlySet<string> selection = moduleRecommendations.Change(
             ProductPlanPresentation.Catalog(AvailableRelease, inspection.GetValueOrDefault()), SelectedModules(), id,
             selected, Action);
@@ -289,7 +287,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // The first primary click produces a plan, and only a later click with a plan in hand
         // applies it.
         if (!draft.Plan.HasValue) {
-            await Run(Plan, requireInput: true);
+            await Run(Plan);
             return;
         }
         // The daemon owns one command; repeated clicks while it runs have no work to discard.
@@ -300,7 +298,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // nothing is rendered.
         applying = true;
         try {
-            await Run(Apply, requireInput: true);
+            await Run(Apply);
         } finally {
             applying = false;
             if (!closed) {
@@ -455,13 +453,11 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         page.Children.Add(targetResult);
         targetLayout.SetBody(BodyKind.Column, page);
         targetCancel = LocalizedButton("installerCancel", RequestBack, false);
-        claimTarget = LocalizedButton("installerClaimTitle", async () => await Run(PrepareClaim,
-            requireInput: true), false);
+        claimTarget = LocalizedButton("installerClaimTitle", async () => await Run(PrepareClaim), false);
         // Claiming stays hidden until the editor decides the target needs it.
         claimTarget.Visibility = Visibility.Collapsed;
-        checkTarget = LocalizedButton("installerUxDetectContinue", async () => await Run(CheckTarget,
-            requireInput: true), true);
-        targetLayout.SetActions(targetCancel, claimTarget, null, checkTarget);
+        checkTarget = LocalizedButton("installerUxDetectContinue", async () => await Run(CheckTarget), true);
+        targetLayout.SetActions(targetCancel, [claimTarget], null, checkTarget);
         environmentName.TextChanged += (_, _) => RenderTargetEditor();
         return targetLayout.View;
     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using DallaRen.Installer.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -16,7 +15,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     private sealed class StaleScope
     {
         public Task stale = null!;
-        public ky owner = null!;
+        public MaintenanceWorkspace owner = null!;
 
         internal Task StaleTask () => stale;
     }
@@ -36,7 +35,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             public StaleScope staleScope = null!;
 
             internal bool StartsWithModuleVersion (string t) =>
-                t.StartsWith (staleScope.owner.cxj.ModuleName (@managed ? "alchemist" : "server") + " 7.5.9");
+                t.StartsWith (staleScope.owner.ModuleName (@managed ? "alchemist" : "server") + " 7.5.9");
 
             internal void CollectText (DependencyObject node)
             {
@@ -186,7 +185,7 @@ private sealed class TaskPageScope
     public Func<string, string> t = null!;
 
     internal void RecordIssue (string code, string name, string detail) =>
-        preview.RecordAuditIssue (new { code, page = nameof (TaskPage), name, detail });
+        preview.RecordAuditIssue (new { code, page = "TaskPage", name, detail });
 
     internal bool IsOutsideProgress (UIElement item) =>
         item != workspace.progress && !progressParts.Contains (item);
@@ -350,7 +349,7 @@ private sealed class RemovalHoldScope
     /// button of the removal layout.
     /// </summary>
     internal bool IsRemovalPrimary ((Button Control, FooterRole Role, bool Primary) button) =>
-        !button.Primary || ReferenceEquals (button.Control, removalLayout.FooterButtons[0].Control);
+        !button.Primary || ReferenceEquals (button.Control, removalLayout.FooterButtons[0].Button);
 }
 
 private sealed class ProgressReportScope

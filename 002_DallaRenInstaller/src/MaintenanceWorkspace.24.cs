@@ -1,8 +1,6 @@
 using System.IO.Pipes;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using DallaRen.AppControl;
-using DallaRen.Installer.Core;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -17,7 +15,27 @@ namespace DallaRen.Installer;
 
 internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 {
-    private async Task PreviewPrepareDeploymentAsync(PreviewRequest preview)
+    /// <summary>The window's deployment pages (targets, resources, review) are audited here.</summary>
+    internal Task AuditDeploymentPage(PreviewContext preview) => PreviewPrepareDeploymentAsync(preview);
+
+    /// <summary>A broken rule stops the audit; the finally blocks put the page back first.</summary>
+    private static void AssertPreview(bool condition, string rule, string language, string detail)
+    {
+        if (!condition) throw new InvalidOperationException($"{rule} ({language}): {detail}");
+    }
+
+    /// <summary>Every page keeps one accent in its footer.</summary>
+    private static void AuditLayout(InstallerLayout layout) =>
+        AssertPreview(layout.FooterButtons.Count(b => b.Visible && b.Role == FooterRole.Primary) <= 1,
+            "LAYOUT_ONE_PRIMARY", "", $"the footer of '{layout.Title.Text}' has more than one primary");
+
+    private static bool IsTrimmed(Panel panel) =>
+        VisibleDescendants(panel).OfType<TextBlock>().Any(block => block.IsTextTrimmed);
+
+    private static Windows.Foundation.Rect BoundsIn(FrameworkElement element, UIElement root) =>
+        element.TransformToVisual(root).TransformBounds(new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
+
+    private async Task PreviewPrepareDeploymentAsync(PreviewContext preview)
     {
         // The checks below switch tabs, clear the resolved download and open the feedback bar.
         // Running them outside a preview would disturb the live workspace.
@@ -278,7 +296,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 AssertPreview(
                     lines.Length == 3 && refusal.StartsWith(text("installerReleaseNoCandidateReasons"))
                         && refusal.Contains(PreflightPresentation.FormatBytes(42949672960L,
-                            SizeRounding.RoundUpTenth), StringComparison.Ordinal)
+                            SizeRounding.Up), StringComparison.Ordinal)
                         && refusal.Contains(text("installerWorkflowInstallerUpdateHelp"), StringComparison.Ordinal),
                     "DEPLOY_REASONS", language,
                     $"the refusal does not give the disk and the installer-update reasons in plain words: {refusal}");
@@ -311,21 +329,21 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             AssertPreview(risks is null
                     || (risks.RequiresBackup
                         || beforeSection.Content.Children.OfType<InstallerParts.FactRowPart>().Any(row =>
-                            row.Value == text("installerWorkflowBackupNotRequired")))
+                            row.Value.Text == text("installerWorkflowBackupNotRequired")))
                     && (risks.ServiceInterruption
                         || beforeSection.Content.Children.OfType<InstallerParts.FactRowPart>().Any(row =>
-                            row.Value == text("installerWorkflowNoInterruption"))),
+                            row.Value.Text == text("installerWorkflowNoInterruption"))),
                 "DEPLOY_NO_RISK_FACTS", language,
                 "a change without a backup or an interruption does not say so in the before-you-start block");
             AssertPreview(beforeSection?.Visibility == Visibility.Visible
                     && beforeSection.Content.Children.OfType<InstallerParts.FactRowPart>().Any(row =>
-                        row.Label == text("installerWorkflowPrivilege")),
+                        row.Label.Text == text("installerWorkflowPrivilege")),
                 "DEPLOY_BEFORE_BLOCK", language,
                 "the review does not name the permission the change needs");
             AssertPreview(compositeSummary is not { HasNativeDelivery: true }
                     || beforeSection.Content.Children.OfType<InstallerParts.FactRowPart>().Any(row =>
-                        row.Label == text("installerWorkflowPrivilege")
-                        && row.Value.Contains(text("installerWorkflowPrivilegeNeed"))),
+                        row.Label.Text == text("installerWorkflowPrivilege")
+                        && row.Value.Text.Contains(text("installerWorkflowPrivilegeNeed"))),
                 "DEPLOY_ADMIN_APPROVAL", language,
                 "the review of a change with a Windows half does not say that administrator approval is needed");
             AssertPreview(sizesSection?.Visibility == Visibility.Visible, "DEPLOY_SIZES", language, "the review shows no measured size");

@@ -6,6 +6,9 @@ namespace DallaRen.Installer;
 
 internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 {
+    /// <summary>The window's task page audit checks the page against the task state table.</summary>
+    internal Task AuditTaskPage(PreviewContext preview, Func<string, string> t) => AuditRunning(preview, t);
+
     private async Task AuditRunning(PreviewContext preview, Func<string, string> t)
     {
         // Without a record nothing can be compared, so the audit records one failure and stops.
@@ -81,8 +84,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // equal to it, or ending in it after " - " (such as "Module - Copying"), counts as a
         // repeat.
         var progressParts = new HashSet<UIElement>(
-            VisibleDescendants(progress, includeSelf: true)
-                .Concat(VisibleDescendants(taskHeader, includeSelf: true))
+            VisibleDescendants(progress, true)
+                .Concat(VisibleDescendants(taskHeader, true))
                 .Append(operationLayout.Target));
         var phase = progress.Visibility == Visibility.Visible ? progress.PreviewState().Item1.Phase : "";
         if (phase.Length > 0)

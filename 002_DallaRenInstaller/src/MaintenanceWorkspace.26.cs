@@ -8,12 +8,23 @@ namespace DallaRen.Installer;
 
 internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 {
+    /// <summary>The window's utility-test page runs the utility pages flow on the window's root.</summary>
+    internal Task AuditUtilityPages(PreviewContext preview, Microsoft.UI.Xaml.FrameworkElement root) =>
+        WritePackageTargetsFlowAsync(root, preview);
+
+    /// <summary>Sizes the window as the preview asks, so a page lays out at the previewed size.</summary>
+    private void ApplyWindowBounds(PreviewContext preview)
+    {
+        var scale = workspaceRoot.XamlRoot?.RasterizationScale ?? 1d;
+        window.AppWindow.Resize(new Windows.Graphics.SizeInt32((int)(preview.Width * scale), (int)(preview.Height * scale)));
+    }
+
     /// <summary>
     /// Drives the utility pages through the preview's scenario and writes
     /// the outcome beside the audit: whether every expectation held, the
     /// steps taken and the counts of commands and applies.
     /// </summary>
-    public async Task WritePackageTargetsFlowAsync(string root, PreviewContext preview)
+    public async Task WritePackageTargetsFlowAsync(Microsoft.UI.Xaml.FrameworkElement root, PreviewContext preview)
     {
         // The audit path is resolved before the try because both the success write and the failure
         // write use it. A preview without one throws here and writes no flow file.
@@ -21,6 +32,23 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             ?? throw new InvalidOperationException("The utility pages audit requires an isolated preview");
         var fixture = Fixture;
         var steps = new List<string>();
+        // The checks and waits of the scenarios live on the scopes that hold the state they read.
+        var interaction = new InteractionScope { workspace = this, root = root, preview = preview };
+        var body = new BodyLineScope { steps = steps, fixture = fixture, interaction = interaction };
+        void Expect(bool condition, string reason) => body.Check(condition, reason);
+        Task Settle() => interaction.SettleLayoutAsync();
+        Task SelectSection(string key) => body.CheckBodyLineAsync(key);
+        InstallerLayout LayoutOf(string key) => interaction.LayoutOf(key);
+        int PrimaryCount(InstallerLayout layout) => layout.FooterButtons.Count(b => b.Visible && b.Role == FooterRole.Primary);
+        int DangerCount(InstallerLayout layout) => layout.FooterButtons.Count(b => b.Visible && b.Role == FooterRole.Danger);
+        Task StopServices() => interaction.StopServiceAsync();
+        Task RestartServices() => interaction.RestartServiceAsync();
+        bool IsLocalEnvironment(EnvironmentEntry entry) => body.IsLocalEntry(entry);
+        string EnvironmentTitle(EnvironmentEntry entry) => interaction.RowTitle(entry);
+        bool IsDeleteButton((Button, FooterRole, bool) button) => interaction.IsPurgeStart(button);
+        bool IsRecheckButton((Button, FooterRole, bool) button) => interaction.IsPurgeInspect(button);
+        bool IsHeldFooterButton((Button, FooterRole, bool) button) =>
+            new RemovalHoldScope { removalLayout = runtimeUninstall!.PreviewLayout }.IsRemovalPrimary(button);
         try
         {
             // A scenario that matches none of these branches drives no page but still records ok
@@ -465,7 +493,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 // The gate is set before reopening, so the deletion's response waits. PreviewStart
                 // is not awaited, which lets the running view be checked while the call is
                 // pending.
-                fixture.ResponseGate = async _ => await startHeld.Task;
+                fixture.ResponseGate = method => method == "StartRuntimeUninstall" ? startHeld.Task : Task.CompletedTask;
                 await uninstall.Open(fixture.LocalTarget, "preview-env-DallaRenRuntime", environmentName, false);
                 await Settle();
                 var deleting = uninstall.PreviewStart();
@@ -486,7 +514,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 // Either end state is accepted, because only the change away from the running view
                 // is being checked here.
                 Expect(uninstall.PreviewMode is RuntimeUninstallPresentation.PageMode.Completed
-                        or RuntimeUninstallPresentation.PageMode.Failed,
+                        or RuntimeUninstallPresentation.PageMode.NeedsAttention,
                     "when the call answers the page shows the job's own state");
             }
             else if (preview.Scenario == "empty")
@@ -535,11 +563,11 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 await Settle();
                 var claimStatus = ownership!.PreviewSay;
                 Expect(claimStatus.Kind == StatusKind.Attention
-                    && claimStatus.Title == text("installerAuthorizationRequired")
+                    && claimStatus.State == text("installerAuthorizationRequired")
                     && claimStatus.Target == text("installerClaimReady")
-                    && !claimStatus.Title.Contains("env-"),
+                    && !claimStatus.State.Contains("env-"),
                     "the claim page's status line says what to do, and the footer says where the page is");
-                Expect(claimStatus.DetailsVisible && claimStatus.Technical.Contains("preview-env-"),
+                Expect(claimStatus.DetailsVisible && claimStatus.Details.Contains("preview-env-"),
                     "the environment's identity is behind the details, not in the sentence");
                 await SelectSection("installerClaimTitle");
             }
@@ -554,8 +582,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 await Settle();
                 var say = ownership!.PreviewSay;
                 Expect(say.Kind == StatusKind.Failed
-                    && !say.Title.Contains("CLAIM_RUNTIME_UNAVAILABLE")
-                    && say.Technical.Contains("CLAIM_RUNTIME_UNAVAILABLE")
+                    && !say.State.Contains("CLAIM_RUNTIME_UNAVAILABLE")
+                    && say.Details.Contains("CLAIM_RUNTIME_UNAVAILABLE")
                     && say.DetailsVisible,
                     "a refused claim says why in a sentence, and its code is on its own line behind the details");
                 if (DiagnosticJournal.Sink is MemoryDiagnosticSink journal)

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
-using DallaRen.Installer.Core;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 
@@ -24,6 +23,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         Read = 2,
         Unsupported = 3,
         Failed = 4,
+        Cancelling = 5,
     }
 
     /// <summary>Starts a verified tool updater and closes the workspace once it reports that it has taken over.
@@ -80,7 +80,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // When the timer finished, exactly TakeOverWait is passed, so the decision does not depend
         // on stopwatch drift.
         if (ToolUpdateHandoffPolicy.Decide(reported.Task.IsCompleted, process.HasExited,
-                takeOver.IsCompleted ? ToolUpdateHandoffPolicy.TakeOverWait : elapsed.Elapsed) != ToolUpdateHandoffState.HandedOver)
+                takeOver.IsCompleted ? ToolUpdateHandoffPolicy.TakeOverWait : elapsed.Elapsed) != ToolUpdateHandoffState.TookOver)
         {
             ToolUpdateResumeStore.Discard(ToolUpdateDirectory, id);
             var exit = process.HasExited ? "exit " + process.ExitCode + "\n" : "";
@@ -115,7 +115,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     }
 
     /// <summary>Lists the chosen product version, each module's version and the components of the recommended stack.</summary>
-    private async Task showProductDetails()
+    private async Task ShowProductDetails()
     {
         var parts = new List<DialogPart>
         {

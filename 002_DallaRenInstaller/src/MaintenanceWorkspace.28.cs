@@ -1,6 +1,6 @@
 using System; using System.Collections.Concurrent; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Net; using System.Net.Http; using System.Net.Http.Headers; using System.Net.NetworkInformation; using System.Net.Sockets; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Threading; using System.Threading.Tasks; using Microsoft.UI; using Microsoft.UI.Dispatching; using Microsoft.UI.Xaml; using Microsoft.UI.Xaml.Automation; using Microsoft.UI.Xaml.Controls; using Microsoft.UI.Xaml.Media;
 using UI = Microsoft.UI.Xaml.Controls;
-using static DallaRen.Installer.NativeMethods; namespace DallaRen.Installer;
+namespace DallaRen.Installer;
 internal sealed partial class MaintenanceWorkspace:IAsyncDisposable
 {
 /// <summary>

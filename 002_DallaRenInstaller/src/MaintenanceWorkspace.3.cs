@@ -97,7 +97,7 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 preference.MinWidth = 144;
                 // Any preference change invalidates the deployment definition.
                 preference.SelectionChanged += (_, _) =>
-                    Invalidate(InvalidationReason.DeploymentDefinition,
+                    Invalidate(InvalidationReason.Preferences,
                         UserInput);
                 lockedInputs.Add(preference);
             }
@@ -109,9 +109,9 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
         workloadPage.Children.Add(removalDataHint);
         // Toggling purge in either direction invalidates the deployment definition.
         purgeModuleData.Checked += (_, _) =>
-            Invalidate(InvalidationReason.DeploymentDefinition, UserInput);
+            Invalidate(InvalidationReason.Modules, UserInput);
         purgeModuleData.Unchecked += (_, _) =>
-            Invalidate(InvalidationReason.DeploymentDefinition, UserInput);
+            Invalidate(InvalidationReason.Modules, UserInput);
         lockedInputs.Add(purgeModuleData);
         restoreSection = InstallerParts.Section(text("installerRestoreReviewTitle"), text("installerRestoreImpact"), restoreFacts);
         restoreSection.Visibility = Visibility.Collapsed;
@@ -186,7 +186,7 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
         InstallerTheme.Primary(apply);
         apply.Click += async (_, _) => await RunPrimary();
         deploymentLayout.SetActions(deploymentCancel,
-            optional: [openBlockingTask], primary: apply);
+            secondaries: [openBlockingTask], primary: apply);
         pages["installerWorkflowReviewTitle"] = deploymentLayout.View;
         return deploymentLayout.View;
     }
@@ -255,7 +255,7 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
             ? Visibility.Visible : Visibility.Collapsed;
         privateKey.PlaceholderText = text("installerDeploymentChooseKey");
         hostKey.PlaceholderText = "SHA256:…";
-        if (checkTarget is not null) InstallerTheme.Emphasis(checkTarget);
+        if (checkTarget is not null) InstallerTheme.Emphasis(checkTarget, true);
         if (detectionSection is not null)
         {
             detectionSection.TitleBlock.Text =

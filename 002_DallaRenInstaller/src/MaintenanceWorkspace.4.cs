@@ -603,7 +603,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     /// </summary>
     private bool ProductSelectionBlocked => OfficialProfile
         && Action is "install" or "upgrade" or "repair"
-        && (productHistoryState is not (ProductHistoryState.Loaded or ProductHistoryState.Unsupported)
+        && (productHistoryState is not (ProductHistoryState.Read or ProductHistoryState.Unsupported)
             || ProductSelection && (!productSelectionValid || chosenProductVersion.Length == 0));
 
     /// <summary>

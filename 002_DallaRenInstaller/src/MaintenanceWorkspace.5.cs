@@ -16,7 +16,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         lockedInputs.Add(productVersionChoice);
         productDetails = LocalizedButton("installerProductDetails", async () => await ShowProductDetails());
         moreProductVersions = LocalizedButton("installerProductMore", async () =>
-            await Run(LoadMoreProductVersions, true, progressKey: "installerProgressWorking"));
+            await Run(LoadMoreProductVersions, true, busyKey: "installerProgressWorking"));
         lockedInputs.Add(moreProductVersions);
         var versionRow = new Grid { ColumnSpacing = 12 };
         versionRow.ColumnDefinitions.Add(new ColumnDefinition());
@@ -43,7 +43,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             chosenProductVersion = Value(release, "productVersion");
             // The new choice is invalid until its check completes.
             productSelectionValid = false;
-            Invalidate(InvalidationReason.DraftEdited);
+            Invalidate(InvalidationReason.Version);
             QueueProductSelection();
         };
         return productVersionPanel;
@@ -307,7 +307,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 // if at least one of its non-"absent" roles maps to a release stack id in the
                 // list.
                 recommendedStacks = stacks.Where(stack =>
-                    !allowed?.IsDisjointWith(Enum.GetValues<ServerRole>().Where(role => !string.Equals(ProductRoleEvidence.ServerRole(stack, role), "absent", StringComparison.Ordinal))
+                    allowed?.Overlaps(Enum.GetValues<ServerRole>().Where(role => !string.Equals(ProductRoleEvidence.ServerRole(stack, role), "absent", StringComparison.Ordinal))
                         .Select(role => ProductRoleEvidence.ReleaseStackId(version, role))) != false).ToArray();
                 catalogModules = ReleaseCatalogPresentation.RecommendedModules(
                     catalog,
@@ -495,7 +495,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         RenderReleaseInformation();
     }
 
-    private static bool OfficialProfile => InstallerLayout.Tier != ReleaseTier.Preview;
+    private static bool OfficialProfile => InstallerLayout.Tier == ReleaseTier.Official;
     private string BrowseHint() => "";
     private JsonElement AvailableRelease => catalogModules ?? resource ?? default;
     /// <summary>

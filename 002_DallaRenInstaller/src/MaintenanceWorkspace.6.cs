@@ -70,7 +70,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 		hintRow = new Grid { ColumnSpacing = 8, Visibility = Visibility.Collapsed };
 		hintRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 		hintRow.ColumnDefinitions.Add(new ColumnDefinition());
-		if (InstallerParts.Badge(StatusKind.Info) is FrameworkElement badge)
+		if (InstallerParts.Badge(StatusKind.Info, 16) is FrameworkElement badge)
 		{
 			badge.VerticalAlignment = VerticalAlignment.Top;
 			hintRow.Children.Add(badge);
@@ -130,8 +130,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 			// CatalogSourceChanged clears the version list with this flag set, so emptying it is
 			// not treated as a version choice.
 			if (settingRelease) return;
-			ApplyCatalogVersion();
-			Invalidate(InvalidationReason.ReleaseVersionChanged, true);
+			ApplyCatalogVersion(false);
+			Invalidate(InvalidationReason.Version, true);
 			RenderResource();
 		};
 		return releaseCard;
@@ -306,7 +306,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 		finally { syncingChoices = false; }
 		ClearDistributionSelection();
 		resolvedDownload = null;
-		Invalidate(InvalidationReason.SelectionChanged, false);
+		Invalidate(InvalidationReason.Modules, false);
 		RenderResource();
 		RenderDeploymentEditor();
 	}
@@ -342,7 +342,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 		try { releaseVersion.Items.Clear(); }
 		finally { settingRelease = false; }
 		ClearDistributionSelection(); resource = null; resolvedDownload = null;
-		Invalidate(InvalidationReason.EditableSelectionChanged, userEdit); RenderResource();
+		Invalidate(InvalidationReason.Source, userEdit); RenderResource();
 	}
 
 	// On the resources page, with a fresh target inspection and an action that

@@ -1,7 +1,6 @@
 using System.Runtime;
 using System.Security.Principal;
 using System.Text.Json;
-using DallaRen.Installer.Coordination;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
@@ -27,7 +26,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         productHistoryState = ProductHistoryState.Reading;
         productSelectionValid = false;
         lastOutcome = null;
-        Invalidate(InvalidationReason.ReleaseChanged, userEdit);
+        Invalidate(InvalidationReason.Channel, userEdit);
         ClearDistributionSelection();
         loadedCatalogKey = "";
         newerInstalledModules.Clear();
@@ -118,7 +117,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             // A stable catalog that loads clears any earlier unpublished state.
             if (channel == "stable") stableUnpublished = false;
             ApplyCatalogVersion(true);
-            Invalidate(InvalidationReason.ReleaseCatalogChanged, userEdit: false);
+            Invalidate(InvalidationReason.Version, userEdit: false);
             await LoadProductVersions(cancellation.Token);
             RenderResource();
         }
@@ -305,7 +304,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         advisoryPanel.Children.Clear();
         foreach (var line in PreflightPresentation.Advisories(resolvedAdvisories, text))
             advisoryPanel.Children.Add(InstallerParts.StatusLine(
-                StatusKind.Warning, line));
+                StatusKind.Caution, line));
         advisoryPanel.Visibility = advisoryPanel.Children.Count == 0
             ? Visibility.Collapsed : Visibility.Visible;
     }
@@ -429,14 +428,14 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         var discardedNotice = planDiscardedNotice &&
             draft.Plan is null;
         deploymentLayout.Notice.Text = discardedNotice
-            ? text("installerWorkflowPlanDiscarded")
+            ? DeploymentFlowPresentation.WithLabel(text("installerWorkflowPlanDiscarded"), PrimaryLabel())
             : DeploymentFlowPolicy.NoticeText(riskTexts);
         // Empty notice text is shown as Busy. A discarded plan shows as Info, and risk lines show
         // as Warning.
         deploymentLayout.NoticeKind = deploymentLayout.Notice.Text.Length == 0
             ? StatusKind.Busy : discardedNotice
                 ? StatusKind.Info
-                : StatusKind.Warning;
+                : StatusKind.Caution;
         var restoreNotHarmful = Action == "restore";
         var selected = restoreNotHarmful ? RestoreSelection().Length : SelectedModules().Length;
         var loadedSelectableModules = restoreNotHarmful
@@ -532,8 +531,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // The digest belongs to the directory it was made for. A changed directory throws as stale
         // input instead of sending a digest that does not match.
         if (distributionResourceDirectory != releaseDirectory.Text.Trim())
-            throw StaleInput.Changed(StaleInputSite.ReleaseResource,
-                [StaleInputChange.Content]);
+            throw StaleInput.Changed(StaleInputSite.DistributionDirectory,
+                [StaleInputChange.Directory]);
         parameters["distributionPlanDigest"] = distributionPlanDigest;
         parameters["distributionOfflineDirectory"] = distributionOfflineDirectory;
     }

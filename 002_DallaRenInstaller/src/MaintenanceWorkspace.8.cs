@@ -119,6 +119,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             return;
         }
         var lines = new List<string>();
+        void Line(string label, string value) => compositeFacts.Children.Add(InstallerParts.FactRow(label, value));
+        void Note(string value, bool advisory) => compositeFacts.Children.Add(
+            InstallerParts.StatusLine(advisory ? StatusKind.Caution : StatusKind.Info, value));
         void Row(string label, string value) { Line(label, value); lines.Add($"{label}: {value}"); }
         // The arrow form appears only when a current version is known and differs, for example
         // "2.0 → 2.1". Otherwise only the release version is shown.
@@ -166,12 +169,12 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         var text = this.text(projection.MessageKey);
         // The four-state pattern binds before the && operands, so the no-rollback note is added
         // only when the state is one of those four and Native has settled and Native was required.
-        if (projection.State is CompositeChangeState.NativePending or CompositeChangeState.NativeFailed
-            or CompositeChangeState.NativeCancelled or CompositeChangeState.AuthorityLost
+        if (projection.State is CompositeChangeState.NativeIncomplete or CompositeChangeState.Failed
+            or CompositeChangeState.Cancelled or CompositeChangeState.Unknown
             && projection.NativeSettled && session.NativeRequired)
             text += "\n" + this.text("installerCompositeNoRollback");
         if (projection.ErrorCode.Length > 0 && projection.State is
-            CompositeChangeState.NativeFailed or CompositeChangeState.AuthorityLost)
+            CompositeChangeState.Failed or CompositeChangeState.Unknown)
             text += "\n" + projection.ErrorCode;
         compositeState.Text = text;
         compositeState.Visibility = Visibility.Visible;
@@ -186,9 +189,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         if (session is not { NativeRequired: true } || session.Stamp.BackendOperationId != operationId.Text)
             return null;
         var projection = session.Projection;
-        return projection.State is CompositeChangeState.VerifyingNative or CompositeChangeState.NativeFinalizing
-            or CompositeChangeState.NativeFailed or CompositeChangeState.AuthorityRecovering
-            or CompositeChangeState.AuthorityLost
+        return projection.State is CompositeChangeState.NativeExecuting or CompositeChangeState.NativeVerified
+            or CompositeChangeState.Failed or CompositeChangeState.NativeIncomplete
+            or CompositeChangeState.Unknown
             ? projection.MessageKey : null;
     }
 
@@ -196,7 +199,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     private async Task ApplyDistributionNative(string backendOperationId)
     {
         var selected = selectedDistribution;
-        if (selected == null || !selected.Plan.GetProperty("deliveries").TryGetProperty("windows", out _))
+        if (selected == null || !selected.Plan.TryGetProperty("deliveries", out var deliveries)
+            || !deliveries.TryGetProperty("windows", out _))
         {
             return;
         }
@@ -224,20 +228,19 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // plan digest or target moved, apply stops before the coordinator is asked to prepare.
         if (!Current(revision, targetRevisionAtReview, sessionDigest, reviewedTarget))
         {
-            throw StaleInput.Changed(StaleInputSite.CompositeApplyPreparation,
-                StaleInput.ChangedList(draft.Stamps(), DraftSemantics.Equals));
+            throw StaleInput.Changed(StaleInputSite.CompositeBeforePrepare, ReviewChanges(revision, targetRevisionAtReview, sessionDigest));
         }
 
         var prepared = await coordinator.CallAsync("PrepareComposite", new
         {
-            sessionDigest, offlineSource, reviewedChange = new { target = reviewedTarget, credentials }
+            sessionId = sessionDigest, offlineSource, reviewedChange = new { target = reviewedTarget, credentials }
         });
         // Checked again after PrepareComposite, because the draft can change while that call is
         // awaited. The site value tells the two stale points apart.
         if (!Current(revision, targetRevisionAtReview, sessionDigest, reviewedTarget))
         {
-            throw StaleInput.Changed(StaleInputSite.CompositeApplyPreparationResult,
-                StaleInput.ChangedList(draft.Stamps(), DraftSemantics.Equals), "PrepareComposite");
+            throw StaleInput.Changed(StaleInputSite.CompositeAfterPrepare,
+                ReviewChanges(revision, targetRevisionAtReview, sessionDigest), "PrepareComposite");
         }
         var prepared2 = CompositeReleaseSummary.Parse(prepared);
         // The prepared change must be complete and must include a Native delivery. Anything less
@@ -259,7 +262,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         }
 
         var change = composite;
-        change?.PublishNativePhase(sessionDigest);
+        change?.PublishNativePhase(sessionDigest, InstallPhase.Planning);
         RenderResourcePresentation();
         var setupSession = setupOptions.SessionId;
         // The progress id is captured so that later callbacks and the finally block address this
@@ -269,7 +272,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         PublishRequestProgress(progressRequest, "installerCompositeStatePreparing", null);
         try
         {
-            await Task.Run(() => CompositeLauncher.RunAsync(sessionDigest, offlineSource, installFolder, backendOperationId,
+            await Task.Run(() => CompositeLauncher.RunAsync(sessionDigest, prepared2.NativeBundle, installFolder, backendOperationId,
                 setupSession, progressRequest, hostProcessId => PublishCompositeHost(backendOperationId, hostProcessId),
                 fact => change?.TryApply(fact), () => Current(revision, targetRevisionAtReview, sessionDigest, reviewedTarget),
                 fact => change?.TryApply(fact) == true ? Task.CompletedTask : Task.CompletedTask));
@@ -283,7 +286,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             if (!closed && commandActive && requestProgressId == progressRequest)
             {
                 requestProgress.Update(progressRequest, "installerCoordinatorWorking", true,
-                    stopped: RequestBarVisible);
+                    visible: RequestBarVisible);
             }
         }
     }
@@ -380,9 +383,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             Credentials = credentialSnapshot,
             OperationId = operationId.Text
         }, null);
-        var flow = new FirstRunOnboarding(coordinator, identity, () => new { credentialSnapshot },
+        var flow = new FirstRunOnboarding(coordinator, identity, () => credentialSnapshot,
             binding,
-            uri => uri.CheckHTTPS() ? OpenUriAsync(uri) : Task.FromResult(false));
+            uri => uri.Scheme == Uri.UriSchemeHttps ? OpenUriAsync(uri) : Task.FromResult(false));
         onboarding = flow;
         flow.Changed += () =>
         {
@@ -415,7 +418,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                     BindingRefresh.FirstPassUntilVersionClosedAsync(
                         () => Task.FromResult(true),
                         ObserveBindingReadiness,
-                        delay => Task.Delay(delay, closing.Token)),
+                        delay => Task.Delay(delay, servicesClosed.Token)),
                     async workspace =>
                     {
                         Notify("currentWorkspaceBinding", workspace);
@@ -425,7 +428,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                         await EnqueueDispatcher(BindingRefresh.RevealPresentationAsync)
                             .ConfigureAwait(false);
                     },
-                    () => TransitionRework(tab.Transition));
+                    RenderWorkspaceBinding);
                 // This event is disclosure only; the Installer tab remains reachable.
                 Notify(new Uri("https://product.example/docs/post-install/"));
                 // After a completed binding, the handoff health flag, reset evidence and tool
@@ -514,4 +517,97 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             secret = "";
         }
     }
+
+    /// <summary>The same three facts NativeApply checks: the draft, the target and the reviewed session.</summary>
+    private bool Current(int revision, int targetRevisionAtReview, string sessionDigest, object reviewedTarget) =>
+        !closed && revision == draft.Revision && targetRevisionAtReview == targetRevision
+        && sessionDigest == distributionPlanDigest;
+
+    private StaleInputChange[] ReviewChanges(int revision, int targetRevisionAtReview, string sessionDigest) =>
+        StaleInput.Of((closed, StaleInputChange.Closed), (!draft.IsCurrent(revision), StaleInputChange.Draft),
+            (targetRevisionAtReview != targetRevision, StaleInputChange.Target),
+            (sessionDigest != distributionPlanDigest, StaleInputChange.Selection));
+
+    /// <summary>Opens the composite change for the reviewed session; native work is needed only when the machine differs from the receipt.</summary>
+    private Task StampAsync(bool nativeRequired)
+    {
+        composite = new CompositeChangeSession(new CompositeChangeStamp(distributionPlanDigest), nativeRequired);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Progress from a background run reaches the bar only while its request still owns it.</summary>
+    private void PublishRequestProgress(string progressId, string key, int? percent) =>
+        window.DispatcherQueue.TryEnqueue(() =>
+        {
+            if (!closed && commandActive && requestProgressId == progressId)
+                requestProgress.Update(progressId, key, true, percent, null, RequestBarVisible);
+        });
+
+    /// <summary>The bundle host is running, so the bar moves from preparing to the native run.</summary>
+    private void PublishCompositeHost(string backendOperationId, int hostProcessId) =>
+        PublishRequestProgress(requestProgressId, "installerCompositeStateNativeRunning", null);
+
+    /// <summary>Runs UI work on the window's thread and completes when that work has.</summary>
+    private Task EnqueueDispatcher(Func<Task> work)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (!window.DispatcherQueue.TryEnqueue(async () =>
+            {
+                try { await work(); done.TrySetResult(); }
+                catch (Exception exception) { done.TrySetException(exception); }
+            }))
+            done.TrySetCanceled();
+        return done.Task;
+    }
+
+    /// <summary>Tells the window what the onboarding flow changed.</summary>
+    public event Action<string, object?>? Notified;
+    private void Notify() => Notified?.Invoke("onboarding", null);
+    private void Notify(string key, object? value) => Notified?.Invoke(key, value);
+    private void Notify(Uri link) => Notified?.Invoke("link", link);
+
+    /// <summary>The preview answers the browser itself; otherwise the system opens the link.</summary>
+    private Task<bool> OpenUriAsync(Uri uri) =>
+        previewBindingBrowser?.Invoke(uri) ?? Launcher.LaunchUriAsync(uri).AsTask();
+
+    private bool SnapshotStale => health is null;
+
+    /// <summary>Reads the maintenance health again when asked or when none was read, then the task.</summary>
+    private async Task Refresh(bool forceHealth)
+    {
+        if (forceHealth || SnapshotStale) health = await Task.Run(MaintenanceHealthReader.Read);
+        if (closed) return;
+        handoffHealthReady = health.Healthy;
+        await RefreshOperation();
+    }
+
+    private Func<Task<JsonElement>> ObserveBindingReadiness => () => onboarding is { } flow
+        ? coordinator.CallAsync("InspectAIBinding", new
+        {
+            target = flow.Target.Target, environmentId = flow.Target.EnvironmentId,
+            operationId = flow.Target.OperationId, credentials = Credentials()
+        })
+        : throw new CoordinatorException("ONBOARDING_UNAVAILABLE");
+
+    private void RenderWorkspaceBinding() => RenderOnboarding();
+
+    /// <summary>A failed refresh after binding is journaled rather than left unobserved.</summary>
+    private static async Task TrackBindingRefresh(Task refresh)
+    {
+        try { await refresh; }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            DiagnosticJournal.Write(UnhandledErrorEvent.From("binding-refresh", exception));
+        }
+    }
+
+    /// <summary>The installer's own workspace root, created by a completed binding.</summary>
+    private static string AgentRoot => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DallaRen", "Agent");
+
+    private static string pluginRunStateStore => Path.Combine(AgentRoot, "plugin-runs");
+
+    /// <summary>The binding follows the freshest record of the identity's target: the bound task's, when it is the same entry.</summary>
+    private JsonElement ForUpdate(JsonElement target) =>
+        operationTarget is { } bound && EnvironmentCatalog.SameEntry(bound, target) ? bound : target;
 }

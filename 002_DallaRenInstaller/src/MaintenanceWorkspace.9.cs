@@ -208,11 +208,10 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     /// address; otherwise null.
     /// </summary>
     internal OutstandingTask? PendingOperation(string address) => draft.Plan is not null &&
-        operationTarget is { } selected && Value(selected, "address") == address ? new(address,
-            Selected(platform), Action, Value(selected, "operationId"), true, true, false,
-            [], [], [], []) : null;
+        operationTarget is { } selected && Value(selected, "address") == address ? new(
+            Value(selected, "operationId"), selected, draft.Plan.Value) : null;
 
-    private void Invalidate(InvalidationReason reason = InvalidationReason.All, bool userEdit = false)
+    private void Invalidate(InvalidationReason reason = InvalidationReason.Reset, bool userEdit = false)
     {
         // Captured before draft.Invalidate clears the plan; the discarded notice is raised only if
         // a plan existed before this call.
@@ -241,8 +240,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         DiagnosticJournal.Write(new UiInvalidateEvent(reason, draft.Revision));
         // Only user edits of these reasons queue a product selection again; programmatic
         // invalidations and other reasons never do.
-        if (userEdit && reason is InvalidationReason.Target or InvalidationReason.Action
-            or InvalidationReason.Connection or InvalidationReason.ModuleSelection
+        if (userEdit && reason is InvalidationReason.TargetField or InvalidationReason.Action
+            or InvalidationReason.Transport or InvalidationReason.ModuleSelection
             or InvalidationReason.NativeProfile or InvalidationReason.ManagedProduct)
         {
             QueueProductSelection();
@@ -299,7 +298,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         restoreModules.Items.Clear();
         confirmRestore.IsChecked = false;
         recoveryOf.Text = "";
-        backupList = BackupListState.NotInspected;
+        backupList = BackupListState.NotRead;
         backupFailureCode = "";
         RenderActions();
         RenderDiagnostics();

@@ -17,8 +17,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // Captured so that each check after an await can abort the plan if the target changed
         // meanwhile. A stale plan is thrown as StaleInput rather than shown.
         var requestTarget = targetRevision;
-        Invalidate(InvalidationReason.Plan); await PrepareToolsWhenRequired();
-        if (closed || requestTarget != targetRevision) throw StaleInput.Changed(StaleInputSite.MaintenancePlanConnection, Expected(requestTarget));
+        Invalidate(InvalidationReason.PlanStart); await PrepareToolsWhenRequired();
+        if (closed || requestTarget != targetRevision) throw StaleInput.Changed(StaleInputSite.PlanTargetInspection, Expected(requestTarget));
         if (MaintenancePresentation.IsExternalOrUnowned(inspection.GetValueOrDefault())) {
             throw new CoordinatorException("ENVIRONMENT_NOT_OWNED");
         }
@@ -28,7 +28,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         if (LicenseBlocksChange) throw new CoordinatorException("LICENSE_ACTIVATION_REQUIRED");
         if (ActivationCodeMissing) throw new CoordinatorException("ACTIVATION_CODE_REQUIRED");
         await PrepareEditorSelection();
-        if (closed || requestTarget != targetRevision) throw StaleInput.Changed(StaleInputSite.MaintenancePlanSelection, Expected(requestTarget));
+        if (closed || requestTarget != targetRevision) throw StaleInput.Changed(StaleInputSite.PlanSelection, Expected(requestTarget));
         if (Action is "rollback" && (!Supports("rollback") || !rollbackAllowed)) throw new CoordinatorException("ROLLBACK_NOT_AVAILABLE");
         if (Action is "rollback" && releaseDirectory.Text.Trim().Length == 0) throw new CoordinatorException("RESOURCE_REQUIRED");
         if (Action is "rollback") await InspectRelease();
@@ -76,7 +76,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         } var revision = draft.Revision;
         var result = await coordinator.CallAsync("Plan", plan);
         if (closed || requestTarget != targetRevision || revision != draft.Revision) {
-            throw StaleInput.Changed(StaleInputSite.MaintenancePlanResponse, Expected(requestTarget, revision), "Plan");
+            throw StaleInput.Changed(StaleInputSite.PlanResult, Expected(requestTarget, revision), "Plan");
         }
         targetId.Text = Value(result.GetProperty("target"), "id");
         // Read after the Plan reply. Both the DescribePlan check and draft.Accept use this
@@ -89,7 +89,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             credentials = Credentials()
         });
         if (closed || requestTarget != targetRevision || acceptedRevision != draft.Revision) {
-            throw StaleInput.Changed(StaleInputSite.MaintenancePlanDescription, Expected(requestTarget, acceptedRevision), "DescribePlan");
+            throw StaleInput.Changed(StaleInputSite.PlanDescription, Expected(requestTarget, acceptedRevision), "DescribePlan");
         }
         var summary = ProductPlanPresentation.Parse(description);
         // The description must name the same operation and target as the plan. Otherwise the
@@ -100,7 +100,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         }
         var nativeChanges = await HasDistributionNativeChanges();
         if (closed || requestTarget != targetRevision || acceptedRevision != draft.Revision) {
-            throw StaleInput.Changed(StaleInputSite.MaintenancePlanNative, Expected(requestTarget, acceptedRevision));
+            throw StaleInput.Changed(StaleInputSite.PlanNativeObservation, Expected(requestTarget, acceptedRevision));
         }
         // Cloned so the stored description stays valid independent of the reply it came from.
         planDescription = description.Clone();
@@ -132,7 +132,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // Changes are counted per kind. For example, two changes of one kind and one of another
         // render as "A 2 · B 1".
         planSummary.Text = string.Join(" · ", summary.Changes
-            .GroupBy(change => change.Kind).Select(group => $"{window.ResourceLoader.GetString("Installer" + group.Key)} {group.Count()}"));
+            .GroupBy(change => change.Kind).Select(group => $"{text("Installer" + group.Key)} {group.Count()}"));
         RenderDeploymentEditor();
     }
     /// <summary>
@@ -143,8 +143,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         try {
         // The button stays disabled for the whole apply. The finally block re-enables it unless
         // the page closed.
-        applyButton.IsEnabled = false;
-        Invalidate(InvalidationReason.Apply);
+        apply.IsEnabled = false;
+        Invalidate(InvalidationReason.ApplyConsume);
         var plan = await ResolveApplyArtifact(expected);
         var refusal = ExpectedApply.RefusalFor(expected, Draft, Inspection, Preflight);
         // When the guard refuses, a fresh preflight is required before confirmation.
@@ -154,9 +154,12 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         var confirmation = await Confirm(plan);
         expected.Ensure(this);
         request.EnsureCurrent();
-        await coordinator.CallAsync("Start", new { plan, acceptanceToken = ExpectedApply.AcceptanceToken(confirmation), credentials = Credentials() });
+        // The Windows half lands first; a tool update handed over instead resumes this apply later.
+        await ApplyDistributionNative(Value(plan, "operationId"));
+        if (toolUpdateHandedOver) return;
+        await coordinator.CallAsync("Apply", new { plan, acceptanceToken = ExpectedApply.AcceptanceToken(confirmation), credentials = Credentials() });
         expected.EnsureActiveTask(); await RefreshAfterCommand(plan);
-    } finally { applyButton.IsEnabled = !closed; } }
+    } finally { apply.IsEnabled = !closed; } }
     internal async Task OfferRetirementAsync(XamlRoot? host = null) {
         try {
             // Pending deliveries are read off the UI thread.
@@ -176,13 +179,13 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 DefaultButton = ContentDialogButton.Close
             }) != ContentDialogResult.Primary) {
                 DiagnosticJournal.Write(new UiActionEvent(
-                    (DiagnosticWord)"retire-superseded", (DiagnosticWord)page, UiActionResult.Declined));
+                    (DiagnosticWord)"retire-superseded", (DiagnosticWord)page, UiActionResult.Cancelled));
                 return;
             }
             var retired = await Task.Run(() => SupersededDeliveries.RetireAsync(CancellationToken.None));
             DiagnosticJournal.Write(new UiActionEvent(
                 (DiagnosticWord)"retire-superseded", (DiagnosticWord)page,
-                retired == pending.Count ? UiActionResult.Completed : UiActionResult.Partial));
+                retired == pending.Count ? UiActionResult.Completed : UiActionResult.Failed));
             if (retired < pending.Count && !closed) {
                 await DialogGate.ShowAsync(new ContentDialog {
                     XamlRoot = root,
@@ -250,9 +253,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         var operationRevision = OperationMutationOrigin.PageRevision;
         OperationMutationOrigin? origin = null;
         try {
-            cancel.IsEnabled = false;
-            retry.IsEnabled = false;
-            rollback.IsEnabled = false;
+            cancelOperation.IsEnabled = false;
+            resume.IsEnabled = false;
+            recovery.IsEnabled = false;
             mutationInFlight = true;
             // Or-assigned, so a cancellation attempt stays recorded after later non-cancel
             // mutations.
@@ -488,7 +491,86 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     /// </summary>
     public IReadOnlyList<string> SessionSecrets() => new[] {
         password.Password, passphrase.Password, sudoPassword.Password, activation.Password,
-        upfrontActivationCode, upfrontActivationInput?.Password ?? "", pendingActivation?.Code ?? "",
+        upfrontActivationCode, upfrontActivationInput?.Password ?? "", pendingActivation?.Activation ?? "",
         privateKey.Text, secretValues.Password
     }.Where(value => !string.IsNullOrEmpty(value)).Distinct(StringComparer.Ordinal).ToArray();
+
+    /// <summary>Replies from a connection check count only while the operation and check are unchanged.</summary>
+    private bool Current(string operation, int revision) =>
+        !closed && operation == operationId.Text && revision == connectionRevision;
+
+    /// <summary>A newer refresh, another operation or another target makes this one's replies stale.</summary>
+    private bool Current(string operation, int revision, long observation) => !closed
+        && operation == operationId.Text && revision == targetRevision && observation == operationObservationRevision;
+
+    /// <summary>The inputs that moved since a plan request captured its target revision.</summary>
+    private StaleInputChange[] Expected(int requestTarget) => StaleInput.Of(
+        (closed, StaleInputChange.Closed), (requestTarget != targetRevision, StaleInputChange.Target));
+
+    private StaleInputChange[] Expected(int requestTarget, int revision) => [.. Expected(requestTarget),
+        .. StaleInput.Of((revision != draft.Revision, StaleInputChange.Draft))];
+
+    private MaintenanceDraft Draft => draft;
+    private JsonElement? Inspection => inspection;
+    /// <summary>The last native preflight's refusal: the client found running, if any.</summary>
+    private ClientRunningRefusal? Preflight => clientRunning;
+    private InfoBar StatusBanner => feedback;
+
+    private Task<JsonElement> ResolveApplyArtifact(ExpectedApply expected) => Task.FromResult(expected.Plan);
+
+    /// <summary>A refused apply sends the operator back to review: nothing is applied on stale evidence.</summary>
+    private void RequireFreshPreflight(ExpectedApply expected, JsonElement plan) =>
+        throw new CoordinatorException(ExpectedApply.RefusalFor(expected, draft, inspection, clientRunning)
+            ?? "PLAN_INPUT_CHANGED");
+
+    /// <summary>The review is the confirmation; an activation code accepted with it goes along.</summary>
+    private Task<string> Confirm(JsonElement plan) =>
+        Task.FromResult(ActivationCodeRequired ? upfrontActivationCode ?? "" : "");
+
+    private void NotifyMutationOriginChanged() => RenderTaskEditor();
+
+    private void SetCancellationOwner(JsonElement reply) =>
+        cancellationSettled = reply.TryGetProperty("cancellationSettled", out var settled)
+            && settled.ValueKind is JsonValueKind.True;
+
+    /// <summary>
+    /// Resolves and prepares the release the editor selects, so the plan is made for exactly
+    /// that release. A product version comes only from a readable history: a failed history never
+    /// falls back to the recommended release.
+    /// </summary>
+    private async Task PrepareEditorSelection()
+    {
+        if (ProductSelectionBlocked)
+            throw new CoordinatorException(productHistoryState == ProductHistoryState.Failed
+                ? "OFFICIAL_CATALOG_UNAVAILABLE" : "PRODUCT_VERSION_SELECTION_REQUIRED");
+        if (!UsesCatalog) return;
+        var revision = targetRevision;
+        var offline = releaseOffline.Text.Trim();
+        var resolved = resumeSession is { } resumed
+            ? await ResumedResolution(resumed, CancellationToken.None)
+            : await coordinator.CallAsync("ResolveInstallation", new
+            {
+                channel = Selected(releaseChannel, ""),
+                offlineSource = offline,
+                input = new
+                {
+                    hostProfile = Transport == "wsl" ? "windows-wsl2" : "linux",
+                    action = Action,
+                    features = SelectedModules(),
+                    productVersion = ProductSelection ? chosenProductVersion : ""
+                },
+                connection = new { target = Target(), credentials = Credentials() }
+            });
+        if (closed || revision != targetRevision)
+            throw StaleInput.Changed(StaleInputSite.ResolveInstallation, Expected(revision), "ResolveInstallation");
+        if (Value(resolved, "code") is { Length: > 0 } code && code != "RESOLVED") throw new CoordinatorException(code);
+        var digest = Value(resolved, "planDigest");
+        var prepared = await coordinator.CallAsync("PrepareResolvedResources", new { sessionId = digest, offlineSource = offline });
+        if (closed || revision != targetRevision)
+            throw StaleInput.Changed(StaleInputSite.PreparedRelease, Expected(revision), "PrepareResolvedResources");
+        selectedDistribution = new PreparedRelease(prepared.Clone(), resolved.GetProperty("plan").Clone(), offline);
+        distributionPlanDigest = digest;
+        distributionOfflineDirectory = offline;
+        distributionResourceDirectory = releaseDirectory.Text.Trim();
+    }
 }

@@ -48,7 +48,7 @@ internal sealed partial class MaintenanceWorkspace
 
         // ---- the operator's five questions, answered on the screen they are asked on
         check(SelectedModules().Length > 0, "a module is selected for the answers below");
-        await Run(Plan, discoveryTolerant: true, onDone: null);
+        await Run(Plan);
         check(draft.Plan.HasValue && !planDiscardedNotice,
             "a review is ready before the edit" + (draft.Plan.HasValue ? "" :
                 $" (refused with '{lastErrorCode}': {feedback.Title} {feedback.Message}; " +
@@ -66,14 +66,14 @@ internal sealed partial class MaintenanceWorkspace
             deploymentLayout.Notice.Text.Contains(DeploymentFlowPresentation.WithLabel(
                 text("installerWorkflowPlanDiscarded"), FooterPrimaryText())),
             "the primary reverts to asking for the review and the notice names it");
-        await Run(Plan, discoveryTolerant: true, onDone: null);
+        await Run(Plan);
         check(draft.Plan.HasValue && !planDiscardedNotice &&
             !deploymentLayout.Notice.Text.Contains(text("installerWorkflowPlanDiscarded").Split('{')[0]), "a new review ends the notice");
         // programmatic clamps belong to the application, not the user (they raised the server again)
-        Invalidate(InvalidationReason.Programmatic);
+        Invalidate(InvalidationReason.Other);
         check(!planDiscardedNotice && !deploymentLayout.Notice.Text.Contains(
             text("installerWorkflowPlanDiscarded").Split('{')[0]), "a programmatic invalidation says nothing");
-        await Run(Plan, discoveryTolerant: true, onDone: null);
+        await Run(Plan);
 
         // the preview captures every process the installed product would show
         InstallPreviewProcessGuard();
@@ -179,7 +179,7 @@ internal sealed partial class MaintenanceWorkspace
             asked++;
             return System.Threading.Tasks.Task.FromResult(true);
         };
-        await Run(Inspect, discoveryTolerant: true, onDone: null);
+        await Run(Inspect);
         check(asked == 1 && fixture.Calls.Count(call => call == "Inspect") - inspections == 2 &&
             hostKey.Text == "SHA256:PREVIEWHOSTKEY0123456789abcdefghijklmnopqrs" &&
             targetInspectionFresh && unreachable.Count == 0 &&
@@ -196,7 +196,7 @@ internal sealed partial class MaintenanceWorkspace
             asked++;
             return System.Threading.Tasks.Task.FromResult(false);
         };
-        await Run(Inspect, discoveryTolerant: true, onDone: null);
+        await Run(Inspect);
         check(asked == 1 && fixture.Calls.Count(call => call == "Inspect") - inspections == 1 &&
             hostKey.Text.Length == 0 && !targetInspectionFresh && targetErrorCode.Length == 0 &&
             unreachable.Count == 0,
@@ -214,7 +214,7 @@ internal sealed partial class MaintenanceWorkspace
             asked++;
             return System.Threading.Tasks.Task.FromResult(true);
         };
-        await Run(Inspect, discoveryTolerant: true, onDone: null);
+        await Run(Inspect);
         check(asked == 1 && fixture.Calls.Count(call => call == "Inspect") - inspections == 2 &&
             feedback.IsOpen && feedback.Severity == InfoBarSeverity.Error,
             "a second question after a trusted key is an error: the command repeats once and never loops");
@@ -277,7 +277,7 @@ internal sealed partial class MaintenanceWorkspace
         catalogModules = null;
         {
             int plans = fixture.Calls.Count(call => call == "Plan");
-            await Run(Plan, discoveryTolerant: true, onDone: null);
+            await Run(Plan);
             check(fixture.Calls.Count(call => call == "Plan") == plans && feedback.IsOpen &&
                 feedback.Title == text("installerCatalogUnreadable") &&
                 feedback.Message == text("installerCatalogUnreadableHelp"),
@@ -296,7 +296,7 @@ internal sealed partial class MaintenanceWorkspace
             if (ModuleAllowed("server") && modules.TryGetValue("server", out audited))
             {
                 audited.IsChecked = true;
-                await Run(Plan, discoveryTolerant: true, onDone: null);
+                await Run(Plan);
                 check(ActiveOutcome?.Code == "NEWER_BUILD_INSTALLED" &&
                     deploymentLayout.Target.Text == text("installerChannelNewerInstalledTitle") &&
                     !apply.IsEnabled && feedbackActionLabel == text("installerChannelBackToBeta"),
@@ -312,7 +312,7 @@ internal sealed partial class MaintenanceWorkspace
                 audited.IsChecked = false;
                 check(ActiveOutcome is null, "a changed tick ends the answer");
                 audited.IsChecked = true;
-                await Run(Plan, discoveryTolerant: true, onDone: null);
+                await Run(Plan);
                 check(ActiveOutcome is not null, "the same inputs get the same answer again");
                 feedbackActionInvoke!(); // the way back is one click away
                 await channelLoad;
@@ -342,7 +342,7 @@ internal sealed partial class MaintenanceWorkspace
             // the check is the check's answer, not the client's (decided by the user,
             // 2026-05-18): "no differences were found" opens no applicable change
             fixture.NoChanges = "plan";
-            await Run(Plan, discoveryTolerant: true, onDone: null);
+            await Run(Plan);
             fixture.NoChanges = null;
             check(ActiveOutcome?.Code == "NO_CHANGES" && deploymentLayout.Target.Text == text("installerWorkflowNoChanges") &&
                 !apply.IsEnabled && draft.Plan is null && selectedDistribution is null &&

@@ -89,9 +89,9 @@ internal sealed partial class MaintenanceWorkspace
     /// Order sets precedence: a command in flight outranks a retrying poll, which outranks a
     /// missing task.
     /// </summary>
-    private TaskUnanswered Unanswered => TaskAwaitingAnswer ? TaskUnanswered.Sending :
+    private TaskUnanswered Unanswered => TaskAwaitingAnswer ? TaskUnanswered.Reading :
         pollRetrying ? TaskUnanswered.Retrying :
-        taskMissing ? TaskUnanswered.NotFound : TaskUnanswered.None;
+        taskMissing ? TaskUnanswered.Missing : TaskUnanswered.Lost;
 
     public Action? InstallClient { get; set; }
 
@@ -115,12 +115,12 @@ internal sealed partial class MaintenanceWorkspace
 
     internal Task PreviewCancelAgain() => Run(CancelTask, false, null, false, "installerProgressWorking");
 
-    internal (string Line, string Code, bool Shown) PreviewReconnectFailure =>
+    internal (string Failure, string Code, bool Visible) PreviewReconnectFailure =>
         (reconnectLine.Text, reconnectCode.Text, reconnectBlock.Visibility == Visibility.Visible);
 
     public void PreviewPollRetrying()
     {
-        ShowPollRetrying("TARGET_BUSY");
+        ShowPollRetrying("TARGET_BUSY", false);
     }
 
     public void PreviewTaskMissing()
@@ -131,8 +131,8 @@ internal sealed partial class MaintenanceWorkspace
     internal (StatusKind Kind, string Heading) PreviewTaskHeading =>
         (taskHeader.Kind, taskHeader.TitleBlock.Text);
 
-    internal IReadOnlyList<(string Label, FooterRole Role, bool Host, bool Enabled)> PreviewTaskFooter =>
-        operationLayout.FooterButtons.Select(item => (item.Button.Content as string ?? "", item.Role, item.Host, item.Button.IsEnabled)).ToList();
+    internal IReadOnlyList<(string Text, FooterRole Role, bool Visible, bool Enabled)> PreviewTaskFooter =>
+        operationLayout.FooterButtons.Select(item => (item.Button.Content as string ?? "", item.Role, item.Visible, item.Button.IsEnabled)).ToList();
 
     internal void PreviewTypeActivationCode(string code)
     {
@@ -149,7 +149,7 @@ internal sealed partial class MaintenanceWorkspace
         await RefreshOperation();
     }
 
-    internal (string Code, bool Visible, bool Enabled, bool Failure, bool ResultsVisible, bool Working, string[] Stages) PreviewActivationPage =>
+    internal (string Entered, bool Open, bool Locked, bool PausedVisible, bool TaskBar, bool OwnsProgress, string[] State) PreviewActivationPage =>
         (activation.Password,
             taskLicense?.Visibility == Visibility.Visible,
             !activation.IsEnabled,
@@ -313,8 +313,8 @@ internal sealed partial class MaintenanceWorkspace
             }
         });
         returnTask = LocalizedButton("installerEditorReturn", ReturnFromTask, true);
-        operationLayout.SetActions(null, returnTask, cancelOperation, cancelPreparationTask, reconnectTask, launchTask, removeLocalTask, abandonTask, abandonUpgradeTask,
-            resume, activateTask, setupCheck, setupSkip, setupCreate, setupBind);
+        operationLayout.SetActions(null, [returnTask, cancelOperation, cancelPreparationTask, reconnectTask, launchTask, removeLocalTask, abandonTask, abandonUpgradeTask,
+            resume, activateTask, setupCheck, setupSkip, setupCreate, setupBind]);
         // The order above was only a placement request; what the window holds is
         // settled now, before anything asks what is really there.
         operationLayout.ArrangeActions();
@@ -477,6 +477,8 @@ internal sealed partial class MaintenanceWorkspace
         string wantedId = operationId.Text;
         int wantedRevision = targetRevision;
         long wantedSelection = operationSelectionRevision;
+        bool Current(string id, int revision, long selection) => !closed && id == operationId.Text
+            && revision == targetRevision && selection == operationSelectionRevision;
         // Checked before asking, so a row already waiting for a restore never shows the abandon
         // dialog.
         if (currentOperation is { } row && Value(row, "errorCode") == "UPDATE_RESTORE_REQUESTED")
@@ -485,7 +487,7 @@ internal sealed partial class MaintenanceWorkspace
             return;
         }
         ContentDialog confirmation = InstallerDialog.Create(workspaceRoot.XamlRoot, text("installerTaskAbandonUpgrade"),
-            DialogKind.Destructive, InstallerDialog.Paragraph(text("installerTaskAbandonUpgradeBody")),
+            DialogKind.Destructive, [InstallerDialog.Paragraph(text("installerTaskAbandonUpgradeBody"))],
             text("installerTaskAbandonUpgradeConfirm"), text("installerTaskCancelKeep"));
         cancelAsking = true;
         bool confirmed;

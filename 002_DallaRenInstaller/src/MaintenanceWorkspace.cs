@@ -1,6 +1,5 @@
 namespace DallaRen.Installer;
 
-using DallaRen.Installer.Workspace;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -41,7 +40,7 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
     bool existingChecking;
     bool existingFailed;
     bool existingNeedsAddress;
-    AnnouncementGate connectionAnnouncements;
+    AnnouncementGate connectionAnnouncements = new();
     Grid moduleGrid;
 
         InstallerLayout deploymentLayout;
@@ -359,7 +358,6 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
     Border releaseCard;
     FirstRunOnboarding onboarding;
     readonly List<FirstRunOnboarding> retiredOnboarding = [];
-    bool onboardingExitBusy, onboardingExitAcknowledged;
     readonly TextBox setupUsername;
     readonly TextBox setupNickname;
     readonly PasswordBox setupPassword;
@@ -529,4 +527,116 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
     internal Func<Task<bool>> PreviewServiceConfirmation;
     internal Func<bool> HomeCommandActive;
     internal Func<bool> ServicesPageShown;
+    bool mutationInFlight, cancellationAttempted, handoffHealthReady;
+    string mutationFailureCode, revealedResetCredential;
+    MaintenanceHealth health;
+    readonly TextBlock toolUpdateLabel = new();
+    readonly bool elevated = Environment.IsPrivilegedProcess;
+    WorkspacePluginSource pluginSource;
+    WorkspacePluginRunner pluginRunner;
+
+    /// <summary>
+    /// Builds every page once; the window only navigates between them. The coordinator is the
+    /// window's: dallaren-deploy.exe beside the exe, or the preview's PreviewCoordinatorClient.
+    /// </summary>
+    internal MaintenanceWorkspace(Window window, ICoordinatorClient coordinator, Func<string, string> text,
+        SetupLaunchOptions setupOptions)
+    {
+        this.window = window;
+        this.coordinator = coordinator;
+        this.text = text;
+        this.setupOptions = setupOptions;
+        draft = new();
+        registry = new(text);
+        burnGate = new();
+        moduleRecommendations = new();
+        (pages, modules, moduleCards, moduleStates, preferences) = ([], [], [], [], []);
+        (planDependencies, moduleAllowed, productDependencyReasons, primaryWidths) = ([], [], [], []);
+        (setupValidation, servicesButtons, editorTabs, lockedInputs, fieldHeaders) = ([], [], [], [], []);
+        (productReleases, setupTouched, connectionChecked) = ([], [], []);
+        (newerInstalledModules, tickedByUpgrade) = ([], []);
+        productSelectionWorker = channelLoad = Task.CompletedTask;
+        (chosenProductVersion, productCurrentVersion, productHistoryKey, productSelectionAction) = ("", "", "", "");
+        (targetErrorCode, lastErrorCode, lastErrorDetail, commandTask, loadedCatalogKey) = ("", "", "", "", "");
+        (distributionPlanDigest, distributionOfflineDirectory, distributionResourceDirectory) = ("", "", "");
+        (upfrontActivationCode, backupFailureCode, editorTab) = ("", "", "installerEditorModules");
+        backupData = [];
+
+        (dependencies, moduleGrid, operationRow, workspaceRoot, navigation) = (new(), new(), new(), new(), new());
+        (environmentName, targetId, host, user, hostKey, privateKey) = (new(), new(), new(), new(), new(), new());
+        (releaseDirectory, baseReleaseDirectory, runtimeDirectory, operationId, recoveryOf, connectionUrl) =
+            (new(), new(), new(), new(), new(), new());
+        (configuration, releaseOffline, productFailureOutput, existingAddress) = (Output(), new(), Output(), new());
+        (planOutput, operationOutput, diagnosticOutput, eventOutput) = (Output(), Output(), Output(), Output());
+        (setupUsername, setupNickname) = (new(), new());
+        (password, passphrase, sudoPassword, secretValues, activation, setupPassword, setupConfirmation) =
+            (new(), new(), new(), new(), new(), new(), new());
+        (transport, authentication, platform, action, servicePorts) = (new(), new(), new(), new(), new());
+        (productVersionChoice, releaseChannel, releaseVersion, backups, recentOperations) =
+            (new(), new(), new(), new(), new());
+        port = new() { Minimum = 1, Maximum = 65535, Value = 22 };
+        (purgeModuleData, confirmRestore, restoreModules) = (new(), new(), new());
+        (selectionHint, removalDataHint, targetNote, installedProduct, productSelectionNote) =
+            (Wrapped(), Wrapped(), Wrapped(), Wrapped(), Wrapped());
+        (releaseHint, releaseHintSummary, productSelectionSummary, compositeState, connectionStatus) =
+            (Wrapped(), Wrapped(), Wrapped(), Wrapped(), Wrapped());
+        (setupValidationSummary, setupHelp, setupStatus, setupError) = (Wrapped(), Wrapped(), Wrapped(), Wrapped());
+        (status, restoreImpact, resourceSummary, planSummary, operationSummary, operationRelations, rollbackNote) =
+            (Wrapped(), Wrapped(), Wrapped(), Wrapped(), Wrapped(), Wrapped(), Wrapped());
+        (deploymentTarget, backupTargetLabel, diagnosticTargetLabel, operationTargetLabel, operationNext) =
+            (Wrapped(), Wrapped(), Wrapped(), Wrapped(), Wrapped());
+        (backupTechnical, backupIntro, backupFullHint, backupCoverage) = (Wrapped(), Wrapped(), Wrapped(), Wrapped());
+        (operationFacts, readbackFacts, taskNotice, taskError, taskConnectHint) =
+            (Wrapped(), Wrapped(), Wrapped(), Wrapped(), Wrapped());
+        (taskFailureHelp, taskFailureWhere, taskFailureSupport, reconnectLine, reconnectCode) =
+            (Wrapped(), Wrapped(), Wrapped(), Wrapped(), Wrapped());
+        (localRuntimeOptions, targetResult, workloadPage, settingsPage, detectionFacts, restoreFacts) =
+            (Panel(0), Panel(0), Panel(0), Panel(0), Panel(0), Panel(0));
+        (targetPassphraseFields, compositeFacts, setupFields, sshFields, passwordFields, keyFields) =
+            (Panel(0), Panel(0), Panel(0), Panel(0), Panel(0), Panel(0));
+        (diagnosticsCards, restoreSelectionPanel, existingFacts, backupFacts, operationStages) =
+            (Panel(0), Panel(0), Panel(0), Panel(0), Panel(0));
+        (resultRows, recoveryChoices, operationStepDetails, taskFailure, reconnectBlock) =
+            (Panel(0), Panel(0), Panel(0), Panel(0), Panel(0));
+        existingLine = InstallerParts.StatusLine(StatusKind.Idle, "");
+        taskFailureLine = InstallerParts.StatusLine(StatusKind.Failure, "");
+        backupListLine = InstallerParts.StatePanel(StatusKind.Idle, "");
+        taskHeader = InstallerParts.StateHeader(StatusKind.Idle, "");
+        feedback = new() { IsClosable = true };
+        apply = new();
+        requestProgress = new(text);
+        progress = new(text);
+        (targetLayout, deploymentLayout, operationLayout) = (new(), new(), new());
+        runtimeBackups = new(window, coordinator, text);
+        runtimeUninstall = new(coordinator, text, () => BackRequested?.Invoke());
+        runtimeUninstall.Completed += (target, environmentId, record) => RuntimeUninstalled?.Invoke(target, environmentId, record);
+        ownership = new(coordinator, text, () => BackRequested?.Invoke());
+
+        AddPage("installerTargets", BuildTargetEditor(), Symbol.Globe);
+        AddPage("installerResources", BuildBackendEditor(), Symbol.Library);
+        AddPage("installerOperations", BuildOperationEditor(), Symbol.List);
+        AddPage("installerBackups", Utility("installerBackups", BuildBackups()), Symbol.Save);
+        AddPage("installerDiagnostics", Utility("installerDiagnostics", BuildDiagnostics()), Symbol.Repair);
+        AddPage("installerWorkflowConnectTitle", Utility("installerWorkflowConnectTitle", BuildConnection()), Symbol.Link);
+        AddPage("installerRuntimeBackups", Utility("installerRuntimeBackups", runtimeBackups.Page), Symbol.SaveLocal);
+        AddPage("installerRuntimeUninstall", runtimeUninstall.View, Symbol.Delete);
+        AddPage("installerClaimTitle", ownership.View, Symbol.Permissions);
+        workspaceRoot.Children.Add(navigation);
+
+        // Task polling backs off through the tracker and stops on its own decisions.
+        timer = window.DispatcherQueue.CreateTimer();
+        timer.Interval = TaskPollPolicy.BaseInterval;
+        timer.Tick += async (_, _) =>
+        {
+            if (pollActive || commandActive || closed) return;
+            pollActive = true;
+            try { await RefreshOperation(); PollSucceeded(); }
+            catch (CoordinatorException error) { PollFailed(error.Code); }
+            finally { pollActive = false; }
+        };
+        coordinator.EventReceived += OnEvent;
+        tierChanged = RenderDeploymentEditor;
+        InstallerLayout.TierChanged += tierChanged;
+        InitializeServiceMonitor();
+    }
 }

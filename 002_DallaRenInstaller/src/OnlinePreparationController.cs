@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Text.Json;
-using DallaRen.Installer.Core;
 using Microsoft.Win32;
 
 namespace DallaRen.Installer;
@@ -62,12 +61,12 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
         // The two ambient reads below default to the real world; they are
         // injectable so the wait-and-refuse rule replays under test.
         Func<bool>? canHandOff = null, Func<string?>? readInstalledVersion = null,
-        SetupInstanceGate? instance = null, string? sessionsDirectory = null)
+        SetupInstanceGate? setupInstance = null, string? sessionsDirectory = null)
     {
         sessions = sessionsDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DallaRen", "Maintenance", "distribution", "online-sessions");
         this.canHandOff = canHandOff ?? AppLauncher.CanHandOff;
         this.readInstalledVersion = readInstalledVersion ?? ReadInstalledVersion;
-        this.instance = instance;
+        instance = setupInstance;
         Options = options;
         this.setup = setup;
         this.explicitChannel = explicitChannel;
@@ -898,17 +897,18 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
         {
             var failure = DiagnosticCode.Failure(error, "INSTALLER_PREPARATION_FAILED");
             // Only these two keys are published as themselves; anything else is shown as
-            // setupFailure.
+            // the generic setup failure.
             var published = failure.ErrorKey switch
             {
                 DiagnosticCode.BrowserDownloadOOD => DiagnosticCode.BrowserDownloadOOD,
                 DiagnosticCode.RefusedHelperTrust => DiagnosticCode.RefusedHelperTrust,
-                _ => "setupFailure",
+                _ => SetupFailurePresentation.FailedKey,
             };
             var message = DiagnosticCode.LocalizedSetupFailure(failure.ErrorKey, failure.ErrorArgument);
             var detail = failure.ErrorKey is DiagnosticCode.BrowserDownloadOOD or DiagnosticCode.RefusedHelperTrust
                 ? new DiagnosticChildFailure(error.Message, failure.ErrorKey, failure.ErrorArgument)
-                : NativeFailureClassifier.Classify(message);
+                : NativeFailureClassifier.ClassifyText(message, 0) is { } classified
+                    ? new DiagnosticChildFailure(classified.Line, classified.Code) : new DiagnosticChildFailure(message, failure.ErrorKey);
             // The network probe is added when the channel fell back or the message reports a
             // network failure.
             if (ChannelChoice is { WasFallback: true } || NativeAuthority.ReportsNetworkFailureCode(error.Message))

@@ -233,13 +233,13 @@ internal sealed class OverviewPage
         else if (native.ErrorCode.Length > 0) rows.Children.Add(Failure("installerHomeNativeUnknown"));
         else if (hasNative) cards.Add(InstalledClientCard(native));
         if (!hasNative && native.ErrorCode.Length == 0 && cards.Count == 0)
-            rows.Children.Add(InstallerParts.StatePanel(StatusKind.Setup, text("installerEditorEmpty")));
+            rows.Children.Add(InstallerParts.StatePanel(StatusKind.Neutral, text("installerEditorEmpty")));
         foreach (var card in cards) rows.Children.Add(card.View);
     }
 
     private FrameworkElement Failure(string key)
     {
-        var kind = UsabilityPresentation.StatusSeverity(StatusDomain.Native, key);
+        var kind = UsabilityPresentation.StatusSeverity(StatusDomain.Device, key);
         return InstallerParts.StatePanel(kind, text(key));
     }
 
@@ -275,13 +275,13 @@ internal sealed class OverviewPage
         var clientLine = (LabelValue(text("installerClientModule"), text(client)),
             UsabilityPresentation.StatusSeverity(StatusDomain.Client, client));
         var deviceLine = native.Client.Installed && !native.DeviceService.Installed
-            ? (text("installerHomeDeviceMissing"), StatusKind.Partial)
+            ? (text("installerHomeDeviceMissing"), StatusKind.Attention)
             : (LabelValue(text("installerHomeDeviceTitle"),
                 text(native.DeviceService.Installed
                     ? UsabilityPresentation.DeviceStatus(native.DeviceService)
                     : "installerNotInstalled")),
                native.DeviceService.Installed
-                ? UsabilityPresentation.StatusSeverity(StatusDomain.DeviceService,
+                ? UsabilityPresentation.StatusSeverity(StatusDomain.Device,
                     UsabilityPresentation.DeviceStatus(native.DeviceService))
                 : StatusKind.Neutral);
         // The more severe line becomes the card's status line, and the other is shown as a fact.
@@ -327,10 +327,10 @@ internal sealed class OverviewPage
 
     private static int Rank(StatusKind kind) => kind switch
     {
-        StatusKind.Error => 4,
-        StatusKind.Partial => 3,
+        StatusKind.Problem => 4,
+        StatusKind.Attention => 3,
         StatusKind.Checking => 2,
-        StatusKind.Disabled => 1,
+        StatusKind.Unknown => 1,
         _ => 0
     };
 
@@ -354,15 +354,15 @@ internal sealed class OverviewPage
         // Sections render in this fixed order. A group outside these four is never rendered.
         foreach (var (group, title, hint) in new[]
         {
-            (HomeGroup.Environments, "installerHomeManagedBackends", "installerHomeManagedBackendsHint"),
+            (HomeGroup.Managed, "installerHomeManagedBackends", "installerHomeManagedBackendsHint"),
             (HomeGroup.Unfinished, "installerHomeUnfinishedInstalls", "installerHomeUnfinishedInstallsHint"),
-            (HomeGroup.NotDeployed, "installerHomeNotDeployedBackends", "installerHomeNotDeployedBackendsHint"),
-            (HomeGroup.External, "installerHomeConnectionBackends", "installerHomeConnectionBackendsHint")
+            (HomeGroup.Undeployed, "installerHomeNotDeployedBackends", "installerHomeNotDeployedBackendsHint"),
+            (HomeGroup.Connection, "installerHomeConnectionBackends", "installerHomeConnectionBackendsHint")
         })
         {
             if (!groups.TryGetValue(group, out List<EnvironmentEntry>? groupEntries) || groupEntries.Count == 0) continue;
             var section = groupEntries.Select(entry =>
-                group == HomeGroup.NotDeployed ? UndeployedCard(entry) : EnvironmentCard(entry, group, live))
+                group == HomeGroup.Undeployed ? UndeployedCard(entry) : EnvironmentCard(entry, group, live))
                 .ToList();
             cards.AddRange(section);
             rows.Children.Add(InstallerParts.Section(text(title), text(hint), section.Select(card => card.View).ToArray()));
@@ -377,6 +377,26 @@ internal sealed class OverviewPage
     }
 
     internal bool ServerTabShown => backendMaintenance;
+
+    /// <summary>The card images and glyph brushes are built with the page, so a theme change rebuilds it.</summary>
+    internal void RefreshAssets() => Refresh();
+
+    /// <summary>
+    /// A device change asked from home. Beside a running native operation it is refused as the
+    /// coordinator refuses a composite change, so the one operation keeps the machine.
+    /// </summary>
+    internal void RequestDevice(DeviceAction action)
+    {
+        NativeBurnGate.RefuseWhilePending(() => nativeStatus() is not null);
+        if (action == DeviceAction.Start) nativeAction("start-device");
+    }
+
+    /// <summary>An edit of the device settings from home, refused beside a running native operation.</summary>
+    internal void RequestEdit(DeviceMode mode)
+    {
+        NativeBurnGate.RefuseWhilePending(() => nativeStatus() is not null);
+        if (mode == DeviceMode.Reuse) nativeAction("install-settings");
+    }
 
     internal void ShowBackend(bool backend)
     {
@@ -410,7 +430,7 @@ internal sealed class OverviewPage
 
     private InstallerParts.ItemCardPart DeploymentEntry()
     {
-        string hintKey = InstallerLayout.Tier == ReleaseTier.Stable
+        string hintKey = InstallerLayout.Tier == ReleaseTier.Official
             ? "installerHomeNewEnvironmentHint" : "installerHomeNewEnvironmentHintDevelopment";
         return InstallerParts.ItemCard(
             text("installerHomeNewEnvironmentTitle"),
@@ -542,7 +562,7 @@ internal sealed class OverviewPage
             var auto = InstallerMenu.Toggle(menu, text(applied ? "installerHomeAutostart" : "installerHomeAutostartNotApplied"), enabled,
                 () =>
                 {
-                    DiagnosticJournal.Write(new UiActionEvent("installerHomeAutostart", "home", UiActionResult.Produced));
+                    DiagnosticJournal.Write(new UiActionEvent("installerHomeAutostart", "home", UiActionResult.Accepted));
                     // enabled == applied picks off. Logins on and applied gives "autostart-off",
                     // and off and applied gives "autostart-on". When the setting is not applied,
                     // the click sends the login setting's current state, so on and unapplied gives
@@ -590,7 +610,7 @@ internal sealed class OverviewPage
         // Only managed and unfinished rows reach this method with their own group. Any other group
         // is recorded as "connection".
         renderedRows.Add(new RenderedRow(
-            group switch { HomeGroup.Environments => "managed", HomeGroup.Unfinished => "unfinished", _ => "connection" },
+            group switch { HomeGroup.Managed => "managed", HomeGroup.Unfinished => "unfinished", _ => "connection" },
             entry.Key, serviceControl ? ServiceLifecyclePresentation.ActionKey(serviceAction) : primaryKey,
             menuKeys.ToArray()));
         commands.Add(Identified(InstallerParts.MenuCommand(
@@ -731,7 +751,7 @@ internal sealed class OverviewPage
         bool destructive = false, string? label = null) =>
         InstallerMenu.Item(menu, label ?? text(key), () =>
         {
-            DiagnosticJournal.Write(new UiActionEvent(key, "home", UiActionResult.Produced));
+            DiagnosticJournal.Write(new UiActionEvent(key, "home", UiActionResult.Accepted));
             callback();
         }, destructive);
 

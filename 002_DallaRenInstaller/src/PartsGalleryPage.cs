@@ -1,4 +1,3 @@
-using DallaRen.Localization;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation.Peers;
@@ -53,16 +52,16 @@ internal static class PartsGalleryPage {
                 InstallerTheme.Text(text("installerClaimScope"), false),
                 InstallerTheme.Text(text("installerHomeConnected"), true),
                 InstallerTheme.Button(text("installerClose"), () => { }, false))]));
-        var itemMenu = InstallerMenu.Flyout(width: 144);
+        var itemMenu = InstallerMenu.Flyout(minWidth: 144);
         InstallerMenu.Item(itemMenu, text("installerHomeRename"), () => { }, false);
-        InstallerMenu.Item(itemMenu, text("installerNativeRemoveClient"), () => { }, dangerous: true);
+        InstallerMenu.Item(itemMenu, text("installerNativeRemoveClient"), () => { }, destructive: true);
         var itemCards = new List<InstallerParts.ItemCardPart>();
         // The two cards differ in name, status, status link and command flags, so both card
         // variants appear in one section.
         for (var index = 0; index < 2; index++) {
             // Each card builds its own menu instead of reusing itemMenu, which belongs to the menu
             // anchor further down.
-            var rowMenu = InstallerMenu.Flyout(width: 144);
+            var rowMenu = InstallerMenu.Flyout(minWidth: 144);
             InstallerMenu.Item(rowMenu, text("installerHomeRename"), () => { }, false);
             itemCards.Add(InstallerParts.ItemCard(
                 text(index == 0 ? "installerPreviewLocalName" : "installerPreviewRemoteName"),
@@ -284,5 +283,9 @@ internal static class PartsGalleryPage {
         TreeView Tree,
         MenuFlyout Menu,
         Button MenuAnchor,
-        IReadOnlyList<(string State, Button Button)> Buttons);
+        IReadOnlyList<(string State, Button Button)> Buttons)
+    {
+        /// <summary>The tile captured under a state name, or null when the gallery has none.</summary>
+        public ToggleButton? Tile(string state) => Tiles.FirstOrDefault(tile => tile.State == state).Tile;
+    }
 }

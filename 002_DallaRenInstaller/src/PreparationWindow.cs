@@ -215,7 +215,7 @@ sealed class PreparationWindow : Window {
     } catch (Exception) {
       systemTheme = null;
     }
-    progress = new(Text, indeterminate: true);
+    progress = new(Text, separatedMetrics: true);
     Title = Text("installerSetupTitle");
     AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "Logo.ico"));
     if (preview?.Background == true) PreviewBackground.Prepare(this);
@@ -367,7 +367,7 @@ sealed class PreparationWindow : Window {
     // The secondary button always calls RequestClose. Render only swaps its label between Cancel
     // and Close.
     secondary = InstallerTheme.Button(Text("installerCancel"), RequestClose, false);
-    primary = InstallerTheme.Button(Text("installerSetupInstall"), Continue, emphasized: true);
+    primary = InstallerTheme.Button(Text("installerSetupInstall"), Continue, primary: true);
     foreach (var button in new[] { primary, secondary }) {
       InstallerTheme.Emphasis(button, button == primary);
       button.MinHeight = 36;
@@ -995,7 +995,7 @@ sealed class PreparationWindow : Window {
       InstallerTheme.Announce(status,
         status.Text + (hint.Visibility == Visibility.Visible && hint.Text.Length > 0 ? " " + hint.Text : ""),
         snapshot.Phase is InstallPhase.Repairable or InstallPhase.NetworkUnavailable or InstallPhase.Failed or InstallPhase.NeedsRestart,
-        key: "setup-status");
+        activityId: "setup-status");
     }
     // The channel can be chosen on the welcome once the choice has arrived.
     var channelChoice = offeringWelcome ? controller.ChannelChoice : null;

@@ -118,7 +118,7 @@ static class PreviewDiagnosticsAudit
                 "a preview export makes no coordinator call and starts nothing", checks);
             Assert(shown.Count == 3 && shown.All(dialog => dialog.Title as string == Resource(
                        "installerDiagnosticsPreviewTitle", preview.Language)
-                   && dialog.Texts().SequenceEqual(new[]
+                   && InstallerDialog.Texts(dialog).SequenceEqual(new[]
                        { Resource("installerDiagnosticsPreviewBody", preview.Language) })),
                 "every result dialog uses the preview wording and claims no bundle", checks);
             Assert(button.IsEnabled && !diagnostics.Busy,
@@ -138,7 +138,7 @@ static class PreviewDiagnosticsAudit
                 Assert(diagnostics.Busy && !button.IsEnabled, "an export is running", checks);
                 var question = await requestClose();
                 Assert(question is not null, "closing the window while an export runs asks first", checks);
-                Assert(question!.Texts().Contains(Resource(
+                Assert(InstallerDialog.Texts(question!).Contains(Resource(
                            "installerDiagnosticsCloseExporting", preview.Language)),
                     "the question says the export would be discarded", checks);
                 Assert(question.PrimaryButtonText == Resource("installerDiagnosticsCloseDiscard", preview.Language)

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DallaRen.Installer.Core;
 using Microsoft.UI;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Dispatching;
@@ -36,7 +35,7 @@ static class Program
             throw new ArgumentException("installerInvalidOptions");
         SetupOptions = SetupOptions with { Channel = channel };
         ChannelKnown = true;
-        SetupSourcePreferences.SaveChannel(SetupOptions, channel);
+        SetupSourcePreferences.SaveChannel(SetupOptions, channel, SetupSourcePreferences.DefaultPath);
     }
 
     [MTAThread]
@@ -77,7 +76,7 @@ static class Program
             value.StartsWith("--maintenance-ready=", StringComparison.Ordinal))?.Split('=', 2)[1];
         try
         {
-            SetupOptions = SetupSourcePreferences.Resolve(args);
+            SetupOptions = SetupSourcePreferences.Resolve(args, SetupSourcePreferences.DefaultPath);
         }
         catch (Exception error) when (SetupSourcePreferences.IsStartupError(error))
         {

@@ -79,7 +79,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 Check(productVersionChoice.Items.OfType<ComboBoxItem>().All(i =>
                         !((string)i.Content).Contains(text("installerProductPending"), StringComparison.Ordinal)),
                     "version choices contain version facts rather than repeated instructions");
-                await AuditBackgroundProductSelection(preview, Check);
+                await VerifyProductSelectionAsync(preview, Check);
                 chosenProductVersion = "0.5.9";
                 FillProductChoices(chosenProductVersion);
                 await SelectProductVersion();

@@ -48,10 +48,98 @@ internal sealed partial class ProgressDisplay : StackPanel, IDisposable
         new(text, separatedMetrics: false)
         { Margin = new Thickness(0, 16, 0, 0), announces = false };
 
+    /// <summary>
+    /// A row display stacks its phase line (ring, phase, percent), the 4 DIP bar and its detail
+    /// line. A separated one (the setup card) draws a 6 DIP bar over its metrics and timing lines
+    /// and leaves PercentageLabel and ActivityIndicator for the caller to place.
+    /// </summary>
+    public ProgressDisplay(Func<string, string> text, bool separatedMetrics = false)
+    {
+        this.text = text;
+        this.separatedMetrics = separatedMetrics;
+        announces = true;
+        Spacing = RowSpacing;
+        phase = Line(false);
+        percentText = Line(true);
+        metrics = Line(true);
+        timing = Line(true);
+        PercentageLabel = Line(false);
+        ActivityIndicator = new ProgressRing
+        {
+            Width = ActivitySize,
+            Height = ActivitySize,
+            IsActive = false,
+            Visibility = Visibility.Collapsed,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        // The track is drawn once, by the border under the bar; the bar's own background stays clear.
+        bar = new ProgressBar { Minimum = 0, Maximum = 100, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
+        InstallerTheme.BindBrush(bar, Control.ForegroundProperty, "LabAccentBrush");
+        double height = separatedMetrics ? 6 : BarHeight;
+        FitBar(height);
+        Border track = new() { Height = height, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(height / 2) };
+        InstallerTheme.BindBrush(track, Border.BackgroundProperty, "LabProgressTrackBrush");
+        InstallerTheme.BindBrush(track, Border.BorderBrushProperty, "LabProgressTrackBorderBrush");
+        Grid barRow = new() { Height = height };
+        barRow.Children.Add(track);
+        barRow.Children.Add(bar);
+        if (separatedMetrics)
+        {
+            Children.Add(barRow);
+            Children.Add(Row(metrics));
+            Children.Add(Row(timing));
+        }
+        else
+        {
+            // The ring's column is 28 wide while it shows (20 plus the 8 gap) and empty otherwise.
+            ActivityIndicator.Margin = new Thickness(0, 0, ActivityGap, 0);
+            Children.Add(Row(ActivityIndicator, phase, percentText));
+            Children.Add(barRow);
+            Children.Add(Row(metrics, timing));
+        }
+        timer = DispatcherQueue.CreateTimer();
+        timer.Interval = TimeSpan.FromMilliseconds(500);
+        timer.Tick += (_, _) => Paint();
+        Loaded += (_, _) => Run(active && Visibility == Visibility.Visible);
+        Unloaded += (_, _) => Run(false);
+    }
+
+    private static TextBlock Line(bool secondary)
+    {
+        TextBlock line = InstallerTheme.Text("", secondary);
+        line.TextWrapping = TextWrapping.NoWrap;
+        line.TextTrimming = TextTrimming.CharacterEllipsis;
+        line.VerticalAlignment = VerticalAlignment.Center;
+        return line;
+    }
+
+    /// <summary>One line of at least LineHeight: the last element before a trailing one takes the
+    /// spare width, the others keep their own.</summary>
+    private static Grid Row(params FrameworkElement[] parts)
+    {
+        Grid row = new() { MinHeight = LineHeight };
+        int stretch = parts.Length > 1 ? parts.Length - 2 : 0;
+        for (int index = 0; index < parts.Length; index++)
+        {
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = index == stretch ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
+            if (index > stretch) parts[index].Margin = new Thickness(ActivityGap, 0, 0, 0);
+            Grid.SetColumn(parts[index], index);
+            row.Children.Add(parts[index]);
+        }
+        return row;
+    }
+
     public TextBlock PercentageLabel { get; }
     public string StagePosition { get; set; } = "";
 
     public ProgressRing ActivityIndicator { get; }
+
+    /// <summary>Lets a window hold the bar still (for example while its text reloads).</summary>
+    public bool IsIndeterminate
+    {
+        get => bar.IsIndeterminate;
+        set => bar.IsIndeterminate = value;
+    }
 
     /// <summary>Raised when the display changes state, so window code may repaint the taskbar.</summary>
     internal static event Action<ProgressDisplay>? Changed;

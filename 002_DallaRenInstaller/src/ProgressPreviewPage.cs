@@ -52,7 +52,7 @@ internal static class ProgressPreviewPage
             display.SeedPreview(preview, MultiPhase("preview-cancelled").Take(7));
             // Applied after the seed so the terminal state lands on a display that already holds
             // progress.
-            display.Update("preview-cancelled", "installerCancelled", false, terminal: true);
+            display.Update("preview-cancelled", "installerCancelled", false, failed: true);
         });
         yield return ("failed", static (display, preview) =>
         {
@@ -60,12 +60,12 @@ internal static class ProgressPreviewPage
             // Cut after the fifth sample, just as the copy phase reaches 547 of 547 items and
             // Acquired of Acquired bytes.
             display.SeedPreview(preview, MultiPhase("preview-failed").Take(5));
-            display.Update("preview-failed", "installerFailed", false, terminal: true);
+            display.Update("preview-failed", "installerFailed", false, failed: true);
         });
         yield return ("rebound-failed", static (display, _) =>
         {
             display.Update("preview-child", "installerCompleted", false, 100);
-            display.Update("preview-parent", "installerTaskPausedTitle", false, terminal: true);
+            display.Update("preview-parent", "installerTaskPausedTitle", false, failed: true);
         });
         foreach (string stage in new[] { "copy", "verify", "upload", "export" })
         {
@@ -84,7 +84,7 @@ internal static class ProgressPreviewPage
                     stage == "export" ? null : 160L * 1024 * 1024,
                     "bytes",
                     "running",
-                    Source: "item")));
+                    Scope: "item")));
             });
         }
         // A fixed value of 58 with no seeded samples.
@@ -96,14 +96,14 @@ internal static class ProgressPreviewPage
         {
             display.Update("preview-native-failed", "installerInstalling", true, 100);
             // Fails at the same 100 value reached while busy.
-            display.Update("preview-native-failed", "installerFailed", false, 100, terminal: true);
+            display.Update("preview-native-failed", "installerFailed", false, 100, failed: true);
         });
         yield return ("paused", static (display, _) =>
             display.Update("preview-paused", "installerTaskPausedTitle", false));
         yield return ("recorded-stop", static (display, preview) =>
-            display.Update("preview-recorded-stop", "installerFailed", false, started: RecordedStart, terminal: true, ended: RecordedEnd));
+            display.Update("preview-recorded-stop", "installerFailed", false, createdAt: RecordedStart, failed: true, endedAt: RecordedEnd));
         yield return ("recorded-complete", static (display, _) =>
-            display.Update("preview-recorded-complete", "installerCompleted", false, 100, started: RecordedStart, ended: RecordedEnd));
+            display.Update("preview-recorded-complete", "installerCompleted", false, 100, createdAt: RecordedStart, endedAt: RecordedEnd));
         yield return ("tool-update-download", static (display, preview) =>
         {
             display.Update(
@@ -121,7 +121,7 @@ internal static class ProgressPreviewPage
                 "bytes",
                 "running",
                 "maintenance-update",
-                Source: "phase")
+                Scope: "phase")
             { Processed = 67_108_864L }]);
         });
         yield return ("tool-update-handoff", static (display, _) =>
@@ -141,7 +141,7 @@ internal static class ProgressPreviewPage
         long done, long? total, int? overall, long processed,
         int index = 0, long items = 0, long itemsTotal = 0, int active = 0,
         string state = "running")
-        => new(id, stage, "preview-operation", sequence, ms, done, total, "bytes", state, phase, Source: "operation") {
+        => new(id, stage, "preview-operation", sequence, ms, done, total, "bytes", state, phase, Scope: "operation") {
             Processed = processed,
             Overall = overall,
             PhaseIndex = index,
@@ -164,7 +164,7 @@ internal static class ProgressPreviewPage
         Operation(id, 9, 402000, "reconstruct", "reconstruct", 5_476_083_712L, Restored, 6820, 5_407_377_000L, 4, 62, 104, 4)
     ];
     internal static IReadOnlyList<ProgressSample> Concurrent(string id) => Enumerable.Range(0, 4).Select(i =>
-        new ProgressSample(id, "verify", "preview-phase", i + 1, i * 1000L, i * 1_600_000_000L, 6_871_947_674L, "bytes", "running", "offline-objects", Source: "phase")
+        new ProgressSample(id, "verify", "preview-phase", i + 1, i * 1000L, i * 1_600_000_000L, 6_871_947_674L, "bytes", "running", "offline-objects", Scope: "phase")
         { Processed = i * 1_600_000_000L, ItemsDone = i * 120, ItemsTotal = 551, Active = 16 }).ToArray();
     internal static IReadOnlyList<ProgressSample> Confirming(string id) =>
     [

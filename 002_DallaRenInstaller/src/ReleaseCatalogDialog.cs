@@ -1,5 +1,4 @@
 using System.Text.Json;
-using DallaRen.Installer.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -72,7 +71,7 @@ internal sealed class ReleaseCatalogDialog
         parts.Add(new DialogPart(progress));
         AutomationProperties.SetName(details, text("installerDetails"));
         parts.Add(new DialogPart(details));
-        dialog = InstallerDialog.Create(root, Title(), DialogKind.Info, parts, close: text("installerClose"));
+        dialog = InstallerDialog.Create(root, Title(), DialogKind.Info, parts, null, text("installerClose"));
         channel.SelectionChanged += (_, _) => Reset(true);
         profile.SelectionChanged += (_, _) => { RenderResourceModules(); Reset(false); };
         offline.TextChanged += (_, _) => Reset(true);
@@ -211,7 +210,7 @@ internal sealed class ReleaseCatalogDialog
         // A new id only when starting. Stopping keeps the id so the final Update targets the same
         // run.
         if (value) progressId = Guid.NewGuid().ToString("N");
-        progress.Update(progressId, "installerProgressWorking", value, working: value);
+        progress.Update(progressId, "installerProgressWorking", value);
         foreach (var button in packageButtons) button.IsEnabled = !value;
         foreach (var box in resourceModules.Values) box.IsEnabled = !value;
         packageOutput.IsEnabled = !value;

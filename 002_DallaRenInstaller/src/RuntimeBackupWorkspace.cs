@@ -68,6 +68,7 @@ internal sealed class RuntimeBackupWorkspace : IDisposable
     internal IEnumerable<string> SourceFactTexts
         => sourceFacts.Children.OfType<InstallerParts.FactRowPart>().Select(row => row.Label.Text + " " + row.Value.Text);
     internal string Environment => ownerName.Text;
+    internal Button FooterFolder => showFolder;
     internal Task PreviewShowFolder()
     {
         ShowFolder();
@@ -83,7 +84,7 @@ internal sealed class RuntimeBackupWorkspace : IDisposable
     private readonly TextBox destination = new();
     private readonly TextBox source = new();
     private readonly TextBlock ownerName = InstallerTheme.Item("");
-    private readonly TextBlock ownerNote = InstallerTheme.Text("", weak: true);
+    private readonly TextBlock ownerNote = InstallerTheme.Text("", secondary: true);
     private readonly TextBlock feedback = Wrapped();
     private readonly StackPanel sourceFacts = new() { Spacing = 4 };
     private readonly StackPanel jobFacts = new() { Spacing = 4 };
@@ -372,7 +373,7 @@ internal sealed class RuntimeBackupWorkspace : IDisposable
 
     private void Note(string key)
     {
-        TextBlock block = InstallerTheme.Text(text(key), weak: true);
+        TextBlock block = InstallerTheme.Text(text(key), secondary: true);
         block.TextWrapping = TextWrapping.Wrap;
         registry.Texts.Add((block, key));
         CurrentSection.Children.Add(block);
@@ -820,10 +821,10 @@ internal sealed class RuntimeBackupWorkspace : IDisposable
         RenderSections();
         jobs.IsEnabled = jobs.Items.Count > 0;
         AiRunsNoticeKind aiRunsNotice = AiRunsNotice.Classify(aiRuns, environmentId.Length > 0);
-        aiNotice.Visibility = aiRunsNotice == AiRunsNoticeKind.Hidden ? Visibility.Collapsed : Visibility.Visible;
-        if (aiRunsNotice != AiRunsNoticeKind.Hidden) aiNotice.Set(
-            aiRunsNotice == AiRunsNoticeKind.Active ? StatusKind.Error : StatusKind.Warning,
-            aiRunsNotice == AiRunsNoticeKind.Active
+        aiNotice.Visibility = aiRunsNotice == AiRunsNoticeKind.None ? Visibility.Collapsed : Visibility.Visible;
+        if (aiRunsNotice != AiRunsNoticeKind.None) aiNotice.Set(
+            aiRunsNotice == AiRunsNoticeKind.Running ? StatusKind.Error : StatusKind.Warning,
+            aiRunsNotice == AiRunsNoticeKind.Running
                 ? string.Format(CultureInfo.CurrentCulture, text(AiRunsNotice.RunningKey(aiRuns!.Value)), aiRuns!.Value)
                 : text("installerWorkflowAiRunsUnknown"),
             null);

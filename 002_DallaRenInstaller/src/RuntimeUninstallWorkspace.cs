@@ -112,6 +112,28 @@ internal sealed partial class RuntimeUninstallWorkspace : IDisposable
         await Run(DiscoverOrPrepare);
     }
 
+    /// <summary>
+    /// A removal of this environment already under way (a closed window, a restart) is adopted and
+    /// followed rather than planned twice; otherwise a fresh plan is prepared for review, the
+    /// prepared-removal plan when a failed first install is being discarded.
+    /// </summary>
+    private async Task DiscoverOrPrepare()
+    {
+        if (operationId.Length == 0)
+        {
+            var discovery = await coordinator.CallAsync("DiscoverRuntimeBackups", new { }, default);
+            var prior = RuntimeUninstallPresentation.PriorUninstall(
+                discovery.TryGetProperty("jobs", out var jobs) ? jobs : default, target, environmentId);
+            if (prior.ValueKind == JsonValueKind.Object)
+            {
+                Accept(prior);
+                return;
+            }
+        }
+        if (abandon) await PreparePrepared();
+        else await Prepare();
+    }
+
     private async Task PreparePrepared()
     {
         // Once an operation exists its plan is never replaced; a new plan is only prepared before
@@ -404,7 +426,7 @@ internal sealed partial class RuntimeUninstallWorkspace : IDisposable
         );
         layout.Target.Text = text(finishedPresentation.FooterKey);
         var mode = finishedPresentation.Mode; lastMode = mode;
-        header.Visibility = mode == RuntimeUninstallPresentation.PageMode.Blocked ? Visibility.Collapsed : Visibility.Visible;
+        header.Visibility = mode == RuntimeUninstallPresentation.PageMode.Refused ? Visibility.Collapsed : Visibility.Visible;
         switch (mode)
         {
             case RuntimeUninstallPresentation.PageMode.Checking:
@@ -412,13 +434,13 @@ internal sealed partial class RuntimeUninstallWorkspace : IDisposable
                 header.Set(StatusKind.Checking, text("installerPurgeCheckingTitle"), status.Length > 0 && status != text("installerPurgeReview") ? status : null); break;
             case RuntimeUninstallPresentation.PageMode.Running:
                 header.Set(StatusKind.Checking, text("installerPurgeRunningTitle"), text("installerPurgeRunning")); break;
-            case RuntimeUninstallPresentation.PageMode.Failed:
+            case RuntimeUninstallPresentation.PageMode.NeedsAttention:
                 header.Set(StatusKind.NeedsAction, text("installerPurgeFailedTitle"), status); break;
             case RuntimeUninstallPresentation.PageMode.Completed:
                 header.Set(StatusKind.Completed, text("installerPurgeCompletedTitle"), text("installerPurgeCompleted")); break;
             default: { var heading = string.Format(CultureInfo.CurrentCulture, text("installerUxPurgeHeading"), Name); header.Set(StatusKind.Review, heading, retryReview && status.Length > 0 ? status : null); break; }
         }
-        refusal.IsOpen = mode == RuntimeUninstallPresentation.PageMode.Blocked;
+        refusal.IsOpen = mode == RuntimeUninstallPresentation.PageMode.Refused;
         refusal.Visibility = refusal.IsOpen ? Visibility.Visible : Visibility.Collapsed;
         if (refusal.IsOpen)
         {
@@ -448,7 +470,7 @@ internal sealed partial class RuntimeUninstallWorkspace : IDisposable
         var detailEntries = new List<string> { string.Format(CultureInfo.CurrentCulture, text("installerPurgeEnvironmentId"), environmentId), string.Format(CultureInfo.CurrentCulture, text("installerPurgeDistribution"), "DallaRenRuntime") };
         details.Text = technical.Length > 0 ? string.Join("\n", detailEntries) + "\n" + technical : string.Join("\n", detailEntries);
         diagnostic.Visibility = Visibility.Visible;
-        diagnostic.IsExpanded = mode == RuntimeUninstallPresentation.PageMode.Blocked;
+        diagnostic.IsExpanded = mode == RuntimeUninstallPresentation.PageMode.Refused;
         var warnings = new List<string>();
         void AddWarnings(JsonElement owner)
         {
@@ -460,8 +482,8 @@ internal sealed partial class RuntimeUninstallWorkspace : IDisposable
         // The plan and the snapshot can report the same warning, so duplicates are dropped before
         // display.
         shutdownWarnings.Text = warnings.Count == 0 ? "" : text("installerPurgeShutdownWarnings") + "\n" + string.Join("\n", warnings.Distinct());
-        shutdownWarnings.Visibility = warnings.Count == 0 || mode == RuntimeUninstallPresentation.PageMode.Blocked ? Visibility.Collapsed : Visibility.Visible;
-        var progressVisible = mode is RuntimeUninstallPresentation.PageMode.Running or RuntimeUninstallPresentation.PageMode.Failed or RuntimeUninstallPresentation.PageMode.Completed;
+        shutdownWarnings.Visibility = warnings.Count == 0 || mode == RuntimeUninstallPresentation.PageMode.Refused ? Visibility.Collapsed : Visibility.Visible;
+        var progressVisible = mode is RuntimeUninstallPresentation.PageMode.Running or RuntimeUninstallPresentation.PageMode.NeedsAttention or RuntimeUninstallPresentation.PageMode.Completed;
         progress.SetVisible(progressVisible);
         // The progressMode check makes this update run once per removal call, not on every render.
         // Without an operation id a placeholder id based on the generation is used.

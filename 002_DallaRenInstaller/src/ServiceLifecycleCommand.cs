@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using System.Threading.Tasks;
-using DallaRen.Installer.Core;
 using Microsoft.UI.Xaml.Controls;
 
 namespace DallaRen.Installer;

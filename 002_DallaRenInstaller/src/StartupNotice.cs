@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using DallaRen.Installer.Core;
 using Microsoft.Windows.ApplicationModel.Resources;
 
 namespace DallaRen.Installer;
@@ -162,14 +161,14 @@ internal static class SupersededDeliveries
                     NativeInstallationSnapshot handoff = InstallationCatalog.Read();
                     using FileStream evidence = MaintenanceController.VerifyDelivery(delivery, null);
                     ProcessStartInfo start = new(delivery.CachePath) { UseShellExecute = true };
-                    foreach (string argument in NativeSelectionPolicy.BackgroundArguments(InstallOperation.RemoveComponents, options))
+                    foreach (string argument in NativeSelectionPolicy.BackgroundArguments(InstallOperation.Remove, options))
                         start.ArgumentList.Add(argument);
                     start.ArgumentList.Add("--setup-ready=" + proof);
                     start.ArgumentList.Add("/log");
                     start.ArgumentList.Add(log);
                     DiagnosticJournal.Write(new NativeLaunchEvent(
                         contract,
-                        NativeLaunchKind.Retirement,
+                        NativeLaunchKind.ReleaseDelivery,
                         start.FileName,
                         null,
                         true,
@@ -184,7 +183,7 @@ internal static class SupersededDeliveries
                     // Cancelling ends the wait, not the child process; the outer handler then
                     // returns the count so far.
                     await process.WaitForExitAsync(token);
-                    DiagnosticJournal.Write(NativeExitEvent.Of(contract, NativeLaunchKind.Retirement, process.ExitCode, watch.ElapsedMilliseconds, log), (DiagnosticId)contract);
+                    DiagnosticJournal.Write(NativeExitEvent.Of(contract, NativeLaunchKind.ReleaseDelivery, process.ExitCode, watch.ElapsedMilliseconds, log), (DiagnosticId)contract);
                     NativeInstallationSnapshot completed = InstallationCatalog.Read();
                     // A run counts only if the bundle is unregistered, the catalog has no error,
                     // the installation identity is unchanged and health still holds; otherwise it
