@@ -24,6 +24,7 @@ internal sealed class InstallerApp : Application
     {
         // Without App.xaml the controls' templates come from here.
         Resources.MergedDictionaries.Add(new XamlControlsResources());
+        InstallerResources.Load(Resources);
         window = controller is IPreparationController { IsPreparation: true } preparation
             ? new PreparationWindow(preparation, preview)
             : preview is not null && PreviewContext.IsSetupPage(preview.Page)
@@ -32,5 +33,7 @@ internal sealed class InstallerApp : Application
         // A background preview is shown without taking the foreground.
         if (preview?.Background == true) window.AppWindow.Show(false);
         else window.Activate();
+        // The setup that opened this maintenance window waits for it to be shown.
+        MaintenanceHandoff.Signal(Program.MaintenanceReadyToken);
     }
 }

@@ -735,7 +735,7 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
             {
                 path = helperResult.HandoffPath,
                 sha256 = Convert.ToHexString(helperResult.Sha256Bytes)[..64].ToLowerInvariant(),
-                executable = paths.machine,
+                executable = helperResult.HandoffPath,
                 arguments = (string[])["--silent", "--install-root", Constants.MachinePackageRoot]
             };
             Save(new

@@ -97,9 +97,9 @@ public static class ManagedBootstrapperApplication
 
     /// <summary>
     /// Runs <paramref name="application"/> on <paramref name="engine"/> with <paramref name="args"/> (no
-    /// program name): OnCreate, Run, then OnShutdown once. A Quit from another thread while Run is running
-    /// shuts the application down at once, which is how a UI or message loop learns to end; a Quit on the
-    /// Run thread takes effect when Run returns. Returns the first exit code given to Quit, or 0 without one.
+    /// program name): OnCreate, Run, then OnShutdown once. A Quit while Run is running, from any thread,
+    /// shuts the application down at once, which is how a UI or message loop learns to end. Returns the first
+    /// exit code given to Quit, or 0 without one.
     /// </summary>
     public static int Run(IBootstrapperApplication application, StandInEngine engine, string[] args)
     {
@@ -120,11 +120,7 @@ public static class ManagedBootstrapperApplication
             }
         }
         application.OnCreate(new CreateEventArgs(engine, command));
-        var runThread = Environment.CurrentManagedThreadId;
-        engine.Quitting = () =>
-        {
-            if (Environment.CurrentManagedThreadId != runThread) Shutdown();
-        };
+        engine.Quitting = Shutdown;
         try
         {
             application.Run();

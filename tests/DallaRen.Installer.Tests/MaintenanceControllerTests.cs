@@ -1,0 +1,170 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Xunit;
+
+namespace DallaRen.Installer.Tests;
+
+/// <summary>The maintenance window's servicing jobs, through MaintenanceController as far as they run off Windows.</summary>
+[Collection("DiagnosticJournal")]
+public class MaintenanceControllerTests
+{
+    static readonly InstallOptions Selected = new(Path.Combine(Path.GetTempPath(), "DallaRen"), false, "en-US", true, true, "service");
+
+    /// <summary>Answers the native servicing calls the preview coordinator lacks, in the shapes the controller reads.</summary>
+    sealed class NativeCoordinator(JsonElement receipt, string executable, string sha256) : ICoordinatorClient
+    {
+        public List<(string Method, JsonElement Parameters)> Calls { get; } = [];
+        public event Action<JsonElement>? EventReceived { add { } remove { } }
+
+        public Task<JsonElement> CallAsync(string method, object parameters, CancellationToken cancellationToken = default)
+        {
+            Calls.Add((method, JsonSerializer.SerializeToElement(parameters)));
+            var selectionId = new string('a', 64);
+            return Task.FromResult(method == "ResolveNativeServicing"
+                ? JsonSerializer.SerializeToElement(new { selectionId, nativeReceipt = receipt })
+                : JsonSerializer.SerializeToElement(new { selectionId, nativeReceipt = receipt, executable, sha256 }));
+        }
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    static (string Id, string Version, string Product, string Upgrade)[] Packages(string version) =>
+    [
+        ("dallaren-installer", version, "{0E1C6B2A-3F4D-4E5F-8A9B-0C1D2E3F4A5B}", ComponentIdentities.Maintenance.UpgradeCode),
+        ("dallaren-client", version, "{1E1C6B2A-3F4D-4E5F-8A9B-0C1D2E3F4A5B}", ComponentIdentities.Client.UpgradeCode),
+        ("device-service-host", version, "{2E1C6B2A-3F4D-4E5F-8A9B-0C1D2E3F4A5B}", ComponentIdentities.DeviceService.UpgradeCode),
+    ];
+
+    static JsonElement Receipt(string version, string bundleSha256) => JsonSerializer.SerializeToElement(new
+    {
+        schemaVersion = 2,
+        kind = "NativeDeliveryReceipt",
+        deliveryType = "full-native",
+        packages = Packages(version).Select(p => new
+        {
+            componentId = p.Id, componentVersion = p.Version, packageRevision = p.Version, productCode = p.Product, upgradeCode = p.Upgrade,
+        }),
+        bundle = new { sha256 = bundleSha256 },
+    });
+
+    /// <summary>The machine as the registry would show it, with the given components installed at version.</summary>
+    static NativeInstallationSnapshot Installed(string version, bool client)
+    {
+        NativeComponent Component(string nativeId, int index, bool installed) => installed
+            ? new(nativeId, true, version, "", "service", "running", version, version, Packages(version)[index].Product,
+                Packages(version)[index].Upgrade, true)
+            : new(nativeId, false);
+        return new(DateTimeOffset.Now, Component("client", 1, client), Component("device-service", 2, client), Component("maintenance", 0, true));
+    }
+
+    /// <summary>Stands in for the registry read that only Windows can do: the controller's review is open and ready.</summary>
+    static void Ready(MaintenanceController controller, InstallOperation operation, InstallOptions options)
+    {
+        Assert.Equal(NativeCommandResult.Accepted, controller.NativeWorkflow.BeginReview(new(operation, options, "")));
+        Assert.True(controller.NativeWorkflow.Publish(controller.NativeWorkflow.Stamp, new(InstallPhase.Welcome, "installerReady")));
+    }
+
+    static async Task<InstallSnapshot> Settled(MaintenanceController controller, InstallPhase phase)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (controller.Snapshot.Phase != phase && DateTime.UtcNow < deadline) await Task.Delay(20);
+        return controller.Snapshot;
+    }
+
+    [Fact]
+    public async Task AMachineThatCannotBeReadIsNeverServiced()
+    {
+        var connects = 0;
+        Func<ICoordinatorClient> preview = () => { connects++; return new PreviewCoordinatorClient("installed"); };
+        // Detection reads the registry, which is not here: the review ends Broken, never on a Welcome.
+        var detecting = new MaintenanceController(preview);
+        detecting.Detect();
+        Assert.Equal("installerDetectionFailed", (await Settled(detecting, InstallPhase.Broken)).MessageKey);
+
+        // A submitted review reads the machine again before anything is prepared or run.
+        var starting = new MaintenanceController(preview);
+        Ready(starting, InstallOperation.Install, Selected);
+        Assert.Equal(NativeCommandResult.Accepted, starting.SubmitReview(starting.NativeWorkflow.Stamp));
+        Assert.Equal("installerDetectionFailed", (await Settled(starting, InstallPhase.Broken)).MessageKey);
+        Assert.Equal(0, connects);
+    }
+
+    [Fact]
+    public void AReviewThatChangesNothingSaysSo()
+    {
+        var controller = new MaintenanceController(() => new PreviewCoordinatorClient("installed"));
+        Ready(controller, InstallOperation.Modify, Selected);
+        Assert.Equal(NativeCommandResult.NoChanges, controller.UpdateReview(Selected));
+        Assert.Equal(NativeCommandResult.Accepted, controller.UpdateReview(Selected with { DesktopShortcut = true }));
+        Assert.True(controller.Options.DesktopShortcut);
+
+        // A removal that selects nothing has no work (installerHomeNoChanges); an update to what is
+        // installed is current and refused as up to date.
+        Assert.False(NativeSelectionPolicy.HasChanges(InstallOperation.RemoveModules, Selected with { Client = false }, true, true));
+        Assert.Equal(NativeUpdateVerdict.Current, NativeUpdatePolicy.Judge(Receipt("7.6.0", new string('0', 64)), Installed("7.6.0", true)));
+        Assert.Equal("installerNativeUpToDate", NativeUpdatePolicy.RefusalKey("NATIVE_ALREADY_CURRENT"));
+    }
+
+    [Fact]
+    public async Task APreparedBundleWhoseHashDoesNotMatchIsRefused()
+    {
+        var bundle = Path.Combine(Directory.CreateTempSubdirectory("bundle").FullName, "DallaRen.exe");
+        File.WriteAllText(bundle, "prepared bundle");
+        var actual = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(bundle))).ToLowerInvariant();
+        var machine = Installed("7.6.0", false);
+
+        async Task<NativeClientSource> Prepare(NativeCoordinator coordinator)
+        {
+            // The controller's install path: resolve the selection, then prepare exactly it.
+            var selection = await NativeServicingSelection.Resolve(coordinator, new SetupLaunchOptions(), "full-native",
+                NativeServicingSelection.InstallClient, "installation-1", machine, default);
+            return await NativeClientSource.Prepare(coordinator, new SetupLaunchOptions(), selection, machine, default);
+        }
+
+        var matching = new NativeCoordinator(Receipt("7.6.0", actual), bundle, actual);
+        Assert.Equal(bundle, (await Prepare(matching)).Executable);
+        Assert.Equal(new string('a', 64), matching.Calls[1].Parameters.GetProperty("selection_id").GetString());
+
+        // The reviewed receipt names another bundle than the one prepared.
+        var other = new NativeCoordinator(Receipt("7.6.0", new string('0', 64)), bundle, actual);
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => Prepare(other));
+        Assert.Equal("NATIVE_SOURCE_CHANGED", refused.Message);
+    }
+
+    [Fact]
+    public void RemovalRunsThePolicyChainAndOnlyVerifiedBundles()
+    {
+        RegisteredDelivery a = new("{A}", "1.0.0", "a.exe"), b = new("{B}", "2.0.0", "b.exe"), c = new("{C}", "3.0.0", "c.exe");
+        // The source first, the others by revision, and the delivery the maintenance receipt names last.
+        Assert.Equal(new[] { b, c, a }, NativeRemovalChain.Order([c, a, b], "{b}", "1.0.0"));
+        // Without a receipt the source itself runs last, once; without either the newest does.
+        Assert.Equal(new[] { a, c, b }, NativeRemovalChain.Order([a, b, c, b], "{B}", ""));
+        Assert.Equal(new[] { a, b, c }, NativeRemovalChain.Order([c, b, a], null!, ""));
+
+        // A cached bundle is verified before it can join the chain: an unsigned one, a missing one
+        // and one outside the path rules are all refused.
+        var cached = Path.Combine(Directory.CreateTempSubdirectory("cache").FullName, "DallaRen.exe");
+        File.WriteAllText(cached, "unsigned");
+        Assert.False(MaintenanceController.IsTrusted(b with { CachePath = cached }));
+        Assert.False(MaintenanceController.IsTrusted(b with { CachePath = cached + ".missing.exe" }));
+        var outside = Assert.Throws<InvalidDataException>(() => MaintenanceController.VerifyDelivery(b with { CachePath = Path.ChangeExtension(cached, ".EXE") }, null));
+        Assert.Equal("NATIVE_REMOVAL_SOURCE_UNVERIFIED", outside.Message);
+    }
+
+    [Fact]
+    public async Task AnInvalidModeIsRefusedAndAModeChangeNeedsAnInstalledDevice()
+    {
+        var controller = new MaintenanceController(() => new PreviewCoordinatorClient("installed"));
+        Ready(controller, InstallOperation.Modify, Selected);
+        var refused = Assert.Throws<ArgumentException>(() => controller.UpdateReview(Selected with { DeviceRuntimeMode = "desktop" }));
+        Assert.Equal("installerEditorModeHint", refused.Message);
+        Assert.Equal("service", controller.NativeWorkflow.Review!.Request.Options.DeviceRuntimeMode);
+        // Session mode needs the client; the controller ties the device service to the client before validating.
+        Assert.Throws<ArgumentException>(() => InstallerPolicy.Validate(Selected with { Client = false, DeviceRuntimeMode = "session" }));
+        Assert.Equal(NativeCommandResult.Accepted, controller.UpdateReview(Selected with { DeviceRuntimeMode = "session" }));
+
+        // No device service to read back: the change is refused before anything is configured.
+        Assert.Equal(NativeCommandResult.Accepted, await controller.ConfigureDeviceMode(false, null, null));
+        Assert.Equal((InstallPhase.Failed, "NATIVE_READBACK_MISMATCH"), (controller.Snapshot.Phase, controller.Snapshot.ErrorCode));
+    }
+}
