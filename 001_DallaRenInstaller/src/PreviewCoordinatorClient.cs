@@ -331,7 +331,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             }),
             "PrepareRuntimeUninstallTools" => Json(new
             {
-                confirmed = true,
+                ready = true,
                 environmentId = Text(args, "environmentId")
             }),
             "InspectRelease" => Release(),
@@ -372,14 +372,14 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             "ApplyClaim" => Json(new
             {
                 target,
-                claim = new
+                ownership = new
                 {
                     state = "confirmed",
-                    kind = "dallaren-maintenance",
-                    role = "target-metadata",
+                    owner = "dallaren-maintenance",
+                    source = "target-metadata",
                     targetId = Text(target, "id"),
                     environmentId = "preview-env-" + Text(target, "id"),
-                    updatedAtUtc = DateTimeOffset.UtcNow
+                    checkedAt = DateTimeOffset.UtcNow
                 }
             }),
             "InspectOwnership" => scenario switch
@@ -435,7 +435,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                         "PREVIEW_METHOD_NOT_SUPPORTED"),
             "InspectAIRuns" => Json(new
             {
-                runs = AiRuns ?? (scenario == "resources-ai-runs" ? 3 :
+                aiRuns = AiRuns ?? (scenario == "resources-ai-runs" ? 3 :
                     scenario == "resources-ai-runs-unknown" ? -1 : (int?)null)
             }),
             "PlanRuntimeUninstall" => PlanRuntimeUninstall(args),
@@ -606,11 +606,11 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                     CultureInfo.InvariantCulture).AddDays(1 - number);
                 return new
                 {
-                    backupId = id,
-                    createdAtUtc = created.ToString("o"),
+                    id,
+                    createdAt = created.ToString("o"),
                     environmentId = "preview-env-" + targetId,
-                    modules = new[] { "server" },
-                    snapshot = new Dictionary<string, object>
+                    coveredModules = new[] { "server" },
+                    modules = new Dictionary<string, object>
                     {
                         ["server"] = new
                         {
@@ -642,7 +642,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 environmentId = "preview-env-" +
                     Text(args.GetProperty("target"), "id")
             },
-            planDigest = new string('a', 64)
+            digest = new string('a', 64)
         });
     }
     JsonElement PreviewShutdownRuntime()
@@ -660,10 +660,10 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         // Apply needs the fixed digest that the review hands out. Stop marks services stopped.
         // Start or restart marks them running and also clears a runtime shutdown.
         if (scenario != "services-lifecycle" ||
-            Text(args, "planDigest") != new string('a', 64))
+            Text(args, "digest") != new string('a', 64))
             throw new CoordinatorException("SERVICE_LIFECYCLE_REVIEW_REQUIRED");
         previewServicesStopped =
-            Text(args.GetProperty("lifecyclePlan"), "action") == "stop";
+            Text(args.GetProperty("plan"), "action") == "stop";
         if (!previewServicesStopped) previewRuntimeShutDown = false;
         return Json(new
         {
@@ -699,14 +699,14 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         confirmedMarkers = new[] { "ownership-v1" },
         conflicted = false,
         leases = Array.Empty<object>(),
-        claim = new
+        ownership = new
         {
             state = "confirmed",
-            kind = "dallaren-maintenance",
-            role = "runtime-registration",
+            owner = "dallaren-maintenance",
+            source = "runtime-registration",
             targetId = Text(LocalTarget, "id"),
             environmentId = "preview-env-" + Text(LocalTarget, "id"),
-            updatedAtUtc = PreviewTime
+            checkedAt = PreviewTime
         }
     });
     public JsonElement Unchecked(JsonElement target) => Json(new
@@ -1343,8 +1343,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             throw new CoordinatorException("BACKEND_IDENTITY_UNAVAILABLE");
         return Json(new
         {
-            endpoint = Text(args, "connectionUrl"),
-            backendVersion = "7.6.0",
+            baseUrl = Text(args, "url"),
+            version = "7.6.0",
             environmentId = scenario == "manual" ? "" :
                 "preview-env-DallaRenRuntime",
             backendOwnershipVerified = scenario != "manual",
@@ -1551,7 +1551,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         operationId = Text(plan, "operationId"),
         state,
         currentStep = step,
-        taskSteps = TaskSteps(plan, state, step),
+        steps = TaskSteps(plan, state, step),
         transferBytes = 0L,
         restartRequired = scenario == "cancelling" && state == "running",
         protectedCode = scenario == "undone" && state == "cancelled" ? "TARGET_DISK_FULL" :
@@ -1641,7 +1641,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         var now = DateTimeOffset.UtcNow;
         runtimeUninstallPlan = Json(new
         {
-            schemaVersion = 1,
+            formatVersion = 1,
             planDigest = Convert.ToHexString(SHA256.HashData(
                 Guid.NewGuid().ToByteArray())).ToLowerInvariant(),
             runtime = new
@@ -1649,8 +1649,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 environmentId,
                 targetId = Text(LocalTarget, "id"),
                 principalSid = "S-1-5-21-1000",
-                ownershipMarkerId = "{B0D93A97-710E-4F19-89A1-97A800B9A5DA}",
-                installedLocation = @"C:\DallaRenPreview\Runtime"
+                distributionId = "{B0D93A97-710E-4F19-89A1-97A800B9A5DA}",
+                directory = @"C:\DallaRenPreview\Runtime"
             },
             distribution = "DallaRenRuntime",
             deletedLocations = new[]
@@ -1666,23 +1666,23 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             },
             backupAvailable = true,
             nativePackageSeparate = false,
-            generatedAtUtc = now,
-            expiresAtUtc = now.AddMinutes(15),
-            staleSnapshots = new object[]
+            createdAt = now,
+            expiresAt = now.AddMinutes(15),
+            leftovers = new object[]
             {
                 new
                 {
                     kind = "rollback-copy",
-                    directory = @"C:\Users\Preview\AppData\Local\DallaRen\Maintenance\runtime-recovery\operations\runtime-0a1b2c3d4e5f\rollback",
+                    path = @"C:\Users\Preview\AppData\Local\DallaRen\Maintenance\runtime-recovery\operations\runtime-0a1b2c3d4e5f\rollback",
                     bytes = 3221225472L,
-                    createdAtUtc = now.AddDays(-9)
+                    createdAt = now.AddDays(-9)
                 },
                 new
                 {
                     kind = "preserved-import",
-                    directory = @"C:\DallaRenPreview\Runtime\wsl-incomplete-0123456789abcdef0123456789abcdef",
+                    path = @"C:\DallaRenPreview\Runtime\wsl-incomplete-0123456789abcdef0123456789abcdef",
                     bytes = 1073741824L,
-                    createdAtUtc = now.AddDays(-3)
+                    createdAt = now.AddDays(-3)
                 }
             }
         });
@@ -1731,7 +1731,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             operationId,
             action,
             state,
-            currentStep = stage,
+            stage,
             transferBytes = 3,
             runtime = new
             {

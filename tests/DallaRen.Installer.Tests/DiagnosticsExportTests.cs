@@ -40,7 +40,8 @@ public class DiagnosticsExportTests
         {
             DiagnosticJournal.Reset();
             DiagnosticJournal.Start("maintenance", roots.Journal);
-            DiagnosticJournal.Write(NativeExitEvent.Of("native-attempt-1", NativeLaunchKind.ExecuteNative, 1603, 1200, "/tmp/x.log"), "native-attempt-1");
+            var attempt = new NativeWorkflowStamp(Guid.NewGuid(), 1, Guid.NewGuid()).ProgressId;
+            DiagnosticJournal.Write(NativeExitEvent.Of(attempt, NativeLaunchKind.ExecuteNative, 1603, 1200, "/tmp/x.log"), attempt);
             Request(roots, "requests-1.jsonl", "r-1", "token " + Secret);
             var journal = "journal/" + Path.GetFileName(DiagnosticJournal.OwnedPaths.Single());
 
@@ -51,7 +52,7 @@ public class DiagnosticsExportTests
             var summary = JsonNode.Parse(entries["summary.json"])!;
             Assert.Contains(journal, summary["files"]!.AsArray().Select(f => (string)f!));
             Assert.Contains("coordinator/requests-1.jsonl", summary["files"]!.AsArray().Select(f => (string)f!));
-            Assert.Contains(summary["nativeAttempts"]!.AsArray(), a => (string)a!["attemptId"]! == "native-attempt-1" && (int)a["exitCode"]! == 1603);
+            Assert.Contains(summary["nativeAttempts"]!.AsArray(), a => (string)a!["attemptId"]! == attempt && (int)a["exitCode"]! == 1603);
             Assert.Contains(summary["recentErrors"]!.AsArray(), e => (string)e!["method"]! == "PlanEnvironment" && (string)e["code"]! == "AUTH_FAILED");
             // The secret reached the request log on disk, and no entry of the archive carries it.
             Assert.Contains(Secret, File.ReadAllText(Path.Combine(roots.Diagnostics, "requests-1.jsonl")));
