@@ -495,17 +495,16 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 {
                     target = LocalTarget,
                     initialized = false,
-                    blockedCommands = Array.Empty<string>(),
-                    writeLockOwner = false
+                    capabilities = Array.Empty<string>()
                 });
             return Json(new
             {
                 target = LocalTarget,
                 initialized = false,
-                blockedCommands = new[] { "runtime-maintenance-active" },
-                writeLockOwner = new
+                capabilities = new[] { "runtime-maintenance-active" },
+                runtimeMaintenance = new
                 {
-                    kind = "dallaren-maintenance",
+                    owner = "dallaren-maintenance",
                     operationId = Text(operation, "operationId"),
                     action = "uninstall",
                     state = Text(operation, "state"),
@@ -528,7 +527,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             lastChangeUtc = PreviewTime,
             productVersion = ProductVersionsAvailable && managed &&
                 !TargetToolsRequired ? "0.6.0" : "",
-            blockedCommands = managed
+            capabilities = managed
                 ? TargetToolsRequired
                     ? new[] { "prepare-tools" }
                     : scenario == "services-lifecycle"
@@ -540,38 +539,38 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                     : new[] { "inspect", "plan", "apply", "resume",
                               "diagnose", "rollback", "recovery-plan" }
                 : Array.Empty<string>(),
-            serviceLifecycle = scenario == "services-lifecycle"
+            networkDiagnosis = scenario == "services-lifecycle"
                 ? new
                 {
-                    schemaVersion = "checked",
+                    state = "checked",
                     checkedAt = PreviewTime,
-                    blockedReasons = Array.Empty<object>()
+                    issues = Array.Empty<object>()
                 } : null,
-            writeLockOwner = scenario == "services-lifecycle"
+            serviceLifecycle = scenario == "services-lifecycle"
                 ? new
                 {
                     environmentId = "preview-env-" + targetId,
                     targetRevision = 1,
-                    state = previewServicesStopped ? "stopped" : "running",
+                    observedState = previewServicesStopped ? "stopped" : "running",
                     desiredState = previewServicesStopped ? "stopped" : "running",
-                    desiredStopped = previewServicesStopped,
-                    phase = "completed",
+                    intentionalStop = previewServicesStopped,
+                    operationState = "completed",
                     updatedAtUtc = PreviewTime
                 } : null,
-            activeMaintenance = managed ? new
+            environment = managed ? new
             {
                 schemaVersion = 1,
-                kind = "dallaren-maintenance",
-                environmentId = "preview-env-" + targetId,
+                owner = "dallaren-maintenance",
+                id = "preview-env-" + targetId,
                 targetId,
-                targetRevision = FirstRunSetup || scenario == "completed" ? 2 : 1,
-                operationId = FirstRunSetup || scenario == "completed"
+                revision = FirstRunSetup || scenario == "completed" ? 2 : 1,
+                lastOperationId = FirstRunSetup || scenario == "completed"
                     ? "preview-operation-001" : "",
-                deploymentTrust = OfficialEnvironment ? "official" : "development",
+                releaseTier = OfficialEnvironment ? "official" : "development",
                 observedAtUtc = PreviewTime,
                 modules = InstalledModules()
             } : null,
-            moduleHealth = !managed ? Array.Empty<object>() :
+            moduleStatus = !managed ? Array.Empty<object>() :
                 InstalledModules().Keys.Select(id => new
                 {
                     id,
@@ -583,7 +582,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                             ? "needs-activation"
                             : (id == "alchemist" && !FirstRunSetup
                                 ? "configuration-required" : "healthy"),
-                    failureCode = scenario == "error" ? "PREVIEW_HEALTH_FAILED" :
+                    code = scenario == "error" ? "PREVIEW_HEALTH_FAILED" :
                         (scenario == "module-stopped" && id == "alchemist")
                             ? "CONTAINER_NOT_READY"
                         : "",
@@ -591,7 +590,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                         ? "alchemist/chemical-registry-gateway exited (exit 128)"
                         : ""
                 }).ToArray(),
-            recentOperations = scenario is "recovery" or "undone" or "error" or
+            operations = scenario is "recovery" or "undone" or "error" or
                 "activation" or "cancelling" or "activation-error" or
                 "activation-disconnected" or "home-running-task" or
                 "tasks-cancel-dialog" or "tasks-reconnect-failed"
@@ -616,8 +615,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                         {
                             id = "server",
                             version = "7.6.0",
-                            contractRevision = 49,
-                            revision = "preview-r0"
+                            schema = 49,
+                            releaseId = "preview-r0"
                         }
                     }
                 };
@@ -746,8 +745,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             {
                 id = "server",
                 version = InstalledVersion,
-                contractRevision = 49,
-                revision = FirstRunSetup ? "preview-r1" : "preview-r0"
+                schema = 49,
+                releaseId = FirstRunSetup ? "preview-r1" : "preview-r0"
             }
         };
         if (FirstRunSetup
@@ -759,8 +758,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             {
                 id = "alchemist",
                 version = scenario == "home-update-mixed" ? "7.7.0" : "7.6.0",
-                contractRevision = 49,
-                revision = "preview-r1"
+                schema = 49,
+                releaseId = "preview-r1"
             };
         }
         return modules;
@@ -768,9 +767,9 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
     public JsonElement Release() => Json(new
     {
         schemaVersion = 1,
-        revision = "preview-r1",
-        productVersion = selectedReleaseVersion,
-        deploymentTrust = "development",
+        releaseId = "preview-r1",
+        version = selectedReleaseVersion,
+        releaseTier = "development",
         modules = PreviewModules()
     });
     object[] PreviewModules() =>
@@ -779,15 +778,15 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             .Select(m => new
             {
                 id = m.Id,
-                productVersion = selectedReleaseVersion,
-                supportedArchitectures = new[] { "linux/amd64" },
+                version = selectedReleaseVersion,
+                platforms = new[] { "linux/amd64" },
                 restartTargets = m.Id == "server"
                     ? Array.Empty<string>() : new[] { "server" },
-                contract = new
+                schema = new
                 {
-                    minimum = 49,
-                    maximum = 49,
-                    preferred = 49
+                    minReadable = 49,
+                    maxReadable = 49,
+                    version = 49
                 }
             }).ToArray();
     object PreviewReleaseSummary(string directory)
@@ -828,32 +827,32 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
     JsonElement PreviewReleaseCatalog(string channelName) =>
         Json(new
         {
-            releases = new[] { "windows-wsl2", "linux" }
+            stacks = new[] { "windows-wsl2", "linux" }
                 .SelectMany(hostProfile => (ProductVersionsAvailable
                     ? new[] { "7.6.1", "7.6.0", "7.5.9" }
                     : new[] { "7.6.0", "7.5.9" })
                     .Select(version => new
                 {
-                    stackId = $"preview-stack-{hostProfile}-{version}",
+                    id = $"preview-stack-{hostProfile}-{version}",
                     publishedAt = version == "7.6.0"
                         ? PreviewTime : "2026-09-01T09:30:00+08:00",
-                    installerVersion = version == "7.5.9" ? "0.5.9" :
+                    productVersion = version == "7.5.9" ? "0.5.9" :
                         version.Replace("7.", "0."),
-                    compatibility = new
+                    profile = new
                     {
                         id = "preview-compatible",
-                        architecture = "linux/amd64",
+                        target = "linux/amd64",
                         hostProfile,
-                        modules = MaintenancePresentation.Modules
+                        selectedFeatures = MaintenancePresentation.Modules
                             .Select(m => m.Id).ToArray()
                     },
-                    pins = MaintenancePresentation.Modules.ToDictionary(m => m.Id,
-                        m => (object)new { productVersion = version })
+                    components = MaintenancePresentation.Modules.ToDictionary(m => m.Id,
+                        m => (object)new { version })
                 })).ToArray(),
             channel = new
             {
                 channel = channelName,
-                current = new Dictionary<string, string[]>
+                recommended = new Dictionary<string, string[]>
                 {
                     ["preview-compatible/windows/amd64/windows-wsl2"] =
                         new[] { "preview-stack-windows-wsl2-" +
@@ -863,17 +862,17 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                             (ProductVersionsAvailable ? "7.6.1" : "7.6.0") }
                 }
             },
-            lifecyclePolicies = (ProductVersionsAvailable
+            components = (ProductVersionsAvailable
                 ? new[] { "7.6.1", "7.6.0", "7.5.9" }
                 : new[] { "7.6.0", "7.5.9" })
                 .SelectMany(version => MaintenancePresentation.Modules.Select(m => new
                 {
-                    moduleId = m.Id,
-                    productVersion = version,
-                    service = new { id = m.Id },
-                    dependencies = new
+                    componentId = m.Id,
+                    version,
+                    execution = new { moduleId = m.Id },
+                    requirements = new
                     {
-                        services = PreviewServiceRelationships(m.Id)
+                        components = PreviewServiceRelationships(m.Id)
                     }
                 })).ToArray(),
             maintenanceTool = PreviewMaintenanceTool(channelName),
@@ -881,7 +880,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         });
     /// <summary>
     /// Only "check-updates-tool" offers a newer tool. Otherwise the installed revision is also
-    /// reported as the proven one.
+    /// reported as the offered one.
     /// </summary>
     object PreviewMaintenanceTool(string channel)
     {
@@ -891,22 +890,22 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             {
                 channel,
                 installedRevision = offer.InstalledRevision,
-                provenRevision = offer.InstalledRevision
+                offeredRevision = offer.InstalledRevision
             };
         return new
         {
             channel,
             installedRevision = offer.InstalledRevision,
-            latestPublicationRevision = offer.OfferedRevision,
-            offer = new
+            offeredRevision = offer.OfferedRevision,
+            update = new
             {
                 channel,
-                fromRevision = offer.InstalledRevision,
+                installedRevision = offer.InstalledRevision,
                 requiredRevision = offer.RequiredRevision,
-                supersedesThrough = offer.OfferedRevision,
+                offeredRevision = offer.OfferedRevision,
                 installer = new
                 {
-                    productVersion = offer.InstallerVersion,
+                    version = offer.InstallerVersion,
                     targetArchitecture = "windows/amd64"
                 }
             }
@@ -1383,7 +1382,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             environmentId = "preview-env-" + Text(target, "id"),
             target,
             action = Text(args, "action"),
-            distributionId = "preview-r1",
+            releaseId = "preview-r1",
+            expectedEnvironmentRevision = 1,
             distributionFingerprint = "sha256:" + new string('a', 64),
             modules,
             directModules = modules,
@@ -1428,29 +1428,29 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         {
             operationId = Text(plan, "operationId"),
             target = plan.GetProperty("target"),
-            components = plan.GetProperty("modules").EnumerateArray().Select(value =>
+            changes = plan.GetProperty("modules").EnumerateArray().Select(value =>
             {
                 var id = value.GetString();
                 return new
                 {
                     id,
-                    installedVersion = value.GetString() == "server" &&
+                    fromVersion = value.GetString() == "server" &&
                         scenario != "empty" ? "7.6.0" : "",
-                    plannedVersion = Text(plan, "action") != "remove"
+                    toVersion = Text(plan, "action") != "remove"
                         ? selectedReleaseVersion : "",
-                    role = Text(plan, "action") is "remove" or "restore"
+                    kind = Text(plan, "action") is "remove" or "restore"
                         ? Text(plan, "action") : value.GetString() == "server" &&
                         scenario != "empty" ? "upgrade" : "add",
-                    impacts = !plan.GetProperty("directModules").EnumerateArray()
+                    requiredBy = !plan.GetProperty("directModules").EnumerateArray()
                         .Any(d => d.GetString() == value.GetString()) ?
                         new[] { "alchemist" } : Array.Empty<string>()
                 };
             }).ToArray(),
-            estimatedSize = 1800000000L,
-            ownedDataCount = 8,
-            backupRecommended = Text(plan, "action") != "install",
-            rollbackAvailable = Text(plan, "action") != "install",
-            rebuildStorageScope =
+            resourcesBytes = 1800000000L,
+            resourceCount = 8,
+            requiresBackup = Text(plan, "action") != "install",
+            serviceInterruption = Text(plan, "action") != "install",
+            permission =
                 Text(plan.GetProperty("target"), "transport") == "wsl"
                     ? "windows-owner-and-target-root" : "target-root",
             noChanges = NoChanges == "describe",

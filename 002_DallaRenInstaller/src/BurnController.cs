@@ -1173,7 +1173,10 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
         // CompleteNativeWorkflow.
         if (!IsPreparation && action == InstallPhase.Completed)
         {
-            CompleteNativeWorkflow(executionStamp, Snapshot.Operation, Options);
+            // A removal reads back against client and device deselected, as the maintenance tool's does.
+            CompleteNativeWorkflow(executionStamp, Snapshot.Operation,
+                Snapshot.Operation is InstallOperation.Uninstall or InstallOperation.RemoveModules
+                    ? Options with { Client = false, DeviceService = false } : Options);
             return;
         }
         started = false;

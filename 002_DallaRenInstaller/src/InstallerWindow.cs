@@ -510,9 +510,32 @@ internal sealed partial class InstallerWindow : Window
         if (preview is not null) root.RequestedTheme = preview.Theme == "dark" ? ElementTheme.Dark : ElementTheme.Light;
         BuildShell();
         BuildNativeEditor();
+        workspace.HostNative(nativeLayout.View);
         initialized = true;
         controller.Changed += Changed;
         controller.CloseRequested += CloseForEngine;
+        // The workspace reports what it shows and learns; the window navigates and keeps the catalog.
+        workspace.PageChanged += key => { Navigated(page, key); page = key; content.Content = workspace.View; };
+        workspace.BackRequested += ShowHome;
+        workspace.InspectionChanged += (_, inspection, names) => { catalog.RememberInspection(inspection, names.Name, names.Url); CatalogChanged(); };
+        workspace.TargetUnreachable += (target, code) => { catalog.MarkUnreachable(target, code); CatalogChanged(); };
+        Action<JsonElement> saveTarget = target => { catalog.SaveTarget(target,
+            EnvironmentPresentation.NewEntryName(target, workspace.EnvironmentName ?? "", Text), workspace.ConnectionAddress); CatalogChanged(); };
+        workspace.TargetConfigured += saveTarget;
+        workspace.ConnectionConfirmed += saveTarget;
+        workspace.OperationChanged += record =>
+        {
+            // Polls repeat the same record; only a changed observation is written to the index.
+            if (OperationObservation(record) == lastHandledOperation) return;
+            lastHandledOperation = OperationObservation(record);
+            catalog.RememberOperation(workspace.CurrentTarget, record);
+            CatalogChanged();
+        };
+        workspace.RuntimeUninstalled += async (_, _, _) => await ReconcileStartupAsync();
+        // The services poll waits for the window's own work and runs only while its page is shown.
+        workspace.HomeCommandActive = () => refreshing;
+        workspace.NativeWorkflowPending = () => NativePending;
+        workspace.ServicesPageShown = () => page == "installerDiagnostics";
         AppWindow.Closing += Closing;
         ProgressDisplay.Changed += OnProgressChanged;
         Activated += (_, e) => { if (e.WindowActivationState != WindowActivationState.Deactivated) TaskbarSeen(); };

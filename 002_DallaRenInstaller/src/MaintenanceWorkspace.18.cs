@@ -278,7 +278,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     /// <summary>Summary's Back/welcome returns to the application's real
     /// starting destination (§1A), not to a wizard page.</summary>
     public event Action? BackRequested;
-    public event Action<JsonElement, JsonElement, (string State, string Message)>? InspectionChanged;
+    public event Action<JsonElement, JsonElement, (string? Name, string Url)>? InspectionChanged;
     public event Action<JsonElement>? OperationChanged;
     /// <summary>The current target could not be inspected; the caller reports
     /// the unreachable state and fixes nothing (§2.6.6 P).</summary>
@@ -376,6 +376,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     }
 
     public void OpenNative() => SelectPage("installerModules");
+    /// <summary>The native page is the window's own editor; hosting it here gives it the workspace's
+    /// feedback and page key.</summary>
+    internal void HostNative(FrameworkElement page) => AddPage("installerModules", page, Symbol.Setting);
 
     public void OpenTargets()
     {

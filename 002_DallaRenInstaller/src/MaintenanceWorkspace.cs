@@ -426,8 +426,9 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
     bool applying, planDiscardedNotice;
     bool settingAction;
     int programmaticInput;
-    internal Func<string, ProcessBlocker> ProcessFind;
-    internal Func<string, bool> ProcessRequestExit;
+    internal Func<string, ProcessBlocker> ProcessFind = NativeProcessGuard.Find;
+    internal Func<string, bool> ProcessRequestExit = folder =>
+        NativeProcessGuard.RequestExit(folder, "Local\\DallaRenClientShutdownEvent");
 
     Button resume, recovery, openParent, openChild, restorePlan, cancelOperation;
     ComboBoxItem rollbackItem;
@@ -611,6 +612,8 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
         runtimeUninstall = new(coordinator, text, () => BackRequested?.Invoke());
         runtimeUninstall.Completed += (target, environmentId, record) => RuntimeUninstalled?.Invoke(target, environmentId, record);
         ownership = new(coordinator, text, () => BackRequested?.Invoke());
+        // A confirmed claim is an ownership answer for the catalog, and then the claim is done.
+        ownership.Claimed += result => { InspectionChanged?.Invoke(result.GetProperty("target"), result, (null, "")); BackRequested?.Invoke(); };
 
         AddPage("installerTargets", BuildTargetEditor(), Symbol.Globe);
         AddPage("installerResources", BuildBackendEditor(), Symbol.Library);

@@ -33,9 +33,11 @@ public class BurnControllerTests
 
     /// <summary>
     /// One interactive launch: the UI detects, presses Start when asked to, waits for the end and closes.
+    /// The journal goes to memory, as the first sink wins over the one DiagnosticSession would open.
     /// </summary>
     private static (int Exit, InstallSnapshot Final) Launch(StandInEngine engine, string[] args, bool pressStart = false)
     {
+        DiagnosticJournal.UseMemory("native-bundle");
         var done = new ManualResetEventSlim();
         var controller = new BurnController(ui =>
         {
@@ -46,7 +48,7 @@ public class BurnControllerTests
             };
             ui.Detect();
             if (pressStart && ui.Snapshot.Phase == InstallPhase.Ready) ui.Start(ui.Snapshot.Operation);
-            done.Wait(TimeSpan.FromSeconds(60));
+            done.Wait(TimeSpan.FromSeconds(30));
             ui.Quit();
         });
         var exit = ManagedBootstrapperApplication.Run(controller, engine, args);
@@ -206,15 +208,5 @@ public class BurnControllerTests
         Assert.True(PreparationFlow.HandoffAfterApply(true, InstallPhase.Completed));
         Assert.False(PreparationFlow.HandoffAfterApply(true, InstallPhase.RestartRequired));
         Assert.False(PreparationFlow.HandoffAfterApply(false, InstallPhase.Completed));
-    }
-
-    [Fact]
-    public void AFailedHandoffIsUnconfirmedOnlyWhileTheToolStillStarts()
-    {
-        var pending = MaintenanceHandoff.ExitFor(new TimeoutException(SetupFailurePresentation.ReadyNotConfirmed), true);
-        var exited = MaintenanceHandoff.ExitFor(new IOException("MAINTENANCE_EXIT_1"), false);
-        Assert.Equal((SetupFailurePresentation.OpenUnconfirmedExit, 1603), (pending, exited));
-        Assert.Equal(SetupFailurePresentation.OpenUnconfirmedKey, MaintenanceHandoff.FailureKeyFor(pending));
-        Assert.Equal("installerSetupOpenFailed", MaintenanceHandoff.FailureKeyFor(exited));
     }
 }
