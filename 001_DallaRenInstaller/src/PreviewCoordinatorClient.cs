@@ -200,22 +200,22 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
     }
 
     /// <summary>
-    /// Startup reports enabled only in "services-lifecycle", and currentRegistered follows
+    /// Startup reports registered only in "services-lifecycle", and currentRegistered follows
     /// loginEnabled.
     /// </summary>
     JsonElement PreviewRuntimeStartup() => Json(new
     {
-        enabled = scenario == "services-lifecycle",
+        registered = scenario == "services-lifecycle",
         environmentId = "preview-env-" + Text(LocalTarget, "id"),
         revision = previewStartupRevision,
         loginEnabled = previewLoginEnabled,
-        desired = true,
+        settingsMatch = true,
         currentRegistered = previewLoginEnabled,
         currentRunning = true,
-        servicesStopped = previewServicesStopped,
+        intentionalStop = previewServicesStopped,
         servicesRunning = !previewServicesStopped,
         runtimeRunning = !previewRuntimeShutDown,
-        lastUpdated = "completed"
+        operationState = "completed"
     });
     JsonElement SetPreviewRuntimeStartup(JsonElement args)
     {
@@ -356,7 +356,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 verified = scenario is not "unreachable" and not "manual",
                 managed = scenario != "manual",
                 environmentId = Text(args, "environmentId"),
-                expectedVersion = Text(args, "expectedVersion")
+                version = Text(args, "candidateVersion")
             }),
             "PlanClaim" => RejectClaim == null
                 ? Json(new
@@ -426,7 +426,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                     {
                         orphanedBackupWorkers = Array.Empty<string>(),
                         jobs = Array.Empty<object>(),
-                        availableBackups = Array.Empty<object>()
+                        backups = Array.Empty<object>()
                     }),
             "InspectRuntimeBackup" => scenario is "local-remote" or
                 "resources-ai-runs" or "resources-ai-runs-unknown"
@@ -440,6 +440,10 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             }),
             "PlanRuntimeUninstall" => PlanRuntimeUninstall(args),
             "StartRuntimeUninstall" => StartRuntimeUninstall(args),
+            "StartRuntimeBackup" => PreviewRuntimeJob("preview-runtime-backup-002",
+                "backup", "running", "exporting", 0),
+            "StartRuntimeRecovery" => PreviewRuntimeJob("preview-runtime-rebuild-002",
+                "rebuild", "running", "import-runtime", 0),
             "GetRuntimeBackupOperation" => RuntimeUninstallOperation(args, false),
             "ResumeRuntimeBackup" => RuntimeUninstallOperation(args, true),
             "PlanPreparedRuntimeRemoval" => PlanPreparedRuntimeRemoval(args),
@@ -923,8 +927,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             return Json(new
             {
                 supported = false,
-                versions = Array.Empty<object>(),
-                count = 0,
+                releases = Array.Empty<object>(),
+                pages = 0,
                 totalCount = 0
             });
         var channel = Text(args, "channel");
@@ -936,17 +940,17 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             return Json(new
             {
                 supported = true,
-                selectedProductVersion = 0,
-                count = 1,
+                page = 0,
+                pages = 1,
                 currentProductVersion = scenario == "empty" ? "" : "0.6.0",
                 resourcesAvailable = scenario != "empty",
                 catalog,
-                versions = new[] { "0.6.1", "0.6.0", "0.5.9", "0.4.0" }
+                releases = new[] { "0.6.1", "0.6.0", "0.5.9", "0.4.0" }
                     .Select(v => new
                     {
                         productVersion = v,
                         publishedAt = PreviewTime,
-                        resourceFailureCode = v == "0.4.0" ?
+                        unavailableReason = v == "0.4.0" ?
                             "PRODUCT_RELEASE_RESOURCES_UNAVAILABLE" : ""
                     })
             });
@@ -1552,9 +1556,9 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         state,
         currentStep = step,
         steps = TaskSteps(plan, state, step),
-        transferBytes = 0L,
+        sequence = 0L,
         restartRequired = scenario == "cancelling" && state == "running",
-        protectedCode = scenario == "undone" && state == "cancelled" ? "TARGET_DISK_FULL" :
+        errorCode = scenario == "undone" && state == "cancelled" ? "TARGET_DISK_FULL" :
             scenario == "tasks-restart-required" && state == "transfer-paused"
                 ? "RESTART_REQUIRED" :
             state is "failed" or "needs-recovery" ? "PREVIEW_VERIFICATION_REQUIRED" : "",
@@ -1691,7 +1695,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
     JsonElement StartRuntimeUninstall(JsonElement args)
     {
         // Only a JSON true counts. A string "true" or a missing field is refused.
-        if (!args.TryGetProperty("destructiveConfirm", out var confirmed) ||
+        if (!args.TryGetProperty("confirmed", out var confirmed) ||
             confirmed.ValueKind != JsonValueKind.True)
             throw new CoordinatorException(
                 "RUNTIME_UNINSTALL_CONFIRMATION_REQUIRED");
@@ -1708,15 +1712,15 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         runtimeUninstallOperation = Json(new
         {
             schemaVersion = 1,
-            kind = "dallaren-maintenance",
+            owner = "dallaren-maintenance",
             operationId = "preview-runtime-uninstall-001",
             action = "uninstall",
             state = "needs-recovery",
-            currentStep = "remove-runtime",
-            transferBytes = 1,
+            stage = "remove-runtime",
+            sequence = 1,
             runtime = plan.GetProperty("runtime"),
             uninstallPlan = plan,
-            protectedCode = "PREVIEW_REMOVAL_REQUIRES_RESUME"
+            errorCode = "PREVIEW_REMOVAL_REQUIRES_RESUME"
         });
         return runtimeUninstallOperation.Value.Clone();
     }
@@ -1727,41 +1731,41 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         string state, string stage, int hoursAgo) => Json(new
         {
             schemaVersion = 1,
-            kind = "dallaren-maintenance",
+            owner = "dallaren-maintenance",
             operationId,
             action,
             state,
             stage,
-            transferBytes = 3,
+            sequence = 3,
             runtime = new
             {
                 environmentId = "preview-env-" + Text(LocalTarget, "id"),
                 targetId = Text(LocalTarget, "id")
             },
             backupDirectory = PreviewBackupDirectory,
-            observedAtUtc = DateTimeOffset.Parse(PreviewTime,
+            createdAt = DateTimeOffset.Parse(PreviewTime,
                 CultureInfo.InvariantCulture).AddHours(-hoursAgo).ToString("o"),
-            protectedCode = state == "needs-recovery" ? "PREVIEW_STOPPED" : ""
+            errorCode = state == "needs-recovery" ? "PREVIEW_STOPPED" : ""
         });
     JsonElement PreviewRuntimeBackupSummary() => Json(new
     {
         backupId = "runtime-backup-0a1b2c3d4e5f",
         directory = PreviewBackupDirectory,
-        createdAtUtc = DateTimeOffset.Parse(PreviewTime,
+        createdAt = DateTimeOffset.Parse(PreviewTime,
             CultureInfo.InvariantCulture).AddHours(-26).ToString("o"),
         environmentId = "preview-env-" + Text(LocalTarget, "id"),
-        planDigest = new string('a', 64),
-        backupBytes = 11059000000L,
-        exportDigest = new string('b', 64),
-        verified = true,
-        signatureConfigured = true
+        receiptSha256 = new string('a', 64),
+        archiveBytes = 11059000000L,
+        archiveSha256 = new string('b', 64),
+        metadataVerified = true,
+        sameOwnerAndHost = true
     });
     JsonElement DiscoverPreviewRuntime() => Json(new
     {
-        runtime = LocalTarget,
+        target = LocalTarget,
         environmentId = "preview-env-" + Text(LocalTarget, "id"),
-        activeOperation = "",
-        eligibleOperations = new[] { "start-runtime-backup",
+        activeOperationId = "",
+        capabilities = new[] { "start-runtime-backup",
             "start-runtime-recovery" },
         jobs = new[]
         {
@@ -1770,7 +1774,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             PreviewRuntimeJob("preview-runtime-rebuild-001", "rebuild",
                 "needs-recovery", "import-runtime", 3)
         },
-        availableBackups = new[] { PreviewRuntimeBackupSummary() },
+        backups = new[] { PreviewRuntimeBackupSummary() },
         orphanedBackupWorkers = Array.Empty<object>()
     });
     /// <summary>
@@ -1787,6 +1791,12 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             Text(args, "operationId") == "preview-runtime-rebuild-001")
             return PreviewRuntimeJob("preview-runtime-rebuild-001", "rebuild",
                 "needs-recovery", "import-runtime", 3);
+        // Jobs started by StartRuntimeBackup and StartRuntimeRecovery read back as finished.
+        if (Text(args, "operationId") is "preview-runtime-backup-002" or
+            "preview-runtime-rebuild-002")
+            return PreviewRuntimeJob(Text(args, "operationId"),
+                Text(args, "operationId").Contains("backup") ? "backup" : "rebuild",
+                "completed", "completed", 0);
         if (scenario == "runtime-uninstall-pending")
             EnsurePendingRuntimeUninstall();
         if (runtimeUninstallOperation is not { } operation ||
@@ -1803,15 +1813,15 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             runtimeUninstallOperation = Json(new
             {
                 schemaVersion = 1,
-                kind = "dallaren-maintenance",
+                owner = "dallaren-maintenance",
                 operationId = Text(operation, "operationId"),
                 action = "uninstall",
                 state = "completed",
-                currentStep = "completed",
-                transferBytes = 2,
+                stage = "completed",
+                sequence = 2,
                 runtime = operation.GetProperty("runtime"),
                 uninstallPlan = operation.GetProperty("uninstallPlan"),
-                protectedCode = ""
+                errorCode = ""
             });
         return runtimeUninstallOperation.Value.Clone();
     }
@@ -1825,11 +1835,11 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             throw new CoordinatorException("RUNTIME_NOT_OWNED");
         preparedRemovalPlan = Json(new
         {
-            schemaVersion = 2,
-            backupId = "preview-prepared-remove-001",
-            backupDigest = Digest(),
+            formatVersion = 2,
+            operationId = "preview-prepared-remove-001",
+            planDigest = Digest(),
             preparedIdentityDigest = Digest(),
-            exportState = "never-imported",
+            proof = "never-imported",
             runtime = new
             {
                 schemaVersion = 1,
@@ -1837,31 +1847,31 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 environmentId,
                 targetId = Text(LocalTarget, "id"),
                 principalSid = "S-1-5-21-1000",
-                ownershipMarkerId = "",
-                installedLocation = @"C:\DallaRenPreview\Runtime"
+                distributionId = "",
+                directory = @"C:\DallaRenPreview\Runtime"
             },
-            expiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(5)
+            expiresAt = DateTimeOffset.UtcNow.AddMinutes(5)
         });
         return preparedRemovalPlan.Value.Clone();
     }
     JsonElement RemovePreparedRuntime(JsonElement args)
     {
-        if (!args.TryGetProperty("destructiveConfirm", out var confirmed) ||
+        if (!args.TryGetProperty("confirmed", out var confirmed) ||
             confirmed.ValueKind != JsonValueKind.True)
             throw new CoordinatorException(
                 "RUNTIME_UNINSTALL_CONFIRMATION_REQUIRED");
         if (preparedRemovalPlan is not { } plan ||
-            Text(args, "planDigest") != Text(plan, "planDigest"))
+            Text(args, "digest") != Text(plan, "planDigest"))
             throw new CoordinatorException("PREPARED_REMOVAL_PLAN_INVALID");
         return Json(new
         {
-            kind = "dallaren-maintenance",
+            owner = "dallaren-maintenance",
             action = "uninstall",
             operationId = Text(plan, "operationId"),
             state = "completed",
-            currentStep = "completed",
+            stage = "completed",
             runtime = plan.GetProperty("runtime"),
-            preparedRemovalPlan = plan
+            plan
         });
     }
     /// <summary>
@@ -1876,7 +1886,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         }));
         StartRuntimeUninstall(Json(new {
             planDigest = Text(plan, "planDigest"),
-            destructiveConfirm = true
+            confirmed = true
         }));
     }
     static string Text(JsonElement value, string key) =>

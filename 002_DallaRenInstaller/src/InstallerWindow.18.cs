@@ -88,9 +88,9 @@ namespace DallaRen.Installer {
             // the state is always `completed`, so only running and the intentional stop vary.
             JsonElement StartupRecord(string environmentId, bool running, bool intentional) =>
               JsonSerializer.SerializeToElement(new {
-                managed = true, environmentId,
+                registered = true, environmentId,
                 runtimeRunning = running, servicesRunning = running,
-                intentionalStop = intentional, startupState = "completed"
+                intentionalStop = intentional, operationState = "completed"
               });
 
             // A running local environment offers Stop, and offers it in place.
@@ -335,7 +335,7 @@ namespace DallaRen.Installer {
               ("failed", "installerRuntimeStartupRecovery")
             }) {
               preview.Coordinator.RuntimeStartupOverride = JsonSerializer.SerializeToElement(new {
-                managed = true, runtimeRunning = false, intentionalStop = true, startupState = state
+                registered = true, runtimeRunning = false, intentionalStop = true, operationState = state
               });
               await ReadLocalRuntime();
               overview.Refresh();
@@ -397,8 +397,8 @@ namespace DallaRen.Installer {
               // The record now names a different environment id while the offer is still pending.
               // Invoking the offer must then stay home and neither plan nor apply.
               preview.Coordinator.RuntimeStartupOverride = JsonSerializer.SerializeToElement(new {
-                managed = true, environmentId = "other-environment",
-                runtimeRunning = false, intentionalStop = true, startupState = "completed"
+                registered = true, environmentId = "other-environment",
+                runtimeRunning = false, intentionalStop = true, operationState = "completed"
               });
               workspace.PreviewFeedbackDetail.Item3!.Invoke();
               await MaintenanceStartupContinuation;

@@ -509,7 +509,7 @@ internal sealed partial class InstallerWindow : Window
         {
             // The revision from the record just read goes with the change. Unlike the reads, this
             // call has no deadline, so refreshing stays set until the coordinator answers.
-            await homeCoordinator.CallAsync("SetRuntimeStartup", new { environmentId = MaintenancePresentation.Text(runtime, "environmentId"), enabled, revision }, CancellationToken.None);
+            await homeCoordinator.CallAsync("SetRuntimeStartup", new { environmentId = MaintenancePresentation.Text(runtime, "environmentId"), loginEnabled = enabled, revision }, CancellationToken.None);
         }
         catch (Exception error) when (error is CoordinatorException or IOException or JsonException or InvalidOperationException or OperationCanceledException or TimeoutException or Win32Exception)
         {

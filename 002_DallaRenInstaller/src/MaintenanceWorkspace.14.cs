@@ -87,9 +87,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 var address = connectionUrl.Text.Trim();
                 var result = await coordinator.CallAsync("VerifyConnection", new
                 {
-                    baseUrl = address,
-                    expectedDeployment = Value(env, "id"),
-                    expectedVersion = Value(env.GetProperty("modules").GetProperty("server"), "version")
+                    endpointUrl = address,
+                    environmentId = Value(env, "id"),
+                    candidateVersion = Value(env.GetProperty("modules").GetProperty("server"), "version")
                 }, CancellationToken.None);
                 // The call is also dropped if the URL field was edited while it ran, so a
                 // verification is never credited to an address other than the one that was

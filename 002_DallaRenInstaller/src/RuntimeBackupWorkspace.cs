@@ -505,7 +505,7 @@ internal sealed class RuntimeBackupWorkspace : IDisposable
         confirmRebuild.IsChecked = false;
         RenderEnvironment();
         jobs.Items.Clear();
-        if (result.TryGetProperty("operations", out JsonElement operations) && operations.ValueKind == JsonValueKind.Array)
+        if (result.TryGetProperty("jobs", out JsonElement operations) && operations.ValueKind == JsonValueKind.Array)
         {
             foreach (JsonElement record in operations.EnumerateArray())
             {
