@@ -348,7 +348,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 ? throw new CoordinatorException(
                     "PREVIEW_ACTIVATION_CODE_INVALID")
                 : Json(new { noChanges = true }),
-            "Cancel" => scenario == "cancelling" ? GetRecord(operationId, target) :
+            "Cancel" or "AbandonUpgrade" => scenario == "cancelling" ? GetRecord(operationId, target) :
                 Transition(operationId, target, "cancelled", "verify"),
             "InspectConnection" => InspectConnection(args),
             "VerifyConnection" => Json(new
@@ -970,7 +970,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 supported = true,
                 catalog,
                 currentProductVersion = "0.6.0",
-                selected = new
+                availability = new
                 {
                     code = "NO_EXECUTABLE_COMBINATION",
                     candidates = new[]
@@ -992,7 +992,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                     }
                 }
             });
-        // ListProductReleases reuses ResolvePreviewRelease to fill "selected", and that overwrites
+        // ListProductReleases reuses ResolvePreviewRelease to fill "availability", and that overwrites
         // the stored resolution and the selected version. Both are restored in finally, so a
         // release lookup never replaces the plan that PrepareResolvedResources and
         // PrepareComposite match by session id.
@@ -1005,7 +1005,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 supported = true,
                 catalog,
                 currentProductVersion = scenario == "empty" ? "" : "0.6.0",
-                selected = ResolvePreviewRelease(args)
+                availability = ResolvePreviewRelease(args)
             });
         }
         finally
@@ -1158,15 +1158,15 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 channelEvidence = "stack-verified",
                 resolution = "preview",
                 input,
-                pins = ProductVersionsAvailable ? features.Distinct()
+                components = ProductVersionsAvailable ? features.Distinct()
                     .Append("server").Distinct().ToDictionary(id => id,
                         id => (object)new
                         {
-                            productVersion = selectedReleaseVersion
+                            version = selectedReleaseVersion
                         }) : features.ToDictionary(id => id,
                         id => (object)new
                         {
-                            productVersion = selectedReleaseVersion
+                            version = selectedReleaseVersion
                         }),
                 declaredRequirements = new { }
             },

@@ -62,7 +62,7 @@ public static class ReleaseCatalogPresentation
             var required=to("required");
             // Per-stack extras from moduleDependencies[stackId][moduleId] join the required list.
             if(catalog.TryGetProperty("moduleDependencies",out var table)&&table.ValueKind==JsonValueKind.Object&&table.TryGetProperty(Text(stack,"id"),out var stackDependencies)&&stackDependencies.TryGetProperty(id,out var additionalDependencies)&&additionalDependencies.ValueKind==JsonValueKind.Array)required=required.Concat(additionalDependencies.EnumerateArray().Select(d=>d.GetString()??"").Where(d=>d.Length>0));
-            modules.Add(new{id,version=Text(pin.Value,"version"),required=required.Distinct().Order().ToArray(),recommended=to("recommended"),roles=new[]{Text(stack.GetProperty("profile"),"target")}});
+            modules.Add(new{id,version=Text(pin.Value,"version"),dependsOn=required.Distinct().Order().ToArray(),recommended=to("recommended"),platforms=new[]{Text(stack.GetProperty("profile"),"target")}});
         }
         return JsonSerializer.SerializeToElement(new{modules});
     }

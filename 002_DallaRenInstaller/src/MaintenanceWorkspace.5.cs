@@ -94,15 +94,15 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
 
     private object ProductVersionInput() => new
     {
-        kind = "product-version",
+        mode = "product-version",
         productVersion = chosenProductVersion,
         environment = "",
         platformKind = "windows/amd64",
         productPlatform = platform.Selected(""),
-        preferredServerTransport = Transport == "wsl" ? "windows-wsl2" : "linux",
-        productModules = SelectedModules(),
+        hostProfile = Transport == "wsl" ? "windows-wsl2" : "linux",
+        features = SelectedModules(),
         releaseIdentity = coordinator is PreviewCoordinatorClient ? "preview-installation" : ReleaseSelectionIdentity.Get(),
-        deploymentAction = Action,
+        action = Action,
         addons = Array.Empty<string>(),
         productDependencies = new Dictionary<string, object>(),
     };
@@ -125,7 +125,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         {
             response = await coordinator.CallAsync("ListProductReleases", new
             {
-                releaseChannel = releaseChannel.Selected(""),
+                channel = releaseChannel.Selected(""),
                 offlineSource = releaseOffline.Text.Trim(),
                 connection = new { target = Target(), credentials = Credentials() },
                 page = 0
@@ -238,7 +238,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         var target = targetRevision;
         var response = await coordinator.CallAsync("ListProductReleases", new
         {
-            releaseChannel = releaseChannel.Selected(""),
+            channel = releaseChannel.Selected(""),
             offlineSource = releaseOffline.Text.Trim(),
             connection = new { target = Target(), credentials = Credentials() }, page = productHistoryPage + 1,
         });
@@ -290,7 +290,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         {
             var response = await coordinator.CallAsync("ListProductReleases", new
             {
-                releaseChannel = releaseChannel.Selected(""),
+                channel = releaseChannel.Selected(""),
                 offlineSource = releaseOffline.Text.Trim(),
                 connection = new { target = Target(), credentials = Credentials() },
                 input = ProductVersionInput(),
@@ -372,9 +372,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         if (Action != "install") return;
         var stackPlan = JsonSerializer.SerializeToElement(new
         {
-            stackId = Value(plan, "stackId"),
+            id = Value(plan, "stackId"),
             components = plan.GetProperty("components"),
-            target = new { platform = platform.Selected("") },
+            profile = new { target = platform.Selected("") },
         });
         var catalogModules = ReleaseCatalogPresentation.Modules(
             catalog,

@@ -46,7 +46,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             {
                 channel,
                 offlineDirectory = releaseOffline.Text.Trim(),
-                currentVersion = ReleaseVersion.Installer
+                installerVersion = ReleaseVersion.Installer
             }, cancellation.Token);
             // The await may have run while a newer load started or the page closed. A changed
             // catalog key or revision means this result is stale, so it is dropped without

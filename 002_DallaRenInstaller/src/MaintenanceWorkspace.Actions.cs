@@ -554,6 +554,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 offlineSource = offline,
                 input = new
                 {
+                    mode = ProductSelection ? "product-version" : "",
                     hostProfile = Transport == "wsl" ? "windows-wsl2" : "linux",
                     action = Action,
                     features = SelectedModules(),

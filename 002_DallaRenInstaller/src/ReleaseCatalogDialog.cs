@@ -144,7 +144,7 @@ internal sealed class ReleaseCatalogDialog
             var result = await coordinator.CallAsync("FetchChannel", new
             {
                 channel = Selected(channel),
-                offlinePath = offline.Text.Trim(),
+                offlineDirectory = offline.Text.Trim(),
                 installerVersion = ReleaseVersion.Installer
             }, cancellation.Token);
             if (current != revision) return;

@@ -69,7 +69,7 @@ public class WorkspaceJobsTests
     public async Task ReleaseCatalogRefusalsReachTheDialogsMessage()
     {
         await using var coordinator = new PreviewCoordinatorClient("channel-stable-unpublished");
-        object Fetch(string channel) => new { channel, offlinePath = "", installerVersion = ReleaseVersion.Installer };
+        object Fetch(string channel) => new { channel, offlineDirectory = "", installerVersion = ReleaseVersion.Installer };
 
         // An unpublished channel is a failed action whose code can be copied.
         var unpublished = await Assert.ThrowsAsync<CoordinatorException>(() => coordinator.CallAsync("FetchChannel", Fetch("stable")));
