@@ -973,19 +973,19 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 availability = new
                 {
                     code = "NO_EXECUTABLE_COMBINATION",
-                    candidates = new[]
+                    rejected = new[]
                     {
                         new
                         {
                             stackId = "preview",
-                            failures = new[]
+                            violations = new[]
                             {
                                 new
                                 {
                                     code = "DOWNGRADE_FORBIDDEN",
-                                    field = "productVersion",
-                                    requirement = ">0.6.0",
-                                    installed = search
+                                    subject = "productVersion",
+                                    required = ">0.6.0",
+                                    actual = search
                                 }
                             }
                         }
@@ -1022,7 +1022,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             return Json(new
             {
                 code = "NO_VERIFIED_COMBINATION",
-                candidates = Array.Empty<object>()
+                rejected = Array.Empty<object>()
             });
         if (scenario == "tool-update-unavailable")
             throw new CoordinatorException(
@@ -1041,21 +1041,21 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             return Json(new
             {
                 code = "NO_VERIFIED_COMBINATION",
-                candidates = new[]
+                rejected = new[]
                 {
                     new
                     {
                         stackId = "preview-stack-" +
                             Text(input, "hostProfile") + "-7.6.0",
-                        failures = new object[]
+                        violations = new object[]
                         {
                             new
                             {
                                 code = "INSUFFICIENT_DISK_SPACE",
-                                field = "preview-stack-" +
+                                subject = "preview-stack-" +
                                     Text(input, "hostProfile") + "-7.6.0",
-                                requirement = "42949672960",
-                                installed = "21474836480"
+                                required = "42949672960",
+                                actual = "21474836480"
                             },
                             new
                             {
@@ -1076,7 +1076,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             return Json(new
             {
                 code = "REPAIR_REQUIRES_UPDATE",
-                candidates = Array.Empty<object>()
+                rejected = Array.Empty<object>()
             });
         }
         if ((scenario == "channel-newer-installed" || NewerInstalled) &&
@@ -1085,21 +1085,21 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             return Json(new
             {
                 code = "NO_VERIFIED_COMBINATION",
-                candidates = new[]
+                rejected = new[]
                 {
                     new
                     {
                         stackId = "preview-stack-" +
                             Text(input, "hostProfile") + "-7.6.0",
-                        failures = new object[]
+                        violations = new object[]
                         {
                             new
                             {
                                 code = "DOWNGRADE_FORBIDDEN",
                                 stackId = "preview-installed-beta-stack",
-                                requiredProductVersion = ">=0.6.1",
-                                availableProductVersion = "0.6.0",
-                                sourceType = "installed-receipt"
+                                required = ">=0.6.1",
+                                actual = "0.6.0",
+                                constraintSource = "installed-receipt"
                             }
                         }
                     }
@@ -1111,20 +1111,20 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             return Json(new
             {
                 code = "NO_VERIFIED_COMBINATION",
-                candidates = new[]
+                rejected = new[]
                 {
                     new
                     {
                         stackId = "preview-stack-" +
                             Text(input, "hostProfile") + "-7.6.0",
-                        failures = new object[]
+                        violations = new object[]
                         {
                             new
                             {
                                 code = "DOWNGRADE_FORBIDDEN",
-                                field = "alchemist",
-                                requirement = ">=7.7.0",
-                                installed = "7.6.0"
+                                subject = "alchemist",
+                                required = ">=7.7.0",
+                                actual = "7.6.0"
                             }
                         }
                     }
@@ -1155,8 +1155,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             plan = new
             {
                 stackId = "preview-stack-" + Text(input, "hostProfile"),
-                channelEvidence = "stack-verified",
-                resolution = "preview",
+                verification = "stack-verified",
+                selectionReason = "preview",
                 input,
                 components = ProductVersionsAvailable ? features.Distinct()
                     .Append("server").Distinct().ToDictionary(id => id,

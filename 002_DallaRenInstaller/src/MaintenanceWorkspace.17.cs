@@ -286,7 +286,7 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
 
     internal Action CloseForHandoff { get; set; } = () => { };
 
-    internal string? ToolUpdateDirectory { get; set; }
+    internal string? ToolUpdateDirectory { get; set; } = ToolUpdateResumeStore.DefaultDirectory;
 
     /// <summary>
     /// Blank or "{}" configuration, and an empty or "auto" preference, count as defaults.
@@ -407,6 +407,7 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
             || Selected(releaseChannel) != resumed.Channel || !resumed.SameChange(Value(plan, "stackId"), Value(input, "action"),
                 features.EnumerateArray().Select(feature => feature.GetString() ?? "")))
             throw new CoordinatorException("TOOL_UPDATE_RESUME_INVALID");
+        toolUpdateResumeVerified = true;
         // Shaped like a resolve response, with the reviewed digest as the plan digest.
         return JsonSerializer.SerializeToElement(new Dictionary<string, object?>
         {

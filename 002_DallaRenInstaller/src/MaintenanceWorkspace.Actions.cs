@@ -555,6 +555,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 input = new
                 {
                     mode = ProductSelection ? "product-version" : "",
+                    channel = Selected(releaseChannel, ""),
                     hostProfile = Transport == "wsl" ? "windows-wsl2" : "linux",
                     action = Action,
                     features = SelectedModules(),
@@ -564,7 +565,15 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             });
         if (closed || revision != targetRevision)
             throw StaleInput.Changed(StaleInputSite.ResolveInstallation, Expected(revision), "ResolveInstallation");
-        if (Value(resolved, "code") is { Length: > 0 } code && code != "RESOLVED") throw new CoordinatorException(code);
+        if (Value(resolved, "code") is { Length: > 0 } code && code != "RESOLVED")
+        {
+            // A recommended stack refused as a downgrade means a newer build is installed: its
+            // modules are marked and the refusal says so.
+            var recommended = (recommendedStacks ?? []).Select(stack => Value(stack, "id")).ToArray();
+            if (!UpdateChannelPolicy.NewerBuildInstalled(resolved, recommended)) throw new CoordinatorException(code);
+            MarkNewerInstalled(UpdateChannelPolicy.NewerComponents(resolved, recommended));
+            throw new CoordinatorException(UpdateChannelPolicy.NewerBuildCode);
+        }
         var digest = Value(resolved, "planDigest");
         var prepared = await coordinator.CallAsync("PrepareResolvedResources", new { sessionId = digest, offlineSource = offline });
         if (closed || revision != targetRevision)
