@@ -52,7 +52,7 @@ public sealed class EnvironmentCatalog
     /// <summary>Counts index writes, so an audit can prove that unchanged polls write nothing.</summary>
     public int SaveCount { get; private set; }
 
-    /// <summary>The coordinator's diagnosis is asked for in the language the user reads.</summary>
+    /// <summary>Remembers the language the window displays.</summary>
     public void SetDisplayLanguage(string language) => this.language = language;
 
     /// <summary>The automatic name of a target: the distribution for a local runtime, the host otherwise.</summary>
@@ -167,7 +167,7 @@ public sealed class EnvironmentCatalog
         try
         {
             reading = await coordinator.CallAsync("Diagnose",
-                new { target = entry.Target, credentials = credentials ?? new { }, language }, cancellationToken);
+                new { target = entry.Target, credentials = credentials ?? new { } }, cancellationToken);
         }
         catch (CoordinatorException error)
         {
