@@ -9,9 +9,9 @@ public static class InstallerAuthority
     /// The bootstrap configuration lists the launch proofs it still accepts ("launchProofs", by
     /// default Authenticode alone). A proof it no longer accepts means this download is out of date.
     /// </summary>
-    public static bool ShouldUseExternalAuthority(string proof, string? configPath = null)
+    public static bool ShouldUseExternalAuthority(string proof)
     {
-        using var config = JsonDocument.Parse(File.ReadAllText(configPath ?? Path.Combine(AppContext.BaseDirectory, "setup-bootstrap-config.json")));
+        using var config = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "setup-bootstrap-config.json")));
         return config.RootElement.TryGetProperty("launchProofs", out var proofs) &&
             !proofs.EnumerateArray().Any(accepted => accepted.GetString() == proof);
     }

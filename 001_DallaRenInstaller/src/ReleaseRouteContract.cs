@@ -5,5 +5,4 @@ public static class ReleaseRouteContract
 {
     public const string Public = "public";
     public const string PublicPlate = "public-plate";
-    public const string Local = "local";
 }

@@ -39,7 +39,7 @@ static class PreviewDialogAudit
                         $"{kind}: the body keeps within its width cap", checks);
                     if (plan.FocusCloseOnOpen)
                     {
-                        // Focus is retried for about three seconds after opening.
+                        // Focus is retried for about four seconds after opening.
                         for (var wait = 0; InstallerDialog.CloseFocusGranted != true && wait < 80; wait++) await Task.Delay(50);
                         Assert(InstallerDialog.CloseFocusGranted == true, $"{kind}: Close takes the focus on opening", checks);
                     }

@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml;
 namespace DallaRen.Installer;
 
 /// <summary>
-/// Runs named layout audits against the live window and keeps their findings. An audit's body
+/// Runs named layout audits against the live window and records their measurements. An audit's body
 /// may run off the UI thread, so element reads go through <see cref="Host"/>.
 /// </summary>
 internal static class RuntimeAudit
@@ -13,8 +13,6 @@ internal static class RuntimeAudit
 
     /// <summary>The UI thread the audited window lives on; captured by the first audit started there.</summary>
     public static RuntimeAuditHost Host { get; private set; } = new(null);
-
-    public static IReadOnlyList<string> Findings { get { lock (findings) return findings.ToArray(); } }
 
     /// <summary>Runs the named audit, binding the host to the calling (UI) thread first.</summary>
     public static Task Match(string name, Func<Task> audit)
