@@ -1655,7 +1655,8 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             {
                 Phase = InstallPhase.Failed,
                 MessageKey = MaintenanceHandoff.FailureKeyFor(failureExit),
-                Detail = ex.Message
+                Detail = ex.Message,
+                ExitCode = failureExit
             });
             // A silent run quits with the exit code matched to the handoff failure. An interactive
             // run stays on the Failed screen.

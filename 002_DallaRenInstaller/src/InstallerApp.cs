@@ -25,14 +25,19 @@ internal sealed class InstallerApp : Application
         // Without App.xaml the controls' templates come from here.
         Resources.MergedDictionaries.Add(new XamlControlsResources());
         InstallerResources.Load(Resources);
-        window = controller is IPreparationController { IsPreparation: true } preparation
+        // The controller the window shows: a setup-page preview brings its own.
+        var shown = controller is not IPreparationController { IsPreparation: true }
+            && preview is not null && PreviewContext.IsSetupPage(preview.Page)
+                ? new PreviewPreparationController(preview) : controller;
+        window = shown is IPreparationController { IsPreparation: true } preparation
             ? new PreparationWindow(preparation, preview)
-            : preview is not null && PreviewContext.IsSetupPage(preview.Page)
-                ? new PreparationWindow(new PreviewPreparationController(preview), preview)
-                : new InstallerWindow(controller, preview);
+            : new InstallerWindow(shown, preview);
         // A background preview is shown without taking the foreground.
         if (preview?.Background == true) window.AppWindow.Show(false);
         else window.Activate();
+        // Detection starts once the window is there, as BurnController.Run does for a silent run.
+        shown.AttachWindow(WinRT.Interop.WindowNative.GetWindowHandle(window));
+        shown.Detect();
         // The setup that opened this maintenance window waits for it to be shown.
         MaintenanceHandoff.Signal(Program.MaintenanceReadyToken);
     }

@@ -18,10 +18,12 @@ internal sealed class MaintenanceHandoff
     public static string EventName(string token) =>
         @"Local\DallaRenMaintenanceReady-" + Guid.ParseExact(token, "N").ToString("N");
 
-    /// <summary>Without a token, or with nobody waiting on its event, there is no one to tell.</summary>
+    /// <summary>
+    /// Without a well-formed token, or with nobody waiting on its event, there is no one to tell.
+    /// </summary>
     public static void Signal(string? token)
     {
-        if (token is null || !OperatingSystem.IsWindows()) return;
+        if (!Guid.TryParseExact(token, "N", out _) || !OperatingSystem.IsWindows()) return;
         if (EventWaitHandle.TryOpenExisting(EventName(token), out var ready))
         {
             using (ready) ready.Set();

@@ -184,6 +184,14 @@ public class BurnControllerTests
     }
 
     [Fact]
+    public void TheBundledToolReadsBackAsOpenAfterItsInstall()
+    {
+        // The downgrade check reads the catalog's revision, the read-back after the install the assembly's.
+        var installed = new MaintenanceHealth(true, ReleaseVersion.Revision("maintenance"), @"C:\DallaRen\maintenance.exe", true, null);
+        Assert.Equal(PreparationIntent.Open, PreparationPolicy.Choose(ReleaseVersion.MaintenanceRevision, installed));
+    }
+
+    [Fact]
     public void PreparationAppliesOnlyTheMaintenancePackage()
     {
         Assert.Equal(NativePackageRequest.Present, PreparationPolicy.PackageRequest("DallaRenMaintenanceMsi", PreparationIntent.Update));
