@@ -248,9 +248,9 @@ internal sealed partial class InstallerWindow : Window
                 await workspace.OpenRuntimeUninstall(preview.Coordinator.LocalTarget, "preview-env-DallaRenRuntime", PreviewLocalName(), false);
                 break;
             case "runtime-uninstall-running":
-                // The held source is not completed here, so ApplyRemoval stays pending and the
+                // The held source is not completed here, so StartRuntimeUninstall stays pending and the
                 // page remains in its running state.
-                await workspace.OpenRuntimeUninstall(preview.Coordinator.LocalTarget, "preview-env-DallaRenRuntime", PreviewLocalName(), false); var held = new TaskCompletionSource(); preview.Coordinator.ResponseGate = command => command == "ApplyRemoval" ? (Task)held.Task : Task.CompletedTask; workspace.PreviewRuntimeUninstall!.PreviewStart();
+                await workspace.OpenRuntimeUninstall(preview.Coordinator.LocalTarget, "preview-env-DallaRenRuntime", PreviewLocalName(), false); var held = new TaskCompletionSource(); preview.Coordinator.ResponseGate = command => command == "StartRuntimeUninstall" ? (Task)held.Task : Task.CompletedTask; workspace.PreviewRuntimeUninstall!.PreviewStart();
                 break;
             case "claim":
                 workspace.SetTarget(preview.Coordinator.LocalTarget); await workspace.OpenClaim();

@@ -729,6 +729,8 @@ internal sealed partial class InstallerWindow : Window
     /// <summary>Preview has no controller round trip, so a Ready review takes the language here.</summary>
     private void ApplyDisplayLanguage()
     {
+        // The preview's rows carry the preview names of the chosen language.
+        preview?.ApplyLocalization(Text);
         NativeDraftChanged();
         ApplyTheme();
         RefreshLabels();

@@ -157,8 +157,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // The Windows half lands first; a tool update handed over instead resumes this apply later.
         await ApplyDistributionNative(Value(plan, "operationId"));
         if (toolUpdateHandedOver) return;
-        await coordinator.CallAsync("Apply", new { plan, acceptanceToken = ExpectedApply.AcceptanceToken(confirmation), credentials = Credentials() });
-        expected.EnsureActiveTask(); await RefreshAfterCommand(plan);
+        var applied = await coordinator.CallAsync("Apply", new { plan, acceptanceToken = ExpectedApply.AcceptanceToken(confirmation), credentials = Credentials() });
+        expected.EnsureActiveTask(); await RefreshAfterCommand(applied);
     } finally { apply.IsEnabled = !closed; } }
     internal async Task OfferRetirementAsync(XamlRoot? host = null) {
         try {

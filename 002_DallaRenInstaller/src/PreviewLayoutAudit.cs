@@ -110,7 +110,8 @@ internal static class PreviewLayoutAudit
             applyCount = preview.Coordinator.ApplyCount,
             tabOrder = nodes,
             issues,
-            layoutFindings = preview.LayoutFindings
+            layoutFindings = preview.LayoutFindings,
+            runtimeFindings = RuntimeAudit.Findings
         };
         var output = Path.GetFullPath(preview.AuditPath);
         Directory.CreateDirectory(Path.GetDirectoryName(output)!);

@@ -33,6 +33,9 @@ internal static class RuntimeAudit
         lock (findings) findings.Add(name + ": " + finding);
     }
 
+    /// <summary>The measurements so far, for the preview audit's proof.</summary>
+    public static IReadOnlyList<string> Findings { get { lock (findings) return findings.ToArray(); } }
+
     /// <summary>
     /// Reads the caption's bottom edge several times on the UI thread and returns the lowest
     /// (largest) one in physical pixels, so a caption that grows while being measured is caught.

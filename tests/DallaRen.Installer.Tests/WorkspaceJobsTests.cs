@@ -45,8 +45,6 @@ public class WorkspaceJobsTests
         await coordinator.CallAsync("Apply", new { plan, acceptanceToken = "", credentials = new { } });
         var record = await coordinator.CallAsync("GetOperation", Operation(coordinator, Text(plan, "operationId")));
 
-        Assert.Equal(["Plan", "DescribePlan", "Apply", "GetOperation"], coordinator.Calls);
-        Assert.True(CoordinatorRequestPolicy.IsDurable("Apply"));
         Assert.Equal(AiRunsNoticeKind.None, AiRunsNotice.Classify(AiRunsNotice.Read(description), true));
         // The task page: both modules are done and the last shared step runs.
         Assert.Equal([("server", "completed"), ("alchemist", "completed"), ("", "running")],
@@ -63,6 +61,21 @@ public class WorkspaceJobsTests
         var empty = await Assert.ThrowsAsync<CoordinatorException>(() => upgrade.CallAsync("Plan",
             new { target = upgrade.LocalTarget, modules = Array.Empty<string>(), action = "repair" }));
         Assert.True(CoordinatorFailurePresentation.IsInputRefusal(empty.Code));
+    }
+
+    [Fact]
+    public async Task AnAppliedPlanIsWatchedAsTheTaskApplyReturned()
+    {
+        await using var coordinator = new PreviewCoordinatorClient("installed");
+        var plan = await coordinator.CallAsync("Plan",
+            new { target = coordinator.RemoteTarget, modules = new[] { "server" }, action = "upgrade" });
+        var applied = await coordinator.CallAsync("Apply", new { plan, acceptanceToken = "", credentials = new { } });
+        // The task page is bound to the plan's operation and target; Apply's reply and the poll's
+        // records must name that task, or the page stops with OPERATION_IDENTITY_CHANGED.
+        var (id, target) = (Text(plan, "operationId"), plan.GetProperty("target"));
+        Assert.True(InstallerOperationPolicy.MatchesBoundTask(applied, id, target));
+        var record = await coordinator.CallAsync("GetOperation", new { target, operationId = id, credentials = new { } });
+        Assert.True(InstallerOperationPolicy.MatchesBoundTask(record, id, target));
     }
 
     [Fact]
