@@ -334,7 +334,7 @@ sealed partial class InstallerWindow
         ShowToolProgress("installerToolUpdatePreparing");
         // The scope forwards coordinator samples to the same display until the method returns. It
         // is disposed only after the finally block and the journal write.
-        using var telemetry = CoordinatorProgressScope.Begin(sample => display.Report(sample));
+        using var telemetry = CoordinatorProgressScope.Begin(sample => display.Report(operation, sample));
         var outcome = UiActionResult.Completed;
         var code = "";
         try

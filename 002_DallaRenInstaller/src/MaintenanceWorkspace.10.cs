@@ -173,8 +173,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             if (UsabilityPresentation.RuntimeUnavailable(error.Code))
             {
                 feedbackSeverity = InfoBarSeverity.Informational;
-                // Back leaves the stopped runtime's page for home, as every page's Back does.
-                feedbackAction = ("installerHomeBack", () => BackRequested?.Invoke());
+                feedbackAction = ("installerHomeBack", () => ShowPage("installerHome"));
             }
             // The target page shows the failure only if the target was not edited during the call.
             // HOST_KEY_CONFIRMATION_REQUIRED is excluded because it reaches this point only after
@@ -479,10 +478,15 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     private bool ShowsModification => !closed;
 
     /// <summary>
-    /// Says a command's outcome in the status line by its text key. Run compares that line with
-    /// the busy and ready texts to tell whether a failure was shown.
+    /// Shows a command's outcome by its text key. Home belongs to the window, so that key leaves
+    /// for it as every page's Back does; any other key is said in the status line, which Run
+    /// compares with the busy and ready texts to tell whether a failure was shown.
     /// </summary>
-    private void ShowPage(string key) => status.Text = text(key);
+    private void ShowPage(string key)
+    {
+        if (key == "installerHome") BackRequested?.Invoke();
+        else status.Text = text(key);
+    }
 
     /// <summary>
     /// A channel notice's remedy chooses the channel as the operator would, so the choice is

@@ -363,8 +363,14 @@ internal sealed partial class ProgressDisplay : StackPanel, IDisposable
     public void Sample(ProgressSample sample) => estimator.Accept(sample);
 
     /// <summary>Adds a progress report from the operation this display is showing.</summary>
-    public void Report(ProgressSample sample) =>
-        Sample(sample with { OperationId = operation, Source = sample.Producer });
+    public void Report(ProgressSample sample) => Report(operation, sample);
+
+    /// <summary>
+    /// Adds a progress report bound to the run <paramref name="operationId"/>. Once the display
+    /// shows another operation, the estimator refuses it instead of counting it toward that one.
+    /// </summary>
+    public void Report(string operationId, ProgressSample sample) =>
+        Sample(sample with { OperationId = operationId, Source = sample.Producer });
 
     /// <summary>
     /// Shows a mode's worked example through the display's own path: <see cref="ProgressText"/>

@@ -87,6 +87,22 @@ public class HomeWindowRulesTests
     }
 
     [Fact]
+    public void ToolUpdateSamplesCountOnlyForTheRunTheyAreBoundTo()
+    {
+        // The tool update reports each coordinator sample bound to its own run
+        // (ProgressDisplay.Report(operation, sample)); the display's estimator then shows run-2.
+        var estimator = new ProgressEstimator(() => 0);
+        estimator.Reset("run-2");
+        var sample = new ProgressSample("coordinator-op", "prepare-tool", "a1", 1, 0, 64, 128, Scope: "phase");
+        Assert.False(estimator.Accept(Bound(sample, "run-1")));
+        Assert.Null(estimator.Read().Sample);
+        Assert.True(estimator.Accept(Bound(sample, "run-2")));
+        Assert.Equal(("coordinator-op", 64L), (estimator.Read().Sample!.Producer, estimator.Read().Sample!.Completed));
+
+        static ProgressSample Bound(ProgressSample sample, string run) => sample with { OperationId = run, Source = sample.Producer };
+    }
+
+    [Fact]
     public void LaunchUpdateHintWaitsADayAndSurvivesBadFiles()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("hint").FullName, "update-check.json");
