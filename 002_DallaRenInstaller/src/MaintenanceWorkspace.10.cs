@@ -173,7 +173,11 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             if (UsabilityPresentation.RuntimeUnavailable(error.Code))
             {
                 feedbackSeverity = InfoBarSeverity.Informational;
-                feedbackAction = ("installerHomeBack", () => ShowPage("installerHome"));
+                feedbackAction = ("installerHomeBack", () =>
+                {
+                    CleanupAction = null;
+                    ShowPage("installerHome");
+                });
             }
             // The target page shows the failure only if the target was not edited during the call.
             // HOST_KEY_CONFIRMATION_REQUIRED is excluded because it reaches this point only after
@@ -476,6 +480,9 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     /// left to show it and the run counts as abandoned.
     /// </summary>
     private bool ShowsModification => !closed;
+
+    /// <summary>The cleanup the page offered for the stopped runtime; leaving for home drops it.</summary>
+    private Action? CleanupAction { get; set; }
 
     /// <summary>
     /// Shows a command's outcome by its text key. Home belongs to the window, so that key leaves
