@@ -117,7 +117,7 @@ public sealed class PreviewContext
 	public int StressSampleCount => GcStress ? 8 : 1;
 	public string Scenario { get; }
 	public string Language { get; }
-	public string Theme { get; }
+	public string Theme { get; private set; }
 	public int Width { get; }
 	public int Height { get; }
 	public string? AuditPath { get; }
@@ -137,6 +137,9 @@ public sealed class PreviewContext
 	public NativeInstallationSnapshot NativeSnapshot { get; private set; }
 
 	public void ShowNativeSnapshot(NativeInstallationSnapshot snapshot) => NativeSnapshot = snapshot;
+	/// <summary>The window draws every theme but dark as light, so a toggle from either goes to dark; a scene
+	/// opened from the menu then starts in the theme on screen.</summary>
+	public void ToggleTheme() => Theme = Theme == "dark" ? "light" : "dark";
 	public EnvironmentCatalog EnvironmentCatalog { get; }
 	/// <summary>The name the first-install scenarios give the local row their install left behind.</summary>
 	public const string OldInstallName = "test1";

@@ -280,9 +280,10 @@ internal sealed partial class InstallerWindow : Window
             try
             {
                 NativeCommandResult submitted = controller.SubmitReview(workflow);
-                // NoChanges is neither an error nor a success; the draft is kept.
+                // StaleReview (the review moved on while this submit was confirmed) is neither an
+                // error nor a success; the draft is kept.
                 if (submitted == NativeCommandResult.Accepted) nativeDraftAction = null;
-                else if (submitted != NativeCommandResult.NoChanges) nativeInputError = "installerNativeStateChanged";
+                else if (submitted != NativeCommandResult.StaleReview) nativeInputError = "installerNativeStateChanged";
             }
             catch (ArgumentException ex) { nativeInputError = ex.Message; }
         }

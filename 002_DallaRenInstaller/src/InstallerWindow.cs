@@ -245,7 +245,7 @@ internal sealed partial class InstallerWindow : Window
             .Cast<ComboBoxItem>().FirstOrDefault(item => (string?)item.Tag == "zh-CN") ?? language.SelectedItem; };
         english.Click += (_, _) => { language.SelectedItem = language.Items
             .Cast<ComboBoxItem>().FirstOrDefault(item => (string?)item.Tag == "en-US") ?? language.SelectedItem; };
-        theme.Click += (sender, e) => { ToggleTheme(sender, e); ApplyTheme(); };
+        theme.Click += (sender, e) => { preview?.ToggleTheme(); ToggleTheme(sender, e); ApplyTheme(); };
         language.SelectionChanged += (_, _) => ApplyTheme();
         root.ActualThemeChanged += (_, _) => ApplyTheme();
         ApplyTheme();

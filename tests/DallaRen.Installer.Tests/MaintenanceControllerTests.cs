@@ -95,8 +95,12 @@ public class MaintenanceControllerTests
         var controller = new MaintenanceController(() => new PreviewCoordinatorClient("installed"));
         Ready(controller, InstallOperation.Modify, Selected);
         Assert.Equal(NativeCommandResult.NoChanges, controller.UpdateReview(Selected));
+        var seen = controller.NativeWorkflow.Stamp;
         Assert.Equal(NativeCommandResult.Accepted, controller.UpdateReview(Selected with { DesktopShortcut = true }));
         Assert.True(controller.Options.DesktopShortcut);
+        // A submit of the review as it stood before the change is stale: nothing starts and the review stays open.
+        Assert.Equal(NativeCommandResult.StaleReview, controller.SubmitReview(seen));
+        Assert.Equal(InstallPhase.Ready, controller.Snapshot.Phase);
 
         // A removal that selects nothing has no work (installerHomeNoChanges); an update to what is
         // installed is current and refused as up to date.

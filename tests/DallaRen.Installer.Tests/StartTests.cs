@@ -44,6 +44,17 @@ public class StartTests
     }
 
     [Fact]
+    public void PreviewThemeFollowsTheWindowsToggle()
+    {
+        // The system theme is drawn light, so the toggle goes dark and back; a scene opened next gets that theme.
+        Assert.True(PreviewContext.TryParse(["--preview=installed"], out var preview));
+        preview!.ToggleTheme();
+        Assert.Equal("dark", preview.Theme);
+        preview.ToggleTheme();
+        Assert.Equal("light", preview.Theme);
+    }
+
+    [Fact]
     public void SetupSourceFollowsTheCommandLineAndRemembersIt()
     {
         var dir = Directory.CreateTempSubdirectory("setup-source").FullName;
