@@ -46,6 +46,13 @@ public sealed class MaintenanceDraft
     public JsonElement? Plan { get; private set; }
     public bool IsCurrent(int expectedRevision) => expectedRevision == Volatile.Read(ref revision);
     public MaintenanceReview Review() => new(this, Revision);
+    private (StaleInputChange Change, object? Reviewed, object? Current)[] stamps = [];
+    /// <summary>
+    /// Each reviewed input beside its value at the latest check, so a refusal names every input
+    /// that moved, not only the first.
+    /// </summary>
+    public IReadOnlyList<(StaleInputChange Change, object? Reviewed, object? Current)> Stamps() => stamps;
+    public void Stamp(params (StaleInputChange Change, object? Reviewed, object? Current)[] inputs) => stamps = inputs;
     /// <summary>
     /// The plan is cleared and the revision bumped, so a caller still holding the old revision is
     /// refused by Accept.

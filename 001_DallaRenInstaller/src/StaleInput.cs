@@ -24,4 +24,13 @@ public static class StaleInput
     public static StaleInputChange[] Of(
         params (bool Changed, StaleInputChange Change)[] checks) =>
         [.. checks.Where(check => check.Changed).Select(check => check.Change)];
+
+    /// <summary>
+    /// Names each stamped input whose current value no longer equals the reviewed one, in stamp
+    /// order.
+    /// </summary>
+    public static StaleInputChange[] ChangedList(
+        IEnumerable<(StaleInputChange Change, object? Reviewed, object? Current)> stamps,
+        Func<object?, object?, bool> equals) =>
+        Of([.. stamps.Select(stamp => (!equals(stamp.Reviewed, stamp.Current), stamp.Change))]);
 }

@@ -18,6 +18,8 @@ public enum UiActionResult
     Cancelled = 7,
     /// <summary>The command ended with no outcome left to show: the workspace closed, or a host-key retry replaced it.</summary>
     Abandoned = 8,
+    /// <summary>Only some of what the action covered was done, as when part of a retirement failed.</summary>
+    Partial = 9,
     // The names setup's window journals a click, a close while already busy, and a close
     // turned away because the step cannot be cancelled.
     Clicked = Accepted,

@@ -123,6 +123,8 @@ public enum NativeLaunchKind
     SetupMaintenance = 4,
     DeviceModeHelper = 5,
     ToolUpdate = 6,
+    /// <summary>A superseded delivery removed in the background, apart from a removal the user chose.</summary>
+    Retirement = 7,
 }
 
 /// <summary>What a plan asks of one native package.</summary>

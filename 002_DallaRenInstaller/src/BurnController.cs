@@ -417,8 +417,8 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
     /// Cancel is refused while rolling back, while handing off and once a cancel is already under
     /// way.
     /// </summary>
-    public bool CanCancel => Snapshot.Phase is not
-        (InstallPhase.RollingBack or InstallPhase.Deferred or InstallPhase.Unconfirmed or InstallPhase.Cancelling);
+    public bool CanCancel => !openingMaintenance && Snapshot.Phase is not
+        (InstallPhase.RollingBack or InstallPhase.Unconfirmed or InstallPhase.Cancelling);
 
     public InstallSnapshot Snapshot { get { lock (sync) return snapshot; } }
     public InstallOptions Options { get; private set; } = new("", false, "en-US", true, true, "session");

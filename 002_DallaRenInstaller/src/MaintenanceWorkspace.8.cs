@@ -228,7 +228,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         // plan digest or target moved, apply stops before the coordinator is asked to prepare.
         if (!Current(revision, targetRevisionAtReview, sessionDigest, reviewedTarget))
         {
-            throw StaleInput.Changed(StaleInputSite.CompositeBeforePrepare, ReviewChanges(revision, targetRevisionAtReview, sessionDigest));
+            throw StaleInput.Changed(StaleInputSite.CompositeBeforePrepare,
+                StaleInput.ChangedList(draft.Stamps(), DraftSemantics.Equals));
         }
 
         var prepared = await coordinator.CallAsync("PrepareComposite", new
@@ -240,7 +241,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         if (!Current(revision, targetRevisionAtReview, sessionDigest, reviewedTarget))
         {
             throw StaleInput.Changed(StaleInputSite.CompositeAfterPrepare,
-                ReviewChanges(revision, targetRevisionAtReview, sessionDigest), "PrepareComposite");
+                StaleInput.ChangedList(draft.Stamps(), DraftSemantics.Equals), "PrepareComposite");
         }
         var prepared2 = CompositeReleaseSummary.Parse(prepared);
         // The prepared change must be complete and must include a Native delivery. Anything less
@@ -518,15 +519,17 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         }
     }
 
-    /// <summary>The same three facts NativeApply checks: the draft, the target and the reviewed session.</summary>
-    private bool Current(int revision, int targetRevisionAtReview, string sessionDigest, object reviewedTarget) =>
-        !closed && revision == draft.Revision && targetRevisionAtReview == targetRevision
-        && sessionDigest == distributionPlanDigest;
-
-    private StaleInputChange[] ReviewChanges(int revision, int targetRevisionAtReview, string sessionDigest) =>
-        StaleInput.Of((closed, StaleInputChange.Closed), (!draft.IsCurrent(revision), StaleInputChange.Draft),
-            (targetRevisionAtReview != targetRevision, StaleInputChange.Target),
-            (sessionDigest != distributionPlanDigest, StaleInputChange.Selection));
+    /// <summary>
+    /// The same facts NativeApply checks: the page, the draft, the target and the reviewed session.
+    /// They are stamped on the draft, so a refusal names each one that moved.
+    /// </summary>
+    private bool Current(int revision, int targetRevisionAtReview, string sessionDigest, object reviewedTarget)
+    {
+        draft.Stamp((StaleInputChange.Closed, false, closed), (StaleInputChange.Draft, revision, draft.Revision),
+            (StaleInputChange.Target, targetRevisionAtReview, targetRevision),
+            (StaleInputChange.Selection, sessionDigest, distributionPlanDigest));
+        return StaleInput.ChangedList(draft.Stamps(), DraftSemantics.Equals).Length == 0;
+    }
 
     /// <summary>Opens the composite change for the reviewed session; native work is needed only when the machine differs from the receipt.</summary>
     private Task StampAsync(bool nativeRequired)

@@ -185,7 +185,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             var retired = await Task.Run(() => SupersededDeliveries.RetireAsync(CancellationToken.None));
             DiagnosticJournal.Write(new UiActionEvent(
                 (DiagnosticWord)"retire-superseded", (DiagnosticWord)page,
-                retired == pending.Count ? UiActionResult.Completed : UiActionResult.Failed));
+                retired == pending.Count ? UiActionResult.Completed : UiActionResult.Partial));
             if (retired < pending.Count && !closed) {
                 await DialogGate.ShowAsync(new ContentDialog {
                     XamlRoot = root,

@@ -168,7 +168,7 @@ internal static class SupersededDeliveries
                     start.ArgumentList.Add(log);
                     DiagnosticJournal.Write(new NativeLaunchEvent(
                         contract,
-                        NativeLaunchKind.ReleaseDelivery,
+                        NativeLaunchKind.Retirement,
                         start.FileName,
                         null,
                         true,
@@ -183,7 +183,7 @@ internal static class SupersededDeliveries
                     // Cancelling ends the wait, not the child process; the outer handler then
                     // returns the count so far.
                     await process.WaitForExitAsync(token);
-                    DiagnosticJournal.Write(NativeExitEvent.Of(contract, NativeLaunchKind.ReleaseDelivery, process.ExitCode, watch.ElapsedMilliseconds, log), (DiagnosticId)contract);
+                    DiagnosticJournal.Write(NativeExitEvent.Of(contract, NativeLaunchKind.Retirement, process.ExitCode, watch.ElapsedMilliseconds, log), (DiagnosticId)contract);
                     NativeInstallationSnapshot completed = InstallationCatalog.Read();
                     // A run counts only if the bundle is unregistered, the catalog has no error,
                     // the installation identity is unchanged and health still holds; otherwise it

@@ -35,7 +35,8 @@ public class BurnControllerTests
     /// One interactive launch: the UI detects, presses Start when asked to, waits for the end and closes.
     /// The journal goes to memory, as the first sink wins over the one DiagnosticSession would open.
     /// </summary>
-    private static (int Exit, InstallSnapshot Final) Launch(StandInEngine engine, string[] args, bool pressStart = false)
+    private static (int Exit, InstallSnapshot Final) Launch(StandInEngine engine, string[] args, bool pressStart = false,
+        Action<InstallSnapshot, bool>? seen = null)
     {
         DiagnosticJournal.UseMemory("native-bundle");
         var done = new ManualResetEventSlim();
@@ -43,6 +44,7 @@ public class BurnControllerTests
         {
             ui.Changed += value =>
             {
+                seen?.Invoke(value, ui.CanCancel);
                 if (value.Phase is InstallPhase.Completed or InstallPhase.Failed or InstallPhase.Cancelled or InstallPhase.RestartRequired)
                     done.Set();
             };
@@ -110,12 +112,16 @@ public class BurnControllerTests
     {
         // A plain interactive launch prepares the maintenance tool, as every maintenance-only launch does.
         var engine = Bundle(PackageState.Absent);
-        var (_, final) = Launch(engine, [], pressStart: true);
+        var handoff = new List<bool>();
+        var (_, final) = Launch(engine, [], pressStart: true,
+            (value, canCancel) => { if (value.MessageKey == "installerSetupVerifying") handoff.Add(canCancel); });
 
         Assert.Equal([RequestState.Present, RequestState.Cache, RequestState.Cache], Packages.Select(id => engine.PlannedStates[id]));
         Assert.Equal(["DallaRenMaintenanceMsi"], engine.ExecutedPackages);
         // The stand-in installed no tool, so the handoff's read-back refuses to open one.
         Assert.Equal((InstallPhase.Failed, "installerSetupOpenFailed"), (final.Phase, final.MessageKey));
+        // The handoff to the tool cannot be cancelled.
+        Assert.Equal([false], handoff);
     }
 
     [Theory]

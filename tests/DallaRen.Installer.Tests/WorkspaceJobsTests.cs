@@ -82,6 +82,24 @@ public class WorkspaceJobsTests
         Assert.Equal("installerReleaseUnavailable\nRELEASE_SIGNATURE_INVALID", ResourcePackageFailure.Message(unsigned.Code, T));
     }
 
+    [Fact]
+    public void AStaleCompositeApplyNamesEachReviewedInputThatMoved()
+    {
+        var draft = new MaintenanceDraft();
+        var revision = draft.Revision;
+        // The workspace's check stamps the page, the draft, the target and the reviewed session.
+        StaleInputChange[] Check(int target, string digest)
+        {
+            draft.Stamp((StaleInputChange.Closed, false, false), (StaleInputChange.Draft, revision, draft.Revision),
+                (StaleInputChange.Target, 3, target), (StaleInputChange.Selection, "digest-a", digest));
+            return StaleInput.ChangedList(draft.Stamps(), DraftSemantics.Equals);
+        }
+
+        Assert.Empty(Check(3, string.Concat("digest-", "a")));
+        draft.Invalidate();
+        Assert.Equal([StaleInputChange.Draft, StaleInputChange.Selection], Check(3, "digest-b"));
+    }
+
     // Monitoring and controlling a task
 
     [Fact]
