@@ -69,7 +69,7 @@ public sealed class PreviewContext
 		"native-update-client", "native-update-current", "home-needs-activation", "home-update-available", "home-update-failed",
 		"home-update-mixed", "check-updates-tool", "check-updates-client", "check-updates-server", "check-updates-current",
 		"check-updates-failed", "resources-plan-discarded", "resources-applying", "resources-host-key",
-		"resources-client-running", "resources-ai-runs", "resources-ai-runs-unknown",
+		"resources-client-running", "resources-ai-runs", "resources-ai-runs-unknown", "runtime-job-created",
 	];
 	/// <summary>
 	/// Closed list of page names accepted by --preview-page.

@@ -295,6 +295,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 Text(args, "channel") is { Length: > 0 } requestedChannel
                     ? requestedChannel : "stable"),
             "ResolveInstallation" => ResolvePreviewRelease(args),
+            "ExplainResolution" => ExplainPreviewResolution(args),
             "PrepareResolvedResources" => PreparePreviewRelease(args),
             "PrepareComposite" => PrepareCompositePreview(args),
             "PrepareMaintenanceUpdate" => PreviewToolUpdate.Answer(),
@@ -307,17 +308,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             }),
             "PreviewResourcePackage" or "ExportResourcePackage" or
             "ImportResourcePackage" or "DownloadResourcePackage" =>
-                Json(new
-                {
-                    modules = MaintenancePresentation.Modules
-                        .Select(m => m.Id).ToArray(),
-                    restartTargets = new[] { "server" },
-                    ownedBytes = 1800000000L,
-                    temporaryBytes = 600000000L,
-                    stagingBytes = 1200000000L,
-                    atomicReplaceBytes = 3000000000L,
-                    packageDigest = new string('c', 64)
-                }),
+                PreviewResourcePackage(method, args),
             "PrepareTools" => PreparePreviewTargetTools(target),
             "Inspect" or "Diagnose" => method == "Inspect" &&
                 InspectRefusal is { } refusal
@@ -325,10 +316,12 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 : Inspect(target),
             "InspectDistributionCache" => Json(new
             {
-                path = @"C:\Users\Preview\AppData\Local\DallaRen\Maintenance\distribution",
-                releaseBytes = 4294967296L,
-                present = true
+                path = DistributionCachePath,
+                measured = true,
+                bytes = distributionCacheBytes,
+                present = distributionCacheBytes > 0
             }),
+            "PurgeDistributionCache" => PurgePreviewDistributionCache(),
             "PrepareRuntimeUninstallTools" => Json(new
             {
                 ready = true,
@@ -350,6 +343,9 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 : Json(new { noChanges = true }),
             "Cancel" or "AbandonUpgrade" => scenario == "cancelling" ? GetRecord(operationId, target) :
                 Transition(operationId, target, "cancelled", "verify"),
+            // A paused preparation is cancelled where it stopped.
+            "CancelPreparation" => Transition(operationId, target, "cancelled",
+                Text(GetRecord(operationId, target), "currentStep")),
             "InspectConnection" => InspectConnection(args),
             "VerifyConnection" => Json(new
             {
@@ -400,7 +396,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             },
             "InspectAuthorization" => Json(new
             {
-                status = "available",
+                state = "available",
+                administrator = FirstAdministratorState == "initialized" ? "present" : "absent",
                 privilegedSessionState = "absent",
                 environmentId = args.TryGetProperty("environmentId", out var id)
                     ? id.GetString() : ""
@@ -420,16 +417,16 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             "ApplyServiceLifecycle" => PreviewServiceLifecycleApply(args),
             "ShutdownRuntime" => PreviewShutdownRuntime(),
             "DiscoverRuntimeBackups" => scenario is "local-remote" or
-                "resources-ai-runs" or "resources-ai-runs-unknown"
+                "resources-ai-runs" or "resources-ai-runs-unknown" or "runtime-job-created"
                     ? DiscoverPreviewRuntime()
                     : Json(new
                     {
                         orphanedBackupWorkers = Array.Empty<string>(),
-                        jobs = Array.Empty<object>(),
+                        jobs = RuntimeUninstallJobs(),
                         backups = Array.Empty<object>()
                     }),
             "InspectRuntimeBackup" => scenario is "local-remote" or
-                "resources-ai-runs" or "resources-ai-runs-unknown"
+                "resources-ai-runs" or "resources-ai-runs-unknown" or "runtime-job-created"
                     ? PreviewRuntimeBackupSummary()
                     : throw new CoordinatorException(
                         "PREVIEW_METHOD_NOT_SUPPORTED"),
@@ -439,6 +436,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                     scenario == "resources-ai-runs-unknown" ? -1 : (int?)null)
             }),
             "PlanRuntimeUninstall" => PlanRuntimeUninstall(args),
+            "PlanRuntimeUninstallRetry" => PlanRuntimeUninstallRetry(args),
             "StartRuntimeUninstall" => StartRuntimeUninstall(args),
             "StartRuntimeBackup" => PreviewRuntimeJob("preview-runtime-backup-002",
                 "backup", "running", "exporting", 0),
@@ -446,6 +444,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 "rebuild", "running", "import-runtime", 0),
             "GetRuntimeBackupOperation" => RuntimeUninstallOperation(args, false),
             "ResumeRuntimeBackup" => RuntimeUninstallOperation(args, true),
+            "DiscardRuntimeOperation" => DiscardRuntimeJob(args),
             "PlanPreparedRuntimeRemoval" => PlanPreparedRuntimeRemoval(args),
             "RemovePreparedRuntime" => RemovePreparedRuntime(args),
             _ => throw new CoordinatorException("PREVIEW_METHOD_NOT_SUPPORTED")
@@ -1220,6 +1219,68 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             }
         });
     }
+    /// <summary>
+    /// A resumed tool update asks again for the resolution it reviewed: only the last one made,
+    /// under its digest, is known.
+    /// </summary>
+    JsonElement ExplainPreviewResolution(JsonElement args) =>
+        previewResolution is { } saved && Text(args, "reviewedDigest") == Text(saved, "planDigest")
+            ? Json(new { id = Text(saved, "planDigest"), plan = saved.GetProperty("plan") })
+            : throw new CoordinatorException("PLAN_NOT_FOUND");
+    /// <summary>
+    /// Each module's resources are an equal share of the owned and staging bytes, and the required
+    /// modules come along as dependencies. A download or an import puts its modules in the cache,
+    /// which later answers report. Download and export take only the selection a preview described.
+    /// </summary>
+    JsonElement PreviewResourcePackage(string method, JsonElement args)
+    {
+        var modules = method == "ImportResourcePackage"
+            ? MaintenancePresentation.Modules.Select(m => m.Id).ToArray()
+            : args.GetProperty("modules").EnumerateArray().Select(v => v.GetString() ?? "").ToArray();
+        var dependencies = modules
+            .SelectMany(id => Json(PreviewServiceRelationships(id)).EnumerateArray())
+            .Where(r => Text(r, "relationship") == "required").Select(r => Text(r, "id"))
+            .Where(id => !modules.Contains(id)).Distinct().ToArray();
+        var selectionDigest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n",
+            modules.Order(StringComparer.Ordinal).Prepend(Text(args, "stack")).Prepend(Text(args, "channel"))))))
+            .ToLowerInvariant();
+        if (method is "DownloadResourcePackage" or "ExportResourcePackage" &&
+            Text(args, "selectionDigest") != selectionDigest)
+            throw new CoordinatorException("RESOURCE_SELECTION_CHANGED");
+        if (method is "DownloadResourcePackage" or "ImportResourcePackage")
+            cachedResourceModules.UnionWith(modules.Concat(dependencies));
+        var share = 1800000000L / MaintenancePresentation.Modules.Count;
+        var resources = modules.Concat(dependencies).Select(id => new
+        {
+            moduleId = id,
+            state = cachedResourceModules.Contains(id) ? "available" : "missing",
+            cachedBytes = cachedResourceModules.Contains(id) ? share : 0L,
+            totalBytes = share,
+            downloadBytes = cachedResourceModules.Contains(id) ? 0L : share
+        }).ToArray();
+        return Json(new
+        {
+            modules,
+            dependencies,
+            restartTargets = new[] { "server" },
+            totalBytes = resources.Sum(r => r.totalBytes),
+            cachedBytes = resources.Sum(r => r.cachedBytes),
+            downloadBytes = resources.Sum(r => r.downloadBytes),
+            expandedBytes = 1200000000L / MaintenancePresentation.Modules.Count * resources.Length,
+            moduleResources = resources,
+            selectionDigest,
+            outputDirectory = Text(args, "outputDirectory")
+        });
+    }
+    /// <summary>
+    /// A purge empties the distribution cache; nothing remains of it.
+    /// </summary>
+    JsonElement PurgePreviewDistributionCache()
+    {
+        var purged = distributionCacheBytes;
+        distributionCacheBytes = 0;
+        return Json(new { path = DistributionCachePath, purgedBytes = purged, remaining = 0 });
+    }
     JsonElement PrepareCompositePreview(JsonElement args)
     {
         var resolved = previewResolution is { } saved &&
@@ -1240,18 +1301,18 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         if (PartialComposite)
             return Json(new
             {
-                nativeSessionId = digest,
+                planDigest = digest,
                 state = "resolved",
                 nativeDeliverySessionId = digest,
                 stackId = stack,
                 productVersion = "0.6.0",
-                nativeAvailability = new { state = "absent" },
-                nativeFailure = new
+                native = new
                 {
                     state = "failed",
                     code = "CHANNEL_UNAVAILABLE"
                 },
-                stackUpdated = false
+                backend = new { state = "skipped" },
+                complete = false
             });
         preparedModules = resolved.GetProperty("plan").GetProperty("input")
             .GetProperty("features").EnumerateArray()
@@ -1266,30 +1327,30 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         {
             new
             {
-                id = "dallaren-installer",
-                version = ReleaseVersion.Installer,
-                minimumVersion = "0.1.1",
-                uninstallId = "{11111111-1111-1111-1111-111111111111}",
-                uninstallVersion = "{9EA73EA3-C63C-4F60-A367-1A4CD0A9FE58}"
+                componentId = "dallaren-installer",
+                componentVersion = ReleaseVersion.Installer,
+                packageRevision = "0.1.1",
+                productCode = "{11111111-1111-1111-1111-111111111111}",
+                upgradeCode = "{9EA73EA3-C63C-4F60-A367-1A4CD0A9FE58}"
             },
             new {
-                id = "dallaren-client",
-                version = "7.6.0",
-                minimumVersion = "0.1.0",
-                uninstallId = "{22222222-2222-2222-2222-222222222222}",
-                uninstallVersion = "{C405BC55-919E-4D63-8A33-A6DCA0132D04}"
+                componentId = "dallaren-client",
+                componentVersion = "7.6.0",
+                packageRevision = "0.1.0",
+                productCode = "{22222222-2222-2222-2222-222222222222}",
+                upgradeCode = "{C405BC55-919E-4D63-8A33-A6DCA0132D04}"
             },
             new {
-                id = "device-service-host",
-                version = "0.1.14+362",
-                minimumVersion = "0.1.0",
-                uninstallId = "{33333333-3333-3333-3333-333333333333}",
-                uninstallVersion = "{763EBF3D-0331-49B2-9623-956211C647DA}"
+                componentId = "device-service-host",
+                componentVersion = "0.1.14+362",
+                packageRevision = "0.1.0",
+                productCode = "{33333333-3333-3333-3333-333333333333}",
+                upgradeCode = "{763EBF3D-0331-49B2-9623-956211C647DA}"
             }
         };
         return Json(new
         {
-            releaseSessionId = digest,
+            planDigest = digest,
             state = "resources-verified",
             nativeDeliverySessionId = digest,
             stackId = stack,
@@ -1310,22 +1371,22 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 version = "7.6.0"
             },
             nativeChanges = changes,
-            executablePath = @"C:\DallaRenPreview\native.exe",
+            nativeBundle = @"C:\DallaRenPreview\native.exe",
             payloadDigest = new string('a', 64),
-            receipt = new
+            nativeReceipt = new
             {
                 schemaVersion = 2,
-                source = "NativeDeliveryReceipt",
-                productProfile = "full-native",
-                changes = new
+                kind = "NativeDeliveryReceipt",
+                deliveryType = "full-native",
+                bundle = new
                 {
-                    digest = new string('a', 64)
+                    sha256 = new string('a', 64)
                 },
-                artifacts = components
+                packages = components
             },
-            nativeAvailability = new { state = "prepared" },
-            stackPreparation = new { state = "prepared" },
-            stackUpdated = true
+            native = new { state = "prepared" },
+            backend = new { state = "prepared" },
+            complete = true
         });
     }
     JsonElement InspectPreviewSession(JsonElement args) => Json(new
@@ -1625,19 +1686,26 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         new(TaskCreationOptions.RunContinuationsAsynchronously);
     JsonElement? runtimeUninstallPlan;
     JsonElement? runtimeUninstallOperation;
+    int runtimeUninstallCount;
+    bool runtimeJobDiscarded;
+    long distributionCacheBytes = 4294967296L;
+    readonly HashSet<string> cachedResourceModules = new(StringComparer.Ordinal);
+    /// <summary>The maintenance tool's distribution cache on the machine the preview runs on.</summary>
+    static string DistributionCachePath => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.LocalApplicationData), "DallaRen", "Maintenance", "distribution");
     JsonElement? preparedRemovalPlan;
     readonly List<string> calls = new();
     bool disconnectedObserved;
-    JsonElement PlanRuntimeUninstall(JsonElement args)
+    JsonElement PlanRuntimeUninstall(JsonElement args, bool retry = false)
     {
         var environmentId = Text(args, "environmentId");
         if (environmentId != "preview-env-" + Text(LocalTarget, "id"))
             throw new CoordinatorException("RUNTIME_NOT_OWNED");
         if (PlanRefusal is { } planRefusal)
             throw new CoordinatorException(planRefusal);
-        // Only one uninstall per client. If it has finished, the runtime is reported as gone; if
-        // not, the backup worker is reported as still running.
-        if (runtimeUninstallOperation is { } active)
+        // Only one uninstall per client, short of a retry of it. If it has finished, the runtime
+        // is reported as gone; if not, the backup worker is reported as still running.
+        if (!retry && runtimeUninstallOperation is { } active)
             throw new CoordinatorException(
                 Text(active, "state") == "completed"
                     ? "OWNED_RUNTIME_UNAVAILABLE"
@@ -1692,6 +1760,23 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         });
         return runtimeUninstallPlan.Value.Clone();
     }
+    /// <summary>
+    /// A retry plans the stopped uninstall again under a new digest that names it; a runtime
+    /// already stopped for removal ("uninstall-runtime") continues from there.
+    /// </summary>
+    JsonElement PlanRuntimeUninstallRetry(JsonElement args)
+    {
+        if (runtimeUninstallOperation is not { } stopped ||
+            Text(args, "operationId") != Text(stopped, "operationId") ||
+            Text(stopped, "state") != "needs-recovery")
+            throw new CoordinatorException("RUNTIME_BACKUP_OPERATION_NOT_FOUND");
+        var plan = System.Text.Json.Nodes.JsonObject.Create(
+            PlanRuntimeUninstall(stopped.GetProperty("runtime"), true))!;
+        plan["recoveryOf"] = Text(stopped, "operationId");
+        plan["stoppedRuntimeContinuation"] = Text(stopped, "stage") == "uninstall-runtime";
+        runtimeUninstallPlan = Json(plan);
+        return runtimeUninstallPlan.Value.Clone();
+    }
     JsonElement StartRuntimeUninstall(JsonElement args)
     {
         // Only a JSON true counts. A string "true" or a missing field is refused.
@@ -1707,16 +1792,22 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 Text(plan.GetProperty("runtime"), "environmentId")))
             throw new CoordinatorException("RUNTIME_UNINSTALL_PLAN_CHANGED");
         // A repeated start with the current plan returns the existing operation instead of
-        // starting again.
-        if (runtimeUninstallOperation is { } active) return active.Clone();
+        // starting again; a retry plan starts a new operation that recovers the one it names.
+        var recoveryOf = Text(plan, "recoveryOf");
+        if (runtimeUninstallOperation is { } active &&
+            Text(active, "operationId") != recoveryOf) return active.Clone();
+        runtimeUninstallCount++;
         runtimeUninstallOperation = Json(new
         {
             schemaVersion = 1,
             owner = "dallaren-maintenance",
-            operationId = "preview-runtime-uninstall-001",
+            operationId = $"preview-runtime-uninstall-{runtimeUninstallCount:000}",
+            recoveryOf,
             action = "uninstall",
             state = "needs-recovery",
-            stage = "remove-runtime",
+            // The pending uninstall stopped while freezing the runtime, where a retry is offered.
+            stage = scenario == "runtime-uninstall-pending" && recoveryOf.Length == 0
+                ? "freezing" : "remove-runtime",
             sequence = 1,
             runtime = plan.GetProperty("runtime"),
             uninstallPlan = plan,
@@ -1773,16 +1864,43 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 "completed", "completed", 26),
             PreviewRuntimeJob("preview-runtime-rebuild-001", "rebuild",
                 "needs-recovery", "import-runtime", 3)
-        },
+        }.Concat(scenario == "runtime-job-created" ? [CreatedRuntimeJob()] : [])
+            .Concat(RuntimeUninstallJobs()).ToArray(),
         backups = new[] { PreviewRuntimeBackupSummary() },
         orphanedBackupWorkers = Array.Empty<object>()
     });
+    /// <summary>
+    /// The uninstall this client started, or the one pending in "runtime-uninstall-pending", is a
+    /// job of the runtime like its backups, so a page opened later adopts it.
+    /// </summary>
+    JsonElement[] RuntimeUninstallJobs()
+    {
+        if (scenario == "runtime-uninstall-pending") EnsurePendingRuntimeUninstall();
+        return runtimeUninstallOperation is { } operation ? [operation.Clone()] : [];
+    }
+    /// <summary>
+    /// In "runtime-job-created" a backup stopped before it began (stage "created"), the one job a
+    /// discard takes; once discarded it reads back as never started.
+    /// </summary>
+    JsonElement CreatedRuntimeJob() => PreviewRuntimeJob("preview-runtime-backup-003", "backup",
+        runtimeJobDiscarded ? "not-started" : "needs-recovery", "created", 50);
+    JsonElement DiscardRuntimeJob(JsonElement args)
+    {
+        if (scenario != "runtime-job-created" ||
+            Text(args, "operationId") != Text(CreatedRuntimeJob(), "operationId"))
+            throw new CoordinatorException("RUNTIME_BACKUP_OPERATION_NOT_FOUND");
+        runtimeJobDiscarded = true;
+        return CreatedRuntimeJob();
+    }
     /// <summary>
     /// Handles both reading and resuming the uninstall. In "local-remote" the two scripted runtime
     /// jobs are answered first and never change.
     /// </summary>
     JsonElement RuntimeUninstallOperation(JsonElement args, bool resume)
     {
+        if (scenario == "runtime-job-created" &&
+            Text(args, "operationId") == Text(CreatedRuntimeJob(), "operationId"))
+            return CreatedRuntimeJob();
         if (scenario == "local-remote" &&
             Text(args, "operationId") == "preview-runtime-backup-001")
             return PreviewRuntimeJob("preview-runtime-backup-001", "backup",

@@ -16,7 +16,7 @@ public static class PreviewToolUpdate
         "beta", "0.1.230", "0.1.231", "0.1.231", "0.5.0+231");
 
     /// <summary>
-    /// Same shape as the head of Answer, without the maintenance, answer and tool fields. Anonymous
+    /// The same facts as the head of Answer, without the delivery, receipt and tool fields. Anonymous
     /// member names become JSON property names unchanged.
     /// </summary>
     public static object ResolutionOffer() => new
@@ -33,7 +33,8 @@ public static class PreviewToolUpdate
     };
 
     /// <summary>
-    /// The maintenance block appears twice with identical values, so change both together.
+    /// The maintenance block appears twice with identical values, so change both together. The
+    /// names are those MaintenanceSelfUpdatePolicy.Prepared reads.
     /// </summary>
     public static System.Text.Json.JsonElement Answer() => System.Text.Json.JsonSerializer
         .SerializeToElement(new
@@ -42,43 +43,45 @@ public static class PreviewToolUpdate
             installedRevision = Offer.InstalledRevision,
             requiredRevision = Offer.RequiredRevision,
             offeredRevision = Offer.OfferedRevision,
-            delivery = new
+            installer = new
             {
-                installerVersion = Offer.InstallerVersion,
+                version = Offer.InstallerVersion,
                 target = "windows/amd64",
-                maintenance = new
+                delivery = new
                 {
                     path = "deliveries/windows/preview-maintenance.exe",
                     sha256 = Sha256,
                     size = Size,
                 },
             },
-            answer = new
+            nativeReceipt = new
             {
+                schemaVersion = 2,
                 command = (int)DallaRenCommand.NativeDeliveryReceipt,
-                name = nameof(DallaRenCommand.NativeDeliveryReceipt),
-                outcome = "maintenance-only",
-                maintenance = new
+                kind = nameof(DallaRenCommand.NativeDeliveryReceipt),
+                deliveryType = "maintenance-only",
+                bundle = new
                 {
                     path = "deliveries/windows/preview-maintenance.exe",
                     sha256 = Sha256,
                     size = Size,
                 },
-                components = new[]
+                packages = new[]
                 {
                     new
                     {
                         // Version and revision repeat Offer.InstallerVersion and
                         // Offer.OfferedRevision.
-                        identity = "dallaren-installer",
-                        version = "0.5.0+231",
-                        revision = Offer.OfferedRevision,
+                        componentId = "dallaren-installer",
+                        componentVersion = "0.5.0+231",
+                        packageRevision = Offer.OfferedRevision,
                         productCode = "{00000000-0000-0000-0000-000000000231}",
                         upgradeCode = ComponentIdentities.Maintenance.UpgradeCode,
                     },
                 },
             },
-            toolPath = @"C:\DallaRenPreview\native-preview.exe",
-            toolSha256 = Sha256,
+            // A full path on the machine the preview runs on.
+            executable = Path.Combine(Path.GetTempPath(), "DallaRenPreview", "native-preview.exe"),
+            sha256 = Sha256,
         });
 }

@@ -3,8 +3,13 @@
 // stdin/stdout, requests {id, method, params}, answers {id, result} or {id, error{code, message}}, {event} lines,
 // and CancelRequest {requestId}. Each request is answered by the project's own PreviewCoordinatorClient for the
 // scenario named by DALLAREN_DEPLOY_SCENARIO (default "installed"); DALLAREN_DEPLOY_PREPARATION_DELAY_MS sets its
-// preparation delay. It drives no machine.
+// preparation delay, and DALLAREN_DEPLOY_OFFICIAL_ENVIRONMENT=1 and DALLAREN_DEPLOY_PRODUCT_VERSIONS=1 turn on its
+// OfficialEnvironment and ProductVersionsAvailable switches. Two kinds of request are its own: the native
+// servicing of the client (ResolveNativeServicing, PrepareNativeServicing) is answered from the folder named by
+// DALLAREN_NATIVE_SOURCE_DIR, which holds one bundle (*.exe) and its native receipt (*.json); and, standing for the
+// licence server, every Activate is refused. It drives no machine.
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
 using System.Text.Json;
 using DallaRen.Installer;
 
@@ -17,6 +22,8 @@ if (args is not ["rpc"])
 var coordinator = new PreviewCoordinatorClient(Environment.GetEnvironmentVariable("DALLAREN_DEPLOY_SCENARIO") ?? "installed");
 if (int.TryParse(Environment.GetEnvironmentVariable("DALLAREN_DEPLOY_PREPARATION_DELAY_MS"), out var delay))
     coordinator.PreparationDelayMilliseconds = delay;
+coordinator.OfficialEnvironment = Environment.GetEnvironmentVariable("DALLAREN_DEPLOY_OFFICIAL_ENVIRONMENT") == "1";
+coordinator.ProductVersionsAvailable = Environment.GetEnvironmentVariable("DALLAREN_DEPLOY_PRODUCT_VERSIONS") == "1";
 var output = new SemaphoreSlim(1, 1);
 var running = new ConcurrentDictionary<string, CancellationTokenSource>();
 var stdout = Console.OpenStandardOutput();
@@ -36,6 +43,36 @@ async Task Send(object line)
 
 coordinator.EventReceived += value => Send(new { @event = value }).GetAwaiter().GetResult();
 
+static string Hex(byte[] hash) => Convert.ToHexString(hash).ToLowerInvariant();
+
+// The bundle and receipt as they lie in the source folder: the selection is the receipt file's SHA-256, and a
+// prepare is refused for any other selection. What the receipt says is left to the program's own checks.
+static JsonElement NativeServicing(string method, JsonElement request)
+{
+    var folder = Environment.GetEnvironmentVariable("DALLAREN_NATIVE_SOURCE_DIR") ?? "";
+    if (folder.Length == 0 || !Directory.Exists(folder))
+        throw new CoordinatorException("NATIVE_SOURCE_UNAVAILABLE", "DALLAREN_NATIVE_SOURCE_DIR names no folder");
+    var bundles = Directory.GetFiles(folder, "*.exe");
+    var receipts = Directory.GetFiles(folder, "*.json");
+    if (bundles.Length != 1 || receipts.Length != 1)
+        throw new CoordinatorException("NATIVE_SOURCE_UNAVAILABLE", "the source folder holds one bundle .exe and one receipt .json");
+    var receiptFile = File.ReadAllBytes(receipts[0]);
+    var selectionId = Hex(SHA256.HashData(receiptFile));
+    using var receipt = JsonDocument.Parse(receiptFile);
+    if (method == "ResolveNativeServicing")
+        return JsonSerializer.SerializeToElement(new { selectionId, nativeReceipt = receipt.RootElement });
+    if (!request.TryGetProperty("selection_id", out var selected) || selected.GetString() != selectionId)
+        throw new CoordinatorException("NATIVE_SOURCE_CHANGED", "the source folder no longer holds the selected receipt");
+    using var bundle = File.OpenRead(bundles[0]);
+    return JsonSerializer.SerializeToElement(new
+    {
+        selectionId,
+        nativeReceipt = receipt.RootElement,
+        executable = Path.GetFullPath(bundles[0]),
+        sha256 = Hex(SHA256.HashData(bundle))
+    });
+}
+
 async Task Answer(string id, string method, JsonElement parameters)
 {
     using var cancellation = new CancellationTokenSource();
@@ -44,7 +81,12 @@ async Task Answer(string id, string method, JsonElement parameters)
     object? result = null, error = null;
     try
     {
-        result = await coordinator.CallAsync(method, parameters, cancellation.Token);
+        result = method switch
+        {
+            "ResolveNativeServicing" or "PrepareNativeServicing" => NativeServicing(method, parameters),
+            "Activate" => throw new CoordinatorException("LICENSE_ACTIVATION_FAILED", "the licence server's stand-in refuses every activation"),
+            _ => await coordinator.CallAsync(method, parameters, cancellation.Token)
+        };
     }
     catch (OperationCanceledException)
     {

@@ -7,7 +7,7 @@ namespace DallaRen.Installer.Tests;
 /// <summary>CoordinatorClient against the deploy tool's stand-in (stubs/dallaren-deploy), over real pipes.</summary>
 public class CoordinatorClientTests
 {
-    static readonly string Deploy = Path.Combine(AppContext.BaseDirectory,
+    internal static readonly string Deploy = Path.Combine(AppContext.BaseDirectory,
         OperatingSystem.IsWindows() ? "dallaren-deploy.exe" : "dallaren-deploy");
 
     static CoordinatorClient Client(string diagnostics, int preparationDelay = 0)

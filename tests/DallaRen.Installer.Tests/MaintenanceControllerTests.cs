@@ -10,24 +10,6 @@ public class MaintenanceControllerTests
 {
     static readonly InstallOptions Selected = new(Path.Combine(Path.GetTempPath(), "DallaRen"), false, "en-US", true, true, "service");
 
-    /// <summary>Answers the native servicing calls the preview coordinator lacks, in the shapes the controller reads.</summary>
-    sealed class NativeCoordinator(JsonElement receipt, string executable, string sha256) : ICoordinatorClient
-    {
-        public List<(string Method, JsonElement Parameters)> Calls { get; } = [];
-        public event Action<JsonElement>? EventReceived { add { } remove { } }
-
-        public Task<JsonElement> CallAsync(string method, object parameters, CancellationToken cancellationToken = default)
-        {
-            Calls.Add((method, JsonSerializer.SerializeToElement(parameters)));
-            var selectionId = new string('a', 64);
-            return Task.FromResult(method == "ResolveNativeServicing"
-                ? JsonSerializer.SerializeToElement(new { selectionId, nativeReceipt = receipt })
-                : JsonSerializer.SerializeToElement(new { selectionId, nativeReceipt = receipt, executable, sha256 }));
-        }
-
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
     static (string Id, string Version, string Product, string Upgrade)[] Packages(string version) =>
     [
         ("dallaren-installer", version, "{0E1C6B2A-3F4D-4E5F-8A9B-0C1D2E3F4A5B}", ComponentIdentities.Maintenance.UpgradeCode),
@@ -108,26 +90,34 @@ public class MaintenanceControllerTests
     [Fact]
     public async Task APreparedBundleWhoseHashDoesNotMatchIsRefused()
     {
-        var bundle = Path.Combine(Directory.CreateTempSubdirectory("bundle").FullName, "DallaRen.exe");
+        // The deploy tool's stand-in serves the bundle and its receipt from this folder.
+        var source = Directory.CreateTempSubdirectory("native-source").FullName;
+        var bundle = Path.Combine(source, "DallaRen.exe");
         File.WriteAllText(bundle, "prepared bundle");
         var actual = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(bundle))).ToLowerInvariant();
+        var receipt = Path.Combine(source, "native-receipt.json");
+        Environment.SetEnvironmentVariable("DALLAREN_NATIVE_SOURCE_DIR", source);
+        await using var coordinator = new CoordinatorClient(CoordinatorClientTests.Deploy,
+            Directory.CreateTempSubdirectory("coordinator").FullName);
         var machine = Installed("7.6.0", false);
 
-        async Task<NativeClientSource> Prepare(NativeCoordinator coordinator)
+        async Task<NativeClientSource> Prepare()
         {
             // The controller's install path: resolve the selection, then prepare exactly it.
             var selection = await NativeServicingSelection.Resolve(coordinator, new SetupLaunchOptions(), "full-native",
                 NativeServicingSelection.InstallClient, "installation-1", machine, default);
-            return await NativeClientSource.Prepare(coordinator, new SetupLaunchOptions(), selection, machine, default);
+            var prepared = await NativeClientSource.Prepare(coordinator, new SetupLaunchOptions(), selection, machine, default);
+            Assert.True(JsonElement.DeepEquals(selection.Receipt, prepared.Receipt));
+            return prepared;
         }
 
-        var matching = new NativeCoordinator(Receipt("7.6.0", actual), bundle, actual);
-        Assert.Equal(bundle, (await Prepare(matching)).Executable);
-        Assert.Equal(new string('a', 64), matching.Calls[1].Parameters.GetProperty("selection_id").GetString());
+        File.WriteAllText(receipt, JsonSerializer.Serialize(Receipt("7.6.0", actual)));
+        var prepared = await Prepare();
+        Assert.Equal((bundle, actual), (prepared.Executable, prepared.SHA256));
 
         // The reviewed receipt names another bundle than the one prepared.
-        var other = new NativeCoordinator(Receipt("7.6.0", new string('0', 64)), bundle, actual);
-        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => Prepare(other));
+        File.WriteAllText(receipt, JsonSerializer.Serialize(Receipt("7.6.0", new string('0', 64))));
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(Prepare);
         Assert.Equal("NATIVE_SOURCE_CHANGED", refused.Message);
     }
 
@@ -143,9 +133,9 @@ public class MaintenanceControllerTests
 
         // A cached bundle is verified before it can join the chain: an unsigned one, a missing one
         // and one outside the path rules are all refused.
+        Assert.True(NativeRemovalSource.IsTrustedDelivery("2.0.0", "2.0.0", "com.example-vendor", "DallaRen", true));
+        Assert.False(NativeRemovalSource.IsTrustedDelivery("2.0.0", "2.0.0", "com.example-vendor", "DallaRen", false));
         var cached = Path.Combine(Directory.CreateTempSubdirectory("cache").FullName, "DallaRen.exe");
-        File.WriteAllText(cached, "unsigned");
-        Assert.False(MaintenanceController.IsTrusted(b with { CachePath = cached }));
         Assert.False(MaintenanceController.IsTrusted(b with { CachePath = cached + ".missing.exe" }));
         var outside = Assert.Throws<InvalidDataException>(() => MaintenanceController.VerifyDelivery(b with { CachePath = Path.ChangeExtension(cached, ".EXE") }, null));
         Assert.Equal("NATIVE_REMOVAL_SOURCE_UNVERIFIED", outside.Message);
@@ -163,8 +153,12 @@ public class MaintenanceControllerTests
         Assert.Throws<ArgumentException>(() => InstallerPolicy.Validate(Selected with { Client = false, DeviceRuntimeMode = "session" }));
         Assert.Equal(NativeCommandResult.Accepted, controller.UpdateReview(Selected with { DeviceRuntimeMode = "session" }));
 
-        // No device service to read back: the change is refused before anything is configured.
-        Assert.Equal(NativeCommandResult.Accepted, await controller.ConfigureDeviceMode(false, null, null));
+        // A readable machine without the device service: the change is refused before anything is
+        // configured (ConfigureDeviceMode runs this workflow on the registry's reading).
+        var configured = false;
+        Assert.Equal(NativeCommandResult.Accepted, await NativeModeWorkflow.Run(controller.NativeWorkflow, controller.Options, false,
+            () => Installed("7.6.0", false), _ => { configured = true; throw new InvalidOperationException(); }));
+        Assert.False(configured);
         Assert.Equal((InstallPhase.Failed, "NATIVE_READBACK_MISMATCH"), (controller.Snapshot.Phase, controller.Snapshot.ErrorCode));
     }
 }

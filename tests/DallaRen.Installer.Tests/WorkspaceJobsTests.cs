@@ -82,6 +82,27 @@ public class WorkspaceJobsTests
         Assert.Equal("installerReleaseUnavailable\nRELEASE_SIGNATURE_INVALID", ResourcePackageFailure.Message(unsigned.Code, T));
     }
 
+    [Fact]
+    public async Task AnOfferedToolUpdateIsPreparedForExactlyTheOfferedRevision()
+    {
+        // The home's update check reads the channel; the offer it finds is what the workspace prepares.
+        await using var coordinator = new PreviewCoordinatorClient("check-updates-tool");
+        var catalog = await coordinator.CallAsync("FetchChannel", new { channel = "stable" });
+        NativeComponent Absent(string id) => new(id, false);
+        var check = UpdateCheckPolicy.Decide(ReleaseTier.Official, new SetupLaunchOptions(), catalog, "",
+            new(DateTimeOffset.Now, Absent("client"), Absent("device-service"), Absent("maintenance")), [], "", "0.1.0", DateTimeOffset.Now);
+        var offer = check.Offer!;
+        var prepared = await coordinator.CallAsync("PrepareMaintenanceUpdate",
+            new { channel = offer.Channel, offlineSource = "", activeRevision = offer.OfferedRevision });
+
+        var update = MaintenanceSelfUpdatePolicy.Prepared(prepared, offer);
+        Assert.Equal((UpdateCheckOutcome.ToolUpdate, offer.OfferedRevision), (check.Outcome, update.OfferedRevision));
+        Assert.True(Path.IsPathFullyQualified(update.Executable) && update.Size > 0);
+        // An answer for another revision than the one offered is not handed over.
+        var other = Assert.Throws<CoordinatorException>(() => MaintenanceSelfUpdatePolicy.Prepared(prepared, offer with { OfferedRevision = "0.1.232" }));
+        Assert.Equal("TOOL_UPDATE_SOURCE_INVALID", other.Code);
+    }
+
     // Monitoring and controlling a task
 
     [Fact]
@@ -319,6 +340,27 @@ public class WorkspaceJobsTests
         var refused = RuntimeUninstallPresentation.Page(false, false, true, false, false, "", false, false);
         Assert.Equal((RuntimeUninstallPresentation.PageMode.Refused, "installerPurgeBlockedShort"), (refused.Mode, refused.FooterKey));
         Assert.Equal("installerPurgeBlockedSetup", RuntimeUninstallPresentation.ReasonKey(error.Code, false));
+    }
+
+    [Fact]
+    public async Task ARuntimeUninstallWithoutAnAdministratorStartsAndIsAdoptedByALaterPage()
+    {
+        await using var coordinator = new PreviewCoordinatorClient("local-remote");
+        var target = coordinator.LocalTarget;
+        var plan = await RuntimeUninstallPreparation.PreparePlanAsync(coordinator, LocalEnvironment);
+        // The backend has no administrator yet, so no account is asked for (no dialog is built).
+        var administrator = await BackendAdministratorDialog.Collect(coordinator, target, LocalEnvironment, new { }, null!, T, "uninstall");
+        Assert.Empty(administrator.EnumerateObject());
+        var started = await coordinator.CallAsync("StartRuntimeUninstall",
+            new { planDigest = Text(plan, "planDigest"), confirmed = true, adminRevision = administrator });
+
+        Assert.Equal(["PrepareRuntimeUninstallTools", "PlanRuntimeUninstall", "InspectAuthorization", "StartRuntimeUninstall"], coordinator.Calls);
+        Assert.Equal((LocalEnvironment, "uninstall"), (Text(started.GetProperty("runtime"), "environmentId"), Text(started, "action")));
+        Assert.True(RuntimeUninstallPresentation.CanResume(started));
+        // Reopened, the page follows the removal under way instead of planning a second one.
+        var discovery = await coordinator.CallAsync("DiscoverRuntimeBackups", new { });
+        Assert.Equal(Text(started, "operationId"),
+            Text(RuntimeUninstallPresentation.PriorUninstall(discovery.GetProperty("jobs"), target, LocalEnvironment), "operationId"));
     }
 
     [Fact]
