@@ -1176,7 +1176,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 staging = 1200000000L,
                 replace = 3000000000L
             },
-            alternativesResolved = scenario == "tool-update-offer"
+            maintenanceUpdate = scenario == "tool-update-offer"
                 ? PreviewToolUpdate.ResolutionOffer() : null,
             resourceWarnings = scenario == "preflight-memory"
                 ? new[]
@@ -1329,7 +1329,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             {
                 componentId = "dallaren-installer",
                 componentVersion = ReleaseVersion.Installer,
-                packageRevision = "0.1.1",
+                // The offer's scenario requires the revision it offers; otherwise the installed one.
+                packageRevision = scenario == "tool-update-offer" ? PreviewToolUpdate.Offer.RequiredRevision : "0.1.1",
                 productCode = "{11111111-1111-1111-1111-111111111111}",
                 upgradeCode = "{9EA73EA3-C63C-4F60-A367-1A4CD0A9FE58}"
             },

@@ -16,8 +16,8 @@ public static class PreviewToolUpdate
         "beta", "0.1.230", "0.1.231", "0.1.231", "0.5.0+231");
 
     /// <summary>
-    /// The same facts as the head of Answer, without the delivery, receipt and tool fields. Anonymous
-    /// member names become JSON property names unchanged.
+    /// The same facts as the head of Answer, without the delivery, receipt and tool fields, as the
+    /// resolution's maintenanceUpdate that MaintenanceUpdateOffer.Parse reads.
     /// </summary>
     public static object ResolutionOffer() => new
     {
@@ -25,9 +25,9 @@ public static class PreviewToolUpdate
         installedRevision = Offer.InstalledRevision,
         requiredRevision = Offer.RequiredRevision,
         offeredRevision = Offer.OfferedRevision,
-        delivery = new
+        installer = new
         {
-            installerVersion = Offer.InstallerVersion,
+            version = Offer.InstallerVersion,
             target = "windows/amd64",
         },
     };

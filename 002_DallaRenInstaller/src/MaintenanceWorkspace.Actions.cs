@@ -579,6 +579,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         if (closed || revision != targetRevision)
             throw StaleInput.Changed(StaleInputSite.PreparedRelease, Expected(revision), "PrepareResolvedResources");
         selectedDistribution = new PreparedRelease(prepared.Clone(), resolved.GetProperty("plan").Clone(), offline);
+        // The resolution's tool offer is what a composite apply hands over before its Native change.
+        toolUpdateOffer = MaintenanceUpdateOffer.Parse(resolved);
         distributionPlanDigest = digest;
         distributionOfflineDirectory = offline;
         distributionResourceDirectory = releaseDirectory.Text.Trim();

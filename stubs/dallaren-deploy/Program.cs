@@ -58,7 +58,7 @@ static JsonElement NativeServicing(string method, JsonElement request)
         throw new CoordinatorException("NATIVE_SOURCE_UNAVAILABLE", "the source folder holds one bundle .exe and one receipt .json");
     var receiptFile = File.ReadAllBytes(receipts[0]);
     var selectionId = Hex(SHA256.HashData(receiptFile));
-    using var receipt = JsonDocument.Parse(receiptFile);
+    using var receipt = ParseReceipt(receiptFile);
     if (method == "ResolveNativeServicing")
         return JsonSerializer.SerializeToElement(new { selectionId, nativeReceipt = receipt.RootElement });
     if (!request.TryGetProperty("selection_id", out var selected) || selected.GetString() != selectionId)
@@ -71,6 +71,13 @@ static JsonElement NativeServicing(string method, JsonElement request)
         executable = Path.GetFullPath(bundles[0]),
         sha256 = Hex(SHA256.HashData(bundle))
     });
+}
+
+// A receipt that is no JSON is refused as unverified, as the program's readers name a source they cannot trust.
+static JsonDocument ParseReceipt(byte[] receiptFile)
+{
+    try { return JsonDocument.Parse(receiptFile); }
+    catch (JsonException) { throw new CoordinatorException("NATIVE_SOURCE_UNVERIFIED", "the receipt is not JSON"); }
 }
 
 async Task Answer(string id, string method, JsonElement parameters)

@@ -114,6 +114,27 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
+    public async Task AResolvedToolOfferIsWhatTheCompositeApplyUpdatesTheToolTo()
+    {
+        // The workspace keeps the resolution's offer; the prepared composite's receipt then requires that revision.
+        Assert.True(PreviewContext.TryParse(["--preview=tool-update-offer"], out var preview));
+        var coordinator = preview!.Coordinator;
+        var resolved = await coordinator.CallAsync("ResolveInstallation", new
+        {
+            channel = "beta", offlineSource = "",
+            input = new { mode = "", channel = "beta", hostProfile = "linux", action = "deploy", features = new[] { "server" }, productVersion = "" }
+        });
+        var offer = MaintenanceUpdateOffer.Parse(resolved);
+        var digest = resolved.GetProperty("planDigest").GetString();
+        await coordinator.CallAsync("PrepareResolvedResources", new { sessionId = digest, offlineSource = "" });
+        var prepared = await coordinator.CallAsync("PrepareComposite", new { sessionId = digest, offlineSource = "" });
+        var required = MaintenanceSelfUpdatePolicy.RequiredRevision(prepared.GetProperty("nativeReceipt"));
+        Assert.Equal(MaintenanceUpdateStep.UpdateTool, MaintenanceSelfUpdatePolicy.Decide(preview.NativeSnapshot.Maintenance, required, offer));
+        // Without the offer the same change needs a new setup.
+        Assert.Equal(MaintenanceUpdateStep.SetupRequired, MaintenanceSelfUpdatePolicy.Decide(preview.NativeSnapshot.Maintenance, required, null));
+    }
+
+    [Fact]
     public async Task AnOfferedToolUpdateIsPreparedForExactlyTheOfferedRevision()
     {
         // The home's update check reads the channel; the offer it finds is what the workspace prepares.
