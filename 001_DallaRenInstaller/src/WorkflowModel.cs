@@ -19,8 +19,12 @@ public enum InstallOperation
     None = 7,
     /// <summary>Only the device runtime mode changes; no package needs to run for it.</summary>
     DeviceMode = 8,
+    /// <summary>A stop asked for while a rollback runs; the modules stay as the rollback leaves them.</summary>
+    CancelRollback = 9,
     Remove = Uninstall,
     Update = Upgrade,
+    /// <summary>Removing the tool is the uninstall; a maintenance-only delivery holds nothing else.</summary>
+    RemoveTool = Uninstall,
 }
 
 /// <summary>

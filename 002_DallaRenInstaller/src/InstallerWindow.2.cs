@@ -293,7 +293,7 @@ internal sealed partial class InstallerWindow : Window
                     new DiagnosticWord(page), page == "installerModules"));
         }
         clientModule.IsEnabled = !viewState.Busy && snapshot.Phase == InstallPhase.Ready &&
-            requested is not InstallOperation.Uninstall and not InstallOperation.DeviceMode && eligible;
+            requested is not InstallOperation.Uninstall and not InstallOperation.CancelRollback && eligible;
         deviceModule.IsEnabled = false;
         detail.Text = snapshot.Detail ?? "";
         progress.Update($"native-{snapshot.Operation}", snapshot.MessageKey,

@@ -124,7 +124,7 @@ sealed partial class InstallerWindow : Window
         if (nativeState.Kind != kind || nativeState.TitleBlock.Text != title) nativeState.Set(kind, title);
         // Hidden only when the workflow is Ready and there is no input error.
         nativeState.Visibility = controller.Snapshot.Phase == InstallPhase.Ready && nativeInputError is null ? Visibility.Collapsed : Visibility.Visible;
-        var removal = requested is InstallOperation.Uninstall;
+        var removal = requested is InstallOperation.RemoveTool or InstallOperation.Uninstall;
         var terminal = controller.Snapshot.Phase == InstallPhase.Completed;
         // True whenever an unfinished plan removes something, whatever operation was requested.
         var removalWorkflow = !terminal && nativePlan.Removed.Count > 0;
@@ -146,7 +146,7 @@ sealed partial class InstallerWindow : Window
             : requested == InstallOperation.Upgrade ? nativePlan.HasChanges ? "installerNativeUpdateNotice" : "installerNativeUpToDate"
             : "installerHomeDeviceMissing");
         // Maintenance-only delivery replaces the removal description with its own text.
-        if (requested == InstallOperation.Uninstall && controller.DeliveryType == "maintenance-only")
+        if (requested == InstallOperation.RemoveTool && controller.DeliveryType == "maintenance-only")
             nativeOperationNote.Text = Text("installerNativeRemoveToolDescription");
         nativeOperationNote.Visibility = (removal && !terminal) || removalWorkflow || requested == InstallOperation.Repair ||
             requested == InstallOperation.Upgrade && !terminal && controller.Snapshot.Phase == InstallPhase.Ready ||
@@ -163,7 +163,7 @@ sealed partial class InstallerWindow : Window
             : ModeChanged(original) ? "installerEditorModeApply"
             : "installerEditorNativePermission");
         // Once a tool removal completes, the completion footer replaces the notice.
-        if (controller.Snapshot.Phase == InstallPhase.Completed && requested is InstallOperation.Uninstall)
+        if (controller.Snapshot.Phase == InstallPhase.Completed && requested is InstallOperation.RemoveTool)
             nativeLayout.Notice.Text = Text(NativeCompletionPresentation.FooterKey(controller.Snapshot, controller.DeliveryType, original));
         sessionMode.Content = Text("installerModeSession");
         serviceMode.Content = Text("installerModeService");
