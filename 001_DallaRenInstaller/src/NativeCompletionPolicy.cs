@@ -167,15 +167,10 @@ public static class NativeCompletionPolicy
              observed.Maintenance.RuntimeState != "installed"))
             return false;
 
-        // Repair is execution intent, not selected product state. This
-        // Done proof restores only the surfaces the pre-receipt installer
-        // can operate; removed surfaces stay absent.
-        var executes = operation is InstallOperation.Repair
-            or InstallOperation.Overwrite;
-        // Client and device service must both be present exactly when wants is true. For repair,
-        // overwrite or an unselected client, both must be absent. The files-missing check applies
-        // only when they are wanted.
-        var wants = !executes && options.Client;
+        // Client and device service must both be present exactly when the client is selected: a
+        // repair or overwrite runs the selected surfaces too, and an unselected client leaves both
+        // absent. The files-missing check applies only when they are wanted.
+        var wants = options.Client;
         return
             observed.Client.Installed == wants &&
             observed.DeviceService.Installed == wants &&

@@ -19,7 +19,7 @@ public static class NativeMaintenanceExecution
         cancellation.ThrowIfCancellationRequested();
         var removing = NativeRemovalSource.IsRemoval(operation, options);
         // No periodic phase milestone exists; progress stays unset.
-        publish(new InstallSnapshot(InstallPhase.Executing, removing ? "installerNativeUninstalling" : "installerInstalling",
+        publish(new InstallSnapshot(InstallPhase.Running, removing ? "installerNativeUninstalling" : "installerInstalling",
             null, operation));
 
         var result = await execute();

@@ -138,11 +138,11 @@ public sealed class NativeWorkflowSession
         InstallSnapshot next;
         lock (gate)
         {
-            // Progress is accepted only for the current attempt, only while verifying or rolling
+            // Progress is accepted only for the current attempt, only while the bundle runs or rolls
             // back, and only with a strictly rising message sequence. Once rolling back, only
-            // "rollback" messages pass, so the phase cannot return to Verifying.
+            // "rollback" messages pass, so the phase cannot return to Running.
             if (stamp != snapshot.Workflow || stamp.AttemptId == Guid.Empty || !message.IsValid ||
-                message.Stage == "open" || snapshot.Phase is not (InstallPhase.Verifying or InstallPhase.RollingBack) ||
+                message.Stage == "open" || snapshot.Phase is not (InstallPhase.Running or InstallPhase.RollingBack) ||
                 (snapshot.NativeProgress is not null && message.Sequence <= snapshot.NativeProgress.Sequence) ||
                 (snapshot.Phase == InstallPhase.RollingBack && message.Stage != "rollback")) return false;
             snapshot = next = snapshot with { Phase = message.Stage == "rollback" ? InstallPhase.RollingBack : snapshot.Phase,

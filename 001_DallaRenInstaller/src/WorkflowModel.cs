@@ -52,7 +52,6 @@ public enum InstallPhase
     Cancelling = 13,
     // Stopping to SafeContinueWaiting is the range IInstallerController.CanCancel refuses.
     Stopping = 14,
-    Running = 15,
     Finalizing = 16,
     NativeExitPending = 17,
     Restarting = 18,
@@ -71,6 +70,8 @@ public enum InstallPhase
     Welcome = Ready,
     Error = Failed,
     Applying = Executing,
+    // The native bundle runs: the phase whose child progress the session accepts.
+    Running = Executing,
     Preparation = Executing,
     NeedsRestart = RestartRequired,
     Broken = Failed,

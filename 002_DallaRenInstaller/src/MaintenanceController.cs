@@ -678,7 +678,7 @@ internal sealed partial class MaintenanceController : IInstallerController
         {
             Publish(Snapshot with
             {
-                Phase = InstallPhase.Executing,
+                Phase = InstallPhase.Running,
                 MessageKey = "installerNativeUninstalling",
                 Progress = null,
                 NativeProgress = null,
@@ -756,7 +756,7 @@ internal sealed partial class MaintenanceController : IInstallerController
         {
             Publish(Snapshot with
             {
-                Phase = InstallPhase.Executing,
+                Phase = InstallPhase.Running,
                 MessageKey = "installerNativeOpeningUninstaller",
                 Progress = null,
                 NativeProgress = null,

@@ -126,6 +126,34 @@ public class MaintenanceControllerTests
     }
 
     [Fact]
+    public async Task ARepairShowsTheBundlesProgressAndCompletesOnTheRepairedMachine()
+    {
+        async Task<(bool Running, bool Verifying, InstallSnapshot End)> Repair(NativeInstallationSnapshot machine)
+        {
+            var controller = new MaintenanceController(() => new PreviewCoordinatorClient("installed"));
+            Ready(controller, InstallOperation.Repair, Selected);
+            var session = controller.NativeWorkflow;
+            Assert.Equal(NativeCommandResult.Accepted, session.BeginAttempt(session.Stamp, out var attempt));
+            var stamp = attempt!.Stamp;
+            // The bundle's progress line while it runs, and a late one once its result is read back.
+            var running = false; var verifying = false;
+            await NativeMaintenanceExecution.Run(InstallOperation.Repair, "full-native", Selected,
+                () => { running = session.ReportNativeProgress(stamp, new("install", 40, 1)) && controller.Snapshot.Progress == 40; return Task.FromResult(0); },
+                () => { verifying = session.ReportNativeProgress(stamp, new("install", 80, 2)); return machine; },
+                snapshot => session.Publish(stamp, snapshot), default);
+            return (running, verifying, controller.Snapshot);
+        }
+
+        var machine = Installed("7.6.0", true);
+        var repaired = machine with { Maintenance = machine.Maintenance with { RuntimeState = "installed" } };
+        var done = await Repair(repaired);
+        Assert.Equal((true, false, InstallPhase.Completed), (done.Running, done.Verifying, done.End.Phase));
+        // A client whose files are still missing after the repair is no Done proof.
+        var broken = await Repair(repaired with { Client = repaired.Client with { RuntimeState = "files-missing" } });
+        Assert.Equal((InstallPhase.Failed, "NATIVE_READBACK_MISMATCH"), (broken.End.Phase, broken.End.ErrorCode));
+    }
+
+    [Fact]
     public void RemovalRunsThePolicyChainAndOnlyVerifiedBundles()
     {
         RegisteredDelivery a = new("{A}", "1.0.0", "a.exe"), b = new("{B}", "2.0.0", "b.exe"), c = new("{C}", "3.0.0", "c.exe");
