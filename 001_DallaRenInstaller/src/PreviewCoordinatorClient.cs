@@ -1167,7 +1167,13 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                         {
                             version = selectedReleaseVersion
                         }),
-                declaredRequirements = new { }
+                declaredRequirements = new { },
+                // Only the offer's scenario is a release with a Windows half: the resolution names
+                // its native receipt by digest. Any other release has no Windows delivery.
+                deliveries = scenario == "tool-update-offer"
+                    ? new { windows = new { nativeReceipt = new { sha256 = Convert.ToHexString(SHA256.HashData(
+                        JsonSerializer.SerializeToUtf8Bytes(PreviewNativeReceipt()))).ToLowerInvariant() } } }
+                    : (object)new { }
             },
             declaredRequirements = new
             {
@@ -1206,7 +1212,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         preparedModules = resolved.GetProperty("plan").GetProperty("input")
             .GetProperty("features").EnumerateArray()
             .Select(v => v.GetString()).Append("server").Distinct().ToArray();
-        return Json(new
+        var prepared = System.Text.Json.Nodes.JsonObject.Create(Json(new
         {
             planDigest = Text(resolved, "planDigest"),
             nativeDelivery = "preview-resources",
@@ -1217,7 +1223,11 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 staging = 0L,
                 replace = 3000000000L
             }
-        });
+        }))!;
+        // A release with a Windows half carries the native receipt that its composite prepares.
+        if (resolved.GetProperty("plan").GetProperty("deliveries").TryGetProperty("windows", out _))
+            prepared["nativeReceipt"] = JsonSerializer.SerializeToNode(PreviewNativeReceipt());
+        return Json(prepared);
     }
     /// <summary>
     /// A resumed tool update asks again for the resolution it reviewed: only the last one made,
@@ -1323,6 +1333,43 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
             runtime = "unchanged",
             services = "changed"
         };
+        return Json(new
+        {
+            planDigest = digest,
+            state = "resources-verified",
+            nativeDeliverySessionId = digest,
+            stackId = stack,
+            nativeDelivery = "preview-resources",
+            releaseSummary = PreviewReleaseSummary("preview-resources"),
+            declaredRequirements = new
+            {
+                owned = 1800000000L,
+                temporary = 1800000000L,
+                staging = 0L,
+                replace = 3000000000L
+            },
+            productVersion = ProductVersionsAvailable
+                ? this.selectedReleaseVersion.Replace("7.", "0.") : "0.6.0",
+            lifecycleDependencies = new
+            {
+                id = "dallaren-client",
+                version = "7.6.0"
+            },
+            nativeChanges = changes,
+            nativeBundle = @"C:\DallaRenPreview\native.exe",
+            payloadDigest = new string('a', 64),
+            nativeReceipt = PreviewNativeReceipt(),
+            native = new { state = "prepared" },
+            backend = new { state = "prepared" },
+            complete = true
+        });
+    }
+    /// <summary>
+    /// The Windows delivery's receipt: the prepared release and the prepared composite carry the same one,
+    /// and the resolution names it by its digest.
+    /// </summary>
+    object PreviewNativeReceipt()
+    {
         var components = new[]
         {
             new
@@ -1349,46 +1396,17 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 upgradeCode = "{763EBF3D-0331-49B2-9623-956211C647DA}"
             }
         };
-        return Json(new
+        return new
         {
-            planDigest = digest,
-            state = "resources-verified",
-            nativeDeliverySessionId = digest,
-            stackId = stack,
-            nativeDelivery = "preview-resources",
-            releaseSummary = PreviewReleaseSummary("preview-resources"),
-            declaredRequirements = new
+            schemaVersion = 2,
+            kind = "NativeDeliveryReceipt",
+            deliveryType = "full-native",
+            bundle = new
             {
-                owned = 1800000000L,
-                temporary = 1800000000L,
-                staging = 0L,
-                replace = 3000000000L
+                sha256 = new string('a', 64)
             },
-            productVersion = ProductVersionsAvailable
-                ? this.selectedReleaseVersion.Replace("7.", "0.") : "0.6.0",
-            lifecycleDependencies = new
-            {
-                id = "dallaren-client",
-                version = "7.6.0"
-            },
-            nativeChanges = changes,
-            nativeBundle = @"C:\DallaRenPreview\native.exe",
-            payloadDigest = new string('a', 64),
-            nativeReceipt = new
-            {
-                schemaVersion = 2,
-                kind = "NativeDeliveryReceipt",
-                deliveryType = "full-native",
-                bundle = new
-                {
-                    sha256 = new string('a', 64)
-                },
-                packages = components
-            },
-            native = new { state = "prepared" },
-            backend = new { state = "prepared" },
-            complete = true
-        });
+            packages = components
+        };
     }
     JsonElement InspectPreviewSession(JsonElement args) => Json(new
     {

@@ -120,8 +120,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         }
         var lines = new List<string>();
         void Line(string label, string value) => compositeFacts.Children.Add(InstallerParts.FactRow(label, value));
-        void Note(string value, bool advisory) => compositeFacts.Children.Add(
-            InstallerParts.StatusLine(advisory ? StatusKind.Caution : StatusKind.Info, value));
+        void Note(string value, bool advisory) { compositeFacts.Children.Add(
+            InstallerParts.StatusLine(advisory ? StatusKind.Caution : StatusKind.Info, value)); lines.Add(value); }
         void Row(string label, string value) { Line(label, value); lines.Add($"{label}: {value}"); }
         // The arrow form appears only when a current version is known and differs, for example
         // "2.0 → 2.1". Otherwise only the release version is shown.
@@ -199,8 +199,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     private async Task ApplyDistributionNative(string backendOperationId)
     {
         var selected = selectedDistribution;
-        if (selected == null || !selected.Plan.TryGetProperty("deliveries", out var deliveries)
-            || !deliveries.TryGetProperty("windows", out _))
+        if (selected == null || !selected.Plan.GetProperty("deliveries").TryGetProperty("windows", out _))
         {
             return;
         }

@@ -579,6 +579,16 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         if (closed || revision != targetRevision)
             throw StaleInput.Changed(StaleInputSite.PreparedRelease, Expected(revision), "PrepareResolvedResources");
         selectedDistribution = new PreparedRelease(prepared.Clone(), resolved.GetProperty("plan").Clone(), offline);
+        // A release with a Windows delivery is reviewed as its prepared composite, whose Windows half and
+        // no-rollback fact the review names; apply prepares it again before it runs.
+        compositeSummary = selectedDistribution.Plan.GetProperty("deliveries").TryGetProperty("windows", out _)
+            ? CompositeReleaseSummary.Parse(await coordinator.CallAsync("PrepareComposite", new
+            {
+                sessionId = digest, offlineSource = offline, reviewedChange = new { target = Target(), credentials = Credentials() }
+            }))
+            : null;
+        if (closed || revision != targetRevision)
+            throw StaleInput.Changed(StaleInputSite.PrepareComposite, Expected(revision), "PrepareComposite");
         // The resolution's tool offer is what a composite apply hands over before its Native change.
         toolUpdateOffer = MaintenanceUpdateOffer.Parse(resolved);
         distributionPlanDigest = digest;

@@ -80,6 +80,34 @@ static JsonDocument ParseReceipt(byte[] receiptFile)
     catch (JsonException) { throw new CoordinatorException("NATIVE_SOURCE_UNVERIFIED", "the receipt is not JSON"); }
 }
 
+// The coordinator keeps its resolutions: each ResolveInstallation request is kept under its digest in the
+// stand-in's own state file, so a later process (the updated tool resuming a reviewed change) that does not
+// know a digest resolves its kept request again, then answers ExplainResolution or a prepare for it.
+var resolutions = Path.Combine(Path.GetTempPath(), "dallaren-deploy-resolutions.json");
+Dictionary<string, JsonElement> Resolutions() => File.Exists(resolutions)
+    ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllBytes(resolutions))! : [];
+
+async Task<JsonElement> Coordinate(string method, JsonElement parameters, CancellationToken cancellation)
+{
+    try
+    {
+        var result = await coordinator.CallAsync(method, parameters, cancellation);
+        if (method == "ResolveInstallation" && MaintenancePresentation.Text(result, "planDigest") is { Length: > 0 } digest)
+        {
+            var kept = Resolutions();
+            kept[digest] = parameters;
+            File.WriteAllText(resolutions, JsonSerializer.Serialize(kept));
+        }
+        return result;
+    }
+    catch (CoordinatorException error) when (error.Code == "PLAN_NOT_FOUND" && Resolutions().TryGetValue(
+        MaintenancePresentation.Text(parameters, method == "ExplainResolution" ? "reviewedDigest" : "sessionId"), out var request))
+    {
+        await coordinator.CallAsync("ResolveInstallation", request, cancellation);
+        return await coordinator.CallAsync(method, parameters, cancellation);
+    }
+}
+
 async Task Answer(string id, string method, JsonElement parameters)
 {
     using var cancellation = new CancellationTokenSource();
@@ -92,7 +120,7 @@ async Task Answer(string id, string method, JsonElement parameters)
         {
             "ResolveNativeServicing" or "PrepareNativeServicing" => NativeServicing(method, parameters),
             "Activate" => throw new CoordinatorException("LICENSE_ACTIVATION_FAILED", "the licence server's stand-in refuses every activation"),
-            _ => await coordinator.CallAsync(method, parameters, cancellation.Token)
+            _ => await Coordinate(method, parameters, cancellation.Token)
         };
     }
     catch (OperationCanceledException)

@@ -10,9 +10,9 @@ public class CoordinatorClientTests
     internal static readonly string Deploy = Path.Combine(AppContext.BaseDirectory,
         OperatingSystem.IsWindows() ? "dallaren-deploy.exe" : "dallaren-deploy");
 
-    static CoordinatorClient Client(string diagnostics, int preparationDelay = 0)
+    static CoordinatorClient Client(string diagnostics, int preparationDelay = 0, string scenario = "installed")
     {
-        Environment.SetEnvironmentVariable("DALLAREN_DEPLOY_SCENARIO", "installed");
+        Environment.SetEnvironmentVariable("DALLAREN_DEPLOY_SCENARIO", scenario);
         Environment.SetEnvironmentVariable("DALLAREN_DEPLOY_PREPARATION_DELAY_MS", preparationDelay.ToString());
         return new CoordinatorClient(Deploy, diagnostics);
     }
@@ -40,6 +40,26 @@ public class CoordinatorClientTests
         Assert.Equal(Path.GetDirectoryName(client.DiagnosticsPath), diagnostics);
         Assert.Contains(log, line => line.Contains("\"Diagnose\"") && line.Contains("completed"));
         Assert.Contains(log, line => line.Contains("PREVIEW_METHOD_NOT_SUPPORTED"));
+    }
+
+    [Fact]
+    public async Task AResumedToolUpdateFindsItsReviewedResolutionInANewDeployProcess()
+    {
+        var diagnostics = Directory.CreateTempSubdirectory("coordinator").FullName;
+        var input = new { mode = "", channel = "beta", hostProfile = "windows-wsl2", action = "upgrade", features = new[] { "server" }, productVersion = "" };
+        JsonElement resolved;
+        // The review's deploy process resolves the change; the tool update's hand-off ends it.
+        await using (var reviewing = Client(diagnostics, scenario: "tool-update-offer"))
+            resolved = await reviewing.CallAsync("ResolveInstallation", new { channel = "beta", offlineSource = "", input });
+        var digest = resolved.GetProperty("planDigest").GetString();
+
+        // The updated tool starts its own deploy process, which explains and prepares the reviewed digest.
+        await using var resumed = Client(diagnostics, scenario: "tool-update-offer");
+        var explained = await resumed.CallAsync("ExplainResolution", new { reviewedDigest = digest, offlineSource = "" });
+        Assert.Equal(digest, explained.GetProperty("id").GetString());
+        Assert.True(JsonElement.DeepEquals(resolved.GetProperty("plan"), explained.GetProperty("plan")));
+        var prepared = await resumed.CallAsync("PrepareResolvedResources", new { sessionId = digest, offlineSource = "" });
+        Assert.Equal(digest, prepared.GetProperty("planDigest").GetString());
     }
 
     [Fact]

@@ -135,6 +135,35 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
+    public async Task AReleaseWithAWindowsHalfIsReviewedAsItsPreparedComposite()
+    {
+        var resolution = new
+        {
+            channel = "beta", offlineSource = "",
+            input = new { mode = "", channel = "beta", hostProfile = "linux", action = "upgrade", features = new[] { "server" }, productVersion = "" }
+        };
+        await using var coordinator = new PreviewCoordinatorClient("tool-update-offer");
+        var resolved = await coordinator.CallAsync("ResolveInstallation", resolution);
+        var digest = Text(resolved, "planDigest");
+        var prepared = await coordinator.CallAsync("PrepareResolvedResources", new { sessionId = digest, offlineSource = "" });
+        // The resolution names a Windows delivery, so the review prepares the composite and names its
+        // Windows half and no-rollback fact; the reviewed receipt is the one the apply prepares again.
+        Assert.True(resolved.GetProperty("plan").GetProperty("deliveries").TryGetProperty("windows", out _));
+        var composite = await coordinator.CallAsync("PrepareComposite", new { sessionId = digest, offlineSource = "" });
+        var summary = CompositeReleaseSummary.Parse(composite);
+        Assert.True(summary.HasNativeDelivery);
+        Assert.Contains("installerCompositeNoRollback", DeploymentFlowPresentation.RiskKeys(false, false, summary.HasNativeDelivery));
+        Assert.True(JsonElement.DeepEquals(prepared.GetProperty("nativeReceipt"), composite.GetProperty("nativeReceipt")));
+
+        // A release without a Windows delivery names none, and its review prepares no composite.
+        await using var backend = new PreviewCoordinatorClient("installed");
+        var plain = await backend.CallAsync("ResolveInstallation", resolution);
+        Assert.Empty(plain.GetProperty("plan").GetProperty("deliveries").EnumerateObject());
+        var release = await backend.CallAsync("PrepareResolvedResources", new { sessionId = Text(plain, "planDigest"), offlineSource = "" });
+        Assert.False(release.TryGetProperty("nativeReceipt", out _));
+    }
+
+    [Fact]
     public async Task AnOfferedToolUpdateIsPreparedForExactlyTheOfferedRevision()
     {
         // The home's update check reads the channel; the offer it finds is what the workspace prepares.
