@@ -890,12 +890,27 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
         }
         catch (OperationCanceledException)
         {
+            // The session is settled as failed, so a retry starts afresh instead of finding it pending.
+            try
+            {
+                Save(new { schemaVersion = 1, stage = "failed", bootId = currentBootId, session = session, failure = "cancelled" });
+            }
+            catch (Exception)
+            {
+            }
             Publish(new InstallSnapshot(InstallPhase.Error, "installerErrorSetupCancelled",
                 null, InstallOperation.None, "SETUP_CANCELLED", 1602));
         }
         catch (Exception error)
         {
             var failure = DiagnosticCode.Failure(error, "INSTALLER_PREPARATION_FAILED");
+            try
+            {
+                Save(new { schemaVersion = 1, stage = "failed", bootId = currentBootId, session = session, failure = failure.ErrorKey });
+            }
+            catch (Exception)
+            {
+            }
             // Only these two keys are published as themselves; anything else is shown as
             // the generic setup failure.
             var published = failure.ErrorKey switch

@@ -137,4 +137,19 @@ public class OnlinePreparationTests
                 SetupFailurePresentation.Key(error.Message));
         }
     }
+
+    [Fact]
+    public async Task AFailedPrepareIsSettledSoARetryStartsAfresh()
+    {
+        // Here the prepare fails once its session is recorded (no Windows identity); the record it leaves is what a retry meets.
+        var sessions = Directory.CreateTempSubdirectory("online").FullName;
+        var controller = new OnlinePreparationController(Options, new SetupLaunchOptions(), false, null,
+            Path.Combine(sessions, "setup.log"), () => { }, _ => { }, canHandOff: () => true, sessionsDirectory: sessions);
+        await controller.RunSilent();
+        Assert.Equal(InstallPhase.Error, controller.Snapshot.Phase);
+        using var record = JsonDocument.Parse(File.ReadAllText(Path.Combine(sessions, "csharp", "current.json")));
+        var stage = record.RootElement.GetProperty("stage").GetString();
+        Assert.Equal(SetupResumeDecision.Skip, SetupResumePolicy.Classify(stage, null, Guid.NewGuid(), () => 0));
+    }
+
 }
