@@ -81,7 +81,7 @@ public sealed class PreviewPreparationController(PreviewContext preview) : IPrep
             "setup-preparing" => new InstallSnapshot(InstallPhase.Planning, "installerSetupPreparingTool",
                 44, InstallOperation.Install, null, 0, false, false, false,
                 new ProgressSample("preparation", "prepare-tool", "preview", 1, 0,
-                    67108864, 150079024, "bytes", "running"),
+                    67108864, 150079024, "bytes", "running", Scope: "phase"),
                 PreparationStage.PrepareTool),
             "setup-elevating" => new InstallSnapshot(
                 InstallPhase.Executing, "installerSetupElevating",
@@ -115,7 +115,7 @@ public sealed class PreviewPreparationController(PreviewContext preview) : IPrep
             "setup-checking" => new InstallSnapshot(InstallPhase.Planning, "installerSetupCheckingResources",
                 63, InstallOperation.Install, null, 0, false, false, false,
                 new ProgressSample("preparation", "verify", "preview", 1, 0,
-                    6300000000, 10000000000, "bytes", "running"),
+                    6300000000, 10000000000, "bytes", "running", Scope: "phase"),
                 PreparationStage.CheckResources),
             "setup-opening" => new InstallSnapshot(InstallPhase.Executing, "installerSetupOpening",
                 PreparationStage: PreparationStage.InstallAndOpen),

@@ -152,4 +152,16 @@ public class OnlinePreparationTests
         Assert.Equal(SetupResumeDecision.Skip, SetupResumePolicy.Classify(stage, null, Guid.NewGuid(), () => 0));
     }
 
+    [Fact]
+    public void PreviewSetupStepsShowTheirProgressAndBytes()
+    {
+        foreach (var (scenario, percent, stage) in new[] { ("setup-checking", 63, "verify"), ("setup-preparing", 44, "prepare-tool") })
+        {
+            Assert.True(PreviewContext.TryParse(["--preview=" + scenario], out var preview));
+            var setup = new PreviewPreparationController(preview!);
+            setup.Detect();
+            Assert.Equal(percent, PreparationStages.PhasePercentage(setup.Snapshot));
+            Assert.Equal(stage, PreparationStages.PhaseSample(setup.Snapshot)?.Stage);
+        }
+    }
 }
