@@ -276,7 +276,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         {
             "GetReleaseCapabilities" => Json(new
             {
-                releaseAuthority = OfficialEnvironment ? "official" :
+                deliveryProfile = OfficialEnvironment ? "official" :
                     scenario == "development" ? "development" : "official",
                 host = new
                 {

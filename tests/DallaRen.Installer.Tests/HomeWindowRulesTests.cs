@@ -87,6 +87,16 @@ public class HomeWindowRulesTests
     }
 
     [Fact]
+    public async Task ADevelopmentBuildAsTheCoordinatorReportsItHasNoUpdateChannel()
+    {
+        // The window publishes the tier from the capabilities; the update check then reads it.
+        await using var coordinator = new PreviewCoordinatorClient("development");
+        var tier = ReleaseTierPolicy.FromCapabilities(await coordinator.CallAsync("GetReleaseCapabilities", new { }));
+        var check = Check(Answer(), tier: tier);
+        Assert.Equal((UpdateCheckOutcome.NoChannel, UpdateCheckPolicy.DevelopmentCode), (check.Outcome, check.Code));
+    }
+
+    [Fact]
     public void ToolUpdateSamplesCountOnlyForTheRunTheyAreBoundTo()
     {
         // The tool update reports each coordinator sample bound to its own run
