@@ -1625,8 +1625,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 ? "RESTART_REQUIRED" :
             state is "failed" or "needs-recovery" ? "PREVIEW_VERIFICATION_REQUIRED" : "",
         terminal = state == "cancelled",
-        createdAtUtc = "2026-09-16T09:25:00+08:00",
-        updatedAtUtc = scenario == "completed" ?
+        createdAt = "2026-09-16T09:25:00+08:00",
+        updatedAt = scenario == "completed" ?
             "2026-09-16T09:32:00+08:00" : "2026-09-16T09:28:00+08:00"
     });
     /// <summary>

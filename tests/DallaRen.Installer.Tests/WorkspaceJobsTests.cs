@@ -179,6 +179,19 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
+    public async Task ATaskIsDatedAndTimedFromItsRecordsStamps()
+    {
+        await using var coordinator = new PreviewCoordinatorClient("completed");
+        var record = await coordinator.CallAsync("GetOperation", Operation(coordinator));
+        Assert.EndsWith(" · 2026-09-16", (string)TaskHistoryPresentation.Row("upgrade", "completed", Text(record, "createdAt"), T, date => date[..10]));
+        // The task page pins a finished task's elapsed time between its creation and its last update.
+        var estimator = new ProgressEstimator();
+        estimator.Reset(Text(record, "operationId"), ProgressEstimator.CreatedAt(record));
+        estimator.Stop(ProgressEstimator.UpdatedAt(record));
+        Assert.Equal(TimeSpan.FromMinutes(7), estimator.Read(false).Elapsed);
+    }
+
+    [Fact]
     public async Task LostPollsAreAbsorbedThenShownAndAMissingTaskStopsTheWatch()
     {
         await using var coordinator = new PreviewCoordinatorClient("disconnected");
