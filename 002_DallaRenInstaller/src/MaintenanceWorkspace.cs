@@ -609,6 +609,15 @@ sealed partial class MaintenanceWorkspace : IAsyncDisposable
         progress = new(text);
         (targetLayout, deploymentLayout, operationLayout) = (new(), new(), new());
         runtimeBackups = new(window, coordinator, text);
+        // The page's refusals and lost polls reach the workspace's feedback bar, its card the environment's name.
+        runtimeBackups.Report = report =>
+        {
+            var (titleKey, hintKey, code, retrying) = report;
+            lastErrorCode = code; lastErrorDetail = "";
+            ShowFeedbackKeys(titleKey, hintKey, retrying ? InfoBarSeverity.Warning : Severity(CoordinatorFailurePresentation.Severity(code)));
+        };
+        runtimeBackups.ReportCleared = () => feedback.IsOpen = false;
+        runtimeBackups.DisplayName = () => EnvironmentName ?? text("installerHomeDefaultLocalName");
         runtimeUninstall = new(coordinator, text, () => BackRequested?.Invoke());
         runtimeUninstall.Completed += (target, environmentId, record) => RuntimeUninstalled?.Invoke(target, environmentId, record);
         ownership = new(coordinator, text, () => BackRequested?.Invoke());
