@@ -208,8 +208,20 @@ public sealed class EnvironmentCatalog
         {
             if (entry.LastInspection is not { } inspection
                 || RuntimeMaintenancePresentation.Read(inspection) is not { Action: "uninstall" } uninstall) continue;
-            var record = await coordinator.CallAsync("GetRuntimeBackupOperation", new { operationId = uninstall.OperationId });
-            if (RuntimeUninstallPresentation.ConfirmedRemoval(record, entry.Target, entry.EnvironmentId)) Remove(entry);
+            // One entry's refusal leaves the others to be reconciled.
+            try
+            {
+                var record = await coordinator.CallAsync("GetRuntimeBackupOperation", new { operationId = uninstall.OperationId });
+                // A retried uninstall hands over to its child, trusted only if it names the parent it recovers.
+                if (Text(record, "state") == "superseded")
+                {
+                    var child = Text(record, "supersededBy");
+                    record = await coordinator.CallAsync("GetRuntimeBackupOperation", new { operationId = child });
+                    if (Text(record, "operationId") != child || Text(record, "recoveryOf") != uninstall.OperationId) continue;
+                }
+                if (RuntimeUninstallPresentation.ConfirmedRemoval(record, entry.Target, entry.EnvironmentId)) Remove(entry);
+            }
+            catch (CoordinatorException error) { JournalFailure("reconcile-uninstall", error.Code); }
         }
     }
 

@@ -1687,6 +1687,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         new(TaskCreationOptions.RunContinuationsAsynchronously);
     JsonElement? runtimeUninstallPlan;
     JsonElement? runtimeUninstallOperation;
+    /// <summary>Stopped uninstalls a retry replaced, kept by id as superseded by that retry.</summary>
+    readonly Dictionary<string, JsonElement> supersededRuntimeUninstalls = [];
     int runtimeUninstallCount;
     bool runtimeJobDiscarded;
     long distributionCacheBytes = 4294967296L;
@@ -1798,6 +1800,13 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         if (runtimeUninstallOperation is { } active &&
             Text(active, "operationId") != recoveryOf) return active.Clone();
         runtimeUninstallCount++;
+        if (runtimeUninstallOperation is { } parent)
+        {
+            var superseded = System.Text.Json.Nodes.JsonObject.Create(parent)!;
+            superseded["state"] = "superseded";
+            superseded["supersededBy"] = $"preview-runtime-uninstall-{runtimeUninstallCount:000}";
+            supersededRuntimeUninstalls[recoveryOf] = Json(superseded);
+        }
         runtimeUninstallOperation = Json(new
         {
             schemaVersion = 1,
@@ -1918,6 +1927,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 "completed", "completed", 0);
         if (scenario == "runtime-uninstall-pending")
             EnsurePendingRuntimeUninstall();
+        if (!resume && supersededRuntimeUninstalls.TryGetValue(Text(args, "operationId"), out var superseded))
+            return superseded.Clone();
         if (runtimeUninstallOperation is not { } operation ||
             Text(args, "operationId") != Text(operation, "operationId"))
             throw new CoordinatorException(
@@ -1934,6 +1945,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 schemaVersion = 1,
                 owner = "dallaren-maintenance",
                 operationId = Text(operation, "operationId"),
+                recoveryOf = Text(operation, "recoveryOf"),
                 action = "uninstall",
                 state = "completed",
                 stage = "completed",

@@ -429,6 +429,29 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
+    public async Task HomeDropsARuntimeWhoseRetriedUninstallCompletedPastARowItCannotRead()
+    {
+        await using var coordinator = new PreviewCoordinatorClient("runtime-uninstall-pending");
+        var catalog = new EnvironmentCatalog(coordinator);
+        // First a row whose uninstall the coordinator no longer knows.
+        catalog.RememberInspection(JsonSerializer.SerializeToElement(new
+        {
+            target = new { transport = "wsl", id = "Other" },
+            runtimeMaintenance = new { owner = "dallaren-maintenance", operationId = "preview-runtime-uninstall-404",
+                action = "uninstall", state = "needs-recovery", environmentId = "preview-env-Other", targetId = "Other" }
+        }), null, null);
+        var local = (await catalog.RefreshAsync(catalog.SaveTarget(coordinator.LocalTarget, "Local", "")))!;
+        // The row remembers the stopped uninstall; it is retried and the retry completes.
+        var stopped = RuntimeMaintenancePresentation.Read(local.LastInspection!.Value)!.OperationId;
+        var retry = await coordinator.CallAsync("PlanRuntimeUninstallRetry", new { operationId = stopped });
+        var child = await coordinator.CallAsync("StartRuntimeUninstall", new { planDigest = Text(retry, "planDigest"), confirmed = true });
+        await coordinator.CallAsync("ResumeRuntimeBackup", new { operationId = Text(child, "operationId"), journalOnly = false });
+
+        await catalog.ReconcileCompletedRuntimeUninstallsAsync();
+        Assert.Equal("Other", Assert.Single(catalog.Entries).Name);
+    }
+
+    [Fact]
     public async Task RuntimeBackupJobsAreReadWithTheirStateAndSavedLocation()
     {
         await using var coordinator = new PreviewCoordinatorClient("local-remote");
