@@ -298,6 +298,8 @@ internal sealed partial class InstallerWindow : Window
             DiagnosticJournal.Open("maintenance", Content.XamlRoot.RasterizationScale);
             DiagnosticJournal.Write(new LifecycleEvent(DiagnosticEventKind.WindowClosed, DiagnosticLifecyclePhase.MaintenanceWindow, Stage: page, Exit: DiagnosticWord.FromIdentifier(controller.Snapshot.Phase.ToString())));
             DiagnosticJournal.Flush();
+            // A running export is discarded, as the close dialog offered, so no bundle is written after the close.
+            diagnostics!.Cancel();
             // A background preview window never restores saved geometry.
             if (preview?.Background != true)
                 RestoreWindowGeometry();
