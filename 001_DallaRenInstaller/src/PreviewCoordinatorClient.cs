@@ -276,7 +276,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         {
             "GetReleaseCapabilities" => Json(new
             {
-                releaseAuthority = OfficialEnvironment ? "official" :
+                deliveryProfile = OfficialEnvironment ? "official" :
                     scenario == "development" ? "development" : "official",
                 host = new
                 {
@@ -1643,8 +1643,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 ? "RESTART_REQUIRED" :
             state is "failed" or "needs-recovery" ? "PREVIEW_VERIFICATION_REQUIRED" : "",
         terminal = state == "cancelled",
-        createdAtUtc = "2026-09-16T09:25:00+08:00",
-        updatedAtUtc = scenario == "completed" ?
+        createdAt = "2026-09-16T09:25:00+08:00",
+        updatedAt = scenario == "completed" ?
             "2026-09-16T09:32:00+08:00" : "2026-09-16T09:28:00+08:00"
     });
     /// <summary>
@@ -1705,6 +1705,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         new(TaskCreationOptions.RunContinuationsAsynchronously);
     JsonElement? runtimeUninstallPlan;
     JsonElement? runtimeUninstallOperation;
+    /// <summary>Stopped uninstalls a retry replaced, kept by id as superseded by that retry.</summary>
+    readonly Dictionary<string, JsonElement> supersededRuntimeUninstalls = [];
     int runtimeUninstallCount;
     bool runtimeJobDiscarded;
     long distributionCacheBytes = 4294967296L;
@@ -1816,6 +1818,13 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
         if (runtimeUninstallOperation is { } active &&
             Text(active, "operationId") != recoveryOf) return active.Clone();
         runtimeUninstallCount++;
+        if (runtimeUninstallOperation is { } parent)
+        {
+            var superseded = System.Text.Json.Nodes.JsonObject.Create(parent)!;
+            superseded["state"] = "superseded";
+            superseded["supersededBy"] = $"preview-runtime-uninstall-{runtimeUninstallCount:000}";
+            supersededRuntimeUninstalls[recoveryOf] = Json(superseded);
+        }
         runtimeUninstallOperation = Json(new
         {
             schemaVersion = 1,
@@ -1936,6 +1945,8 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 "completed", "completed", 0);
         if (scenario == "runtime-uninstall-pending")
             EnsurePendingRuntimeUninstall();
+        if (!resume && supersededRuntimeUninstalls.TryGetValue(Text(args, "operationId"), out var superseded))
+            return superseded.Clone();
         if (runtimeUninstallOperation is not { } operation ||
             Text(args, "operationId") != Text(operation, "operationId"))
             throw new CoordinatorException(
@@ -1952,6 +1963,7 @@ public sealed class PreviewCoordinatorClient : ICoordinatorClient, IAsyncDisposa
                 schemaVersion = 1,
                 owner = "dallaren-maintenance",
                 operationId = Text(operation, "operationId"),
+                recoveryOf = Text(operation, "recoveryOf"),
                 action = "uninstall",
                 state = "completed",
                 stage = "completed",

@@ -137,4 +137,31 @@ public class OnlinePreparationTests
                 SetupFailurePresentation.Key(error.Message));
         }
     }
+
+    [Fact]
+    public async Task AFailedPrepareIsSettledSoARetryStartsAfresh()
+    {
+        // Here the prepare fails once its session is recorded (no Windows identity); the record it leaves is what a retry meets.
+        var sessions = Directory.CreateTempSubdirectory("online").FullName;
+        var controller = new OnlinePreparationController(Options, new SetupLaunchOptions(), false, null,
+            Path.Combine(sessions, "setup.log"), () => { }, _ => { }, canHandOff: () => true, sessionsDirectory: sessions);
+        await controller.RunSilent();
+        Assert.Equal(InstallPhase.Error, controller.Snapshot.Phase);
+        using var record = JsonDocument.Parse(File.ReadAllText(Path.Combine(sessions, "csharp", "current.json")));
+        var stage = record.RootElement.GetProperty("stage").GetString();
+        Assert.Equal(SetupResumeDecision.Skip, SetupResumePolicy.Classify(stage, null, Guid.NewGuid(), () => 0));
+    }
+
+    [Fact]
+    public void PreviewSetupStepsShowTheirProgressAndBytes()
+    {
+        foreach (var (scenario, percent, stage) in new[] { ("setup-checking", 63, "verify"), ("setup-preparing", 44, "prepare-tool") })
+        {
+            Assert.True(PreviewContext.TryParse(["--preview=" + scenario], out var preview));
+            var setup = new PreviewPreparationController(preview!);
+            setup.Detect();
+            Assert.Equal(percent, PreparationStages.PhasePercentage(setup.Snapshot));
+            Assert.Equal(stage, PreparationStages.PhaseSample(setup.Snapshot)?.Stage);
+        }
+    }
 }

@@ -208,6 +208,19 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
+    public async Task ATaskIsDatedAndTimedFromItsRecordsStamps()
+    {
+        await using var coordinator = new PreviewCoordinatorClient("completed");
+        var record = await coordinator.CallAsync("GetOperation", Operation(coordinator));
+        Assert.EndsWith(" · 2026-09-16", (string)TaskHistoryPresentation.Row("upgrade", "completed", Text(record, "createdAt"), T, date => date[..10]));
+        // The task page pins a finished task's elapsed time between its creation and its last update.
+        var estimator = new ProgressEstimator();
+        estimator.Reset(Text(record, "operationId"), ProgressEstimator.CreatedAt(record));
+        estimator.Stop(ProgressEstimator.UpdatedAt(record));
+        Assert.Equal(TimeSpan.FromMinutes(7), estimator.Read(false).Elapsed);
+    }
+
+    [Fact]
     public async Task LostPollsAreAbsorbedThenShownAndAMissingTaskStopsTheWatch()
     {
         await using var coordinator = new PreviewCoordinatorClient("disconnected");
@@ -442,6 +455,29 @@ public class WorkspaceJobsTests
         var discovery = await coordinator.CallAsync("DiscoverRuntimeBackups", new { });
         Assert.Equal(Text(started, "operationId"),
             Text(RuntimeUninstallPresentation.PriorUninstall(discovery.GetProperty("jobs"), target, LocalEnvironment), "operationId"));
+    }
+
+    [Fact]
+    public async Task HomeDropsARuntimeWhoseRetriedUninstallCompletedPastARowItCannotRead()
+    {
+        await using var coordinator = new PreviewCoordinatorClient("runtime-uninstall-pending");
+        var catalog = new EnvironmentCatalog(coordinator);
+        // First a row whose uninstall the coordinator no longer knows.
+        catalog.RememberInspection(JsonSerializer.SerializeToElement(new
+        {
+            target = new { transport = "wsl", id = "Other" },
+            runtimeMaintenance = new { owner = "dallaren-maintenance", operationId = "preview-runtime-uninstall-404",
+                action = "uninstall", state = "needs-recovery", environmentId = "preview-env-Other", targetId = "Other" }
+        }), null, null);
+        var local = (await catalog.RefreshAsync(catalog.SaveTarget(coordinator.LocalTarget, "Local", "")))!;
+        // The row remembers the stopped uninstall; it is retried and the retry completes.
+        var stopped = RuntimeMaintenancePresentation.Read(local.LastInspection!.Value)!.OperationId;
+        var retry = await coordinator.CallAsync("PlanRuntimeUninstallRetry", new { operationId = stopped });
+        var child = await coordinator.CallAsync("StartRuntimeUninstall", new { planDigest = Text(retry, "planDigest"), confirmed = true });
+        await coordinator.CallAsync("ResumeRuntimeBackup", new { operationId = Text(child, "operationId"), journalOnly = false });
+
+        await catalog.ReconcileCompletedRuntimeUninstallsAsync();
+        Assert.Equal("Other", Assert.Single(catalog.Entries).Name);
     }
 
     [Fact]
