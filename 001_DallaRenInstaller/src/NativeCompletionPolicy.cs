@@ -167,11 +167,12 @@ public static class NativeCompletionPolicy
              observed.Maintenance.RuntimeState != "installed"))
             return false;
 
-        // Client and device service must both be present exactly when the client is selected: a
-        // repair or overwrite runs the selected surfaces too, and an unselected client leaves both
-        // absent. The files-missing check applies only when they are wanted.
+        // Client and device service must both be present exactly when the client is selected. A
+        // repair or overwrite proves only the surfaces it ran: an unselected client is left
+        // unchanged, so it need not be absent. The files-missing check applies only when wanted.
         var wants = options.Client;
-        return
+        var unchanged = !wants && operation is InstallOperation.Repair or InstallOperation.Overwrite;
+        return unchanged ||
             observed.Client.Installed == wants &&
             observed.DeviceService.Installed == wants &&
             (!wants || observed.Client.RuntimeState != "files-missing");

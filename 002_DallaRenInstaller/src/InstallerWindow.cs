@@ -501,6 +501,8 @@ internal sealed partial class InstallerWindow : Window
         systemTheme = global::Microsoft.UI.System.ThemeSettings.CreateForWindowId(AppWindow.Id);
         InstallerTheme.SystemHighContrast = systemTheme.HighContrast;
         systemTheme.Changed += SystemThemeChanged;
+        // Tiles read a version change with the localized words; RefreshLabels renames them.
+        InstallerParts.TileChangeWords = () => Text("installerAccessibleVersionChange");
         workspace = new(this, coordinator, Text, setupOptions);
         overview = new(Text, controller, catalog, () => NativeObserved, NativeAction, NavigateEnvironment,
             url => coordinator.CallAsync("InspectConnection", new { url }), RequestClose, () => workspace.IsBusy,
@@ -516,6 +518,8 @@ internal sealed partial class InstallerWindow : Window
         initialized = true;
         controller.Changed += Changed;
         controller.CloseRequested += CloseForEngine;
+        // Once the updater has taken over, the old window closes as the engine's close does.
+        workspace.CloseForHandoff = CloseForEngine;
         // The workspace reports what it shows and learns; the window navigates and keeps the catalog.
         workspace.PageChanged += key => { Navigated(page, key); page = key; content.Content = workspace.View; };
         workspace.BackRequested += ShowHome;
@@ -538,6 +542,10 @@ internal sealed partial class InstallerWindow : Window
         workspace.HomeCommandActive = () => refreshing;
         workspace.NativeWorkflowPending = () => NativePending;
         workspace.ServicesPageShown = () => page == "installerDiagnostics";
+        // A finished task offers the home card's client install, and re-reads the machine after a
+        // verified completion so Render sets LaunchClient again.
+        workspace.InstallClient = () => NativeAction("install-client");
+        workspace.RefreshClientLaunch = async () => { await RefreshNativeObservation(); Render(controller.Snapshot); };
         AppWindow.Closing += Closing;
         ProgressDisplay.Changed += OnProgressChanged;
         Activated += (_, e) => { if (e.WindowActivationState != WindowActivationState.Deactivated) TaskbarSeen(); };

@@ -640,10 +640,10 @@ sealed partial class InstallerWindow
         LoadDeviceModePaths();
     }
 
-    /// <summary>Update-check results are home feedback, with the action's label looked up.</summary>
+    /// <summary>Update-check results are home feedback; the workspace looks the action's label key up.</summary>
     void Notify(string titleKey, string message, InfoBarSeverity severity, string hintKey) =>
         workspace.ShowHomeFeedback(overview.Frame, titleKey, message, severity, hintKey);
 
     void Notify(string titleKey, string message, InfoBarSeverity severity, string hintKey, (string LabelKey, Action Activate) action) =>
-        workspace.ShowHomeFeedback(overview.Frame, titleKey, message, severity, hintKey, (Text(action.LabelKey), action.Activate));
+        workspace.ShowHomeFeedback(overview.Frame, titleKey, message, severity, hintKey, (action.LabelKey, action.Activate));
 }

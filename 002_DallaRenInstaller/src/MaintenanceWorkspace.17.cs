@@ -286,6 +286,9 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
 
     internal Action CloseForHandoff { get; set; } = () => { };
 
+    // The plan the running Apply confirmed: Apply consumes the draft before the tool update reads it.
+    JsonElement? appliedPlan;
+
     internal string? ToolUpdateDirectory { get; set; } = ToolUpdateResumeStore.DefaultDirectory;
 
     /// <summary>
@@ -308,7 +311,7 @@ internal sealed partial class MaintenanceWorkspace : global::System.IAsyncDispos
         if (step == MaintenanceUpdateStep.NotNeeded) return;
         if (step == MaintenanceUpdateStep.SetupRequired) throw new CoordinatorException("INSTALLER_UPDATE_REQUIRED");
         MaintenanceUpdateOffer offer = toolUpdateOffer!;
-        if (draft.Plan is not { } preview || !preview.TryGetProperty("target", out JsonElement target)) throw new CoordinatorException("TOOL_UPDATE_FAILED");
+        if (appliedPlan is not { } preview || !preview.TryGetProperty("target", out JsonElement target)) throw new CoordinatorException("TOOL_UPDATE_FAILED");
         string[] chosen = SelectedModules();
         // Entered passwords, secret values and custom settings decide whether the resumed change
         // may apply without another review. The record stores none of them.

@@ -154,6 +154,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         var confirmation = await Confirm(plan);
         expected.Ensure(this);
         request.EnsureCurrent();
+        appliedPlan = plan;
         // A preview's own apply step (a running client, a held apply) comes before anything is applied.
         if (PreviewApplyStep is { } previewStep) await previewStep();
         // The Windows half lands first; a tool update handed over instead resumes this apply later.

@@ -128,16 +128,16 @@ public class MaintenanceControllerTests
     [Fact]
     public async Task ARepairShowsTheBundlesProgressAndCompletesOnTheRepairedMachine()
     {
-        async Task<(bool Running, bool Verifying, InstallSnapshot End)> Repair(NativeInstallationSnapshot machine)
+        async Task<(bool Running, bool Verifying, InstallSnapshot End)> Repair(NativeInstallationSnapshot machine, InstallOptions? options = null)
         {
             var controller = new MaintenanceController(() => new PreviewCoordinatorClient("installed"));
-            Ready(controller, InstallOperation.Repair, Selected);
+            Ready(controller, InstallOperation.Repair, options ??= Selected);
             var session = controller.NativeWorkflow;
             Assert.Equal(NativeCommandResult.Accepted, session.BeginAttempt(session.Stamp, out var attempt));
             var stamp = attempt!.Stamp;
             // The bundle's progress line while it runs, and a late one once its result is read back.
             var running = false; var verifying = false;
-            await NativeMaintenanceExecution.Run(InstallOperation.Repair, "full-native", Selected,
+            await NativeMaintenanceExecution.Run(InstallOperation.Repair, "full-native", options,
                 () => { running = session.ReportNativeProgress(stamp, new("install", 40, 1)) && controller.Snapshot.Progress == 40; return Task.FromResult(0); },
                 () => { verifying = session.ReportNativeProgress(stamp, new("install", 80, 2)); return machine; },
                 snapshot => session.Publish(stamp, snapshot), default);
@@ -151,6 +151,8 @@ public class MaintenanceControllerTests
         // A client whose files are still missing after the repair is no Done proof.
         var broken = await Repair(repaired with { Client = repaired.Client with { RuntimeState = "files-missing" } });
         Assert.Equal((InstallPhase.Failed, "NATIVE_READBACK_MISMATCH"), (broken.End.Phase, broken.End.ErrorCode));
+        // With the client unticked the repair leaves it as it was: still installed is no mismatch.
+        Assert.Equal(InstallPhase.Completed, (await Repair(repaired, Selected with { Client = false, DeviceService = false })).End.Phase);
     }
 
     [Fact]
