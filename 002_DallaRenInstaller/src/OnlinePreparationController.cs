@@ -771,6 +771,7 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
             // and the WaitOne(0) below can still see it.
             using var readyHandle = new EventWaitHandle(false, EventResetMode.ManualReset, readyName);
             var native = GoContract.StartInfo(helperResult.HandoffPath, plan, arguments, Path.GetDirectoryName(helperResult.HandoffPath));
+            EnterNative(cancel.Token);
             Process process;
             try
             {
@@ -888,8 +889,9 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
             Publish(new InstallSnapshot(InstallPhase.Success, "installerCompleted", null,
                 InstallOperation.None, null, 0, PreparationStage: PreparationStage.Verify));
         }
-        catch (OperationCanceledException)
+        catch (Exception error) when (error is OperationCanceledException || cancel.IsCancellationRequested)
         {
+            // A run Cancel has stopped ends here whatever it then threw: a killed helper fails its exchange.
             // The session is settled as failed, so a retry starts afresh instead of finding it pending.
             try
             {

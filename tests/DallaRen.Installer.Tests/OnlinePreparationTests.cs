@@ -153,6 +153,21 @@ public class OnlinePreparationTests
     }
 
     [Fact]
+    public async Task ACancelDuringThePrepareEndsCancelled()
+    {
+        var sessions = Directory.CreateTempSubdirectory("online").FullName;
+        var controller = new OnlinePreparationController(Options, new SetupLaunchOptions(), false, null,
+            Path.Combine(sessions, "setup.log"), () => { }, _ => { }, sessionsDirectory: sessions);
+        var ended = new TaskCompletionSource<InstallSnapshot>();
+        controller.Changed += snapshot => { if (snapshot.Phase == InstallPhase.Error) ended.TrySetResult(snapshot); };
+        controller.Start(InstallOperation.None);
+        // What the stopped run then throws (a killed helper's exit, here the missing Windows identity) is not shown as a failure.
+        controller.Cancel();
+        var result = await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(("installerErrorSetupCancelled", "SETUP_CANCELLED", 1602), (result.MessageKey, result.Detail, result.ExitCode));
+    }
+
+    [Fact]
     public void PreviewSetupStepsShowTheirProgressAndBytes()
     {
         foreach (var (scenario, percent, stage) in new[] { ("setup-checking", 63, "verify"), ("setup-preparing", 44, "prepare-tool") })
