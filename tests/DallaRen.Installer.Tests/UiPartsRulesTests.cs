@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Xunit;
 
 namespace DallaRen.Installer.Tests;
@@ -117,5 +118,30 @@ public class UiPartsRulesTests
         // Empty lines take no slot; a blank-looking line does.
         Assert.Equal("a\nb\n ", DeploymentFlowPolicy.NoticeText(["a", "", "b", " ", "c"]));
         Assert.Equal("", DeploymentFlowPolicy.NoticeText(["", ""]));
+    }
+
+    [Fact]
+    public void EnglishStringsHoldWhatThePreviewAuditsCheck()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "DallaRen.Installer.sln"))) root = root.Parent!;
+        var values = XDocument.Load(Path.Combine(root.FullName, "002_DallaRenInstaller", "Strings", "en-US", "Resources.resw"))
+            .Root!.Elements("data").ToDictionary(data => (string)data.Attribute("name")!, data => (string)data.Element("value")!);
+        string T(string key) => values[key];
+        const StringComparison Exact = StringComparison.Ordinal;
+        // The before-you-start rows are found by the privilege label; the admin row names the need.
+        Assert.Equal(T("installerWorkflowPrivilege"), T("installerReviewPermissionTitle"));
+        Assert.Equal(T("installerWorkflowPrivilege"), T("installerReviewAdminTitle"));
+        Assert.Contains(T("installerWorkflowPrivilegeNeed"), T("installerReviewAdminText"), Exact);
+        Assert.Contains(T("installerDiagnosticsExport"), T("installerTaskSupportPath"), Exact);
+        Assert.Contains("\u201c{0}\u201d", T("installerModulePlanReady"), Exact);
+        Assert.Contains(T("installerHomeBackendMaintenance"), string.Format(T("installerHomeBackendAttention"), 1), Exact);
+        Assert.Contains(T("installerHomeThisComputer"), T("installerHomeClientStartFailedPage"), Exact);
+        Assert.All(new[] { "installerSetupCheckingResources", "installerSetupPreparing", "installerSetupVerifying", "installerSetupPreparingTool",
+            "installerSetupVerifyingTool", "installerSetupInstalling", "installerSetupOpening" }, key => Assert.EndsWith("\u2026", T(key), Exact));
+        // An unpublished Stable is said once, by the channel choice.
+        Assert.Contains("stable", T("installerChannelStableUnavailable"), StringComparison.OrdinalIgnoreCase);
+        Assert.All(new[] { "installerChannelStableUnpublishedTitle", "installerChannelStableUnpublishedHint" },
+            key => Assert.DoesNotContain("stable", T(key), StringComparison.OrdinalIgnoreCase));
     }
 }
