@@ -523,7 +523,8 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
             var legacy = path != JournalPath;
             Guid? loggedBoot = record.TryGetProperty("bootId", out var legacyBoot) &&
                 Guid.TryParse(legacyBoot.GetString(), out var loggedBootGuid) ? loggedBootGuid : null;
-            var decision = SetupResumePolicy.Classify(stage, loggedBoot, Guid.Parse(bootId), () =>
+            // An unreadable boot id ("unknown") matches no recorded boot.
+            var decision = SetupResumePolicy.Classify(stage, loggedBoot, Guid.TryParse(bootId, out var currentBoot) ? currentBoot : Guid.Empty, () =>
                 legacy
                     ? record.GetProperty("process").GetProperty("pid").GetInt32()
                     : record.TryGetProperty("pid", out var currentPid) ? currentPid.GetInt32() : 0);
@@ -681,15 +682,18 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
         // When the boot id cannot be read, "unknown" is recorded in its place.
         var currentBootId = WindowsBootId.Read()?.ToString("D") ?? "unknown";
         var session = Guid.NewGuid().ToString("D");
-        // A pending session is settled before a new one is recorded, so it is never overwritten.
-        if (await ResumePending(currentBootId))
-        {
-            return;
-        }
         var childLog = Path.Combine(Path.GetTempPath(), Constants.AppId,
             Constants.ChildInstallLogPrefix + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + ".log");
+        // A pending session is settled before a new one is recorded, so it is never overwritten,
+        // not even by the failure it ends in.
+        var settling = true;
         try
         {
+            if (await ResumePending(currentBootId))
+            {
+                return;
+            }
+            settling = false;
             // The starting record exists before the helper runs, so an interruption from here on
             // leaves a journal to resume from.
             Save(new { schemaVersion = 1, stage = "starting", bootId = currentBootId, session = session });
@@ -889,7 +893,7 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
             Publish(new InstallSnapshot(InstallPhase.Success, "installerCompleted", null,
                 InstallOperation.None, null, 0, PreparationStage: PreparationStage.Verify));
         }
-        catch (Exception error) when (error is OperationCanceledException || cancel.IsCancellationRequested)
+        catch (Exception error) when (!settling && (error is OperationCanceledException || cancel.IsCancellationRequested))
         {
             // A run Cancel has stopped ends here whatever it then threw: a killed helper fails its exchange.
             // The session is settled as failed, so a retry starts afresh instead of finding it pending.
@@ -908,19 +912,21 @@ internal sealed class OnlinePreparationController : IPreparationController, IIns
             var failure = DiagnosticCode.Failure(error, "INSTALLER_PREPARATION_FAILED");
             try
             {
-                Save(new { schemaVersion = 1, stage = "failed", bootId = currentBootId, session = session, failure = failure.ErrorKey });
+                if (!settling) { Save(new { schemaVersion = 1, stage = "failed", bootId = currentBootId, session = session, failure = failure.ErrorKey }); }
             }
             catch (Exception)
             {
             }
-            // Only these two keys are published as themselves; anything else is shown as
-            // the generic setup failure.
+            // These keys are published as themselves, the earlier unfinished setup under its own
+            // key; anything else is shown as the generic setup failure.
             var published = failure.ErrorKey switch
             {
                 DiagnosticCode.BrowserDownloadOOD => DiagnosticCode.BrowserDownloadOOD,
                 DiagnosticCode.RefusedHelperTrust => DiagnosticCode.RefusedHelperTrust,
+                SetupFailurePresentation.PendingRestart => SetupFailurePresentation.PreviousUnfinishedKey,
                 _ => SetupFailurePresentation.FailedKey,
             };
+            previousUnfinished = published == SetupFailurePresentation.PreviousUnfinishedKey;
             var message = DiagnosticCode.LocalizedSetupFailure(failure.ErrorKey, failure.ErrorArgument);
             var detail = failure.ErrorKey is DiagnosticCode.BrowserDownloadOOD or DiagnosticCode.RefusedHelperTrust
                 ? new DiagnosticChildFailure(error.Message, failure.ErrorKey, failure.ErrorArgument)

@@ -168,6 +168,23 @@ public class OnlinePreparationTests
     }
 
     [Fact]
+    public async Task ASetupLeftUnfinishedIsShownAndKeptUntilARestart()
+    {
+        // The record a window closed mid-prepare leaves; off Windows the boot id is unreadable here too.
+        var sessions = Directory.CreateTempSubdirectory("online").FullName;
+        var journal = Path.Combine(Directory.CreateDirectory(Path.Combine(sessions, "csharp")).FullName, "current.json");
+        File.WriteAllText(journal, """{"schemaVersion":1,"stage":"starting","bootId":"unknown","session":"s"}""");
+        var controller = new OnlinePreparationController(Options, new SetupLaunchOptions(), false, null,
+            Path.Combine(sessions, "setup.log"), () => { }, _ => { }, sessionsDirectory: sessions);
+        var ended = new TaskCompletionSource<InstallSnapshot>();
+        controller.Changed += snapshot => { if (snapshot.Phase == InstallPhase.Error) ended.TrySetResult(snapshot); };
+        controller.Start(InstallOperation.None);
+        var result = await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(("installerSetupPreviousUnfinished", 3010, false), (result.MessageKey, result.ExitCode, controller.CanRetry));
+        Assert.Contains("\"starting\"", File.ReadAllText(journal));
+    }
+
+    [Fact]
     public void PreviewSetupStepsShowTheirProgressAndBytes()
     {
         foreach (var (scenario, percent, stage) in new[] { ("setup-checking", 63, "verify"), ("setup-preparing", 44, "prepare-tool") })
