@@ -11,7 +11,7 @@ public readonly record struct CompositeChangeStamp(
     /// Only the session digest decides emptiness, so a backend operation id alone does not make a
     /// stamp non-empty.
     /// </summary>
-    public bool IsEmpty => SessionDigest.Length == 0;
+    public bool IsEmpty => string.IsNullOrEmpty(SessionDigest);
 }
 
 public sealed record CompositeChangeProjection(
