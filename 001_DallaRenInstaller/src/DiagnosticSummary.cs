@@ -304,7 +304,9 @@ public sealed partial class DiagnosticSummary
             // is always marked failed.
             attempt["kind"] ??= "execute-native";
             if (value.TryGetProperty("Counters", out var counters)
+                && counters.ValueKind == JsonValueKind.Object
                 && counters.TryGetProperty("nativeExitCode", out var exitCode)
+                && exitCode.ValueKind == JsonValueKind.Number
                 && exitCode.TryGetInt64(out var raw))
             {
                 // Counters may carry the exit code as an unsigned 32-bit value. The uint-then-int
