@@ -34,5 +34,5 @@ public static class NativeLaunchArguments
     public static string[] ToolUpdate(string progressToken, SetupLaunchOptions handoff, string logPath) =>
         (handoff.ResumeId is null && handoff.UpdatedTo is null)
             ? throw new ArgumentException("installerInvalidOptions")
-            : ["/norestart", "--setup-ready=" + progressToken, .. handoff.MaintenanceArguments(), "/log", logPath];
+            : ["/quiet", "/norestart", "--setup-ready=" + progressToken, .. handoff.MaintenanceArguments(), "/log", logPath];
 }

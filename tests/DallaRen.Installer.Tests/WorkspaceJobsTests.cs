@@ -182,6 +182,8 @@ public class WorkspaceJobsTests
         // An answer for another revision than the one offered is not handed over.
         var other = Assert.Throws<CoordinatorException>(() => MaintenanceSelfUpdatePolicy.Prepared(prepared, offer with { OfferedRevision = "0.1.232" }));
         Assert.Equal("TOOL_UPDATE_SOURCE_INVALID", other.Code);
+        // The prepared updater is started unattended.
+        Assert.Equal("/quiet", NativeLaunchArguments.ToolUpdate("ready", new SetupLaunchOptions(UpdatedTo: update.OfferedRevision), "update.log")[0]);
     }
 
     // Monitoring and controlling a task
