@@ -170,7 +170,7 @@ public static class RuntimeBackupPresentation
         MaintenancePresentation.Text(source, "backupId").Length != 0 &&
         DateTimeOffset.TryParse(MaintenancePresentation.Text(source, "createdAt"), out _) &&
         source.TryGetProperty("archiveBytes", out var bytes) &&
-        bytes.TryGetUInt64(out var size) && size > 0 &&
+        bytes.ValueKind == JsonValueKind.Number && bytes.TryGetUInt64(out var size) && size > 0 &&
         Digest(MaintenancePresentation.Text(source, "archiveSha256")) &&
         Digest(MaintenancePresentation.Text(source, "receiptSha256"));
     /// <summary>
