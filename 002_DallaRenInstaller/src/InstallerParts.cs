@@ -178,11 +178,12 @@ internal static partial class InstallerParts
     /// </summary>
     internal static Hyperlink? WriteLine(TextBlock block, string body, InlineLink? link)
     {
-        // Without a link, Text replaces the whole content, and no automation name is set on the
-        // block.
+        // Without a link, Text replaces the whole content, and the automation name an earlier link
+        // set on the block is cleared.
         if (link is null)
         {
             block.Text = body;
+            block.ClearValue(AutomationProperties.NameProperty);
             return null;
         }
         // Clearing first keeps a reused block from collecting inlines from earlier calls.
