@@ -69,8 +69,8 @@ internal sealed partial class InstallerWindow : Window
                 && workspace.PreviewOwnership.PreviewSay is { Item5: true } say
                 && say.Item4.Contains("CLAIM_RUNTIME_UNAVAILABLE"),
                 "the refusal is shown on the claim page in a sentence, and its code on its own line behind the details");
-            Ensure(Mounted<Button>(root).Any(b => b.Tag is string t
-                && t is "installerClaimConfirm" or "installerClaimLeave")    ,
+            Ensure(!Mounted<Button>(root).Any(b => b.Tag is string t
+                && t is "installerClaimConfirm"),
                 "nothing can be confirmed after a refusal");
             Ensure(!Mounted<InfoBar>(root).Any(b => b.Message == workspace.PreviewOwnership.PreviewSay.Item3),
                 "the refusal is not reported as a generic coordinator failure");
