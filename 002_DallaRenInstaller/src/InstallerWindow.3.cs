@@ -399,7 +399,7 @@ internal sealed partial class InstallerWindow : Window
         {
             result = UiActionResult.Failed;
             code = error is CoordinatorException failure ? failure.Code : "CHECK_FAILED";
-            rowChecks.Remove(entry.Key);
+            rowChecks[entry.Key] = HomeStatusPresentation.Failed(code);
         }
         finally
         {
