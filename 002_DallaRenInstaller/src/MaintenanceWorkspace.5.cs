@@ -137,7 +137,8 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             // during the await.
             if (closed || target != targetRevision || key != ReleaseCatalogKey) return;
             productHistoryState = ProductHistoryState.Unsupported;
-            FillProductChoices(recommendedProductVersion);
+            chosenProductVersion = recommendedProductVersion;
+            FillProductChoices(chosenProductVersion);
             RenderProductVersions();
             return;
         }
