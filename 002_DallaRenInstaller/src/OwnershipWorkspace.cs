@@ -106,7 +106,7 @@ internal sealed class OwnershipWorkspace
         SetDetails();
         ShowTask(null);
         Render();
-        return generation;
+        return ++generation;
     }
 
     public bool IsCurrent(int review) => review == generation;
