@@ -585,6 +585,7 @@ internal sealed class RuntimeBackupWorkspace : IDisposable
             environmentId,
             destinationDirectory = destination.Text.Trim()
         });
+        if (disposed) return;
         SelectJob(created);
     }
     private async Task StartRecovery()
@@ -612,6 +613,7 @@ internal sealed class RuntimeBackupWorkspace : IDisposable
             backupDirectory = directory,
             confirmReplaceCurrent = true
         });
+        if (disposed) return;
         SelectJob(created);
     }
     /// <summary>
