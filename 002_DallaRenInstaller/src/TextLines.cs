@@ -16,7 +16,7 @@ internal static class TextLines
         var text = block.Text;
         if (text.Length == 0 || block.ActualWidth <= 0)
             return (text.Length == 0 ? 0 : 1, text.Length);
-        var width = block.ActualWidth;
+        var width = block.ActualWidth + block.Margin.Left + block.Margin.Right;
         var singleHeight = Height(block, "A", double.PositiveInfinity);
         // Example: ActualHeight 61 with a single-line height of 20 rounds to 3 lines.
         var total = Math.Max(1, (int)Math.Round(block.ActualHeight / singleHeight));
