@@ -125,7 +125,7 @@ public class UiPartsRulesTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "DallaRen.Installer.sln"))) root = root.Parent!;
-        var values = XDocument.Load(Path.Combine(root.FullName, "002_DallaRenInstaller", "Strings", "en-US", "Resources.resw"))
+        var values = XDocument.Load(Path.Combine(root.FullName, "DallaRen.Installer", "Strings", "en-US", "Resources.resw"))
             .Root!.Elements("data").ToDictionary(data => (string)data.Attribute("name")!, data => (string)data.Element("value")!);
         string T(string key) => values[key];
         const StringComparison Exact = StringComparison.Ordinal;
