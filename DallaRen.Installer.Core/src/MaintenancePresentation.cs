@@ -136,8 +136,8 @@ public static class MaintenancePresentation
                 foreach (var module in values.EnumerateObject()) modules.Add(new(module.Name, Text(module.Value, "version"), Schema(module.Value), Text(module.Value, "releaseId"), Text(module.Value, "infrastructureReleaseId")));
             // Only string entries that name a module listed in this backup count as covered.
             // Duplicates are dropped and ordinal sorting keeps the result stable.
-            var covered = item.TryGetProperty("coveredModules", out var covered0) && covered0.ValueKind == JsonValueKind.Array
-                ? covered0.EnumerateArray().Where(v => v.ValueKind == JsonValueKind.String).Select(v => v.GetString()!).Where(v => modules.Any(m => m.Id == v)).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray()
+            var covered = item.TryGetProperty("coveredModules", out var coveredModules) && coveredModules.ValueKind == JsonValueKind.Array
+                ? coveredModules.EnumerateArray().Where(v => v.ValueKind == JsonValueKind.String).Select(v => v.GetString()!).Where(v => modules.Any(m => m.Id == v)).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray()
                 : Array.Empty<string>();
             // The fingerprint is the uppercase hex SHA-256 of the item's raw JSON text, so any
             // textual change to the item, even whitespace or property order, yields a different

@@ -327,7 +327,7 @@ internal sealed class DiagnosticsExportUi
             pathText.IsTextSelectionEnabled = true;
             AutomationProperties.SetName(pathText, text("installerDiagnosticsExportedTitle") + " " + path);
             body.Add(new DialogPart(pathText));
-            ContentDialogResult result2 = await ShowDialog(InstallerDialog.Create(
+            ContentDialogResult choice = await ShowDialog(InstallerDialog.Create(
                 root.XamlRoot,
                 text("installerDiagnosticsExportedTitle"),
                 DialogKind.Confirm,
@@ -335,11 +335,11 @@ internal sealed class DiagnosticsExportUi
                 text("installerDiagnosticsShowInFolder"),
                 text("installerClose"),
                 text("installerDiagnosticsCopyPath")));
-            if (result2 == ContentDialogResult.Primary)
+            if (choice == ContentDialogResult.Primary)
             {
                 Machine.ShowInFolder(path);
             }
-            else if (result2 == ContentDialogResult.Secondary)
+            else if (choice == ContentDialogResult.Secondary)
             {
                 Machine.Copy(path);
             }

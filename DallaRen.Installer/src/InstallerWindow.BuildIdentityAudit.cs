@@ -106,14 +106,14 @@ internal sealed partial class InstallerWindow : Window
                 {
                     dialog!.UpdateLayout();
                     var details = InstallerDialog.Texts(dialog!);
-                    string[] expected2 =
+                    string[] expectedDetails =
                     [
                         "DallaRen Installer",
                         ReleaseVersion.Display(releaseVersion),
                         .. expected
                     ];
-                    Check(details.SequenceEqual(expected2),
-                        $"{label}: the About dialog reads [{string.Join(" | ", details)}], expected [{string.Join(" | ", expected2)}]");
+                    Check(details.SequenceEqual(expectedDetails),
+                        $"{label}: the About dialog reads [{string.Join(" | ", details)}], expected [{string.Join(" | ", expectedDetails)}]");
                     Check(dialog!.Title as string == Text("installerNativeToolAbout"),
                         $"{label}: the About dialog keeps its title");
                 }

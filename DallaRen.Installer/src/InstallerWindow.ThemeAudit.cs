@@ -95,15 +95,15 @@ internal sealed partial class InstallerWindow : Window
             root.UpdateLayout();
         }
         // A step with a zero count had nothing judged in it, and it is reported as THEME_STALE.
-        foreach (var when1 in new[] { "mounted", "after the theme button", "after the theme button again" })
+        foreach (var step in new[] { "mounted", "after the theme button", "after the theme button again" })
         {
-            if (judged.GetValueOrDefault(when1) == 0)
+            if (judged.GetValueOrDefault(step) == 0)
             {
                 preview.RecordAuditIssue(new
                 {
                     code = "THEME_STALE",
                     owner = "probe",
-                    where = when1,
+                    where = step,
                     detail = "no probe was told about the theme in this step, so nothing was judged",
                 });
             }

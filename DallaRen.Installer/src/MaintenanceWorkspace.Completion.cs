@@ -303,7 +303,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 expect(!deploymentLayout.Notice.Text.Contains("AI"),
                     "AI_RUNS_UNKNOWN_QUIET", "an unknown count was put in the caution band or taken for a number");
                 expect(draft.Plan is not null && apply.IsEnabled
-                       && deploymentCancel is { } ownerChoice1 && ownerChoice1.IsEnabled
+                       && deploymentCancel is { } cancelButton && cancelButton.IsEnabled
                        && ((PreviewCoordinatorClient)coordinator).ApplyCount == 0,
                     "AI_RUNS_UNKNOWN_CHOICE", "an unknown count blocked the change");
                 break;

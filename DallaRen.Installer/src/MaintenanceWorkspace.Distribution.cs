@@ -242,10 +242,10 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             throw StaleInput.Changed(StaleInputSite.CompositeAfterPrepare,
                 StaleInput.ChangedList(draft.Stamps(), DraftSemantics.Equals), "PrepareComposite");
         }
-        var prepared2 = CompositeReleaseSummary.Parse(prepared);
+        var preparedSummary = CompositeReleaseSummary.Parse(prepared);
         // The prepared change must be complete and must include a Native delivery. Anything less
         // is refused.
-        if (!prepared2.Complete || !prepared2.HasNativeDelivery)
+        if (!preparedSummary.Complete || !preparedSummary.HasNativeDelivery)
             throw new CoordinatorException("COMPOSITE_PREPARATION_INCOMPLETE");
         // Deliver an exact tool update before composite Native changes.
         if (prepared.TryGetProperty("nativeReceipt", out var freshReceipt))
@@ -272,7 +272,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         PublishRequestProgress(progressRequest, "installerCompositeStatePreparing", null);
         try
         {
-            await Task.Run(() => CompositeLauncher.RunAsync(sessionDigest, prepared2.NativeBundle, installFolder, backendOperationId,
+            await Task.Run(() => CompositeLauncher.RunAsync(sessionDigest, preparedSummary.NativeBundle, installFolder, backendOperationId,
                 setupSession, progressRequest, hostProcessId => PublishCompositeHost(backendOperationId, hostProcessId),
                 fact => change?.TryApply(fact), () => Current(revision, targetRevisionAtReview, sessionDigest, reviewedTarget),
                 fact => change?.TryApply(fact) == true ? Task.CompletedTask : Task.CompletedTask));

@@ -12,74 +12,74 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
     private async Task AuditRunning(PreviewContext preview, Func<string, string> t)
     {
         // Without a record nothing can be compared, so the audit records one failure and stops.
-        if (currentOperation is not { } operation0) { preview.Fail("TASK_PAGE_NO_RECORD", preview.Scenario, "the task page has no record to audit"); return; }
-        var state0 = Value(operation0, "state");
-        var action0 = operation0.TryGetProperty("plan", out var plan0) ? Value(plan0, "action") : "";
+        if (currentOperation is not { } operation) { preview.Fail("TASK_PAGE_NO_RECORD", preview.Scenario, "the task page has no record to audit"); return; }
+        var taskState = Value(operation, "state");
+        var taskAction = operation.TryGetProperty("plan", out var taskPlan) ? Value(taskPlan, "action") : "";
         var live = operationConnected;
-        var done = state0 == "completed";
-        var reported = live && WorkflowOperationPresentation.CancellationRequiresRecovery(operation0);
+        var done = taskState == "completed";
+        var reported = live && WorkflowOperationPresentation.CancellationRequiresRecovery(operation);
         // Pending cancellation and a reported recovery both exclude this flag, so at most one of
         // the two stopped states holds.
-        var stoppedForRecovery = live && !WorkflowOperationPresentation.CancellationPending(operation0) && WorkflowOperationPresentation.StoppedForRecovery(operation0) && !reported;
+        var stoppedForRecovery = live && !WorkflowOperationPresentation.CancellationPending(operation) && WorkflowOperationPresentation.StoppedForRecovery(operation) && !reported;
         // Success needs a completed state, a live connection and a verified read-back, all
         // together.
         var successVerified = done && live && completionReadbackVerified;
         var visible = VisibleDescendants(operationLayout.View, true).ToList();
-        var undone = WorkflowOperationPresentation.UndoneAfterFailure(operation0);
-        var cancelPending = live && WorkflowOperationPresentation.CancellationPending(operation0);
+        var undone = WorkflowOperationPresentation.UndoneAfterFailure(operation);
+        var cancelPending = live && WorkflowOperationPresentation.CancellationPending(operation);
         // Kind and Footer take the same arguments, so the badge and the footer come from the same
         // row of the state table.
-        var expectedKind = TaskStateWording.Kind(state0, live, completionReadbackVerified,
+        var expectedKind = TaskStateWording.Kind(taskState, live, completionReadbackVerified,
             cancelPending, undone, completionChecking, Unanswered);
         if (taskHeader.Kind != expectedKind)
-            preview.Fail("TASK_BADGE_KIND", state0, $"the heading's badge is {taskHeader.Kind}, the state table says {expectedKind}");
-        var expectedFooter = TaskStateWording.Footer(state0, live, completionReadbackVerified,
+            preview.Fail("TASK_BADGE_KIND", taskState, $"the heading's badge is {taskHeader.Kind}, the state table says {expectedKind}");
+        var expectedFooter = TaskStateWording.Footer(taskState, live, completionReadbackVerified,
             cancelPending, undone, completionChecking, Unanswered);
         // While a command with a busy key runs, its own word replaces the state's footer.
         var expectedLine = commandActive && taskBusyKey.Length > 0
             ? t(taskBusyKey) : t(expectedFooter);
         // A progress footer is not compared word for word; it only must not repeat the heading.
         if (expectedFooter != "installerTaskFooterProgress" && operationLayout.Target.Text != expectedLine)
-            preview.Fail("TASK_FOOTER_WORD", state0, $"the footer says '{operationLayout.Target.Text}', the state table says '{expectedLine}'");
+            preview.Fail("TASK_FOOTER_WORD", taskState, $"the footer says '{operationLayout.Target.Text}', the state table says '{expectedLine}'");
         if (expectedFooter == "installerTaskFooterProgress" && operationLayout.Target.Text == taskHeader.TitleBlock.Text)
-            preview.Fail("TASK_FOOTER_REPEATS_HEADING", state0, "the running footer repeats the heading");
+            preview.Fail("TASK_FOOTER_REPEATS_HEADING", taskState, "the running footer repeats the heading");
         if (progress.Visibility == Visibility.Visible)
         {
-            var expectedPhase = TaskProgressPresentation.ProgressPhaseText(operation0, live,
+            var expectedPhase = TaskProgressPresentation.ProgressPhaseText(operation, live,
                 completionReadbackVerified, completionChecking, t, Unanswered);
             var shownPhase = progress.PreviewState().Item1.Phase;
             // The confirming phase is accepted too, because a completion being checked shows it in
             // place of the state table's phase.
             if (shownPhase != expectedPhase && shownPhase != t("installerProgressConfirming"))
-                preview.Fail("TASK_PHASE_WORD", state0, $"the progress area says '{shownPhase}', the state table says '{expectedPhase}'");
+                preview.Fail("TASK_PHASE_WORD", taskState, $"the progress area says '{shownPhase}', the state table says '{expectedPhase}'");
         }
         if (taskHeader.Kind == StatusKind.Ready && !successVerified)
-            preview.Fail("TASK_SUCCESS_BEFORE_READBACK", state0, "a success badge without a verified read-back");
+            preview.Fail("TASK_SUCCESS_BEFORE_READBACK", taskState, "a success badge without a verified read-back");
         if (done && !successVerified)
         {
             if (taskConnection?.Visibility == Visibility.Visible || launchTask?.Visibility == Visibility.Visible || taskResults?.Visibility == Visibility.Visible)
-                preview.Fail("TASK_SUCCESS_BEFORE_READBACK", state0, "the connection card, the client's button or the results are shown before the result was verified");
+                preview.Fail("TASK_SUCCESS_BEFORE_READBACK", taskState, "the connection card, the client's button or the results are shown before the result was verified");
             // A full bar reads as success, so it must wait for the read-back as well.
             if (progress.PreviewState().Item1.Value == 100)
-                preview.Fail("TASK_SUCCESS_BEFORE_READBACK", state0, "the progress area shows 100% before the result was verified");
+                preview.Fail("TASK_SUCCESS_BEFORE_READBACK", taskState, "the progress area shows 100% before the result was verified");
             if (completionChecking)
             {
                 if (taskHeader.Kind != StatusKind.Running || progress.PreviewState().Item1.Phase != t("installerProgressConfirming"))
-                    preview.Fail("TASK_CHECKING_NOT_SHOWN", state0, "a completion being checked is not shown as running with the confirming phase");
+                    preview.Fail("TASK_CHECKING_NOT_SHOWN", taskState, "a completion being checked is not shown as running with the confirming phase");
             }
         }
         if (successVerified)
         {
             if (taskConnection?.Visibility != Visibility.Visible
                 || taskConnectHint.Text != t("installerClientConnectHintCard"))
-                preview.Fail("TASK_CONNECTION_CARD", state0, "a verified result does not show the connection card with where to paste the address");
+                preview.Fail("TASK_CONNECTION_CARD", taskState, "a verified result does not show the connection card with where to paste the address");
         }
         var progressBars = visible.OfType<ProgressDisplay>().ToList();
         // Outside a command, at most one progress area may show, with no more plain bars than
         // progress areas.
         if (!commandActive && (progressBars.Count > 1
             || visible.OfType<Microsoft.UI.Xaml.Controls.ProgressBar>().Count() > progressBars.Count))
-            preview.Fail("TASK_EXTRA_PROGRESS", state0, $"{progressBars.Count} progress areas and {visible.OfType<Microsoft.UI.Xaml.Controls.ProgressBar>().Count()} bars are visible");
+            preview.Fail("TASK_EXTRA_PROGRESS", taskState, $"{progressBars.Count} progress areas and {visible.OfType<Microsoft.UI.Xaml.Controls.ProgressBar>().Count()} bars are visible");
         // The progress area, the heading and the footer may show the phase. Any other visible text
         // equal to it, or ending in it after " - " (such as "Module - Copying"), counts as a
         // repeat.
@@ -92,46 +92,46 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
         {
             var extra = VisibleDescendants(operationLayout.View, false).Where(element => !progressParts.Contains(element)).OfType<TextBlock>().FirstOrDefault(line => line.Text == phase || line.Text.EndsWith(" - " + phase, StringComparison.Ordinal));
             if (extra is not null)
-                preview.Fail("TASK_EXTRA_PROGRESS", state0, $"a line outside the progress area repeats its phase '{phase}' (in {extra.Parent?.GetType().Name}/{(extra.Parent as FrameworkElement)?.Parent?.GetType().Name})");
+                preview.Fail("TASK_EXTRA_PROGRESS", taskState, $"a line outside the progress area repeats its phase '{phase}' (in {extra.Parent?.GetType().Name}/{(extra.Parent as FrameworkElement)?.Parent?.GetType().Name})");
         }
         if (!done && live && operationStages.Visibility != Visibility.Visible)
-            preview.Fail("TASK_MODULE_ROWS", state0, "the module rows are not under the progress area");
+            preview.Fail("TASK_MODULE_ROWS", taskState, "the module rows are not under the progress area");
         // A step containing ':' points at a module, so some module row must carry an Action-style
         // result mark.
-        if ((stoppedForRecovery || reported) && TaskProgressPresentation.CurrentStep(operation0).Contains(':') && !operationStages.Children.OfType<FrameworkElement>().Any(parts => parts.FindName("ResultState") is TextBlock mark && mark.DataContext is ResultItem item && item.Style == ResultItemStyle.Action))
-            preview.Fail("TASK_MODULE_ROWS", state0, "a stopped task does not show which module needs attention");
+        if ((stoppedForRecovery || reported) && TaskProgressPresentation.CurrentStep(operation).Contains(':') && !operationStages.Children.OfType<FrameworkElement>().Any(parts => parts.FindName("ResultState") is TextBlock mark && mark.DataContext is ResultItem item && item.Style == ResultItemStyle.Action))
+            preview.Fail("TASK_MODULE_ROWS", taskState, "a stopped task does not show which module needs attention");
         if (stoppedForRecovery || reported)
         {
             var failureShown = visible.Contains(taskFailure);
             if (taskFailure.Visibility != Visibility.Visible || !failureShown || taskFailureLine.Kind != StatusKind.Failed
                 || taskFailureLine.TextBlock.Text.Length == 0)
-                preview.Fail("TASK_FAILURE_BLOCK", state0, "a stopped task does not show its failure as an open critical line");
+                preview.Fail("TASK_FAILURE_BLOCK", taskState, "a stopped task does not show its failure as an open critical line");
             if (!taskFailureSupport.Text.Contains(t("installerDiagnosticsExport"), StringComparison.Ordinal)
                 || taskFailureSupport.Visibility != Visibility.Visible)
-                preview.Fail("TASK_FAILURE_SUPPORT", state0, "the failure block does not name the diagnostics export");
+                preview.Fail("TASK_FAILURE_SUPPORT", taskState, "the failure block does not name the diagnostics export");
             if (taskDetails is not null && !taskDetails.IsExpanded)
-                preview.Fail("TASK_DETAILS_CLOSED", state0, "the task details are closed while the task is stopped");
+                preview.Fail("TASK_DETAILS_CLOSED", taskState, "the task details are closed while the task is stopped");
             // IndexOf returns -1 for a missing element, so an absent failure block or progress
             // area also fails the order check.
             if (visible.IndexOf(taskFailure) < 0 || visible.IndexOf(progress) < 0
                 || visible.IndexOf(taskFailure) > visible.IndexOf(progress))
-                preview.Fail("TASK_FAILURE_ORDER", state0, "the failure block is not above the progress area");
+                preview.Fail("TASK_FAILURE_ORDER", taskState, "the failure block is not above the progress area");
             if (stoppedForRecovery)
             {
-                if (taskHeader.TitleBlock.Text != t(WorkflowOperationPresentation.OutcomeTitleKey(operation0)))
-                    preview.Fail("TASK_FAILURE_TITLE", state0, $"the heading '{taskHeader.TitleBlock.Text}' is not the title of this action");
-                if (action0 != "install" && taskHeader.TitleBlock.Text == t("installerTaskDidNotFinishInstall"))
-                    preview.Fail("TASK_FAILURE_TITLE", state0, "a task that is not an install is called an installation");
+                if (taskHeader.TitleBlock.Text != t(WorkflowOperationPresentation.OutcomeTitleKey(operation)))
+                    preview.Fail("TASK_FAILURE_TITLE", taskState, $"the heading '{taskHeader.TitleBlock.Text}' is not the title of this action");
+                if (taskAction != "install" && taskHeader.TitleBlock.Text == t("installerTaskDidNotFinishInstall"))
+                    preview.Fail("TASK_FAILURE_TITLE", taskState, "a task that is not an install is called an installation");
                 // With no current step there is no module to look for, and the where-check is
                 // skipped.
-                var module = TaskProgressPresentation.CurrentStep(operation0) is { Length: > 0 } current0 ? TaskProgressPresentation.StepLabel(current0, t) : "";
+                var module = TaskProgressPresentation.CurrentStep(operation) is { Length: > 0 } current0 ? TaskProgressPresentation.StepLabel(current0, t) : "";
                 if (module.Length > 0 && !(taskFailureLine.TextBlock.Text + taskFailureWhere.Text).Contains(module, StringComparison.Ordinal))
-                    preview.Fail("TASK_FAILURE_WHERE", state0, "the failure does not name the module and step the task stopped at");
+                    preview.Fail("TASK_FAILURE_WHERE", taskState, "the failure does not name the module and step the task stopped at");
             }
         }
         else if (taskFailure.Visibility == Visibility.Visible)
         {
-            preview.Fail("TASK_FAILURE_BLOCK", state0, "the failure block is shown for a task that did not stop");
+            preview.Fail("TASK_FAILURE_BLOCK", taskState, "the failure block is shown for a task that did not stop");
         }
         // A task opened from home draws no stepper; one opened from the flow draws the flow's own.
         var flow0 = deploymentFlow;
@@ -144,20 +144,20 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             {
                 deploymentFlow = inFlow;
                 RenderTaskEditor();
-                var host0 = deploymentHeaders[operationLayout];
+                var deploymentHeader = deploymentHeaders[operationLayout];
                 var here = new[] { (UIElement)operationLayout.NavigationCenter }
                     .OfType<InstallerParts.StepperPart>()
                     .Concat(VisibleDescendants(operationLayout.View, true).OfType<InstallerParts.StepperPart>())
                     .Distinct().ToList();
                 if (!inFlow && here.Count > 0)
-                    preview.Fail("TASK_STEPPER", state0, "a task opened from home draws a stepper");
+                    preview.Fail("TASK_STEPPER", taskState, "a task opened from home draws a stepper");
                 if (inFlow)
                 {
-                    var expected = DeploymentFlowPolicy.TaskFlowSteps(successVerified, (stoppedForRecovery || reported) && TaskProgressPresentation.CurrentStep(operation0).Length > 0);
-                    if (here.Count != 1 || here[0] != host0.Steps)
-                        preview.Fail("TASK_STEPPER", state0, $"a task of the flow shows {here.Count} steppers, not the flow's one");
-                    else if (!host0.Steps.Steps.Select(s => s.State).SequenceEqual(expected))
-                        preview.Fail("TASK_STEPPER_STATES", state0, $"the steps read {string.Join(",", host0.Steps.Steps.Select(s => s.State))}, expected {string.Join(",", expected)}");
+                    var expected = DeploymentFlowPolicy.TaskFlowSteps(successVerified, (stoppedForRecovery || reported) && TaskProgressPresentation.CurrentStep(operation).Length > 0);
+                    if (here.Count != 1 || here[0] != deploymentHeader.Steps)
+                        preview.Fail("TASK_STEPPER", taskState, $"a task of the flow shows {here.Count} steppers, not the flow's one");
+                    else if (!deploymentHeader.Steps.Steps.Select(s => s.State).SequenceEqual(expected))
+                        preview.Fail("TASK_STEPPER_STATES", taskState, $"the steps read {string.Join(",", deploymentHeader.Steps.Steps.Select(s => s.State))}, expected {string.Join(",", expected)}");
                 }
             }
         }
@@ -188,7 +188,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
                 if (operationLayout.Target.Text != t("installerBusyReadTask")
                     || requestProgress.PreviewState().Item1.Phase != t("installerBusyReadTask")
                     || status.Text != t("installerBusyReadTask"))
-                    preview.Fail("TASK_BUSY_LABEL", state0,
+                    preview.Fail("TASK_BUSY_LABEL", taskState,
                         $"a running command shows footer '{operationLayout.Target.Text}', strip '{requestProgress.PreviewState().Item1.Phase}', status '{status.Text}' instead of its own word");
             }
             finally
@@ -203,7 +203,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             // counts only for the other footers. The busy word itself must always be gone.
             if (operationLayout.Target.Text == t("installerBusyReadTask")
                 || (footerBeforeBusy != operationLayout.Target.Text && expectedFooter != "installerTaskFooterProgress"))
-                preview.Fail("TASK_BUSY_LABEL", state0, "the state's own footer did not come back when the command ended");
+                preview.Fail("TASK_BUSY_LABEL", taskState, "the state's own footer did not come back when the command ended");
             // The heading is captured before the reread so it can be compared once the held answer
             // arrives.
             var titleWhileAnswered = (taskHeader.Kind, taskHeader.TitleBlock.Text);
@@ -224,11 +224,11 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             {
                 await asked.Task;
                 if (taskHeader.Kind != StatusKind.Running || taskHeader.TitleBlock.Text != t("installerBusyReadTask"))
-                    preview.Fail("TASK_READ_AS_LOST", state0, $"while the task is read the heading is {taskHeader.Kind} '{taskHeader.TitleBlock.Text}', not a running '{t("installerBusyReadTask")}'");
+                    preview.Fail("TASK_READ_AS_LOST", taskState, $"while the task is read the heading is {taskHeader.Kind} '{taskHeader.TitleBlock.Text}', not a running '{t("installerBusyReadTask")}'");
                 if (!(progress.Visibility != Visibility.Visible && requestProgress.Visibility == Visibility.Visible
                     && reconnectTask?.Visibility != Visibility.Visible && reconnectBlock.Visibility != Visibility.Visible
                     && taskNotice.Text.Length <= 0))
-                    preview.Fail("TASK_READ_AS_LOST", state0, "while the task is read the page shows the task's bar instead of the command's, Reconnect, or a lost connection's lines");
+                    preview.Fail("TASK_READ_AS_LOST", taskState, "while the task is read the page shows the task's bar instead of the command's, Reconnect, or a lost connection's lines");
             }
             finally
             {
@@ -240,7 +240,7 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable
             // captured before the reread.
             if (!operationConnected
                 || taskHeader.Kind != titleWhileAnswered.Kind || taskHeader.TitleBlock.Text != titleWhileAnswered.Text)
-                preview.Fail("TASK_READ_AS_LOST", state0, $"after the answer the heading is {taskHeader.Kind} '{taskHeader.TitleBlock.Text}', not {titleWhileAnswered.Kind} '{titleWhileAnswered.Text}'");
+                preview.Fail("TASK_READ_AS_LOST", taskState, $"after the answer the heading is {taskHeader.Kind} '{taskHeader.TitleBlock.Text}', not {titleWhileAnswered.Kind} '{titleWhileAnswered.Text}'");
         }
     }
 }

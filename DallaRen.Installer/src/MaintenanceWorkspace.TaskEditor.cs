@@ -57,14 +57,14 @@ internal sealed partial class MaintenanceWorkspace : IAsyncDisposable {
             : unanswered == TaskUnanswered.Retrying ? "installerWorkflowPollRetryingHint"
             : unanswered == TaskUnanswered.Missing ? "installerTaskMissingHint"
             : "installerWorkflowReconnectHint");
-    } else if (cancellationUncertain && currentOperation is { } uncertainOperation2) {
+    } else if (cancellationUncertain && currentOperation is { } recoveringOperation) {
       operationSummary.Text = text("installerTaskCancellationRecoveryTitle");
       operationNext.Text = "";
-      RenderTaskFailure(uncertainOperation2, true);
-    } else if (stoppedForRecovery && currentOperation is { } settledOperation2) {
-      operationSummary.Text = text(WorkflowOperationPresentation.OutcomeTitleKey(settledOperation2));
+      RenderTaskFailure(recoveringOperation, true);
+    } else if (stoppedForRecovery && currentOperation is { } stoppedOperation) {
+      operationSummary.Text = text(WorkflowOperationPresentation.OutcomeTitleKey(stoppedOperation));
       operationNext.Text = "";
-      RenderTaskFailure(settledOperation2, false);
+      RenderTaskFailure(stoppedOperation, false);
     } else if (operationConnected && !cancelPending && activationBusy) {
       operationSummary.Text = text(activationStage == ActivationStage.Resuming
         ? "installerTaskActivationDoneTitle" : "installerBusyActivate");
