@@ -822,7 +822,7 @@ internal sealed class BurnController : BootstrapperApplication, IInstallerContro
             ? options with { InstallFolder = Options.InstallFolder, DesktopShortcut = Options.DesktopShortcut }
             : options;
         var result = workflow.UpdateReview(options);
-        if (result is NativeCommandResult.Accepted or NativeCommandResult.InvalidState) Options = options;
+        if (result == NativeCommandResult.Accepted) Options = options;
         return result;
     }
 

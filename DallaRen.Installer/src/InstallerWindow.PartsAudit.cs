@@ -245,9 +245,9 @@ internal sealed partial class InstallerWindow
             // current one and the failed one.
             Check(Mounted<TextBlock>(parts.NarrowStepper).Count(block => block.Foreground == LabBrush("LabPrimaryTextBrush")) == 2
                     && parts.NarrowStepper.Steps.Select((step, index) => (step, index)).All(step
-                        => step.step.State == StepState.Current
+                        => (step.step.State is StepState.Current or StepState.Failed)
                             == (step.step.Name != null
-                                && ((TextBlock)Mounted<Grid>(parts.NarrowStepper).ElementAt(step.index).Children[1]).Foreground == LabBrush("LabPrimaryTextBrush"))),
+                                && ((TextBlock)Mounted<StackPanel>(parts.NarrowStepper).ElementAt(step.index).Children[1]).Foreground == LabBrush("LabPrimaryTextBrush"))),
                 "PART_STEP", "below 960 DIP only the current and the failed step show their label");
 
             // Every text box, password box and selector is 32 DIP or taller.

@@ -138,6 +138,17 @@ public class BurnControllerTests
     }
 
     [Fact]
+    public void AReviewEditTheWorkflowRefusesLeavesTheOptionsAlone()
+    {
+        // Outside a Ready review (none open, or an attempt running) the edit is refused and the
+        // options the worker plans from stay as they were.
+        var controller = new BurnController(_ => { });
+        var before = controller.Options;
+        Assert.Equal(NativeCommandResult.InvalidState, controller.UpdateReview(Choice(false)));
+        Assert.Equal(before, controller.Options);
+    }
+
+    [Fact]
     public void OnlyARealChangeIsPlanned()
     {
         Assert.False(NativeSelectionPolicy.HasChanges(InstallOperation.Modify, Choice(true), true, true));
